@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace MecaBestias
+{
+    public partial class VideoTour : MonoBehaviour
+    {
+    }
+}
