@@ -199,6 +199,35 @@ namespace MecaBestias
             a.crouchSeen = Time.time;
         }
 
+        // Arranca el golpe del paso del combo (0, 1, 2) o el cargado, con el tipo
+        // natural de la especie. Devuelve lo que dura entero; 0 si no puede.
+        public static float Attack(BeastController b, int step, bool charged)
+        {
+            var a = Of(b);
+            if (a == null || a.fallT >= 0f) return 0f;
+            a.lastStep = charged ? 3 : step % 3;
+            a.kind = Combo[(int)a.style][a.lastStep];
+            a.t = 0f;
+            a.wind = charged ? HitDelayCharged : HitDelay;
+            a.strike = charged ? 0.14f : 0.1f;
+            a.recover = charged ? 0.4f : 0.28f;
+            a.roarT = -1f;
+            return a.wind + a.strike + a.recover;
+        }
+
+        // Donde pega el golpe en curso: la punta que golpea (cola, pinza, garra) o el hocico.
+        public Vector3 HitPoint
+        {
+            get
+            {
+                Transform tip = IsTail(kind) || IsSting(kind) ? tailTip
+                    : IsPinch(kind) ? pinzaTip[kind == PinchL ? 0 : 1]
+                    : IsClaw(kind) && hasLegs ? toe[kind == ClawCross ? 1 : 0] : null;
+                if (tip != null) return tip.position;
+                return head.position + beast.transform.forward * snout;
+            }
+        }
+
         // Reaccion al impacto: se encoge, retrocede y se gira hacia el lado del
         // golpe; con derribo cae y corta el ataque en curso.
         public static void React(BeastController b, Vector3 dir, float strength, bool knockdown = false)
@@ -261,7 +290,7 @@ namespace MecaBestias
                     Quaternion.LookRotation(v));
                 // Layer 2 is Unity's Ignore Raycast layer, so the debris stays out of raycasts.
                 fx.layer = 2;
-                fx.AddComponent<Fader>().Init(UnityEngine.Random.Range(0.18f, 0.32f), v);
+                fx.AddComponent<Fader>().Init(UnityEngine.Random.Range(0.18f, 0.32f), v, 0f);
             }
 
             var chips = Mats.Glow(new Color(1f, 0.55f, 0.15f), 4f);
@@ -1064,7 +1093,7 @@ namespace MecaBestias
                                         new Vector3(0.1f * s, 0.22f * s, segD.magnitude * 1.05f), trailMat,
                                         Quaternion.LookRotation(segD.normalized, up));
                                     mt.layer = 2;
-                                    mt.AddComponent<Fader>().Init(0.3f, Vector3.zero);
+                                    mt.AddComponent<Fader>().Init(0.3f, Vector3.zero, 0f);
                                 }
                                 prevPt = pt;
                             }
@@ -1085,7 +1114,7 @@ namespace MecaBestias
                                     (tip + trailPrev[ei]) * 0.5f + across * (k5 * 0.26f * s), new Vector3(width, width, d0.magnitude + (ei < 2 ? 0.5f : 0.2f) * s),
                                     trailMat, Quaternion.LookRotation(d0.normalized, across));
                                 mk.layer = 2;
-                                mk.AddComponent<Fader>().Init(ei < 2 ? 0.32f : 0.2f, Vector3.zero);
+                                mk.AddComponent<Fader>().Init(ei < 2 ? 0.32f : 0.2f, Vector3.zero, 0f);
                             }
                         }
                     }

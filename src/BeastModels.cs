@@ -362,17 +362,17 @@ namespace MecaBestias
                 // 1.5 and a heavy look, inset = 0.05*3.5*0.55 + 0.012 ≈ 0.108, so the chest plate
                 // sits about 0.17 out along x.
                 k.Plate(hi, chest + V(s * inset * 1.6f, 0, 0), V(s, 0.3f, 0.12f), V(0, 0.2f, 1f),
-                    th * 0.46f, len * 0.19f, inset * 1.6f, quad: 0, chamfer: 0.2f);
+                    th * 0.46f, len * 0.19f, inset * 1.6f, shape: 0, bevel: 0.2f);
                 k.Plate(mid, chest + V(s * inset * 3f, th * 0.16f, -len * 0.13f), V(s, 0.42f, -0.06f), V(0, 0.3f, 1f),
-                    th * 0.24f, len * 0.1f, inset * 1.1f, quad: 1, chamfer: 0.2f);
+                    th * 0.24f, len * 0.1f, inset * 1.1f, shape: 1, bevel: 0.2f);
                 Vector3 flank = Kkt(rings, 0.2f, s * 0.46f * Mathf.PI);
                 k.Plate(hi, flank + V(s * inset * 1.6f, 0, 0), V(s, 0.34f, -0.14f), V(0, 0.15f, 1f),
-                    th * 0.44f, len * 0.17f, inset * 1.6f, quad: 2, chamfer: 0.2f);
+                    th * 0.44f, len * 0.17f, inset * 1.6f, shape: 2, bevel: 0.2f);
                 // Polished look only: secondary armour band on the flank and a metal joint below it
                 if (look.polished)
                 {
                     k.Plate(mid, flank + V(s * inset * 3.2f, th * 0.12f, len * 0.03f), V(s, 0.45f, -0.1f), V(0, 0.25f, 1f),
-                        th * 0.22f, len * 0.09f, inset * 1.1f, quad: 1, chamfer: 0.2f);
+                        th * 0.22f, len * 0.09f, inset * 1.1f, shape: 1, bevel: 0.2f);
                     k.Joint(flank + V(s * inset * 3.3f, -th * 0.2f, -len * 0.06f), V(s, 0.2f, 0), th * 0.12f, th * 0.05f, MP.Metal);
                 }
                 if (!look.cracks)
@@ -400,7 +400,7 @@ namespace MecaBestias
             for (int i = 0; i < (heavy ? 6 : 5); i++)
             { // belly plates
                 float t = 0.10f + i * 0.16f;
-                k.PanelAt(rings, t, 0f, 0.13f, 0.34f, i % 2 == 0 ? mid : hi, inset * 1.15f, 0.94f, quad: 3);
+                k.PanelAt(rings, t, 0f, 0.13f, 0.34f, i % 2 == 0 ? mid : hi, inset * 1.15f, 0.94f, shape: 3);
             }
 
             // Scutes run from t = 0.06 to 0.94 in steps of 0.11, at ±0.16π either side of the
@@ -515,7 +515,7 @@ namespace MecaBestias
             };
             k.Loft(MP.Dark, 10, Scale(rings, 0.84f));
             k.Panels(rings, 3, 2, Mathf.PI * 0.05f, Mathf.PI * 0.7f, 0.02f, 0.98f,
-                (i, j) => (i + j) % 2 == 0 ? look.a : look.b, 0.03f + r * 0.05f, 0.92f, 0.08f, hide: 3);
+                (i, j) => (i + j) % 2 == 0 ? look.a : look.b, 0.03f + r * 0.05f, 0.92f, 0.08f, seed: 3);
             for (int s = -1; s <= 1; s += 2)
                 k.Piston(V(s * r * 0.86f, -r * 0.30f, -0.2f), V(s * r * 0.72f, -r * 0.24f, nl + 0.06f), 0.042f);
             if (sp.mane && look.head == HeadType.Wolf) Mane(k, r * 0.9f, V(0, 0, nl * 0.45f), look, 13, r * 1.7f, 0.5f, layers: 2);
@@ -563,7 +563,7 @@ namespace MecaBestias
                     // The width follows the arc length per column, π·uMax/cols, so changing cols
                     // keeps the ring closed.
                     k.Plate(col, e, tang, u, Mathf.PI * uMax / cols * (l.polished ? 1.15f : 1.3f), vMax * 0.5f,
-                        H * 0.09f, quad: 4, chamfer: 0.3f);
+                        H * 0.09f, shape: 4, bevel: 0.3f);
                 }
             // The collar was built in the unscaled head frame, and the head's scale matrix is
             // restored here.
@@ -588,7 +588,7 @@ namespace MecaBestias
                     // overlap like shingles.
                     Vector3 e = center + q * (radius + layer * len * 0.12f) + u * t * 0.4f - V(0, 0, layer * len * 0.34f);
                     k.Plate((i + layer) % 3 == 1 ? look.b : look.a, e, tang, u,
-                        t * 0.33f, t * 0.5f, 0.05f - layer * 0.008f, quad: 4, chamfer: 0.25f);
+                        t * 0.33f, t * 0.5f, 0.05f - layer * 0.008f, shape: 4, bevel: 0.25f);
                 }
         }
 
@@ -630,12 +630,12 @@ namespace MecaBestias
             k.Loft(MP.Dark, 10, Scale(rings, 0.84f));
             float inset = 0.018f + thick * 0.05f;
             k.Panels(rings, 2, 2, Mathf.PI * 0.08f, Mathf.PI * 0.92f, 0.05f, 0.95f,
-                (i, j) => (i + j) % 2 == 1 ? look.b : look.a, inset, polished: look.polished ? 0.82f : 1.0f, crack: look.polished ? 0.25f : 0f, hide: 11);
+                (i, j) => (i + j) % 2 == 1 ? look.b : look.a, inset, fill: look.polished ? 0.82f : 1.0f, skip: look.polished ? 0.25f : 0f, seed: 11);
 
             // Outer armour plate, a glow line, joint caps at hip and knee and one piston at the back
             Vector3 fwd = V(side, 0, 0);
             k.Plate(look.a, V(side * thick * 0.6f, -half * 0.34f, 0f), V(side, 0.08f, 0.04f), Vector3.up,
-                thick * 0.62f, half * 0.56f, inset * 1.3f, quad: 0, chamfer: 0.2f);
+                thick * 0.62f, half * 0.56f, inset * 1.3f, shape: 0, bevel: 0.2f);
             if (!look.cracks)
                 k.GlowBar(V(side * (thick * 0.6f + inset * 1.5f), -half * 0.12f, thick * 0.26f), V(side * (thick * 0.6f + inset * 1.5f), -half * 0.58f, thick * 0.1f),
                     fwd, 0.016f + thick * 0.016f, 0.025f);
@@ -657,7 +657,7 @@ namespace MecaBestias
             k.Loft(MP.Dark, 8, Scale(rings, 0.84f));
             float inset = 0.016f + thick * 0.045f;
             k.Panels(rings, 2, look.polished ? 1 : 2, Mathf.PI * 0.04f, Mathf.PI * (look.polished ? 0.42f : 0.72f), 0.08f, 0.92f,
-                (i, j) => (i + j) % 2 == 0 ? look.a : look.b, inset, polished: look.polished ? 0.9f : 1f, crack: 0f, hide: 21);
+                (i, j) => (i + j) % 2 == 0 ? look.a : look.b, inset, fill: look.polished ? 0.9f : 1f, skip: 0f, seed: 21);
 
             // Piston down the back of the shin, polished glow line and ankle joint, then the foot baked on NET
             k.Piston(V(side * thick * 0.08f, -half * 0.08f, -thick * 0.42f), V(side * thick * 0.04f, -half * 0.82f, -thick * 0.26f), thick * 0.07f);
@@ -692,7 +692,7 @@ namespace MecaBestias
                                                                           new Ring(u + V(0, f * 0.13f, -f * 0.03f), f * 0.16f, f * 0.24f, p: 3f, r: Down) });
                 }
                 k.Plate(look.a, V(0, f * 0.46f, f * 0.28f), V(0, 0.45f, 1f), Vector3.up,
-                    f * 0.42f, f * 0.22f, inset: 0.03f, quad: 3, chamfer: 0.2f);
+                    f * 0.42f, f * 0.22f, thick: 0.03f, shape: 3, bevel: 0.2f);
                 return;
             }
             bool paw = look.foot == FootType.BearPaw, talon = look.foot == FootType.Talon;
@@ -701,9 +701,9 @@ namespace MecaBestias
                 new Ring(V(0, f * 0.52f, -f * 0.08f), f * 0.28f, f * 0.3f, p: 3f, r: Down),
                 new Ring(V(0, clawLen, f * 0.14f), f * toeSpread, f * (toeSpread + 0.2f), p: 3f, r: Down) });
             k.Plate(look.a, V(0, f * 0.36f, f * 0.42f), V(0, 0.72f, 0.7f), Vector3.forward,
-                f * (toeSpread - 0.02f), f * 0.34f, inset: 0.03f, quad: 0, chamfer: 0.2f);
+                f * (toeSpread - 0.02f), f * 0.34f, thick: 0.03f, shape: 0, bevel: 0.2f);
             k.Plate(look.b, V(0, f * 0.5f, f * 0.12f), V(0, 0.55f, 0.85f), Vector3.up,
-                f * 0.26f, f * 0.2f, inset: 0.028f, quad: 3, chamfer: 0.2f);
+                f * 0.26f, f * 0.2f, thick: 0.028f, shape: 3, bevel: 0.2f);
             // Talons get 3 toes, bear paws 5, and plain paws 4.
             int toes = talon ? 3 : paw ? 5 : 4;
             for (int i = 0; i < toes; i++)
@@ -717,7 +717,7 @@ namespace MecaBestias
                 k.Cyl(MP.Dark, cp + V(0, 0, -f * 0.08f), cp + V(0, 0, f * 0.1f), width * 1.15f, width * 1.05f, 7, true);
                 // Talons are metal, polished feet take the look's claw colour, plain feet dark claws
                 k.Claw(talon ? MP.Metal : look.polished ? look.claw ?? look.b : MP.Dark, cp + V(0, 0, f * 0.08f), V(frac * 0.22f, 0.02f, 1f),
-                    Vector3.down, look.polished ? clen * 1.25f : clen, look.polished ? width * 1.1f : width, inset: look.polished ? 0.3f : 0.15f, 5, 5);
+                    Vector3.down, look.polished ? clen * 1.25f : clen, look.polished ? width * 1.1f : width, curl: look.polished ? 0.3f : 0.15f, 5, 5);
             }
             // Talons also get a rear dew claw pointing backward.
             if (talon) k.Claw(MP.Metal, V(0, f * 0.22f, -f * 0.12f), V(0, -0.1f, -1f), Vector3.down, f * 0.5f, f * 0.08f, 0.15f, 5, 5); // dew claw
@@ -777,11 +777,11 @@ namespace MecaBestias
         {
             k.Loft(MP.Dark, 10, Scale(rings, 0.88f));
             k.Panels(rings, nT, nA, Mathf.PI * 0.04f, Mathf.PI * aEnd, 0.03f, 0.98f,
-                (i, j) => (i + j) % 3 == 1 ? look.b : look.a, H * 0.03f, 0.96f, skip, hide: 37);
+                (i, j) => (i + j) % 3 == 1 ? look.b : look.a, H * 0.03f, 0.96f, skip, seed: 37);
             // Top panels are centred at (i + 0.5)/nT, and each is 0.9/nT long, leaving a 10% gap
             // between neighbours.
             for (int i = 0; i < nT; i++)
-                k.PanelAt(rings, (i + 0.5f) / nT, 0f, 0.9f / nT, 0.42f, i % 2 == 0 ? look.a : look.b, H * 0.034f, 0.96f, quad: 3);
+                k.PanelAt(rings, (i + 0.5f) / nT, 0f, 0.9f / nT, 0.42f, i % 2 == 0 ? look.a : look.b, H * 0.034f, 0.96f, shape: 3);
         }
 
         /// <summary>Two mirrored eye bars on the face. With a lidded look the bars are pushed out, set in a dark socket and capped with a lid plate.</summary>
@@ -802,8 +802,8 @@ namespace MecaBestias
                     a = a + push; b = b + push;
                     Vector3 mid = (a + b) * 0.5f;
                     Vector3 bar = b - a;
-                    k.Plate(MP.Dark, mid - dn * H * 0.01f, dn, bar, width * 2.2f, bar.magnitude * 0.62f, inset: H * 0.03f, quad: 3, chamfer: 0.3f);
-                    k.Plate(eyeLook.a, mid + V(0f, H * 0.09f, H * 0.02f) + dn * H * 0.02f, (dn + Vector3.up * 0.9f).normalized, bar, width * 1.4f, bar.magnitude * 0.66f, inset: H * 0.04f, quad: 4, chamfer: 0.3f);
+                    k.Plate(MP.Dark, mid - dn * H * 0.01f, dn, bar, width * 2.2f, bar.magnitude * 0.62f, thick: H * 0.03f, shape: 3, bevel: 0.3f);
+                    k.Plate(eyeLook.a, mid + V(0f, H * 0.09f, H * 0.02f) + dn * H * 0.02f, (dn + Vector3.up * 0.9f).normalized, bar, width * 1.4f, bar.magnitude * 0.66f, thick: H * 0.04f, shape: 4, bevel: 0.3f);
                     k.GlowBar(a + dn * H * 0.025f, b + dn * H * 0.025f, n, width * 1.25f, H * 0.03f);
                 }
                 else k.GlowBar(a, b, n, width, H * 0.03f);
@@ -830,8 +830,8 @@ namespace MecaBestias
                     float h = H * Mathf.Lerp(0.11f, i == teeth - 1 ? 0.2f : 0.13f, t);
                     // The lower row rises from y + 0.05·H; the upper row, 6% wider in x, hangs
                     // down from y + 0.2·H.
-                    k.Claw(MP.Bone, V(x, y + H * 0.05f, z), Vector3.up, Vector3.zero, h, H * 0.028f, inset: 0f, quad: 4, sheds: 2);
-                    k.Claw(MP.Bone, V(x * 1.06f, y + H * 0.2f, z + H * 0.03f), Vector3.down, Vector3.zero, h, H * 0.028f, inset: 0f, quad: 4, sheds: 2);
+                    k.Claw(MP.Bone, V(x, y + H * 0.05f, z), Vector3.up, Vector3.zero, h, H * 0.028f, curl: 0f, sides: 4, segs: 2);
+                    k.Claw(MP.Bone, V(x * 1.06f, y + H * 0.2f, z + H * 0.03f), Vector3.down, Vector3.zero, h, H * 0.028f, curl: 0f, sides: 4, segs: 2);
                 }
         }
 
@@ -851,7 +851,7 @@ namespace MecaBestias
             Eyes(k, V(H * 0.13f, H * 0.2f, H * 0.42f), V(H * 0.3f, H * 0.28f, H * 0.22f), H * 0.045f, H);
             for (int s = -1; s <= 1; s += 2)
             {
-                k.Plate(l.b, V(s * H * 0.42f, H * 0.36f, -H * 0.08f), V(0, 0.35f, 1f), V(s, 0.45f, -0.1f), H * 0.1f, H * 0.24f, inset: H * 0.035f, quad: 4, chamfer: 0.2f);
+                k.Plate(l.b, V(s * H * 0.42f, H * 0.36f, -H * 0.08f), V(0, 0.35f, 1f), V(s, 0.45f, -0.1f), H * 0.1f, H * 0.24f, thick: H * 0.035f, shape: 4, bevel: 0.2f);
                 Vector3 b = V(s * H * 0.17f, H * 0.4f, -H * 0.04f);
                 // The main beam sweeps out, up and back in two bones of 0.72 × H and 0.68 × H.
                 Vector3 p1 = b + V(s * 0.8f, 0.75f, -0.3f).normalized * H * 0.72f; // main beam, swept out then back
@@ -867,9 +867,9 @@ namespace MecaBestias
                 for (int i = 0; i < at.Length; i++)
                 {
                     Vector3 d = dirs[i].normalized;
-                    k.Claw(MP.Bone, at[i], d, Vector3.zero, H * lens[i], H * 0.032f, inset: 0f, 5, 2);       // tine with a glowing tip
+                    k.Claw(MP.Bone, at[i], d, Vector3.zero, H * lens[i], H * 0.032f, curl: 0f, 5, 2);       // tine with a glowing tip
                     // The glowing tip starts 72% along its tine and is 34% of the tine's length.
-                    k.Claw(MP.Glow, at[i] + d * H * lens[i] * 0.72f, d, Vector3.zero, H * lens[i] * 0.34f, H * 0.02f, inset: 0f, 4, 2);
+                    k.Claw(MP.Glow, at[i] + d * H * lens[i] * 0.72f, d, Vector3.zero, H * lens[i] * 0.34f, H * 0.02f, curl: 0f, 4, 2);
                 }
             }
         }
@@ -885,10 +885,10 @@ namespace MecaBestias
             };
             k.Loft(MP.Dark, 12, rings);
             float ins = H * 0.045f;
-            k.Plate(l.b, V(0, H * 0.41f, H * 0.08f), V(0, 1f, 0.15f), V(0, 0.1f, 1f), H * 0.23f, H * 0.26f, inset: ins * 1.2f, quad: 0, chamfer: 0.3f);
-            k.Plate(l.b, V(0, H * 0.25f, H * 0.62f), V(0, 1f, 0.35f), V(0, -0.2f, 1f), H * 0.1f, H * 0.3f, inset: ins, quad: 3, chamfer: 0.3f);
-            k.Plate(l.a, V(0, H * 0.37f, -H * 0.2f), V(0, 1f, -0.25f), V(0, 0f, 1f), H * 0.19f, H * 0.13f, inset: ins, quad: 0, chamfer: 0.3f);
-            k.Plate(l.a, V(0, H * 0.09f, H * 1f), V(0, 1f, 0.3f), V(0, -0.15f, 1f), H * 0.08f, H * 0.2f, inset: ins * 0.9f, quad: 4, chamfer: 0.35f);
+            k.Plate(l.b, V(0, H * 0.41f, H * 0.08f), V(0, 1f, 0.15f), V(0, 0.1f, 1f), H * 0.23f, H * 0.26f, thick: ins * 1.2f, shape: 0, bevel: 0.3f);
+            k.Plate(l.b, V(0, H * 0.25f, H * 0.62f), V(0, 1f, 0.35f), V(0, -0.2f, 1f), H * 0.1f, H * 0.3f, thick: ins, shape: 3, bevel: 0.3f);
+            k.Plate(l.a, V(0, H * 0.37f, -H * 0.2f), V(0, 1f, -0.25f), V(0, 0f, 1f), H * 0.19f, H * 0.13f, thick: ins, shape: 0, bevel: 0.3f);
+            k.Plate(l.a, V(0, H * 0.09f, H * 1f), V(0, 1f, 0.3f), V(0, -0.15f, 1f), H * 0.08f, H * 0.2f, thick: ins * 0.9f, shape: 4, bevel: 0.35f);
             k.Loft(MP.Dark, 8, new[] { new Ring(V(0, -H * 0.02f, H * 1.18f), H * 0.08f, H * 0.06f, p: 3f), new Ring(V(0, -H * 0.04f, H * 1.3f), H * 0.06f, H * 0.045f, p: 3f) });
             for (int s = -1; s <= 1; s += 2)
             {
@@ -896,21 +896,21 @@ namespace MecaBestias
                 Vector3 pa = V(s * H * 0.11f, H * 0.2f, H * 0.6f) + nrm * H * 0.035f, pb = V(s * H * 0.25f, H * 0.24f, H * 0.38f) + nrm * H * 0.035f;
                 k.GlowBar(pa, pb, nrm, H * 0.03f, H * 0.03f);
                 k.Plate(l.a, (pa + pb) * 0.5f + V(0, H * 0.09f, H * 0.03f), V(s * 0.35f, 0.85f, 0.45f), V(s * 0.85f, 0.25f, -0.6f),
-                    H * 0.065f, H * 0.17f, inset: ins, quad: 4, chamfer: 0.35f);
+                    H * 0.065f, H * 0.17f, thick: ins, shape: 4, bevel: 0.35f);
                 // flaring ear + dark inner face
-                k.Plate(l.b, V(s * H * 0.22f, H * 0.66f, -H * 0.06f), V(s * 0.7f, 0.1f, -0.7f), V(s * 0.12f, 1, -0.15f), H * 0.14f, H * 0.33f, inset: ins * 1.8f, quad: 4, chamfer: 0.3f);
-                k.Plate(MP.Dark, V(s * H * 0.19f, H * 0.64f, -H * 0.02f), V(-s * 0.7f, 0.1f, 0.7f), V(s * 0.12f, 1, -0.15f), H * 0.1f, H * 0.26f, inset: ins * 1.2f, quad: 4, chamfer: 0.3f);
+                k.Plate(l.b, V(s * H * 0.22f, H * 0.66f, -H * 0.06f), V(s * 0.7f, 0.1f, -0.7f), V(s * 0.12f, 1, -0.15f), H * 0.14f, H * 0.33f, thick: ins * 1.8f, shape: 4, bevel: 0.3f);
+                k.Plate(MP.Dark, V(s * H * 0.19f, H * 0.64f, -H * 0.02f), V(-s * 0.7f, 0.1f, 0.7f), V(s * 0.12f, 1, -0.15f), H * 0.1f, H * 0.26f, thick: ins * 1.2f, shape: 4, bevel: 0.3f);
                 // ear base facet and side panels along the cheek and muzzle
-                k.Plate(l.a, V(s * H * 0.27f, H * 0.5f, -H * 0.03f), V(s * 0.8f, 0.1f, -0.5f), V(s * 0.12f, 1, -0.15f), H * 0.07f, H * 0.13f, inset: ins, quad: 4, chamfer: 0.3f);
-                k.Plate(l.a, V(s * H * 0.34f, H * 0.04f, H * 0.24f), V(s, 0.05f, 0.15f), V(0, 0.2f, -1f), H * 0.12f, H * 0.23f, inset: ins, quad: 4, chamfer: 0.35f);
-                k.Plate(l.a, V(s * H * 0.22f, H * 0f, H * 0.66f), V(s, -0.05f, 0.3f), V(0, 0.15f, -1f), H * 0.08f, H * 0.21f, inset: ins, quad: 4, chamfer: 0.35f);
-                k.Plate(l.b, V(s * H * 0.15f, H * 0.05f, H * 0.92f), V(s * 0.85f, 0.4f, 0.3f), V(0, -0.1f, 1f), H * 0.065f, H * 0.18f, inset: ins * 0.9f, quad: 3, chamfer: 0.35f);
+                k.Plate(l.a, V(s * H * 0.27f, H * 0.5f, -H * 0.03f), V(s * 0.8f, 0.1f, -0.5f), V(s * 0.12f, 1, -0.15f), H * 0.07f, H * 0.13f, thick: ins, shape: 4, bevel: 0.3f);
+                k.Plate(l.a, V(s * H * 0.34f, H * 0.04f, H * 0.24f), V(s, 0.05f, 0.15f), V(0, 0.2f, -1f), H * 0.12f, H * 0.23f, thick: ins, shape: 4, bevel: 0.35f);
+                k.Plate(l.a, V(s * H * 0.22f, H * 0f, H * 0.66f), V(s, -0.05f, 0.3f), V(0, 0.15f, -1f), H * 0.08f, H * 0.21f, thick: ins, shape: 4, bevel: 0.35f);
+                k.Plate(l.b, V(s * H * 0.15f, H * 0.05f, H * 0.92f), V(s * 0.85f, 0.4f, 0.3f), V(0, -0.1f, 1f), H * 0.065f, H * 0.18f, thick: ins * 0.9f, shape: 3, bevel: 0.35f);
                 // cheek plate, lip plates, jaw hinge and fang
-                k.Plate(l.b, V(s * H * 0.31f, H * 0.2f, H * 0.04f), V(s, 0.4f, 0), V(0, 0.1f, 1f), H * 0.11f, H * 0.16f, inset: ins, quad: 0, chamfer: 0.3f);
-                k.Plate(l.a, V(s * H * 0.14f, -H * 0.09f, H * 0.92f), V(s * 0.85f, 0f, 0.5f), V(0, -0.1f, 1f), H * 0.07f, H * 0.24f, inset: ins * 0.9f, quad: 3, chamfer: 0.35f);
-                k.Plate(l.a, V(s * H * 0.13f, -H * 0.3f, H * 0.72f), V(s, -0.3f, 0.1f), V(0, 0f, 1f), H * 0.06f, H * 0.3f, inset: ins * 0.8f, quad: 3, chamfer: 0.3f);
+                k.Plate(l.b, V(s * H * 0.31f, H * 0.2f, H * 0.04f), V(s, 0.4f, 0), V(0, 0.1f, 1f), H * 0.11f, H * 0.16f, thick: ins, shape: 0, bevel: 0.3f);
+                k.Plate(l.a, V(s * H * 0.14f, -H * 0.09f, H * 0.92f), V(s * 0.85f, 0f, 0.5f), V(0, -0.1f, 1f), H * 0.07f, H * 0.24f, thick: ins * 0.9f, shape: 3, bevel: 0.35f);
+                k.Plate(l.a, V(s * H * 0.13f, -H * 0.3f, H * 0.72f), V(s, -0.3f, 0.1f), V(0, 0f, 1f), H * 0.06f, H * 0.3f, thick: ins * 0.8f, shape: 3, bevel: 0.3f);
                 k.Joint(V(s * H * 0.3f, -H * 0.17f, H * 0.1f), V(s, 0, 0), H * 0.1f, H * 0.05f, MP.Metal);
-                k.Claw(MP.Bone, V(s * H * 0.09f, -H * 0.13f, H * 1.08f), V(s * 0.05f, -1f, 0.12f), Vector3.back, H * 0.21f, H * 0.035f, 0.1f, quad: 5, sheds: 3);
+                k.Claw(MP.Bone, V(s * H * 0.09f, -H * 0.13f, H * 1.08f), V(s * 0.05f, -1f, 0.12f), Vector3.back, H * 0.21f, H * 0.035f, 0.1f, sides: 5, segs: 3);
             }
             Jaw(k, H, H * 0.2f, H * 1.12f, -H * 0.26f, H * 0.17f, teeth: 5);
         }
@@ -925,16 +925,16 @@ namespace MecaBestias
                 new Ring(V(0, -H * 0.08f, H * 1.05f), H * 0.14f, H * 0.11f, p: 3f)
             };
             Skull(k, rings, new Look { a = l.a, b = l.b }, H, 4, 3);
-            k.Plate(l.b, V(0, H * 0.17f, H * 0.82f), V(0, 1f, 0.2f), Vector3.forward, H * 0.13f, H * 0.24f, inset: H * 0.03f, quad: 4, chamfer: 0.2f);
+            k.Plate(l.b, V(0, H * 0.17f, H * 0.82f), V(0, 1f, 0.2f), Vector3.forward, H * 0.13f, H * 0.24f, thick: H * 0.03f, shape: 4, bevel: 0.2f);
             // Nose tip, jaw and eyes
             k.Cyl(MP.Dark, V(0, -H * 0.06f, H * 1.03f), V(0, -H * 0.08f, H * 1.12f), H * 0.09f, H * 0.065f, 6, true);
             Jaw(k, H, H * 0.2f, H * 0.95f, -H * 0.27f, H * 0.2f, teeth: 4);
             Eyes(k, V(H * 0.14f, H * 0.24f, H * 0.6f), V(H * 0.33f, H * 0.34f, H * 0.38f), H * 0.05f, H);
             for (int s = -1; s <= 1; s += 2)
             {
-                k.Plate(l.b, V(s * H * 0.3f, H * 0.74f, -H * 0.04f), V(s * 0.25f, 0.1f, 1f), V(s * 0.15f, 1, -0.25f), H * 0.19f, H * 0.36f, inset: H * 0.04f, quad: 4, chamfer: 0.2f);
-                k.Plate(MP.Dark, V(s * H * 0.3f, H * 0.7f, -H * 0.1f), V(s * 0.25f, 0.1f, -1f), V(s * 0.15f, 1, -0.25f), H * 0.12f, H * 0.26f, inset: H * 0.03f, quad: 4, chamfer: 0.2f);
-                k.Plate(l.a, V(s * H * 0.36f, -H * 0.1f, H * 0.3f), V(s, -0.3f, 0.12f), V(0, 0.1f, 1f), H * 0.2f, H * 0.3f, inset: H * 0.04f, quad: 1, chamfer: 0.2f);
+                k.Plate(l.b, V(s * H * 0.3f, H * 0.74f, -H * 0.04f), V(s * 0.25f, 0.1f, 1f), V(s * 0.15f, 1, -0.25f), H * 0.19f, H * 0.36f, thick: H * 0.04f, shape: 4, bevel: 0.2f);
+                k.Plate(MP.Dark, V(s * H * 0.3f, H * 0.7f, -H * 0.1f), V(s * 0.25f, 0.1f, -1f), V(s * 0.15f, 1, -0.25f), H * 0.12f, H * 0.26f, thick: H * 0.03f, shape: 4, bevel: 0.2f);
+                k.Plate(l.a, V(s * H * 0.36f, -H * 0.1f, H * 0.3f), V(s, -0.3f, 0.12f), V(0, 0.1f, 1f), H * 0.2f, H * 0.3f, thick: H * 0.04f, shape: 1, bevel: 0.2f);
                 k.Joint(V(s * H * 0.36f, -H * 0.16f, -H * 0.02f), V(s, 0, 0), H * 0.13f, H * 0.06f, MP.Metal);
             }
         }
@@ -951,9 +951,9 @@ namespace MecaBestias
             };
             k.Loft(MP.Dark, 12, rings);
             float ins = H * 0.045f;
-            k.Plate(l.b, V(0, H * 0.43f, H * 0.12f), V(0, 1f, 0.2f), V(0, 0.15f, 1f), H * 0.25f, H * 0.27f, inset: ins * 1.2f, quad: 0, chamfer: 0.3f);
-            k.Plate(l.a, V(0, H * 0.33f, H * 0.5f), V(0, 1f, 0.5f), V(0, -0.3f, 1f), H * 0.12f, H * 0.2f, inset: ins, quad: 4, chamfer: 0.35f);
-            k.Plate(l.b, V(0, H * 0.13f, H * 0.86f), V(0, 1f, 0.6f), V(0, -0.45f, 1f), H * 0.085f, H * 0.18f, inset: ins * 0.9f, quad: 3, chamfer: 0.3f);
+            k.Plate(l.b, V(0, H * 0.43f, H * 0.12f), V(0, 1f, 0.2f), V(0, 0.15f, 1f), H * 0.25f, H * 0.27f, thick: ins * 1.2f, shape: 0, bevel: 0.3f);
+            k.Plate(l.a, V(0, H * 0.33f, H * 0.5f), V(0, 1f, 0.5f), V(0, -0.3f, 1f), H * 0.12f, H * 0.2f, thick: ins, shape: 4, bevel: 0.35f);
+            k.Plate(l.b, V(0, H * 0.13f, H * 0.86f), V(0, 1f, 0.6f), V(0, -0.45f, 1f), H * 0.085f, H * 0.18f, thick: ins * 0.9f, shape: 3, bevel: 0.3f);
             k.Loft(MP.Dark, 8, new[] { new Ring(V(0, -H * 0.02f, H * 1.04f), H * 0.1f, H * 0.07f, p: 3f), new Ring(V(0, -H * 0.05f, H * 1.17f), H * 0.075f, H * 0.05f, p: 3f) });
             k.Loft(MP.Metal, 6, new[] { new Ring(V(0, H * 0.01f, H * 1.14f), H * 0.05f, H * 0.03f, p: 3f), new Ring(V(0, -H * 0.01f, H * 1.19f), H * 0.035f, H * 0.02f, p: 3f) });
             for (int s = -1; s <= 1; s += 2)
@@ -962,31 +962,31 @@ namespace MecaBestias
                 Vector3 pa = V(s * H * 0.12f, H * 0.21f, H * 0.69f) + nrm * H * 0.035f, pb = V(s * H * 0.28f, H * 0.23f, H * 0.5f) + nrm * H * 0.035f;
                 k.GlowBar(pa, pb, nrm, H * 0.032f, H * 0.03f);
                 k.Plate(l.a, (pa + pb) * 0.5f + V(0, H * 0.1f, H * 0.03f), V(s * 0.35f, 0.85f, 0.5f), V(s * 0.85f, 0.3f, -0.55f),
-                    H * 0.075f, H * 0.19f, inset: ins * 1.1f, quad: 4, chamfer: 0.35f);
-                k.Plate(l.a, V(s * H * 0.29f, H * 0.3f, H * 0.16f), V(s * 0.7f, 0.7f, 0.1f), V(0, 0.15f, 1f), H * 0.13f, H * 0.19f, inset: ins, quad: 0, chamfer: 0.3f);
-                k.Plate(l.b, V(s * H * 0.37f, H * 0.04f, H * 0.28f), V(s, 0.1f, 0.12f), V(0, 0.3f, -1f), H * 0.13f, H * 0.24f, inset: ins, quad: 4, chamfer: 0.35f);
-                k.Plate(l.a, V(s * H * 0.3f, -H * 0.02f, H * 0.6f), V(s, -0.05f, 0.4f), V(0, 0.25f, -1f), H * 0.1f, H * 0.21f, inset: ins, quad: 4, chamfer: 0.35f);
+                    H * 0.075f, H * 0.19f, thick: ins * 1.1f, shape: 4, bevel: 0.35f);
+                k.Plate(l.a, V(s * H * 0.29f, H * 0.3f, H * 0.16f), V(s * 0.7f, 0.7f, 0.1f), V(0, 0.15f, 1f), H * 0.13f, H * 0.19f, thick: ins, shape: 0, bevel: 0.3f);
+                k.Plate(l.b, V(s * H * 0.37f, H * 0.04f, H * 0.28f), V(s, 0.1f, 0.12f), V(0, 0.3f, -1f), H * 0.13f, H * 0.24f, thick: ins, shape: 4, bevel: 0.35f);
+                k.Plate(l.a, V(s * H * 0.3f, -H * 0.02f, H * 0.6f), V(s, -0.05f, 0.4f), V(0, 0.25f, -1f), H * 0.1f, H * 0.21f, thick: ins, shape: 4, bevel: 0.35f);
                 // lip facet and fangs
                 k.Plate(MP.Bone, V(s * H * 0.13f, -H * 0.11f, H * 0.97f), V(s * 0.75f, 0.05f, 0.65f), V(0, -0.2f, 1f),
-                    H * 0.085f, H * 0.12f, inset: ins * 0.8f, quad: 3, chamfer: 0.4f);
-                k.Claw(MP.Bone, V(s * H * 0.12f, -H * 0.21f, H * 1.0f), V(s * 0.06f, -1f, 0.15f), Vector3.back, H * 0.29f, H * 0.045f, 0.12f, quad: 6, sheds: 4);
-                k.Claw(MP.Bone, V(s * H * 0.1f, -H * 0.38f, H * 0.95f), V(0f, 1f, 0.15f), Vector3.back, H * 0.14f, H * 0.032f, 0.1f, quad: 5, sheds: 3);
-                k.Plate(l.a, V(s * H * 0.2f, H * 0.06f, H * 0.84f), V(s * 0.8f, 0.45f, 0.35f), V(0, -0.2f, 1f), H * 0.09f, H * 0.19f, inset: ins, quad: 3, chamfer: 0.35f);
-                k.Plate(l.b, V(s * H * 0.32f, H * 0.17f, H * 0.4f), V(s * 0.85f, 0.5f, 0.15f), V(0, 0.1f, 1f), H * 0.1f, H * 0.15f, inset: ins, quad: 0, chamfer: 0.3f);
-                k.Plate(l.a, V(s * H * 0.19f, -H * 0.37f, H * 0.62f), V(s, -0.3f, 0.1f), V(0, 0f, 1f), H * 0.075f, H * 0.25f, inset: ins * 0.9f, quad: 4, chamfer: 0.3f);
+                    H * 0.085f, H * 0.12f, thick: ins * 0.8f, shape: 3, bevel: 0.4f);
+                k.Claw(MP.Bone, V(s * H * 0.12f, -H * 0.21f, H * 1.0f), V(s * 0.06f, -1f, 0.15f), Vector3.back, H * 0.29f, H * 0.045f, 0.12f, sides: 6, segs: 4);
+                k.Claw(MP.Bone, V(s * H * 0.1f, -H * 0.38f, H * 0.95f), V(0f, 1f, 0.15f), Vector3.back, H * 0.14f, H * 0.032f, 0.1f, sides: 5, segs: 3);
+                k.Plate(l.a, V(s * H * 0.2f, H * 0.06f, H * 0.84f), V(s * 0.8f, 0.45f, 0.35f), V(0, -0.2f, 1f), H * 0.09f, H * 0.19f, thick: ins, shape: 3, bevel: 0.35f);
+                k.Plate(l.b, V(s * H * 0.32f, H * 0.17f, H * 0.4f), V(s * 0.85f, 0.5f, 0.15f), V(0, 0.1f, 1f), H * 0.1f, H * 0.15f, thick: ins, shape: 0, bevel: 0.3f);
+                k.Plate(l.a, V(s * H * 0.19f, -H * 0.37f, H * 0.62f), V(s, -0.3f, 0.1f), V(0, 0f, 1f), H * 0.075f, H * 0.25f, thick: ins * 0.9f, shape: 4, bevel: 0.3f);
                 k.Joint(V(s * H * 0.32f, -H * 0.2f, H * 0.12f), V(s, 0, 0), H * 0.11f, H * 0.05f, MP.Metal);
             }
             Jaw(k, H, H * 0.28f, H * 1.04f, -H * 0.38f, H * 0.21f, teeth: 3);
-            k.Plate(l.a, V(0, -H * 0.46f, H * 0.72f), V(0, -1f, 0.25f), V(0, 0f, 1f), H * 0.13f, H * 0.22f, inset: ins, quad: 4, chamfer: 0.35f);
+            k.Plate(l.a, V(0, -H * 0.46f, H * 0.72f), V(0, -1f, 0.25f), V(0, 0f, 1f), H * 0.13f, H * 0.22f, thick: ins, shape: 4, bevel: 0.35f);
             if (mane) ManeCollar(k, H, l);
             else
             { // mane-less cat head: a nape plate, ears with dark inner faces and side plates
-                k.Plate(l.a, V(0, H * 0.36f, -H * 0.22f), V(0, 1f, -0.3f), V(0, 0f, 1f), H * 0.22f, H * 0.14f, inset: ins, quad: 0, chamfer: 0.3f);
+                k.Plate(l.a, V(0, H * 0.36f, -H * 0.22f), V(0, 1f, -0.3f), V(0, 0f, 1f), H * 0.22f, H * 0.14f, thick: ins, shape: 0, bevel: 0.3f);
                 for (int s = -1; s <= 1; s += 2)
                 {
-                    k.Plate(l.b, V(s * H * 0.26f, H * 0.56f, -H * 0.02f), V(s * 0.6f, 0.15f, -0.75f), V(s * 0.2f, 1, -0.1f), H * 0.13f, H * 0.2f, inset: ins * 1.6f, quad: 4, chamfer: 0.3f);
-                    k.Plate(MP.Dark, V(s * H * 0.24f, H * 0.54f, H * 0.02f), V(-s * 0.6f, 0.15f, 0.75f), V(s * 0.2f, 1, -0.1f), H * 0.09f, H * 0.14f, inset: ins, quad: 4, chamfer: 0.3f);
-                    k.Plate(l.a, V(s * H * 0.4f, H * 0.12f, -H * 0.12f), V(s, 0.25f, -0.2f), V(0, 0.2f, -1f), H * 0.12f, H * 0.2f, inset: ins, quad: 4, chamfer: 0.35f);
+                    k.Plate(l.b, V(s * H * 0.26f, H * 0.56f, -H * 0.02f), V(s * 0.6f, 0.15f, -0.75f), V(s * 0.2f, 1, -0.1f), H * 0.13f, H * 0.2f, thick: ins * 1.6f, shape: 4, bevel: 0.3f);
+                    k.Plate(MP.Dark, V(s * H * 0.24f, H * 0.54f, H * 0.02f), V(-s * 0.6f, 0.15f, 0.75f), V(s * 0.2f, 1, -0.1f), H * 0.09f, H * 0.14f, thick: ins, shape: 4, bevel: 0.3f);
+                    k.Plate(l.a, V(s * H * 0.4f, H * 0.12f, -H * 0.12f), V(s, 0.25f, -0.2f), V(0, 0.2f, -1f), H * 0.12f, H * 0.2f, thick: ins, shape: 4, bevel: 0.35f);
                 }
             }
         }
@@ -1000,15 +1000,15 @@ namespace MecaBestias
                 new Ring(V(0, H * 0.02f, H * 0.62f), H * 0.38f, H * 0.32f, p: 3f), new Ring(V(0, -H * 0.1f, H * 1.08f), H * 0.25f, H * 0.2f, p: 3f)
             };
             Skull(k, rings, l, H, 3, 3);
-            k.Plate(l.b, V(0, H * 0.13f, H * 1.05f), V(0, 0.75f, 0.7f), Vector3.forward, H * 0.13f, H * 0.3f, inset: H * 0.03f, quad: 4, chamfer: 0.2f);
+            k.Plate(l.b, V(0, H * 0.13f, H * 1.05f), V(0, 0.75f, 0.7f), Vector3.forward, H * 0.13f, H * 0.3f, thick: H * 0.03f, shape: 4, bevel: 0.2f);
             if (l.polished)
             {
                 k.Loft(MP.Dark, 8, new[] { new Ring(V(0, -H * 0.12f, H * 0.92f), H * 0.21f, H * 0.15f, p: 3f), new Ring(V(0, -H * 0.15f, H * 1.2f), H * 0.15f, H * 0.1f, p: 3f) });
                 k.Loft(MP.Metal, 6, new[] { new Ring(V(0, -H * 0.04f, H * 1.16f), H * 0.09f, H * 0.05f, p: 3f), new Ring(V(0, -H * 0.06f, H * 1.24f), H * 0.06f, H * 0.035f, p: 3f) });
                 for (int s = -1; s <= 1; s += 2)
                 {
-                    k.Claw(MP.Bone, V(s * H * 0.12f, -H * 0.2f, H * 1.06f), V(s * 0.08f, -1f, 0.18f), Vector3.back, H * 0.3f, H * 0.045f, 0.12f, quad: 6, sheds: 4);
-                    k.Claw(MP.Bone, V(s * H * 0.1f, -H * 0.4f, H * 0.98f), V(0f, 1f, 0.15f), Vector3.back, H * 0.15f, H * 0.032f, 0.1f, quad: 5, sheds: 3);
+                    k.Claw(MP.Bone, V(s * H * 0.12f, -H * 0.2f, H * 1.06f), V(s * 0.08f, -1f, 0.18f), Vector3.back, H * 0.3f, H * 0.045f, 0.12f, sides: 6, segs: 4);
+                    k.Claw(MP.Bone, V(s * H * 0.1f, -H * 0.4f, H * 0.98f), V(0f, 1f, 0.15f), Vector3.back, H * 0.15f, H * 0.032f, 0.1f, sides: 5, segs: 3);
                 }
             }
             else
@@ -1023,10 +1023,10 @@ namespace MecaBestias
                     Vector3 ea = V(s * H * 0.15f, H * 0.21f, H * 0.84f) + off, eb = V(s * H * 0.36f, H * 0.31f, H * 0.56f) + off;
                     Vector3 n = V(s * 0.7f, 0.42f, 0.6f).normalized;
                     Vector3 mid = (ea + eb) * 0.5f;
-                    k.Plate(MP.Dark, mid + n * H * 0.005f, n, eb - ea, H * 0.1f, (eb - ea).magnitude * 0.62f, inset: H * 0.03f, quad: 3, chamfer: 0.3f);
-                    k.Plate(l.b, mid + V(0, H * 0.11f, H * 0.02f) + n * H * 0.03f, (n + Vector3.up * 0.9f).normalized, eb - ea, H * 0.07f, (eb - ea).magnitude * 0.66f, inset: H * 0.04f, quad: 4, chamfer: 0.3f);
-                    k.Plate(l.b, V(s * H * 0.24f, -H * 0.1f, H * 0.92f), V(s, 0.15f, 0.25f), V(0, -0.15f, 1f), H * 0.07f, H * 0.2f, inset: H * 0.035f, quad: 4, chamfer: 0.3f);
-                    k.Plate(l.a, V(s * H * 0.36f, -H * 0.16f, H * 0.6f), V(s, -0.2f, 0.25f), V(0, 0.35f, -1f), H * 0.12f, H * 0.26f, inset: H * 0.04f, quad: 4, chamfer: 0.3f);
+                    k.Plate(MP.Dark, mid + n * H * 0.005f, n, eb - ea, H * 0.1f, (eb - ea).magnitude * 0.62f, thick: H * 0.03f, shape: 3, bevel: 0.3f);
+                    k.Plate(l.b, mid + V(0, H * 0.11f, H * 0.02f) + n * H * 0.03f, (n + Vector3.up * 0.9f).normalized, eb - ea, H * 0.07f, (eb - ea).magnitude * 0.66f, thick: H * 0.04f, shape: 4, bevel: 0.3f);
+                    k.Plate(l.b, V(s * H * 0.24f, -H * 0.1f, H * 0.92f), V(s, 0.15f, 0.25f), V(0, -0.15f, 1f), H * 0.07f, H * 0.2f, thick: H * 0.035f, shape: 4, bevel: 0.3f);
+                    k.Plate(l.a, V(s * H * 0.36f, -H * 0.16f, H * 0.6f), V(s, -0.2f, 0.25f), V(0, 0.35f, -1f), H * 0.12f, H * 0.26f, thick: H * 0.04f, shape: 4, bevel: 0.3f);
                 }
                 Vector3 sink = V(0.7f, 0.42f, 0.6f).normalized * H * 0.03f;
                 Eyes(k, V(H * 0.15f, H * 0.21f, H * 0.84f) + lift + sink, V(H * 0.36f, H * 0.31f, H * 0.56f) + lift + sink, H * 0.07f, H);
@@ -1053,14 +1053,14 @@ namespace MecaBestias
             // Crest spines along the top of the head
             for (int i = 0; i < 4; i++)
                 k.Claw(i % 2 == 0 ? l.a : MP.Accent, V(0, H * (0.34f - i * 0.02f), H * (0.42f - i * 0.28f)),
-                    V(0, 1f, -0.7f), Vector3.back, H * (0.3f - i * 0.03f), H * 0.07f, inset: 0.3f, quad: 5, sheds: 3);
+                    V(0, 1f, -0.7f), Vector3.back, H * (0.3f - i * 0.03f), H * 0.07f, curl: 0.3f, sides: 5, segs: 3);
             if (!l.polished) return;
             for (int s = -1; s <= 1; s += 2)
             {
                 k.GlowBar(V(s * H * 0.2f, H * 0.12f, H * 0.5f), V(s * H * 0.13f, H * 0.06f, H * 1.2f), V(s * 0.8f, 0.5f, 0.1f), H * 0.025f, H * 0.025f);
-                k.Plate(l.a, V(s * H * 0.27f, H * 0.02f, H * 0.18f), V(s, 0.1f, 0.1f), V(0, 0.25f, -1f), H * 0.1f, H * 0.22f, inset: H * 0.04f, quad: 4, chamfer: 0.35f);
-                k.Plate(MP.Dark, V(s * H * 0.16f, -H * 0.2f, H * 0.7f), V(s, -0.25f, 0.05f), V(0, 0f, 1f), H * 0.05f, H * 0.42f, inset: H * 0.03f, quad: 3, chamfer: 0.3f);
-                k.Claw(MP.Bone, V(s * H * 0.07f, -H * 0.08f, H * 1.38f), V(s * 0.05f, -1f, 0.15f), Vector3.back, H * 0.2f, H * 0.03f, 0.1f, sheds: 3);
+                k.Plate(l.a, V(s * H * 0.27f, H * 0.02f, H * 0.18f), V(s, 0.1f, 0.1f), V(0, 0.25f, -1f), H * 0.1f, H * 0.22f, thick: H * 0.04f, shape: 4, bevel: 0.35f);
+                k.Plate(MP.Dark, V(s * H * 0.16f, -H * 0.2f, H * 0.7f), V(s, -0.25f, 0.05f), V(0, 0f, 1f), H * 0.05f, H * 0.42f, thick: H * 0.03f, shape: 3, bevel: 0.3f);
+                k.Claw(MP.Bone, V(s * H * 0.07f, -H * 0.08f, H * 1.38f), V(s * 0.05f, -1f, 0.15f), Vector3.back, H * 0.2f, H * 0.03f, 0.1f, segs: 3);
                 k.Joint(V(s * H * 0.24f, -H * 0.12f, H * 0.05f), V(s, 0, 0), H * 0.09f, H * 0.045f, MP.Metal);
             }
         }
@@ -1076,13 +1076,13 @@ namespace MecaBestias
             Skull(k, rings, l, H, 3, 3, 0.8f, skip: 0f);
             k.Loft(MP.Metal, 8, new[] { new Ring(V(0, -H * 0.16f, H * 1.1f), H * 0.26f, H * 0.17f, p: 3f), // jaw block below the muzzle
                                         new Ring(V(0, -H * 0.2f, H * 1.28f), H * 0.18f, H * 0.1f, p: 3f) });
-            k.Claw(MP.Bone, V(0, H * 0.06f, H * 1f), V(0, 1f, 0.62f), V(0, 0.5f, -0.5f), H * 0.95f, H * 0.17f, 0.25f, quad: 8, sheds: 6);
-            k.Claw(MP.Bone, V(0, H * 0.3f, H * 0.55f), V(0, 1f, 0.3f), V(0, 0.3f, -0.4f), H * 0.42f, H * 0.11f, 0.2f, quad: 7, sheds: 5);
+            k.Claw(MP.Bone, V(0, H * 0.06f, H * 1f), V(0, 1f, 0.62f), V(0, 0.5f, -0.5f), H * 0.95f, H * 0.17f, 0.25f, sides: 8, segs: 6);
+            k.Claw(MP.Bone, V(0, H * 0.3f, H * 0.55f), V(0, 1f, 0.3f), V(0, 0.3f, -0.4f), H * 0.42f, H * 0.11f, 0.2f, sides: 7, segs: 5);
             Eyes(k, V(H * 0.17f, H * 0.2f, H * 0.68f), V(H * 0.37f, H * 0.28f, H * 0.34f), H * 0.05f, H);
             for (int s = -1; s <= 1; s += 2)
             {
-                k.Plate(l.a, V(s * H * 0.3f, H * 0.6f, -H * 0.12f), V(s * 0.4f, 0, 0.9f), V(s * 0.18f, 1, -0.2f), H * 0.12f, H * 0.28f, inset: H * 0.03f, quad: 4, chamfer: 0.2f);
-                k.Plate(l.b, V(s * H * 0.34f, -H * 0.02f, H * 0.5f), V(s, 0.28f, 0.1f), V(0, 0.2f, 1f), H * 0.16f, H * 0.26f, inset: H * 0.035f, quad: 1, chamfer: 0.2f);
+                k.Plate(l.a, V(s * H * 0.3f, H * 0.6f, -H * 0.12f), V(s * 0.4f, 0, 0.9f), V(s * 0.18f, 1, -0.2f), H * 0.12f, H * 0.28f, thick: H * 0.03f, shape: 4, bevel: 0.2f);
+                k.Plate(l.b, V(s * H * 0.34f, -H * 0.02f, H * 0.5f), V(s, 0.28f, 0.1f), V(0, 0.2f, 1f), H * 0.16f, H * 0.26f, thick: H * 0.035f, shape: 1, bevel: 0.2f);
             }
         }
 
@@ -1101,9 +1101,9 @@ namespace MecaBestias
             for (int s = -1; s <= 1; s += 2)
             {
                 k.Cyl(MP.Metal, V(s * H * 0.36f, H * 0.3f, 0), V(s * H * 0.6f, H * 0.36f, 0), H * 0.17f, H * 0.14f, 10, true); // horn root
-                k.Claw(MP.Dark, V(s * H * 0.58f, H * 0.36f, 0), V(s, 0.04f, 0.16f), V(0, 1f, 0.2f), H * 0.72f, H * 0.17f, 0.8f, quad: 8, sheds: 7);
-                k.Claw(MP.Glow, V(s * H * 0.58f, H * 0.36f, H * 0.11f), V(s, 0.04f, 0.16f), V(0, 1f, 0.2f), H * 0.74f, H * 0.07f, 0.8f, quad: 6, sheds: 7);
-                k.Plate(l.a, V(s * H * 0.5f, H * 0.04f, -H * 0.06f), V(s * 0.7f, -0.25f, 0.7f), V(s, 0.15f, -0.3f), H * 0.1f, H * 0.28f, inset: H * 0.03f, quad: 4, chamfer: 0.2f);
+                k.Claw(MP.Dark, V(s * H * 0.58f, H * 0.36f, 0), V(s, 0.04f, 0.16f), V(0, 1f, 0.2f), H * 0.72f, H * 0.17f, 0.8f, sides: 8, segs: 7);
+                k.Claw(MP.Glow, V(s * H * 0.58f, H * 0.36f, H * 0.11f), V(s, 0.04f, 0.16f), V(0, 1f, 0.2f), H * 0.74f, H * 0.07f, 0.8f, sides: 6, segs: 7);
+                k.Plate(l.a, V(s * H * 0.5f, H * 0.04f, -H * 0.06f), V(s * 0.7f, -0.25f, 0.7f), V(s, 0.15f, -0.3f), H * 0.1f, H * 0.28f, thick: H * 0.03f, shape: 4, bevel: 0.2f);
             }
         }
 
@@ -1121,9 +1121,9 @@ namespace MecaBestias
             Eyes(k, V(H * 0.13f, H * 0.2f, H * 0.62f), V(H * 0.33f, H * 0.28f, H * 0.42f), H * 0.055f, H);
             for (int s = -1; s <= 1; s += 2)
             {
-                k.Plate(l.b, V(s * H * 0.27f, H * 0.5f, H * 0.02f), V(s * 0.3f, 0.1f, 1f), V(s * 0.25f, 1, -0.15f), H * 0.13f, H * 0.17f, inset: H * 0.035f, quad: 4, chamfer: 0.2f);
-                k.Plate(MP.Dark, V(s * H * 0.27f, H * 0.47f, -H * 0.03f), V(s * 0.3f, 0.1f, -1f), V(s * 0.25f, 1, -0.15f), H * 0.09f, H * 0.12f, inset: H * 0.03f, quad: 4, chamfer: 0.2f);
-                k.Plate(l.a, V(s * H * 0.36f, -H * 0.06f, H * 0.3f), V(s, -0.3f, 0.15f), V(0, 0.1f, 1f), H * 0.16f, H * 0.24f, inset: H * 0.035f, quad: 1, chamfer: 0.2f);
+                k.Plate(l.b, V(s * H * 0.27f, H * 0.5f, H * 0.02f), V(s * 0.3f, 0.1f, 1f), V(s * 0.25f, 1, -0.15f), H * 0.13f, H * 0.17f, thick: H * 0.035f, shape: 4, bevel: 0.2f);
+                k.Plate(MP.Dark, V(s * H * 0.27f, H * 0.47f, -H * 0.03f), V(s * 0.3f, 0.1f, -1f), V(s * 0.25f, 1, -0.15f), H * 0.09f, H * 0.12f, thick: H * 0.03f, shape: 4, bevel: 0.2f);
+                k.Plate(l.a, V(s * H * 0.36f, -H * 0.06f, H * 0.3f), V(s, -0.3f, 0.15f), V(0, 0.1f, 1f), H * 0.16f, H * 0.24f, thick: H * 0.035f, shape: 1, bevel: 0.2f);
                 k.Joint(V(s * H * 0.38f, -H * 0.14f, -H * 0.02f), V(s, 0, 0), H * 0.12f, H * 0.05f, MP.Metal);
             }
         }
@@ -1147,9 +1147,9 @@ namespace MecaBestias
             Eyes(k, V(H * 0.14f, H * 0.18f, H * 0.34f), V(H * 0.28f, H * 0.2f, H * 0.12f), H * 0.05f, H);
             for (int i = 0; i < 3; i++)
                 k.Plate(i == 1 ? l.b : l.a, V(0, H * (0.36f - i * 0.03f), -H * (0.12f + i * 0.16f)),
-                    V(0.01f, 0.2f, -1f), new Vector3(0, 0.55f, -1f), H * 0.08f, H * (0.32f - i * 0.04f), inset: H * 0.03f, quad: 4, chamfer: 0.2f);
+                    V(0.01f, 0.2f, -1f), new Vector3(0, 0.55f, -1f), H * 0.08f, H * (0.32f - i * 0.04f), thick: H * 0.03f, shape: 4, bevel: 0.2f);
             for (int s = -1; s <= 1; s += 2)
-                k.Plate(l.b, V(s * H * 0.24f, H * 0.04f, H * 0.04f), V(s, 0.1f, 0.1f), V(0, 0.1f, -1f), H * 0.12f, H * 0.22f, inset: H * 0.03f, quad: 4, chamfer: 0.2f);
+                k.Plate(l.b, V(s * H * 0.24f, H * 0.04f, H * 0.04f), V(s, 0.1f, 0.1f), V(0, 0.1f, -1f), H * 0.12f, H * 0.22f, thick: H * 0.03f, shape: 4, bevel: 0.2f);
             if (!l.polished) return;
             // Longer crest feathers with glow lines, folded back over the skull
             for (int i = 0; i < 3; i++)
@@ -1157,7 +1157,7 @@ namespace MecaBestias
                 Vector3 n = new Vector3(0f, 0.6f, -1f);
                 Vector3 @base = V(0, H * (0.44f - i * 0.03f), -H * (0.2f + i * 0.2f));
                 k.Plate(i == 1 ? l.a : l.b, @base, V(0.01f, 0.2f, -1f),
-                    n, H * 0.07f, H * (0.42f - i * 0.05f), inset: H * 0.03f, quad: 4, chamfer: 0.2f);
+                    n, H * 0.07f, H * (0.42f - i * 0.05f), thick: H * 0.03f, shape: 4, bevel: 0.2f);
                 k.GlowBar(@base + V(0, H * 0.04f, 0f), @base + V(0, H * (0.3f - i * 0.04f), -H * (0.28f - i * 0.03f)),
                     new Vector3(0, 0.5f, 1f), H * 0.015f, H * 0.02f);
             }
@@ -1189,9 +1189,9 @@ namespace MecaBestias
                 k.GlowBar(p + V(-s * H * 0.05f * r, H * 0.05f * r, H * 0.03f), p + V(s * H * 0.07f * r, H * 0.05f * r, H * 0.03f), Vector3.up, H * 0.035f * r, H * 0.02f);
                 k.Cyl(MP.Dark, V(s * H * 0.06f, H * 0.02f, H * 1.44f), V(s * H * 0.06f, H * 0.05f, H * 1.44f), H * 0.04f, H * 0.03f, 6, true);
                 if (!l.polished) continue;
-                k.Plate(l.a, p + V(0, H * 0.14f, H * 0.06f), V(s * 0.3f, 1, 0.3f), V(s * 0.6f, 0, -0.8f), H * 0.06f, H * 0.14f, inset: H * 0.035f, quad: 4, chamfer: 0.3f);
-                k.Plate(l.b, V(s * H * 0.3f, -H * 0.06f, H * 0.5f), V(s, -0.15f, 0.05f), V(0, 0, 1f), H * 0.05f, H * 0.4f, inset: H * 0.03f, quad: 3, chamfer: 0.3f);
-                k.Plate(MP.Dark, V(s * H * 0.2f, -H * 0.13f, H * 1f), V(s, -0.2f, 0.05f), V(0, 0, 1f), H * 0.04f, H * 0.42f, inset: H * 0.025f, quad: 3, chamfer: 0.3f);
+                k.Plate(l.a, p + V(0, H * 0.14f, H * 0.06f), V(s * 0.3f, 1, 0.3f), V(s * 0.6f, 0, -0.8f), H * 0.06f, H * 0.14f, thick: H * 0.035f, shape: 4, bevel: 0.3f);
+                k.Plate(l.b, V(s * H * 0.3f, -H * 0.06f, H * 0.5f), V(s, -0.15f, 0.05f), V(0, 0, 1f), H * 0.05f, H * 0.4f, thick: H * 0.03f, shape: 3, bevel: 0.3f);
+                k.Plate(MP.Dark, V(s * H * 0.2f, -H * 0.13f, H * 1f), V(s, -0.2f, 0.05f), V(0, 0, 1f), H * 0.04f, H * 0.42f, thick: H * 0.025f, shape: 3, bevel: 0.3f);
                 if (!l.cracks) k.GlowBar(V(s * H * 0.24f, H * 0.08f, H * 0.4f), V(s * H * 0.15f, H * 0.04f, H * 1.25f), V(s * 0.6f, 0.8f, 0), H * 0.02f, H * 0.02f);
                 k.Joint(V(s * H * 0.33f, -H * 0.08f, -H * 0.05f), V(s, 0, 0), H * 0.08f, H * 0.04f, MP.Metal);
             }
@@ -1213,7 +1213,7 @@ namespace MecaBestias
             { // round ear cylinders with dark inner discs
                 k.Cyl(l.a, V(s * H * 0.36f, H * 0.56f, -H * 0.08f), V(s * H * 0.36f, H * 0.58f, H * 0.03f), H * 0.17f, H * 0.14f, 10, true);
                 k.Cyl(MP.Dark, V(s * H * 0.36f, H * 0.58f, H * 0.03f), V(s * H * 0.36f, H * 0.58f, H * 0.05f), H * 0.1f, H * 0.08f, 10, true);
-                k.Plate(l.b, V(s * H * 0.24f, H * 0.28f, H * 0.5f), V(s * 0.5f, 0.75f, 0.45f), V(s * 0.4f, -0.2f, 1f), H * 0.09f, H * 0.3f, inset: H * 0.04f, quad: 4, chamfer: 0.2f);
+                k.Plate(l.b, V(s * H * 0.24f, H * 0.28f, H * 0.5f), V(s * 0.5f, 0.75f, 0.45f), V(s * 0.4f, -0.2f, 1f), H * 0.09f, H * 0.3f, thick: H * 0.04f, shape: 4, bevel: 0.2f);
             }
         }
 
@@ -1281,7 +1281,7 @@ namespace MecaBestias
                     for (int r = 0; r < 3; r++)
                         for (int s = -1; s <= 1; s += 2)
                             k.Claw(MP.Dark, V(s * t0 * 0.16f, t0 * 0.42f, -len * (0.15f + r * 0.3f)), V(s * 0.1f, 1f, -0.35f), Vector3.back,
-                                t0 * 0.3f, t0 * 0.08f, 0.15f, quad: 4, sheds: 2);
+                                t0 * 0.3f, t0 * 0.08f, 0.15f, sides: 4, segs: 2);
                 // Scorpion tails end in a separate stinger pivot, so their last segment gets no
                 // end piece.
                 if (!last || look.scorpion) return;
@@ -1297,10 +1297,10 @@ namespace MecaBestias
                 // 1.37, with the hub 0.42 × wz past the segment's end.
                 Vector3 wHub = V(0f, 0f, -len - wz * 0.42f);
                 k.Cyl(MP.Metal, V(0f, 0f, -len * 0.98f), V(0f, 0f, -len - wz * 0.08f), t1 * 0.3f, t1 * 0.26f, 8, true);
-                k.Plate(look.b, wHub, Vector3.up, Vector3.back, t1 * 0.95f + 0.1f, wz * 0.62f, inset: 0.05f, quad: 4, chamfer: 0.35f);
-                k.Plate(look.b, wHub, Vector3.down, Vector3.back, t1 * 0.95f + 0.1f, wz * 0.62f, inset: 0.05f, quad: 4, chamfer: 0.35f);
-                k.Plate(look.a, wHub + V(0f, 0f, wz * 0.1f), Vector3.right, Vector3.back, t1 * 0.4f + 0.03f, wz * 0.4f, inset: 0.04f, quad: 4, chamfer: 0.3f);
-                k.Plate(look.a, wHub + V(0f, 0f, wz * 0.1f), Vector3.left, Vector3.back, t1 * 0.4f + 0.03f, wz * 0.4f, inset: 0.04f, quad: 4, chamfer: 0.3f);
+                k.Plate(look.b, wHub, Vector3.up, Vector3.back, t1 * 0.95f + 0.1f, wz * 0.62f, thick: 0.05f, shape: 4, bevel: 0.35f);
+                k.Plate(look.b, wHub, Vector3.down, Vector3.back, t1 * 0.95f + 0.1f, wz * 0.62f, thick: 0.05f, shape: 4, bevel: 0.35f);
+                k.Plate(look.a, wHub + V(0f, 0f, wz * 0.1f), Vector3.right, Vector3.back, t1 * 0.4f + 0.03f, wz * 0.4f, thick: 0.04f, shape: 4, bevel: 0.3f);
+                k.Plate(look.a, wHub + V(0f, 0f, wz * 0.1f), Vector3.left, Vector3.back, t1 * 0.4f + 0.03f, wz * 0.4f, thick: 0.04f, shape: 4, bevel: 0.3f);
                 k.GlowBar(V(0f, 0.055f, -len - wz * 0.1f), V(0f, 0.055f, -len - wz * 0.8f), Vector3.up, 0.02f + t1 * 0.03f, 0.025f);
                 k.GlowBar(V(0f, -0.055f, -len - wz * 0.1f), V(0f, -0.055f, -len - wz * 0.8f), Vector3.down, 0.02f + t1 * 0.03f, 0.025f);
                 return;
@@ -1308,8 +1308,8 @@ namespace MecaBestias
             // Plain tail: dark core with panels around the section and a top plate
             k.Loft(MP.Dark, 8, Scale(anch, 0.78f));
             k.Panels(anch, 1, 2, Mathf.PI * 0.05f, Mathf.PI * 0.72f, 0.1f, 0.9f,
-                (i, j) => (j + index) % 2 == 0 ? look.a : look.b, inset: 0.018f + t0 * 0.05f, polished: 0.95f, crack: 0f, hide: 1);
-            k.PanelAt(anch, 0.5f, 0f, 0.8f, 0.8f, index % 2 == 0 ? look.b : look.a, 0.02f + t0 * 0.05f, 0.95f, quad: 3);
+                (i, j) => (j + index) % 2 == 0 ? look.a : look.b, thick: 0.018f + t0 * 0.05f, fill: 0.95f, skip: 0f, seed: 1);
+            k.PanelAt(anch, 0.5f, 0f, 0.8f, 0.8f, index % 2 == 0 ? look.b : look.a, 0.02f + t0 * 0.05f, 0.95f, shape: 3);
             // Glow line along the top and side joints
             if (!look.cracks) k.GlowBar(V(0f, t0 * 0.54f + 0.04f, -len * 0.25f), V(0f, t1 * 0.5f + 0.04f, -len * 0.78f), Vector3.up, 0.02f + t0 * 0.03f, 0.025f);
             for (int s = -1; s <= 1; s += 2) k.Joint(V(s * t0 * 0.44f, 0f, 0f), V(s, 0f, 0f), t0 * 0.26f, t0 * 0.12f, MP.Metal);
@@ -1317,16 +1317,16 @@ namespace MecaBestias
                 for (int r = 0; r < 3; r++)
                     for (int s = -1; s <= 1; s += 2)
                         k.Claw(MP.Dark, V(s * t0 * 0.16f, t0 * 0.5f, -len * (0.15f + r * 0.3f)), V(s * 0.1f, 1f, -0.35f), Vector3.back,
-                            t0 * 0.3f, t0 * 0.08f, 0.15f, quad: 4, sheds: 2);
+                            t0 * 0.3f, t0 * 0.08f, 0.15f, sides: 4, segs: 2);
 
             if (!last) return;
             // Plain rhino tails end in a single plate; other plain tails get the two-blade fin
             // below.
-            if (look.head == HeadType.Rhino) { k.Plate(look.b, V(0, t1 * 0.2f, -len * 1.02f), V(0, 1, -0.3f), Vector3.back, t1 * 0.5f, t1 * 0.5f, 0.04f, quad: 3, chamfer: 0.2f); return; }
+            if (look.head == HeadType.Rhino) { k.Plate(look.b, V(0, t1 * 0.2f, -len * 1.02f), V(0, 1, -0.3f), Vector3.back, t1 * 0.5f, t1 * 0.5f, 0.04f, shape: 3, bevel: 0.2f); return; }
             float w = 0.25f + t0 * 1.4f;
             Vector3 hub = V(0f, 0f, -len - w * 0.38f);
-            k.Plate(look.a, hub, Vector3.up, Vector3.back, t1 * 0.6f + 0.05f, w * 0.65f, inset: 0.045f, quad: 4, chamfer: 0.2f);
-            k.Plate(look.a, hub, Vector3.down, Vector3.back, t1 * 0.6f + 0.05f, w * 0.65f, inset: 0.045f, quad: 4, chamfer: 0.2f);
+            k.Plate(look.a, hub, Vector3.up, Vector3.back, t1 * 0.6f + 0.05f, w * 0.65f, thick: 0.045f, shape: 4, bevel: 0.2f);
+            k.Plate(look.a, hub, Vector3.down, Vector3.back, t1 * 0.6f + 0.05f, w * 0.65f, thick: 0.045f, shape: 4, bevel: 0.2f);
             k.GlowBar(V(0f, 0.05f, -len - w * 0.12f), V(0f, 0.05f, -len - w * 0.68f), Vector3.up, 0.018f + t1 * 0.03f, 0.025f);
         }
 
@@ -1351,10 +1351,10 @@ namespace MecaBestias
                     k.Joint(V(s * BW * 0.45f, -BT * 0.25f, bodyLen * 0.36f), V(s, 0, 0), 0.17f, 0.08f, MP.Metal);
                     k.Piston(V(s * BW * 0.46f, -BT * 0.28f, bodyLen * 0.36f), V(s * BW * 0.46f, -BT * 0.72f, bodyLen * 0.56f), 0.07f);
                     k.Plate(look.a, V(s * BW * 0.48f, -BT * 0.68f, bodyLen * 0.56f), V(s, 0f, 0.1f), V(0, -1, 0.45f),
-                        0.1f, 0.22f, inset: 0.035f, quad: 0, chamfer: 0.2f); // plate over the wrist
+                        0.1f, 0.22f, thick: 0.035f, shape: 0, bevel: 0.2f); // plate over the wrist
                     for (int toe = -1; toe <= 1; toe++) // three talons projecting forward under the plate
                         k.Claw(MP.Metal, V(s * BW * 0.48f + toe * 0.06f, -BT * 0.82f, bodyLen * 0.62f), V(toe * 0.2f, -0.65f, 0.85f), Vector3.back,
-                            0.42f, 0.05f, inset: 0.35f, quad: 5, sheds: 5);
+                            0.42f, 0.05f, curl: 0.35f, sides: 5, segs: 5);
                 }
             });
 
@@ -1397,18 +1397,18 @@ namespace MecaBestias
             // Mandibles, then each pincer arm: shoulder joint, upper arm, wrist joint, forearm and claw
             for (int s = -1; s <= 1; s += 2)
             {
-                k.Claw(MP.Bone, V(s * H * 0.16f, -H * 0.14f, H * 0.56f), V(s * 0.15f, -0.2f, 1f), V(-s, 0, 0), H * 0.42f, H * 0.07f, inset: 0.25f, quad: 5, sheds: 3);
+                k.Claw(MP.Bone, V(s * H * 0.16f, -H * 0.14f, H * 0.56f), V(s * 0.15f, -0.2f, 1f), V(-s, 0, 0), H * 0.42f, H * 0.07f, curl: 0.25f, sides: 5, segs: 3);
                 Vector3 root = V(s * BW * 0.5f, -0.05f, -0.1f);
                 Vector3 wrist = V(s * BW * 0.88f, -0.06f, 0.5f);
                 Vector3 tip = V(s * BW * 0.68f, -0.1f, 1.25f);
                 k.Joint(root, V(s, 0, 0), 0.2f, 0.09f, MP.Metal);
                 k.Cyl(MP.Dark, root, wrist, 0.14f, 0.12f, 8, true);                                // upper arm
                 k.Plate(MP.Prim, Vector3.Lerp(root, wrist, 0.5f) + V(s * 0.02f, 0.11f, 0f), V(s * 0.3f, 1f, 0f), wrist - root,
-                    0.14f, 0.34f, inset: 0.04f, quad: 0, chamfer: 0.2f);
+                    0.14f, 0.34f, thick: 0.04f, shape: 0, bevel: 0.2f);
                 k.Joint(wrist, V(s, 0, 0), 0.16f, 0.08f, MP.Metal);                                // wrist joint
                 k.Cyl(MP.Dark, wrist, tip, 0.12f, 0.14f, 8, true);                                 // forearm
                 k.Plate(MP.Prim, Vector3.Lerp(wrist, tip, 0.5f) + V(0, 0.11f, 0f), V(s * 0.2f, 1f, 0f), tip - wrist,
-                    0.13f, 0.38f, inset: 0.04f, quad: 1, chamfer: 0.2f);
+                    0.13f, 0.38f, thick: 0.04f, shape: 1, bevel: 0.2f);
                 // Claw hand
                 Vector3 tipLift = tip + V(0f, 0f, 0.02f);
                 // The claw hand runs 0.6 forward from the forearm tip, nudged 0.04 toward the
@@ -1420,15 +1420,15 @@ namespace MecaBestias
                     new Ring(jawEnd, 0.25f, 0.19f, p: 2.6f) };
                 k.Loft(MP.Dark, 10, Scale(clIgni, 0.88f));
                 k.Panels(clIgni, 2, 2, Mathf.PI * 0.05f, Mathf.PI * 0.8f, 0.05f, 0.95f,
-                    (i, j) => i == 1 && j == 0 ? MP.Accent : MP.Prim, 0.035f, 0.95f, 0f, hide: 1);
+                    (i, j) => i == 1 && j == 0 ? MP.Accent : MP.Prim, 0.035f, 0.95f, 0f, seed: 1);
                 // Moving and fixed claw fingers
-                k.Claw(MP.Metal, jawEnd + V(s * 0.1f, 0.03f, 0.03f), V(-s * 0.1f, 0.04f, 1f), V(-s, 0, 0), 0.75f, 0.16f, inset: 0.38f, quad: 7, sheds: 5);
-                k.Claw(MP.Metal, jawEnd + V(-s * 0.13f, -0.03f, 0.03f), V(-s * 0.15f, -0.04f, 1f), V(s, 0, 0), 0.5f, 0.11f, inset: 0.3f, quad: 6, sheds: 5);
+                k.Claw(MP.Metal, jawEnd + V(s * 0.1f, 0.03f, 0.03f), V(-s * 0.1f, 0.04f, 1f), V(-s, 0, 0), 0.75f, 0.16f, curl: 0.38f, sides: 7, segs: 5);
+                k.Claw(MP.Metal, jawEnd + V(-s * 0.13f, -0.03f, 0.03f), V(-s * 0.15f, -0.04f, 1f), V(s, 0, 0), 0.5f, 0.11f, curl: 0.3f, sides: 6, segs: 5);
                 if (!look.polished) continue;
                 // Polished: glow line on the claw, glowing finger tip, brow glow and a joint at the wrist tip
                 k.GlowBar(Vector3.Lerp(tipLift, jawEnd, 0.3f) + V(0f, 0.25f, 0f), Vector3.Lerp(tipLift, jawEnd, 0.85f) + V(0f, 0.23f, 0f), Vector3.up, 0.03f, 0.025f);
                 // The glowing tip starts 0.5 along the moving finger's direction.
-                k.Claw(MP.Glow, jawEnd + V(s * 0.1f, 0.03f, 0.03f) + V(-s * 0.1f, 0.04f, 1f).normalized * 0.5f, V(-s * 0.1f, 0.04f, 1f), V(-s, 0, 0), 0.28f, 0.06f, inset: 0.3f, quad: 5, sheds: 3);
+                k.Claw(MP.Glow, jawEnd + V(s * 0.1f, 0.03f, 0.03f) + V(-s * 0.1f, 0.04f, 1f).normalized * 0.5f, V(-s * 0.1f, 0.04f, 1f), V(-s, 0, 0), 0.28f, 0.06f, curl: 0.3f, sides: 5, segs: 3);
                 k.GlowBar(V(s * H * 0.14f, H * 0.32f, H * 0.02f), V(s * H * 0.24f, H * 0.31f, -H * 0.06f), Vector3.up, H * 0.03f, H * 0.02f);
                 k.Joint(tip, V(s, 0, 0), 0.15f, 0.07f, MP.Metal);
             }
@@ -1505,7 +1505,7 @@ namespace MecaBestias
                 k.Loft(look.a, 6, new[] { new Ring(V(0f, t * 0.3f, 0f), t * 0.85f, t * 1.05f, p: 2.6f, r: Down),
                                           new Ring(V(0f, -seg * 0.5f, 0f), t * 1.05f, t * 1.3f, p: 2.6f, r: Down),
                                           new Ring(V(0f, -seg, 0f), t * 0.7f, t * 0.8f, p: 2.6f, r: Down) });
-                k.Plate(look.b, V(side * t * 1f, -seg * 0.5f, 0), V(side, 0, 0), Vector3.up, t * 0.8f, seg * 0.36f, inset: 0.03f, quad: 0, chamfer: 0.2f);
+                k.Plate(look.b, V(side * t * 1f, -seg * 0.5f, 0), V(side, 0, 0), Vector3.up, t * 0.8f, seg * 0.36f, thick: 0.03f, shape: 0, bevel: 0.2f);
                 k.Joint(V(side * t * 0.8f, 0, 0), V(side, 0, 0), t * 0.85f, t * 0.4f, MP.Metal);
             });
             Transform knee = Shapes.Pivot("Rodilla", hip, V(0f, -seg, 0f));
@@ -1515,9 +1515,9 @@ namespace MecaBestias
                 k.Loft(look.a, 6, new[] { new Ring(V(0f, t * 0.2f, 0f), t * 0.7f, t * 0.8f, p: 2.6f, r: Down),
                                           new Ring(V(0f, -seg * 0.35f, 0f), t * 0.85f, t * 1.0f, p: 2.6f, r: Down),
                                           new Ring(V(0f, -seg * 0.9f, 0f), t * 0.3f, t * 0.36f, p: 2.6f, r: Down) });
-                k.Plate(look.a, V(side * t * 0.8f, -seg * 0.4f, 0), V(side, 0, 0), Vector3.up, t * 0.6f, seg * 0.3f, inset: 0.025f, quad: 4, chamfer: 0.2f);
+                k.Plate(look.a, V(side * t * 0.8f, -seg * 0.4f, 0), V(side, 0, 0), Vector3.up, t * 0.6f, seg * 0.3f, thick: 0.025f, shape: 4, bevel: 0.2f);
                 k.Joint(V(side * t * 0.7f, 0, 0), V(side, 0, 0), t * 0.7f, t * 0.34f, MP.Metal);
-                k.Claw(MP.Metal, V(0, -seg * 0.82f, 0), Vector3.down, Vector3.forward, seg * 0.38f, t * 0.36f, inset: 0.1f, 5, 3);
+                k.Claw(MP.Metal, V(0, -seg * 0.82f, 0), Vector3.down, Vector3.forward, seg * 0.38f, t * 0.36f, curl: 0.1f, 5, 3);
             });
             hip.localRotation = Quaternion.Euler(h, 0f, 0f);
             knee.localRotation = Quaternion.Euler(nh, 0f, 0f);
@@ -1540,9 +1540,9 @@ namespace MecaBestias
             k.Loft(MP.Dark, 14, Scale(rings, 0.84f));
             float inset = 0.05f;
             k.Panels(rings, 6, 3, Mathf.PI * 0.05f, Mathf.PI * 0.62f, 0.02f, 0.98f,
-                (i, j) => j == 0 && i == 3 ? MP.Accent : MP.Prim, inset, 0.94f, 0.08f, hide: 17);
+                (i, j) => j == 0 && i == 3 ? MP.Accent : MP.Prim, inset, 0.94f, 0.08f, seed: 17);
             // Glowing plate on top of the carapace
-            k.Plate(MP.Glow, V(0f, h * 1.12f, len * 0.1f), V(0, 1f, 0.12f), Vector3.forward, w * 0.3f, len * 0.1f, inset: 0.05f, quad: 0, chamfer: 0.2f);
+            k.Plate(MP.Glow, V(0f, h * 1.12f, len * 0.1f), V(0, 1f, 0.12f), Vector3.forward, w * 0.3f, len * 0.1f, thick: 0.05f, shape: 0, bevel: 0.2f);
             for (int s = -1; s <= 1; s += 2)
             {
                 k.Cyl(MP.Metal, V(s * w * 0.72f, -h * 0.35f, -len * 0.32f), V(s * w * 0.72f, -h * 0.35f, len * 0.32f), 0.055f, 0.055f, 8, true);
@@ -1562,7 +1562,7 @@ namespace MecaBestias
                 Ring[] target = { new Ring(V(0, 0, 0.04f), 0.11f, 0.13f, p: 2.2f), new Ring(V(0, 0, -0.2f), 0.2f, 0.23f, p: 2.2f), new Ring(V(0, 0, -0.42f), 0.09f, 0.11f, p: 2.2f) };
                 k.Loft(MP.Dark, 8, Scale(target, 0.86f));
                 k.Panels(target, 1, 2, Mathf.PI * 0.05f, Mathf.PI * 0.8f, 0.05f, 0.95f, (i, j) => MP.Accent, 0.025f, 0.92f, 0f, 1);
-                k.Claw(MP.Glow, V(0, 0, -0.38f), Vector3.back, Vector3.up, 0.7f, 0.1f, 0.25f, quad: 7, sheds: 5);
+                k.Claw(MP.Glow, V(0, 0, -0.38f), Vector3.back, Vector3.up, 0.7f, 0.1f, 0.25f, sides: 7, segs: 5);
             });
         }
 
@@ -1591,8 +1591,8 @@ namespace MecaBestias
                     k.Joint(second, V(0, 1, 0), 0.11f, 0.06f, MP.Metal);
                     k.Cyl(MP.Metal, second, tip, 0.07f, 0.03f, 6, true);
                     // Plates along the two inner bones
-                    k.Plate(look.a, Vector3.Lerp(root, first, 0.5f) + V(0, 0.12f, 0f), Vector3.up, V(side, 0, 0), 0.26f, span * 0.2f, inset: 0.04f, quad: 3, chamfer: 0.2f);
-                    k.Plate(look.a, Vector3.Lerp(first, second, 0.5f) + V(0, 0.1f, 0f), Vector3.up, V(side, 0, 0), 0.22f, span * 0.18f, inset: 0.035f, quad: 0, chamfer: 0.2f);
+                    k.Plate(look.a, Vector3.Lerp(root, first, 0.5f) + V(0, 0.12f, 0f), Vector3.up, V(side, 0, 0), 0.26f, span * 0.2f, thick: 0.04f, shape: 3, bevel: 0.2f);
+                    k.Plate(look.a, Vector3.Lerp(first, second, 0.5f) + V(0, 0.1f, 0f), Vector3.up, V(side, 0, 0), 0.22f, span * 0.18f, thick: 0.035f, shape: 0, bevel: 0.2f);
                     for (int i = 0; i < 7; i++) // feather plates trailing back, longer towards the tip
                     {
                         // Feathers sit at f = 1/14, 3/14 … 13/14. The first half follows
@@ -1606,7 +1606,7 @@ namespace MecaBestias
                         // Each feather is dropped 0.02 below the previous one, so overlapping
                         // feathers stack instead of sharing a plane.
                         k.Plate(col, along + dir * len * 0.5f + V(0f, -0.02f * i, 0f), Vector3.up, dir,
-                            0.22f + 0.04f * f, len * 0.5f, inset: 0.03f, quad: 4, chamfer: 0.25f);
+                            0.22f + 0.04f * f, len * 0.5f, thick: 0.03f, shape: 4, bevel: 0.25f);
                     }
                     k.GlowBar(Vector3.Lerp(root, second, 0.15f) + V(0, 0.18f, 0f), Vector3.Lerp(second, tip, 0.5f) + V(0, 0.1f, 0f), Vector3.up, 0.025f, 0.02f);
                 });
@@ -1650,7 +1650,7 @@ namespace MecaBestias
             int tier = weapon != null ? weapon.tier : 1;
             // Example: tier 3 gives tierK = 1.24.
             float tierK = 1f + 0.12f * (tier - 1);   // higher tiers get longer barrels
-            WeaponType type = weapon != null ? weapon.weaponType : WeaponType.Cannon;
+            WeaponType type = weapon != null ? weapon.weaponType : WeaponType.Pulse;
             // Barrel lengths depend on tierK, so type and tier are part of the key.
             string key = sp.id + "_arma_" + type + "_" + tier;
             switch (type)
@@ -1699,7 +1699,7 @@ namespace MecaBestias
                         k.Cyl(MP.Dark, V(0f, 0.05f, 0.2f), V(0f, 0.05f, 2.2f * tierK), 0.1f, 0.075f, 10, true);
                         for (int s = -1; s <= 1; s += 2)
                         {
-                            k.Plate(MP.Metal, V(s * 0.13f, 0.05f, 1.15f * tierK), V(s, 0f, 0f), Vector3.forward, 0.09f, 1.02f * tierK, 0.025f, quad: 3, chamfer: 0.2f);
+                            k.Plate(MP.Metal, V(s * 0.13f, 0.05f, 1.15f * tierK), V(s, 0f, 0f), Vector3.forward, 0.09f, 1.02f * tierK, 0.025f, shape: 3, bevel: 0.2f);
                             k.GlowBar(V(s * 0.17f, 0.05f, 0.35f), V(s * 0.17f, 0.05f, 2.1f * tierK), V(s, 0f, 0f), 0.025f, 0.02f);
                         }
                         k.Cyl(MP.Metal, V(0f, 0.05f, 2.14f * tierK), V(0f, 0.05f, 2.3f * tierK), 0.13f, 0.11f, 10, true);
@@ -1772,11 +1772,11 @@ namespace MecaBestias
                         for (int s = -1; s <= 1; s += 2)
                         {
                             Vector3 p = V(s * BW * 0.62f, BT * 0.35f, BL * 0.25f);
-                            k.Plate(MP.Prim, p, V(s, 0.35f, 0f), Vector3.forward, 0.2f, 0.48f, 0.12f, quad: 1, chamfer: 0.2f);
+                            k.Plate(MP.Prim, p, V(s, 0.35f, 0f), Vector3.forward, 0.2f, 0.48f, 0.12f, shape: 1, bevel: 0.2f);
                             k.Cyl(MP.Dark, p + V(0f, 0f, 0.4f), p + V(0f, 0f, 0.82f), 0.085f, 0.07f, 10, true);
                             k.Cyl(MP.Metal, p + V(0f, 0f, 0.72f), p + V(0f, 0f, 0.85f), 0.1f, 0.09f, 10, true);
                         }
-                        k.Plate(MP.Prim, V(0f, -BT * 0.05f, BL * 0.54f), Vector3.forward, Vector3.up, BW * 0.48f, BT * 0.36f, 0.09f, quad: 0, chamfer: 0.2f);
+                        k.Plate(MP.Prim, V(0f, -BT * 0.05f, BL * 0.54f), Vector3.forward, Vector3.up, BW * 0.48f, BT * 0.36f, 0.09f, shape: 0, bevel: 0.2f);
                     });
                     break;
                 case "viento": // swept fins over the flanks and rear thrusters
@@ -1785,7 +1785,7 @@ namespace MecaBestias
                         for (int s = -1; s <= 1; s += 2)
                         {
                             Vector3 p = V(s * BW * 0.82f, BT * 0.45f, -BL * 0.1f);
-                            k.Plate(MP.Prim, p, V(s * 0.22f, 1f, 0f), V(s * 0.3f, 0f, 1f), BW * 0.42f, BL * 0.24f, 0.035f, quad: 4, chamfer: 0.3f);
+                            k.Plate(MP.Prim, p, V(s * 0.22f, 1f, 0f), V(s * 0.3f, 0f, 1f), BW * 0.42f, BL * 0.24f, 0.035f, shape: 4, bevel: 0.3f);
                             k.GlowBar(p + V(-s * BW * 0.2f, 0.05f, -BL * 0.05f), p + V(s * BW * 0.22f, 0.11f, -BL * 0.12f), V(s * 0.22f, 1f, 0f), 0.03f, 0.025f);
                             k.Cyl(MP.Dark, V(s * BW * 0.3f, BT * 0.3f, -BL * 0.48f), V(s * BW * 0.3f, BT * 0.3f, -BL * 0.58f), 0.17f, 0.14f, 12, true);
                             k.Cyl(MP.Glow, V(s * BW * 0.3f, BT * 0.3f, -BL * 0.57f), V(s * BW * 0.3f, BT * 0.3f, -BL * 0.59f), 0.1f, 0.1f, 10, true);
@@ -1796,9 +1796,9 @@ namespace MecaBestias
                     Attach(rig, pal, body, key, k =>
                     {
                         for (int s = -1; s <= 1; s += 2)
-                            k.Plate(MP.Prim, V(s * BW * 0.56f, 0f, 0f), V(s, 0.1f, 0f), Vector3.forward, BT * 0.55f, BL * 0.42f, 0.12f, quad: 3, chamfer: 0.2f);
-                        k.Plate(MP.Prim, V(0f, BT * 0.66f, BL * 0.1f), V(0f, 1f, 0.1f), Vector3.forward, BW * 0.52f, BL * 0.25f, 0.1f, quad: 0, chamfer: 0.2f);
-                        k.Plate(MP.Prim, V(0f, 0f, BL * 0.54f), Vector3.forward, Vector3.up, BW * 0.55f, BT * 0.5f, 0.13f, quad: 3, chamfer: 0.2f);
+                            k.Plate(MP.Prim, V(s * BW * 0.56f, 0f, 0f), V(s, 0.1f, 0f), Vector3.forward, BT * 0.55f, BL * 0.42f, 0.12f, shape: 3, bevel: 0.2f);
+                        k.Plate(MP.Prim, V(0f, BT * 0.66f, BL * 0.1f), V(0f, 1f, 0.1f), Vector3.forward, BW * 0.52f, BL * 0.25f, 0.1f, shape: 0, bevel: 0.2f);
+                        k.Plate(MP.Prim, V(0f, 0f, BL * 0.54f), Vector3.forward, Vector3.up, BW * 0.55f, BT * 0.5f, 0.13f, shape: 3, bevel: 0.2f);
                     });
                     break;
                 case "vigia": // head antenna, a sensor dish on the back and a glowing strip
@@ -1815,7 +1815,7 @@ namespace MecaBestias
                         Vector3 dish = V(BW * 0.4f, BT * 0.75f, -BL * 0.3f);
                         k.Cyl(MP.Metal, dish - V(0f, 0.2f, 0f), dish, 0.05f, 0.05f, 6, true);
                         k.Cyl(MP.Prim, dish, dish + V(0f, 0.16f, -0.08f), 0.56f, 0.1f, 14, true);
-                        k.Plate(MP.Prim, V(-BW * 0.35f, BT * 0.62f, BL * 0.2f), V(-0.1f, 1f, 0f), Vector3.forward, 0.12f, 0.36f, 0.08f, quad: 3, chamfer: 0.2f);
+                        k.Plate(MP.Prim, V(-BW * 0.35f, BT * 0.62f, BL * 0.2f), V(-0.1f, 1f, 0f), Vector3.forward, 0.12f, 0.36f, 0.08f, shape: 3, bevel: 0.2f);
                         k.GlowBar(V(-BW * 0.35f, BT * 0.62f + 0.09f, BL * 0.1f), V(-BW * 0.35f, BT * 0.62f + 0.09f, BL * 0.3f), Vector3.up, 0.04f, 0.02f);
                     });
                     break;
@@ -1834,12 +1834,12 @@ namespace MecaBestias
                 {
                     float z = BL * 0.32f - i * BL * 0.13f;
                     float hgt = 0.44f - i * 0.04f;
-                    k.Plate(MP.Glow, V(0f, BT * 0.62f + hgt * 0.5f, z), Vector3.right, V(0f, 1f, -0.45f), 0.15f, hgt * 0.5f, 0.03f, quad: 4, chamfer: 0.1f);
+                    k.Plate(MP.Glow, V(0f, BT * 0.62f + hgt * 0.5f, z), Vector3.right, V(0f, 1f, -0.45f), 0.15f, hgt * 0.5f, 0.03f, shape: 4, bevel: 0.1f);
                 }
             });
             Attach(rig, pal, rig.head, sp.id + "_evolucion_cabeza", k =>
             {
-                k.Plate(MP.Glow, V(0f, H * 0.48f, H * 0.3f), Vector3.right, Vector3.forward, H * 0.14f, H * 0.42f, 0.03f, quad: 4, chamfer: 0.1f);
+                k.Plate(MP.Glow, V(0f, H * 0.48f, H * 0.3f), Vector3.right, Vector3.forward, H * 0.14f, H * 0.42f, 0.03f, shape: 4, bevel: 0.1f);
             });
         }
 

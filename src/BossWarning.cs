@@ -50,7 +50,7 @@ namespace MecaBestias
             Vector3 player = gm.PlayerPosition;
             // Novices are warned only within 45 m instead of 140 m.
             float range = gm.Novice ? 45f : Range;
-            BeastController[] all = FindObjectsByType<BeastController>(FindObjectsInactive.Exclude);
+            BeastController[] all = FindObjectsByType<BeastController>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             foreach (BeastController b in all)
             {
                 if (!b.IsBoss || !b.IsAlive || b.data == null || warned.Contains(b)) continue;

@@ -75,7 +75,7 @@ namespace MecaBestias
             Vector3 d = p - w.townCenter; d.y = 0f;
             // A portal spot is accepted only on jungle biome and more than 40 units beyond the
             // town radius, measured flat.
-            return WorldGenerator.BiomeAt(p, out _) == BiomeType.Jungle && d.magnitude > w.townRadius + 40f;
+            return WorldGenerator.BiomeAt(p, out _) == Biome.Pradera && d.magnitude > w.townRadius + 40f;
         }
 
         protected override void Decorate(Transform root, System.Random rng)

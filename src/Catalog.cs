@@ -408,7 +408,7 @@ namespace MecaBestias
         {
             // A trait of Ninguna or a Neutral damage type always gives 1, whatever the table below
             // says.
-            if(t==EnemyTrait.Ninguna || d==DamageType.Neutral) return 1f;
+            if(t==EnemyTrait.Normal || d==DamageType.Neutral) return 1f;
             // Each trait is weak to one damage type and resists another, and the third type stays
             // at 1. For example, a 200-damage rail shot (Perforante) does 320 against Blindada and
             // 120 against Pesada.

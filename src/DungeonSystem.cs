@@ -318,6 +318,195 @@ namespace MecaBestias
             return p.z >= 0f ? 2 : 3;
         }
 
+        private void BuildCavern(GameManager gm)
+        {
+            cores.Clear();
+            packs.Clear();
+            presses.Clear();
+            pads.Clear();
+            ambushEnemies.Clear();
+            coresTaken = packsCleared = npcTalks = 0;
+            lasersOn = true;
+            trapRevealed = nestOpen = bossSpawned = inAmbush = false;
+            ambushFrom = pressPin = pressLoose = -1;
+            padCooldown = 0f;
+            nestBeam = null;
+            objectiveUntil = Time.time + 10f;
+            ambushCenter = new Vector3(0f, -40f, 0f);
+
+            System.Random rng = new System.Random(Random.Range(1, int.MaxValue));
+            float R(float a, float b) { return a + (float)rng.NextDouble() * (b - a); }
+
+            Color lampCol = Color.Lerp(Lamp[CavernIndex], new Color(1f, 0.2f, 0.2f), Tier * 0.25f);
+            Material floor = Mats.Solid(Tint[CavernIndex] * 0.6f, 0.1f, 0.2f);
+            Material wall = Mats.Solid(Tint[CavernIndex], 0.1f, 0.2f);
+            Material scrap = Mats.Solid(new Color(0.45f, 0.45f, 0.48f), 0.6f, 0.35f);
+            Material rust = Mats.Solid(new Color(0.45f, 0.25f, 0.12f), 0.3f, 0.2f);
+            Material dark = Mats.Solid(new Color(0.12f, 0.12f, 0.13f), 0.2f, 0.3f);
+            Material paint = Mats.Solid(new Color(0.75f, 0.55f, 0.15f), 0.3f, 0.4f);
+            Material warn = Mats.Glow(new Color(1f, 0.6f, 0.15f), 2f);
+            Material fire = Mats.Glow(new Color(1f, 0.5f, 0.15f), 3f);
+            Material crack = Mats.Glow(new Color(1f, 0.8f, 0.35f), 2.6f);
+            Material laser = Glows.Energy(new Color(1f, 0.15f, 0.1f), 2.4f, 0.8f, 0.6f);
+            Material gate = Glows.Energy(new Color(1f, 0.3f, 0.35f), 1.8f, 0.5f, 0.6f);
+            Material exit = Glows.Energy(new Color(0.7f, 0.3f, 1f), 1.8f, 0.5f, 0.6f);
+            Material coreMat = Mats.Glow(CoreColor, 2.5f);
+            Material beamMat = Glows.Energy(CoreColor, 1.6f, 0.5f, 0.5f);
+            padTrapMat = Glows.Energy(new Color(1f, 0.25f, 0.2f), 2f, 0.6f, 0.6f);
+
+            // Suelo, muro exterior y muros en cruz entre las 4 zonas (con un paso en cada brazo)
+            MeshyWorld.Floor(Shapes.Make(PrimitiveType.Cube, root, new Vector3(0f, -1f, 0f), new Vector3(CHalf * 2f, 2f, CHalf * 2f), floor, null, true, "Suelo"), "crater", CavernFloorTint, 16f, 0.2f);
+            for (int side = -1; side <= 1; side += 2)
+            {
+                CrossWall(new Vector3(side * CHalf, 0f, -CHalf), new Vector3(side * CHalf, 0f, CHalf), wall);
+                CrossWall(new Vector3(-CHalf, 0f, side * CHalf), new Vector3(CHalf, 0f, side * CHalf), wall);
+            }
+            for (int k = 0; k < 4; k++)
+            {
+                Vector3 dir = Quaternion.Euler(0f, k * 90f, 0f) * Vector3.forward;
+                CrossWall(dir * 37f, dir * 94f, wall);
+                CrossWall(dir * 122f, dir * CHalf, wall);
+            }
+
+            // Nido del centro: anillo con una puerta hacia la Chatarrería
+            for (int k = 0; k < 16; k++)
+            {
+                float ang = k * Mathf.PI * 2f / 16f;
+                bool door = k == 10;
+                GameObject seg = Shapes.Make(PrimitiveType.Cube, root, new Vector3(Mathf.Sin(ang) * 36f, 9f, Mathf.Cos(ang) * 36f), new Vector3(15f, CWall, 3f),
+                    door ? gate : wall, Quaternion.Euler(0f, ang * Mathf.Rad2Deg, 0f), true, door ? "PuertaNido" : null);
+                if (door)
+                {
+                    nestGate = seg.transform;
+                    MeshyWorld.Gate(seg, gate, 0f);
+                }
+                else
+                {
+                    MeshyWorld.WallTiles(seg, "e_pared_madriguera", new Vector3(0f, 0f, 1f), null, 1, true);
+                }
+            }
+
+            // Luz y manada por zona
+            for (int z = 0; z < 4; z++)
+            {
+                Light light = new GameObject("Luz " + ZoneNames[z]).AddComponent<Light>();
+                light.type = LightType.Point;
+                light.transform.SetParent(root, false);
+                light.transform.localPosition = ZoneCenters[z] + new Vector3(0f, 30f, 0f);
+                light.intensity = 2f;
+                light.range = 150f;
+                light.color = lampCol;
+                Vector3 p = ZoneCenters[z] + new Vector3(R(-12f, 12f), 0f, R(-12f, 12f));
+                if ((p - Entrance).magnitude < 100f) p = Entrance + (p - Entrance).normalized * 100f;
+                packs.Add(new Pack { pos = p });
+            }
+
+            // Fundición: el horno y tres prensas (TickCavern las mueve; sin colisionador, el empuje va a mano)
+            Transform horno = Shapes.Pivot("Horno", root, Sc(58f, 34f), null);
+            GameObject hornoBody = Shapes.Make(PrimitiveType.Cube, horno, new Vector3(0f, 3f, 0f), new Vector3(9f, 6f, 9f), dark, null, true, null);
+            GameObject chimney = Shapes.Make(PrimitiveType.Cylinder, horno, new Vector3(HornoChimX, 6.1f, 0f), new Vector3(3f, 6.1f, 3f), rust, null, true, null);
+            Shapes.Make(PrimitiveType.Sphere, horno, HornoFire, Vector3.one * HornoFireSize, fire, null, false, null);
+            if (MeshyWorld.Put(horno, "d_horno", MeshyWorld.Fit.Stretch, HornoBox, 0f, 1f, null) != null)
+            {
+                MeshyWorld.Hide(hornoBody);
+                MeshyWorld.Hide(chimney);
+            }
+            foreach (Vector3 p in new Vector3[] { Sc(42f, 40f), Sc(70f, 46f), Sc(50f, 62f) })
+            {
+                Shapes.Make(PrimitiveType.Cube, root, p + new Vector3(0f, 0.05f, 0f), new Vector3(9f, 0.1f, 9f), warn, null, false, null);
+                Transform press = Shapes.Pivot("Prensa", root, p + new Vector3(0f, 6f, 0f), null);
+                Shapes.Make(PrimitiveType.Cube, press, Vector3.zero, new Vector3(8f, 3f, 8f), scrap, null, false, null);
+                Shapes.Make(PrimitiveType.Cylinder, press, new Vector3(0f, 11.5f, 0f), new Vector3(1.6f, 10f, 1.6f), dark, null, false, null);
+                MeshyWorld.Dress(press, "d_prensa", MeshyWorld.Fit.Footprint, 0f, 1f, false, null, null);
+                presses.Add(press);
+            }
+
+            // Coches en los Túneles de Cables y chatarra suelta
+            foreach (Vector3 p in new Vector3[] { Sc(-62f, 40f), Sc(-44f, 70f), Sc(-30f, 46f), Sc(-70f, 12f) })
+                Wreck(p, R(0f, 360f), paint, dark, rust);
+            for (int k = 0; k < 40; k++)
+            {
+                Vector3 p = new Vector3(R(-CHalf + 12f, CHalf - 12f), 0f, R(-CHalf + 12f, CHalf - 12f));
+                if ((p - Entrance).magnitude < 30f || Mathf.Abs(p.x) < 10f || Mathf.Abs(p.z) < 10f || CavernKeepClear(p, 18f)) continue;
+                ScrapPile(p, R(0.8f, 1.4f), rng, scrap, rust, dark, paint);
+            }
+
+            // Portales de colores, uno por zona (uno de ellos es la trampa)
+            trapPad = rng.Next(4);
+            for (int p = 0; p < 4; p++)
+            {
+                GameObject pad = Shapes.Make(PrimitiveType.Cylinder, root, PadPos[p] + new Vector3(0f, 0.1f, 0f), new Vector3(7f, 0.15f, 7f), Glows.Energy(PadColors[p], 1.8f, 0.5f, 0.6f), null, false, "Portal " + PadNames[p]);
+                MeshyWorld.Pad(pad, "e_plataforma_portal", 0.9f, PadColors[p]);
+                pads.Add(pad.transform);
+            }
+
+            // Núcleos en 3 de las 4 zonas: uno con mini-jefe, uno tras láseres y uno tras un muro agrietado
+            List<Vector3> coreSpots = new List<Vector3> { Sc(-72f, 74f), Sc(72f, -74f), Sc(76f, 76f), Sc(-76f, -36f) };
+            List<int> kinds = new List<int> { 0, 1, 2 };
+            Shuffle(coreSpots, rng);
+            Shuffle(kinds, rng);
+            for (int k = 0; k < 3; k++)
+            {
+                Vector3 p = coreSpots[k];
+                Core core = AddCore(p, kinds[k], coreMat, beamMat);
+                if (core.kind == 1)
+                {
+                    core.block = Shapes.Pivot("Laseres", root, p, null).gameObject;
+                    for (int b = 0; b < 10; b++)
+                    {
+                        float ang = b * Mathf.PI * 2f / 10f;
+                        Shapes.Make(PrimitiveType.Cylinder, core.block.transform, new Vector3(Mathf.Sin(ang) * 7f, 5f, Mathf.Cos(ang) * 7f), new Vector3(0.35f, 5f, 0.35f), laser, null, true, null);
+                    }
+                }
+                else if (core.kind == 2)
+                {
+                    // Nicho cerrado; el muro agrietado mira hacia el centro
+                    float f = Mathf.Sign(p.z);
+                    CrossWall(p + new Vector3(-12f, 0f, -12f), p + new Vector3(-12f, 0f, 12f), wall);
+                    CrossWall(p + new Vector3(12f, 0f, -12f), p + new Vector3(12f, 0f, 12f), wall);
+                    CrossWall(p + new Vector3(-12f, 0f, 12f * f), p + new Vector3(12f, 0f, 12f * f), wall);
+                    crackPos = p - new Vector3(0f, 0f, 12f * f);
+                    crackWall = Shapes.Make(PrimitiveType.Cube, root, crackPos + new Vector3(0f, 9f, 0f), new Vector3(24f, CWall, 3f), rust, null, true, "Muro agrietado").transform;
+                    for (int c = 0; c < 3; c++)
+                        Shapes.Make(PrimitiveType.Cube, crackWall, new Vector3(-0.2f + c * 0.2f, 0.1f - c * 0.1f, 0f), new Vector3(0.015f, 0.5f, 1.2f), crack, Quaternion.Euler(0f, 0f, 20f - c * 20f), false, null);
+                }
+            }
+
+            // Interruptor de los láseres, siempre en otra zona; su primer hijo es la luz que se apaga
+            Core lasered = cores.Find(c => c.kind == 1);
+            List<Vector3> switchSpots = new List<Vector3> { Sc(-93f, 40f), Sc(93f, -44f), Sc(-30f, 82f), Sc(30f, -84f) };
+            switchSpots.RemoveAll(s => ZoneOf(s) == lasered.zone);
+            switchPos = switchSpots[rng.Next(switchSpots.Count)];
+            switchT = Shapes.Pivot("Interruptor", root, switchPos, null);
+            Shapes.Make(PrimitiveType.Sphere, switchT, new Vector3(0f, 5.2f, 0f), Vector3.one * 1.2f, laser, null, false, "Luz");
+            GameObject console = Shapes.Make(PrimitiveType.Cube, switchT, new Vector3(0f, 2.2f, 0f), new Vector3(3f, 4.4f, 2f), dark, null, true, null);
+            if (MeshyWorld.Put(switchT, "d_interruptor", MeshyWorld.Fit.Height, new Bounds(new Vector3(0f, 2.2f, 0f), new Vector3(3f, 4.4f, 2f)), 0f, 1f, null) != null)
+                MeshyWorld.Hide(console);
+
+            // Foso de la emboscada, bajo la caverna
+            MeshyWorld.Floor(Shapes.Make(PrimitiveType.Cube, root, ambushCenter + new Vector3(0f, -1f, 0f), new Vector3(64f, 2f, 64f), floor, null, true, "Suelo"), "crater", CavernFloorTint, 16f, 0.2f);
+            for (int side = -1; side <= 1; side += 2)
+            {
+                CrossWall(ambushCenter + new Vector3(side * 32f, 0f, -32f), ambushCenter + new Vector3(side * 32f, 0f, 32f), wall);
+                CrossWall(ambushCenter + new Vector3(-32f, 0f, side * 32f), ambushCenter + new Vector3(32f, 0f, side * 32f), wall);
+            }
+            Light pit = new GameObject("Luz emboscada").AddComponent<Light>();
+            pit.type = LightType.Point;
+            pit.transform.SetParent(root, false);
+            pit.transform.localPosition = ambushCenter + new Vector3(0f, 24f, 0f);
+            pit.intensity = 2.4f;
+            pit.range = 80f;
+            pit.color = new Color(1f, 0.35f, 0.3f);
+
+            // Explorador y portal de salida junto a la entrada
+            npc = Props.Person(root, "Explorador", Entrance + new Vector3(10f, 0f, 8f),
+                Mats.Solid(new Color(0.3f, 0.38f, 0.25f), 0.15f, 0.3f), Mats.Solid(new Color(0.85f, 0.6f, 0.2f), 0.15f, 0.3f),
+                Mats.Solid(new Color(0.8f, 0.62f, 0.5f), 0.15f, 0.3f), Mats.Solid(new Color(0.25f, 0.2f, 0.15f), 0.15f, 0.3f),
+                Mats.Solid(new Color(0.3f, 0.3f, 0.32f), 0.15f, 0.3f), 0f, "aldeano", true);
+            exitPortal = Shapes.Make(PrimitiveType.Cylinder, root, Entrance + new Vector3(-8f, 0.1f, -8f), new Vector3(7f, 0.15f, 7f), exit, null, false, null).transform;
+            MeshyWorld.Pad(exitPortal.gameObject, "e_plataforma_salida", 0.9f, null);
+        }
+
         private void TickCavern(GameManager gm)
         {
             if (gm.Deployed == null) { End(false); return; }

@@ -56,7 +56,7 @@ namespace MecaBestias
             return new Color(0.55f, 1f, 0.6f);
         }
 
-        public static bool IsMechanic(PlayerProfile p) { return p != null && p.spec == (int)Spec.Ingeniero; }
+        public static bool IsMechanic(PlayerProfile p) { return p != null && p.spec == (int)Commander.Spec.Mecanico; }
 
         /// Coste de restaurar la vida útil de una pieza, en proporción a lo desgastada que esté; el
         /// Mecánico paga menos y Commander puede rebajar los créditos.

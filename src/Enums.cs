@@ -16,7 +16,7 @@ namespace MecaBestias
 
     public enum SpecialType { Embestida, Garra, Muralla, Salto }
 
-    public enum PartSlot { Weapon, Engine, Plate, Generator }
+    public enum PartSlot { Weapon, Engine, Plate, Generator, Armor }
 
     public enum BeastPart { Ninguna, Cabeza, Arma, Patas }
 

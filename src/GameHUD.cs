@@ -472,7 +472,7 @@ namespace MecaBestias
             {
                 Rect rr = new Rect(r.x + 12f, r.y + 12f, 86f, 86f);
                 UIKit.Fill(new Rect(rr.x - 2, rr.y - 2, rr.width + 4, rr.height + 4), UIKit.Accent);
-                UIKit.Image(rr, retrato);
+                UIKit.Image(rr, retrato, 1f, true);
                 x = rr.xMax + 14f;
             }
             float w = r.xMax - x - 14f;
@@ -507,7 +507,7 @@ namespace MecaBestias
             float tx = r.x + 18;
             if (tex != null)
             {
-                UIKit.Image(new Rect(r.x + 14f, r.y + 10f, 96f, 96f), tex);
+                UIKit.Image(new Rect(r.x + 14f, r.y + 10f, 96f, 96f), tex, 1f, true);
                 tx = r.x + 124f;
             }
             if (radioTitle == null)
@@ -545,7 +545,7 @@ namespace MecaBestias
             }
 
             // A broken part stays up for 1.6 s, a partial hit for 0.6 s. Body hits show nothing.
-            if (Time.time - gm.LastPartTime < (gm.LastPartBroke ? 1.6f : 0.6f) && gm.LastPart != BeastPart.Cuerpo)
+            if (Time.time - gm.LastPartTime < (gm.LastPartBroke ? 1.6f : 0.6f) && gm.LastPart != BeastPart.Ninguna)
             {
                 string t; Color c;
                 if (gm.LastPart == BeastPart.Cabeza)
@@ -721,7 +721,7 @@ namespace MecaBestias
                 float width = b.elite ? 160f : 90f;
                 // El recuadro cubre también los renglones extra que lleva encima (debilitada,
                 // elemento): si cae sobre una caja de la interfaz, la barra no se dibuja.
-                float padTop = b.Weakened ? 76f : (b.data.Trait != EnemyTrait.None ? 54f : 32f);
+                float padTop = b.Weakened ? 76f : (b.data.Trait != EnemyTrait.Normal ? 54f : 32f);
                 // 76, 54 and 32 px reach the tops of the weakened row (gy - 74), the trait row (gy
                 // - 52) and the name row (gy - 30). The box is at least 220 px wide to match the
                 // text rows, not just the bar. An enemy that overlaps a panel skips its whole
@@ -778,7 +778,7 @@ namespace MecaBestias
                         weakenedText = UIKit.Col(L.T("[DEBILITADA] mantén T para domar"), MiniMap.GoalColor);
                     GUI.Label(new Rect(gx - 150, gy - 74, 300, 24), weakenedText, tag);
                 }
-                if (b.data.Trait != EnemyTrait.None)
+                if (b.data.Trait != EnemyTrait.Normal)
                 {
                     EnemyTrait tr = b.data.Trait;
                     int hintKind = 0;
@@ -1085,7 +1085,7 @@ namespace MecaBestias
         void LockMarker(GameManager gm, float W, float H)
         {
             // Indicador de mira manual del PvP: sólo cuando la fijación no es automática.
-            if (AimAssist.PvP && AimAssist.Mode != AimAssist.AimMode.Auto)
+            if (AimAssist.PvP && AimAssist.Mode != 1)
             {
                 Rect hint = new Rect(W - 250, 120, 230, 34);
                 UIKit.Fill(hint, new Color(0.03f, 0.04f, 0.07f, 0.75f));

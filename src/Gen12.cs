@@ -76,7 +76,7 @@ namespace MecaBestias
             // pilot.
             object owner = gm.Deployed != null ? (object)gm.Deployed : gm.Pilot;
             Vector3 muzzle = head.position + head.forward * 1.4f;
-            Projectile.Fire(muzzle, (aim - muzzle).normalized, weapon, damage, Team.Player, owner);
+            Projectile.Fire(muzzle, (aim - muzzle).normalized, weapon, damage, Team.Player, owner, null);
             Sfx.Shot(weapon.weaponType, muzzle, true);
         }
     }
@@ -376,11 +376,11 @@ namespace MecaBestias
             List<string> ids = new List<string>(WildSpawner.CommonSpecies(z.max));
             // Only ground-dwelling, wild-only species of the zone's own biome are added, and only
             // if minLevel is at most max+1.
-            if (z.biome != Biome.Meadow)
+            if (z.biome != Biome.Pradera)
                 foreach (SpeciesDef s in Catalog.Species)
                     if (s.wildOnly && s.biome == (int)z.biome && !s.flyer && !s.swimmer && !s.nightOnly && z.max >= s.minLevel - 1 && !ids.Contains(s.id))
                         ids.Add(s.id);
-            if (z.biome == Biome.Meadow && Content.On(Content.Feature.Historias))
+            if (z.biome == Biome.Pradera && Content.On(Content.Feature.Historias))
             {
                 SpeciesDef m = Catalog.MeadowSpecies();
                 if (m != null && z.max >= m.minLevel && !ids.Contains(m.id)) ids.Add(m.id);
@@ -405,12 +405,12 @@ namespace MecaBestias
         {
             // There is a 40% chance of a biome species, accepted only if the level is at least its
             // minLevel minus 2. Otherwise the common table is used.
-            if (z.biome != Biome.Meadow && UnityEngine.Random.value < 0.4f)
+            if (z.biome != Biome.Pradera && UnityEngine.Random.value < 0.4f)
             {
                 SpeciesDef s = Catalog.RandomBiomeSpecies((int)z.biome, lvl);
                 if (s != null && lvl >= s.minLevel - 2) return s.id;
             }
-            if (z.biome == Biome.Meadow && Content.On(Content.Feature.Historias) && UnityEngine.Random.value < 0.2f)
+            if (z.biome == Biome.Pradera && Content.On(Content.Feature.Historias) && UnityEngine.Random.value < 0.2f)
             {
                 SpeciesDef m = Catalog.MeadowSpecies();
                 if (m != null && lvl >= m.minLevel) return m.id;

@@ -16,7 +16,7 @@ namespace MecaBestias
             int avail = Talents.Available(d);
 
             GUILayout.BeginHorizontal();
-            float ar; UIKit.LayoutImage(ArtLibrary.BeastImage(d, out ar), 120, 80, ar);
+            float ar; UIKit.LayoutImage(ArtLibrary.BeastImage(d, out ar), 120, 80, ar, false);
             GUILayout.Space(12);
             GUILayout.BeginVertical();
             GUILayout.Label("<b>" + d.DisplayName + "</b>  " + UIKit.Col(L.T("Nv ") + d.level, UIKit.Muted), UIKit.Big);
@@ -105,7 +105,7 @@ namespace MecaBestias
             int maxLv = Progression.MaxLevel(d);
 
             GUILayout.BeginHorizontal();
-            float ar; UIKit.LayoutImage(ArtLibrary.BeastImage(d, out ar), 210, 140, ar);
+            float ar; UIKit.LayoutImage(ArtLibrary.BeastImage(d, out ar), 210, 140, ar, false);
             GUILayout.Space(14);
             GUILayout.BeginVertical();
             GUILayout.Label("<b>" + d.DisplayName + "</b>  " + UIKit.Col(sp.animal, UIKit.Muted), UIKit.Title);
@@ -210,13 +210,13 @@ namespace MecaBestias
                 // previews every available route. Images are looked up by "o" plus the route
                 // index.
                 if (d.evolved)
-                { int rt = Mathf.Clamp(d.evoRoute, 0, 2); UIKit.LayoutImage(ArtLibrary.FormImage(d.speciesId, "o" + rt), 220, 147, 1.5f); GUILayout.Label(UIKit.Col(nm + " Ω · " + EvoRoutes.Names[rt], EvoRoutes.Glow[rt]), UIKit.Small); }
-                else for (int rt = 0; rt <= (EvoRoutes.Enabled ? 2 : 0); rt++) { UIKit.LayoutImage(ArtLibrary.FormImage(d.speciesId, "o" + rt), 200, 133, 1.5f); GUILayout.Label(UIKit.Col(nm + " Ω · " + EvoRoutes.Names[rt], EvoRoutes.Glow[rt]), UIKit.Small); }
+                { int rt = Mathf.Clamp(d.evoRoute, 0, 2); UIKit.LayoutImage(ArtLibrary.FormImage(d.speciesId, "o" + rt), 220, 147, 1.5f, false); GUILayout.Label(UIKit.Col(nm + " Ω · " + EvoRoutes.Names[rt], EvoRoutes.Glow[rt]), UIKit.Small); }
+                else for (int rt = 0; rt <= (EvoRoutes.Enabled ? 2 : 0); rt++) { UIKit.LayoutImage(ArtLibrary.FormImage(d.speciesId, "o" + rt), 200, 133, 1.5f, false); GUILayout.Label(UIKit.Col(nm + " Ω · " + EvoRoutes.Names[rt], EvoRoutes.Glow[rt]), UIKit.Small); }
             }
             else
             {
                 // Without per-species models, a single example image is shown for every species.
-                UIKit.LayoutImage(ArtLibrary.Get("evolucion_colmillo"), 220, 220, 1f);
+                UIKit.LayoutImage(ArtLibrary.Get("evolucion_colmillo"), 220, 220, 1f, false);
                 GUILayout.Label(UIKit.Col(d.speciesId == "colmillo" ? L.T("Colmillo Ω (forma despertada)") : L.T("Ejemplo: Colmillo Ω"), UIKit.Muted), UIKit.Small);
             }
             GUILayout.EndVertical();

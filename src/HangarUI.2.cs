@@ -113,9 +113,9 @@ namespace MecaBestias {
                 if(b.onRanch) state = Col(L.T("EN EL RANCHO"),new Color(.55f,.85f,.4f));
                 GUILayout.Label($"<b>{b.DisplayName}</b>  "+Col(sp.animal,Muted)+"   "+state+(active?Col(L.T("   ● ACTIVA"),Accent):""),Big);
                 // Línea de tratos: mostrar rasgo y potencial ayuda a decidir si domar, liberar o quedártela.
-                if(b.tamed || b.Trait!=BeastTrait.None || b.potential!=0f){
+                if(b.tamed || b.Trait!=EnemyTrait.Normal || b.potential!=0f){
                     string trata = b.tamed? L.T("Domada"):"";
-                    if(b.Trait!=BeastTrait.None) trata += (trata!=""?" · ":"")+Col(Catalog.TraitName(b.Trait),Catalog.TraitColor(b.Trait));
+                    if(b.Trait!=EnemyTrait.Normal) trata += (trata!=""?" · ":"")+Col(Catalog.TraitName(b.Trait),Catalog.TraitColor(b.Trait));
                     // The sign is added by hand only for non-negative values, so 0.15 shows "+15%"
                     // and −0.1 shows "-10%".
                     if(b.tamed || b.potential!=0f) trata += (trata!=""?" · ":"")+L.T("Potencial ")+Col(BeastData.PotentialName(b.potential)+" ("+(b.potential>=0f?"+":"")+Mathf.RoundToInt(b.potential*100f)+"%)",BeastData.PotentialColor(b.potential));

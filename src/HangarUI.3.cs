@@ -16,8 +16,8 @@ namespace MecaBestias
                 + (p.bestiaryComplete ? UIKit.Col(L.T("   « Erudito de las bestias »"), MiniMap.GoalColor) : ""), UIKit.Title);
             UIKit.Bar(GUILayoutUtility.GetRect(100f, 16f, GUILayout.ExpandWidth(true)), done / (float)max, UIKit.Cyan);
             GUILayout.Label(L.T("Cada especie tiene 4 hitos: verla, derrotar ") + 10 + L.T(", domar una y derrotar sus 3 rasgos (Ágil, Blindada, Pesada). ")
-                + L.T("Cada hito da una recompensa y, para siempre, +") + Mathf.RoundToInt(Bestiary.DamageBonusPerLevel * 100f) + L.T("% de daño contra esa especie y +")
-                + Mathf.RoundToInt(Bestiary.TameBonusPerLevel * 100f) + L.T("% de probabilidad de domarla. Completarlo todo da un Núcleo Antiguo."), UIKit.Small);
+                + L.T("Cada hito da una recompensa y, para siempre, +") + Mathf.RoundToInt(Bestiary.DamagePerLevel * 100f) + L.T("% de daño contra esa especie y +")
+                + Mathf.RoundToInt(Bestiary.TamePerLevel * 100f) + L.T("% de probabilidad de domarla. Completarlo todo da un Núcleo Antiguo."), UIKit.Small);
 
             // Las legendarias: una de cada una por partida.
             if (Content.On(Content.Feature.Legendarias))
@@ -57,7 +57,7 @@ namespace MecaBestias
                 // There are always four boxes, and the first lv of them are filled.
                 string stars = ""; for (int t = 0; t < 4; t++) stars += t < lv ? "■" : "□";
                 GUILayout.Label("<b>" + (seen ? s.name : "???") + "</b>  " + UIKit.Col(seen ? s.animal : L.T("sin avistar"), UIKit.Muted) + "   " + UIKit.Col(stars, UIKit.Cyan)
-                    + (lv > 0 ? UIKit.Col("   +" + Mathf.RoundToInt(lv * Bestiary.DamageBonusPerLevel * 100f) + L.T("% daño · +") + Mathf.RoundToInt(lv * Bestiary.TameBonusPerLevel * 100f) + L.T("% doma"), new Color(0.5f, 1f, 0.5f)) : ""), UIKit.Big);
+                    + (lv > 0 ? UIKit.Col("   +" + Mathf.RoundToInt(lv * Bestiary.DamagePerLevel * 100f) + L.T("% daño · +") + Mathf.RoundToInt(lv * Bestiary.TamePerLevel * 100f) + L.T("% doma"), new Color(0.5f, 1f, 0.5f)) : ""), UIKit.Big);
                 // The kill and tame counts are read only when seen is true, which also means e is
                 // not null.
                 GUILayout.Label(UIKit.Col(L.T("Hábitat: ") + habitat, UIKit.Muted) + (seen ? UIKit.Col(L.T("   ·   Derrotadas ") + e.kills + L.T("  ·  Domadas ") + e.tames, UIKit.Muted) : ""), UIKit.Small);
@@ -109,13 +109,13 @@ namespace MecaBestias
         {
             PlayerProfile p = gm.Profile;
             GUILayout.Space(14f);
-            GUILayout.Label(L.T("<b>INCUBADORA</b>  ") + UIKit.Col(p.eggs.Count + "/" + Breeding.MaxEggs + L.T(" huevos"), UIKit.Cyan), UIKit.Title);
+            GUILayout.Label(L.T("<b>INCUBADORA</b>  ") + UIKit.Col(p.eggs.Count + "/" + Breeding.Slots + L.T(" huevos"), UIKit.Cyan), UIKit.Title);
             // Seconds are shown rounded to minutes and hours. 5400 s of incubation reads as 90
             // min, and 7200 s of rest reads as 2 h.
-            GUILayout.Label(L.T("Junta dos bestias de nivel ") + Breeding.MinBreedLevel + L.T("+ (pueden ser de distinta especie). Ponen un huevo que eclosiona en ")
-                + Mathf.RoundToInt(Breeding.IncubationSeconds / 60f) + L.T(" min reales. La cría nace en nivel 1 con la especie y el rasgo de uno de sus padres, y un potencial ")
+            GUILayout.Label(L.T("Junta dos bestias de nivel ") + Breeding.MinLevel + L.T("+ (pueden ser de distinta especie). Ponen un huevo que eclosiona en ")
+                + Mathf.RoundToInt((float)Breeding.HatchTime.TotalMinutes) + L.T(" min reales. La cría nace en nivel 1 con la especie y el rasgo de uno de sus padres, y un potencial ")
                 + L.T("cercano al promedio de ambos (a veces mejor). Los padres no se pierden, pero descansan ")
-                + Mathf.RoundToInt(Breeding.ParentCooldownSeconds / 3600f) + " h. " + L.T("Cuesta ") + Breeding.CostCredits + L.T(" cr + ") + Breeding.CostFragments + L.T(" fragmentos."), UIKit.Small);
+                + Mathf.RoundToInt(Breeding.CooldownHours) + " h. " + L.T("Cuesta ") + Breeding.Credits + L.T(" cr + ") + Breeding.Fragments + L.T(" fragmentos."), UIKit.Small);
 
             // The loop walks a copy of p.eggs, so the list can change from a button press while it
             // is being drawn without breaking the enumeration.
@@ -139,12 +139,12 @@ namespace MecaBestias
             }
 
             // With the incubator full, the parent picker and the breed button are hidden entirely.
-            if (p.eggs.Count >= Breeding.MaxEggs) return;
+            if (p.eggs.Count >= Breeding.Slots) return;
             List<BeastData> eligible = new List<BeastData>();
             foreach (BeastData b in p.beasts) if (Breeding.CanBreed(p, b, out _)) eligible.Add(b);
             // With fewer than two eligible beasts there is nothing to pair, so only the hint is
             // shown.
-            if (eligible.Count < 2) { GUILayout.Label(UIKit.Col(L.T("Necesitas 2 bestias de nivel ") + Breeding.MinBreedLevel + L.T("+ que no estén descansando ni de expedición."), MiniMap.GoalColor), UIKit.Small); return; }
+            if (eligible.Count < 2) { GUILayout.Label(UIKit.Col(L.T("Necesitas 2 bestias de nivel ") + Breeding.MinLevel + L.T("+ que no estén descansando ni de expedición."), MiniMap.GoalColor), UIKit.Small); return; }
             BeastData pa = null, pb = null;
             // This restores last frame's choices by uid. A parent that is no longer eligible stays
             // null and is replaced below.
@@ -194,10 +194,10 @@ namespace MecaBestias
             // The colour follows the upper end of the range.
             GUILayout.Label(L.T("Resultado posible: ") + UIKit.Col(Catalog.GetSpecies(pa.speciesId).name + (pa.speciesId != pb.speciesId ? L.T(" o ") + Catalog.GetSpecies(pb.speciesId).name : ""), UIKit.Cyan) + L.T(" · potencial ") + UIKit.Col(Mathf.RoundToInt(flo * 100f) + L.T("% a ") + Mathf.RoundToInt(fhi * 100f) + "%", BeastData.PotentialColor(fhi)) + UIKit.Col(L.T("  (10% de mutación: +5% extra)"), UIKit.Muted), UIKit.Label);
             // Breeding needs both the credits and the fragments.
-            GUI.enabled = (p.credits >= Breeding.CostCredits && p.fragments >= Breeding.CostFragments);
+            GUI.enabled = (p.credits >= Breeding.Credits && p.fragments >= Breeding.Fragments);
             // The chosen pair is copied into the lambda.
             BeastData fa = pa, fb = pb;
-            if (GUILayout.Button(L.T("<b>Criar</b>  (") + Breeding.CostCredits + L.T(" cr + ") + Breeding.CostFragments + L.T(" fragmentos)"), UIKit.Button, GUILayout.Height(48f))) Do(() => gm.Breed(fa, fb));
+            if (GUILayout.Button(L.T("<b>Criar</b>  (") + Breeding.Credits + L.T(" cr + ") + Breeding.Fragments + L.T(" fragmentos)"), UIKit.Button, GUILayout.Height(48f))) Do(() => gm.Breed(fa, fb));
             GUI.enabled = true;
         }
 

@@ -24,7 +24,7 @@ public partial class HangarUI : MonoBehaviour {
         GUILayout.Space(6);
 
         Rect ic = GUILayoutUtility.GetRect(64, 64, GUILayout.Width(64), GUILayout.Height(64));
-        if (w.IsArmor) UIKit.Image(ic, ArtLibrary.Armor(w.armorBase, d?.speciesId), 1.5f);
+        if (w.IsArmor) UIKit.Image(ic, ArtLibrary.Armor(w.armorBase, d?.speciesId), 1.5f, false);
         else UIKit.Icon(ic, isWeapon ? ArtLibrary.WeaponIcon(w.Type) : ArtLibrary.SlotIcon(w.Slot));
         GUILayout.Space(10);
 
@@ -52,7 +52,7 @@ public partial class HangarUI : MonoBehaviour {
             // Otherwise every later control in the row would stay disabled.
             GUI.enabled = gm.Profile.credits >= rsC && gm.Profile.scrap >= rsS;
             if (GUILayout.Button(L.T("Restaurar (") + rsC + " cr" + (rsS > 0 ? " + " + rsS + L.T(" chat") : "") + ")", UIKit.Button, GUILayout.Height(26)))
-            { Do(() => { if (Durability.Restore(gm, w, chargePlayer: true)) { gm.Toast(w.name + L.T(" restaurada al 100%."), 4f); gm.Save(); } }); }
+            { Do(() => { if (Durability.Restore(gm, w, inHangar: true)) { gm.Toast(w.name + L.T(" restaurada al 100%."), 4f); gm.Save(); } }); }
             GUI.enabled = true;
         }
         GUILayout.EndHorizontal();
@@ -355,7 +355,7 @@ public partial class HangarUI : MonoBehaviour {
             UIKit.Fill(c, rc);
             UIKit.Fill(new Rect(c.x + 3, c.y + 3, c.width - 6, c.height - 6), sel ? new Color(0.24f, 0.29f, 0.38f) : new Color(0.07f, 0.09f, 0.13f));
             Rect ic = new Rect(c.x + 8, c.y + 8, c.width - 16, c.height - 16);
-            if (EntryIsArmor(e)) UIKit.Image(ic, EntryIcon(e), 1.5f);
+            if (EntryIsArmor(e)) UIKit.Image(ic, EntryIcon(e), 1.5f, false);
             else UIKit.Icon(ic, EntryIcon(e));
             // marks: currently equipped (cyan bar) / worn by another beast (orange dot)
             if (id == equippedId) UIKit.Fill(new Rect(c.x + 3, c.yMax - 9, c.width - 6, 6), UIKit.Cyan);

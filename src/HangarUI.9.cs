@@ -16,7 +16,7 @@ namespace MecaBestias
 
             GUILayout.BeginHorizontal();
             GUILayout.BeginVertical();
-            GUILayout.Label(L.T("<b>Comandante nivel ") + lvl + "</b>" + (sp != Commander.Spec.None ? "  ·  " + UIKit.Col(Commander.SpecNames[(int)sp], Commander.SpecColors[(int)sp]) : ""), UIKit.Big);
+            GUILayout.Label(L.T("<b>Comandante nivel ") + lvl + "</b>" + (sp != Commander.Spec.Ninguna ? "  ·  " + UIKit.Col(Commander.SpecNames[(int)sp], Commander.SpecColors[(int)sp]) : ""), UIKit.Big);
             // Level 100 is the cap, and there is no next level to show progress toward.
             if (lvl < 100)
             {
@@ -28,11 +28,11 @@ namespace MecaBestias
                 // px track. With 150 of 300 XP, the fill is 210 px.
                 UIKit.Fill(new Rect(r.x, r.y, r.width * Mathf.Clamp01(p.cmdXp / Mathf.Max(1f, need)), r.height), UIKit.Accent);
             }
-            if (sp != Commander.Spec.None)
+            if (sp != Commander.Spec.Ninguna)
                 GUILayout.Label(L.T("Puntos libres: ") + UIKit.Col("<b>" + free + "</b>", free > 0 ? MiniMap.GoalColor : UIKit.Muted) + UIKit.Col(L.T("   (1 por nivel de comandante)"), UIKit.Muted), UIKit.Label);
             GUILayout.EndVertical();
             GUILayout.FlexibleSpace();
-            if (sp != Commander.Spec.None)
+            if (sp != Commander.Spec.Ninguna)
             {
                 int cost = Commander.RespecCost(p);
                 // GUI.enabled is global IMGUI state. It has to be reset to true after each button,
@@ -52,9 +52,9 @@ namespace MecaBestias
             GUILayout.Space(6);
 
             // --- Especialización ---
-            if (sp == Commander.Spec.None || showSpecChange)
+            if (sp == Commander.Spec.Ninguna || showSpecChange)
             {
-                if (sp == Commander.Spec.None)
+                if (sp == Commander.Spec.Ninguna)
                     GUILayout.Label(lvl < 5
                         ? UIKit.Col(L.T("Al llegar a nivel ") + 5 + L.T(" de comandante eliges tu especialización. Cada una tiene su propio árbol de habilidades."), MiniMap.GoalColor)
                         : UIKit.Col(L.T("<b>¡Elige tu especialización!</b> Solo una a la vez; la primera elección es gratis."), MiniMap.GoalColor), UIKit.Label);
@@ -84,7 +84,7 @@ namespace MecaBestias
                 }
                 // Without a specialization there is no tree to draw. The code below also indexes
                 // by sp.
-                if (sp == Commander.Spec.None) return;
+                if (sp == Commander.Spec.Ninguna) return;
                 GUILayout.Space(8);
             }
 

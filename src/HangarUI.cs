@@ -119,7 +119,7 @@ namespace MecaBestias
             var bg = ArtLibrary.Get("fondo_pueblo");
             // Passing 16:9 lets the image keep its aspect inside the black fill instead of
             // stretching to the screen.
-            if (bg != null) UIKit.Image(full, bg, 16f / 9f);
+            if (bg != null) UIKit.Image(full, bg, 16f / 9f, false);
             // The 55% black overlay darkens the city art behind the panel.
             UIKit.Fill(full, new Color(0f, 0f, 0f, 0.55f));
 
@@ -140,7 +140,7 @@ namespace MecaBestias
             GUILayout.BeginArea(new Rect(panel.x + 20, panel.y + 12, panel.width - 40, 62));
             GUILayout.BeginHorizontal();
             var port = ArtLibrary.Get("piloto_retrato");
-            if (port != null) { UIKit.LayoutImage(port, 52f, 52f); GUILayout.Space(12); }
+            if (port != null) { UIKit.LayoutImage(port, 52f, 52f, 1f, true); GUILayout.Space(12); }
             GUILayout.BeginVertical(GUILayout.Width(330));
             GUILayout.Label(L.T("HANGAR"), UIKit.Title);
             // La insignia va a la izquierda: la cartera presupuesta un solo chip a la derecha.

@@ -48,7 +48,7 @@ namespace MecaBestias
             // condition.
             if (WorldGenerator.BiomeAt(pos, out _) != d.biome) return false;
             if (d.night && !SkySystem.IsNight) return false;
-            if (d.storm != SkySystem.Storm.None && SkySystem.StormHere != d.storm) return false;
+            if (d.storm != SkySystem.Storm.Ninguna && SkySystem.StormHere != d.storm) return false;
             return true;
         }
 

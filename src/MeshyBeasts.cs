@@ -2394,3 +2394,6 @@ namespace MecaBestias
         }
     }
 }
+
+// Espacio de las mallas de bestias: MeshyBeastAnim lo importa.
+namespace MeshyBeasts { }

@@ -658,7 +658,7 @@ namespace MecaBestias
             switch (biome)
             {
                 // Bosque: re menor armónico, lento, con flauta y tambor.
-                case (int)Biome.Forest:
+                case (int)Biome.Volcan:
                     return new Style
                     {
                         bpm = 76f, root = 146.83f, scale = new int[]{0,2,3,5,7,8,11},
@@ -666,7 +666,7 @@ namespace MecaBestias
                         melTable = tFlute, melVib = 0.006f, arp = 0.8f, perc = 1f, seed = 21
                     };
                 // Estepa: do menor natural, trompa, ostinato y timbales.
-                case (int)Biome.Steppe:
+                case (int)Biome.Desierto:
                     return new Style
                     {
                         bpm = 86f, root = 130.81f, scale = new int[]{0,2,3,5,7,8,10},
@@ -682,7 +682,7 @@ namespace MecaBestias
                         melTable = tHorn, melVib = 0.004f, arp = 0.55f, perc = 2f, ostinato = true, seed = 59
                     };
                 // Tierras heladas: mi menor natural, lento, campanas y sin percusión.
-                case (int)Biome.Frostlands:
+                case (int)Biome.Tundra:
                     return new Style
                     {
                         bpm = 64f, root = 164.81f, scale = new int[]{0,2,3,5,7,8,10},

@@ -109,8 +109,8 @@ namespace MecaBestias
                 float g = gm.GroundHeight(pos);
                 if (g < gm.World.waterLevel + 0.5f) continue;
                 pos.y = g + 1f;
-                alpha = gm.Spawner.SpawnExtra(pos, lv, nd.id, legendary: true,
-                    tier: UnityEngine.Random.Range(1, 4), justWild: false);
+                alpha = gm.Spawner.SpawnExtra(pos, lv, nd.id, elite: true,
+                    trait: UnityEngine.Random.Range(1, 4), arena: false);
                 alpha.gameObject.name = "AlfaNocturno";
                 alpha.noTame = true;
                 alpha.Enrage(1.15f);

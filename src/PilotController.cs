@@ -122,7 +122,7 @@ namespace MecaBestias
             k.Loft(MP.Dark, 12, R(0.86f, 0.175f, 0.125f), R(0.93f, 0.175f, 0.125f));
             k.Plate(MP.Accent, new Vector3(0, 0.9f, 0.13f), Vector3.forward, Vector3.up, 0.035f, 0.025f, 0.012f);
             // mochila
-            k.Plate(MP.Sec, new Vector3(0, 1.22f, -0.13f), Vector3.back, Vector3.up, 0.13f, 0.2f, 0.07f, pow: 0.3f);
+            k.Plate(MP.Sec, new Vector3(0, 1.22f, -0.13f), Vector3.back, Vector3.up, 0.13f, 0.2f, 0.07f, bevel: 0.3f);
             k.GlowBar(new Vector3(0, 1.08f, -0.205f), new Vector3(0, 1.36f, -0.205f), Vector3.back, 0.012f, 0.008f);
             // cuello y cabeza robótica
             k.Cyl(MP.Bone, new Vector3(0, 1.45f, 0), new Vector3(0, 1.53f, 0), 0.045f, 0.045f, 8);
@@ -163,32 +163,32 @@ namespace MecaBestias
             k.Cyl(MP.Accent, V(0, 0.95f, 0.125f), V(0, 1.52f, 0.075f), 0.007f, 0.007f, 4);
             for (int s = -1; s <= 1; s += 2)
             {
-                k.Plate(MP.Sec, V(s * 0.168f, 1.17f, 0.02f), V(s, 0, 0.25f), Vector3.up, 0.06f, 0.19f, 0.012f, pow: 0.3f); // hombrera lisa
+                k.Plate(MP.Sec, V(s * 0.168f, 1.17f, 0.02f), V(s, 0, 0.25f), Vector3.up, 0.06f, 0.19f, 0.012f, bevel: 0.3f); // hombrera lisa
                 k.Plate(MP.Sec, V(s * 0.205f, 1.36f, 0), V(s, 0.5f, 0), Vector3.forward, 0.085f, 0.1f, 0.015f, 0, 0.3f);
                 k.Cyl(MP.Dark, V(s * 0.10f, 1.46f, 0.08f), V(s * 0.11f, 0.96f, 0.128f), 0.019f, 0.019f, 6);
                 k.Cyl(MP.Dark, V(s * 0.10f, 1.46f, 0.08f), V(s * 0.10f, 1.30f, -0.15f), 0.019f, 0.019f, 6);
-                k.Plate(MP.Accent, V(s * 0.115f, 1.45f, 0.01f), V(0, 1f, 0.15f), Vector3.forward, 0.045f, 0.075f, 0.016f, pow: 0.35f); // barra por hombro
+                k.Plate(MP.Accent, V(s * 0.115f, 1.45f, 0.01f), V(0, 1f, 0.15f), Vector3.forward, 0.045f, 0.075f, 0.016f, bevel: 0.35f); // barra por hombro
                 k.Plate(MP.Sec, V(s * 0.108f, 1.3f, 0.14f), Vector3.forward, Vector3.up, 0.026f, 0.02f, 0.01f);
                 k.Plate(MP.Sec, V(s * 0.11f, 1.05f, 0.14f), Vector3.forward, Vector3.up, 0.024f, 0.018f, 0.01f);
-                k.Plate(MP.Accent, V(s * 0.12f, 0.89f, 0.11f), V(s * 0.3f, 0, 1f), Vector3.up, 0.04f, 0.045f, 0.03f, pow: 0.3f);
-                k.Plate(MP.Dark, V(s * 0.178f, 0.88f, 0.01f), V(s, 0, 0.1f), Vector3.up, 0.045f, 0.05f, 0.03f, pow: 0.3f); // guardabarro
+                k.Plate(MP.Accent, V(s * 0.12f, 0.89f, 0.11f), V(s * 0.3f, 0, 1f), Vector3.up, 0.04f, 0.045f, 0.03f, bevel: 0.3f);
+                k.Plate(MP.Dark, V(s * 0.178f, 0.88f, 0.01f), V(s, 0, 0.1f), Vector3.up, 0.045f, 0.05f, 0.03f, bevel: 0.3f); // guardabarro
                 // tanque de aire a la espalda
                 k.Cyl(MP.Sec, V(s * 0.065f, 1.06f, -0.2f), V(s * 0.065f, 1.38f, -0.2f), 0.045f, 0.042f, 10);
                 k.Cyl(MP.Dark, V(s * 0.065f, 1.00f, -0.2f), V(s * 0.065f, 1.06f, -0.2f), 0.035f, 0.045f, 10);
                 k.GlowBar(V(s * 0.065f, 1.12f, -0.246f), V(s * 0.065f, 1.32f, -0.246f), Vector3.back, 0.009f, 0.006f);
-                k.Plate(MP.Accent, V(s * 0.105f, 1.37f, 0.128f), V(s * 0.1f, 0.15f, 1f), Vector3.up, 0.024f, 0.06f, 0.014f, pow: 0.35f);
+                k.Plate(MP.Accent, V(s * 0.105f, 1.37f, 0.128f), V(s * 0.1f, 0.15f, 1f), Vector3.up, 0.024f, 0.06f, 0.014f, bevel: 0.35f);
                 k.Cyl(MP.Sec, V(s * 0.108f, 1.24f, 0.125f), V(s * 0.108f, 1.24f, 0.145f), 0.016f, 0.016f, 8);
-                k.Plate(MP.Sec, V(s * 0.15f, 1f, 0.06f), V(s, 0, 0.6f), Vector3.up, 0.04f, 0.07f, 0.01f, pow: 0.3f);
+                k.Plate(MP.Sec, V(s * 0.15f, 1f, 0.06f), V(s, 0, 0.6f), Vector3.up, 0.04f, 0.07f, 0.01f, bevel: 0.3f);
                 k.Plate(MP.Dark, V(s * 0.1f, 1.33f, -0.135f), Vector3.back, Vector3.up, 0.02f, 0.11f, 0.01f);
             }
-            k.Plate(MP.Dark, V(0.2f, 0.82f, 0.02f), V(1, 0, 0.1f), Vector3.up, 0.035f, 0.08f, 0.035f, pow: 0.3f);
-            k.Plate(MP.Accent, V(0.215f, 0.84f, 0.02f), V(1, 0, 0.1f), Vector3.up, 0.038f, 0.01f, 0.03f, pow: 0.2f);
+            k.Plate(MP.Dark, V(0.2f, 0.82f, 0.02f), V(1, 0, 0.1f), Vector3.up, 0.035f, 0.08f, 0.035f, bevel: 0.3f);
+            k.Plate(MP.Accent, V(0.215f, 0.84f, 0.02f), V(1, 0, 0.1f), Vector3.up, 0.038f, 0.01f, 0.03f, bevel: 0.2f);
             k.Plate(MP.Accent, V(-0.12f, 1.31f, 0.127f), V(-0.2f, 0.1f, 1f), Vector3.up, 0.018f, 0.018f, 0.006f, 0, 0.3f);
             k.Cyl(MP.Dark, V(-0.2f, 1.2f, 0.118f), V(0.2f, 1.2f, 0.118f), 0.016f, 0.016f, 6);
-            k.Plate(MP.Accent, V(0, 1.2f, 0.135f), Vector3.forward, Vector3.up, 0.03f, 0.022f, 0.012f, pow: 0.2f);
+            k.Plate(MP.Accent, V(0, 1.2f, 0.135f), Vector3.forward, Vector3.up, 0.03f, 0.022f, 0.012f, bevel: 0.2f);
             k.Loft(MP.Dark, 12, R(0.86f, 0.178f, 0.127f), R(0.93f, 0.178f, 0.127f));
-            k.Plate(MP.Accent, V(0, 0.895f, 0.133f), Vector3.forward, Vector3.up, 0.04f, 0.028f, 0.014f, pow: 0.2f);
-            k.Plate(MP.Sec, V(0, 1.22f, -0.15f), Vector3.back, Vector3.up, 0.1f, 0.17f, 0.05f, pow: 0.3f);
+            k.Plate(MP.Accent, V(0, 0.895f, 0.133f), Vector3.forward, Vector3.up, 0.04f, 0.028f, 0.014f, bevel: 0.2f);
+            k.Plate(MP.Sec, V(0, 1.22f, -0.15f), Vector3.back, Vector3.up, 0.1f, 0.17f, 0.05f, bevel: 0.3f);
             k.Cyl(MP.Bone, V(0, 1.45f, 0), V(0, 1.54f, 0), 0.048f, 0.048f, 10);
             k.Loft(MP.Bone, 14, R(1.5f, 0.072f, 0.085f, 0.012f), R(1.56f, 0.098f, 0.108f, 0.012f),
                 R(1.62f, 0.108f, 0.114f, 0.006f), R(1.69f, 0.108f, 0.112f), R(1.76f, 0.08f, 0.088f), R(1.8f, 0.025f, 0.025f));
@@ -196,7 +196,7 @@ namespace MecaBestias
             for (int s = -1; s <= 1; s += 2)
             {
                 Vector3 n = V(s * 0.15f, 0, 1f);
-                k.Plate(MP.Sec, V(s * 0.042f, 1.637f, 0.116f), n, Vector3.up, 0.022f, 0.015f, 0.004f, pow: 0.4f);
+                k.Plate(MP.Sec, V(s * 0.042f, 1.637f, 0.116f), n, Vector3.up, 0.022f, 0.015f, 0.004f, bevel: 0.4f);
                 k.Plate(MP.Metal, V(s * 0.04f, 1.635f, 0.1195f), n, Vector3.up, 0.0155f, 0.0155f, 0.003f, 0, 0.3f);
                 k.Plate(MP.Dark, V(s * 0.04f, 1.634f, 0.1225f), n, Vector3.up, 0.0075f, 0.008f, 0.002f, 0, 0.3f);
                 k.Plate(MP.Sec, V(s * 0.035f, 1.641f, 0.1245f), n, Vector3.up, 0.004f, 0.004f, 0.0015f, 0, 0.3f);
@@ -245,9 +245,9 @@ namespace MecaBestias
                 Vector3 nrm = V(0, Mathf.Sin(am), Mathf.Cos(am));
                 Vector3 upn = V(0, Mathf.Cos(am), -Mathf.Sin(am));
                 float len = rBig * (a1 - a0) * 0.5f + 0.002f;
-                k.Plate(MP.Glow, pivth + nrm * rBig, nrm, upn, 0.112f, len, 0.006f, pow: 0.2f);
+                k.Plate(MP.Glow, pivth + nrm * rBig, nrm, upn, 0.112f, len, 0.006f, bevel: 0.2f);
                 for (int s = -1; s <= 1; s += 2)
-                    k.Plate(MP.Sec, pivth + nrm * (rBig - 0.002f) + V(s * 0.118f, 0, 0), nrm, upn, 0.012f, len, 0.012f, pow: 0.2f);
+                    k.Plate(MP.Sec, pivth + nrm * (rBig - 0.002f) + V(s * 0.118f, 0, 0), nrm, upn, 0.012f, len, 0.012f, bevel: 0.2f);
             }
             for (int s = -1; s <= 1; s += 2)
                 k.Cyl(MP.Sec, V(s * 0.125f, 1.68f, 0), V(s * 0.125f, 1.75f, 0.085f), 0.011f, 0.011f, 6);
@@ -284,8 +284,8 @@ namespace MecaBestias
             {
                 k.Loft(MP.Prim, 12, R(0.02f, 0.085f, 0.095f), R(-0.2f, 0.08f, 0.09f), R(-0.42f, 0.066f, 0.076f),
                     R(-0.62f, 0.06f, 0.065f), R(-0.72f, 0.056f, 0.06f));
-                k.Plate(MP.Sec, V(s * 0.072f, -0.24f, 0.01f), V(s, 0, 0.35f), Vector3.up, 0.045f, 0.19f, 0.012f, pow: 0.3f);
-                k.Plate(MP.Dark, V(s * 0.09f, -0.16f, -0.02f), V(s, 0, -0.1f), Vector3.up, 0.04f, 0.085f, 0.03f, pow: 0.3f);
+                k.Plate(MP.Sec, V(s * 0.072f, -0.24f, 0.01f), V(s, 0, 0.35f), Vector3.up, 0.045f, 0.19f, 0.012f, bevel: 0.3f);
+                k.Plate(MP.Dark, V(s * 0.09f, -0.16f, -0.02f), V(s, 0, -0.1f), Vector3.up, 0.04f, 0.085f, 0.03f, bevel: 0.3f);
                 k.Loft(MP.Accent, 10, R(-0.11f, 0.088f, 0.098f), R(-0.13f, 0.088f, 0.098f));
                 k.Plate(MP.Dark, V(0, -0.43f, 0.072f), V(0, 0.1f, 1f), Vector3.up, 0.075f, 0.085f, 0.035f, 0, 0.3f);
                 k.Plate(MP.Sec, V(0, -0.425f, 0.105f), V(0, 0.1f, 1f), Vector3.up, 0.05f, 0.058f, 0.014f, 0, 0.3f);
@@ -296,10 +296,10 @@ namespace MecaBestias
                 k.Plate(MP.Sec, V(0, -0.045f, 0.1f), Vector3.forward, Vector3.up, 0.02f, 0.016f, 0.008f);
                 k.Loft(MP.Sec, 12, R(-0.64f, 0.078f, 0.088f, 0.01f), R(-0.75f, 0.092f, 0.106f, 0.02f), R(-0.83f, 0.094f, 0.14f, 0.05f));
                 k.Loft(MP.Dark, 12, R(-0.83f, 0.098f, 0.146f, 0.05f), R(-0.875f, 0.1f, 0.15f, 0.055f));
-                k.Plate(MP.Dark, V(0, -0.8f, 0.17f), V(0, 0.6f, 1f), Vector3.right, 0.07f, 0.035f, 0.02f, pow: 0.3f);
+                k.Plate(MP.Dark, V(0, -0.8f, 0.17f), V(0, 0.6f, 1f), Vector3.right, 0.07f, 0.035f, 0.02f, bevel: 0.3f);
                 k.Cyl(MP.Accent, V(-0.095f, -0.70f, 0.02f), V(0.095f, -0.70f, 0.02f), 0.013f, 0.013f, 6);
                 k.Cyl(MP.Accent, V(-0.097f, -0.77f, 0.04f), V(0.097f, -0.77f, 0.04f), 0.012f, 0.012f, 6);
-                k.Plate(MP.Accent, V(s * 0.095f, -0.79f, 0.06f), V(s, 0, 0.15f), Vector3.forward, 0.05f, 0.025f, 0.012f, pow: 0.3f);
+                k.Plate(MP.Accent, V(s * 0.095f, -0.79f, 0.06f), V(s, 0, 0.15f), Vector3.forward, 0.05f, 0.025f, 0.012f, bevel: 0.3f);
                 k.Joint(V(s * 0.085f, -0.73f, 0), V(s, 0, 0), 0.025f, 0.01f, MP.Dark);
                 return;
             }
@@ -331,7 +331,7 @@ namespace MecaBestias
                 k.Plate(MP.Accent, V(0, -0.27f, -0.055f), V(0, 0, -1f), Vector3.up, 0.03f, 0.03f, 0.012f, 0, 0.3f);
                 k.Loft(MP.Accent, 10, R(-0.455f, 0.053f, 0.058f), R(-0.495f, 0.053f, 0.058f));
                 k.Loft(MP.Dark, 10, R(-0.495f, 0.047f, 0.052f), R(-0.56f, 0.052f, 0.042f, 0.01f), R(-0.615f, 0.032f, 0.032f, 0.015f));
-                k.Plate(MP.Accent, V(0, -0.55f, 0.05f), V(0, 0, 1f), Vector3.up, 0.036f, 0.018f, 0.01f, pow: 0.2f);
+                k.Plate(MP.Accent, V(0, -0.55f, 0.05f), V(0, 0, 1f), Vector3.up, 0.036f, 0.018f, 0.01f, bevel: 0.2f);
                 return;
             }
             k.Loft(MP.Prim, 10, R(0.02f, 0.06f, 0.065f), R(-0.27f, 0.05f, 0.055f), R(-0.48f, 0.045f, 0.05f));

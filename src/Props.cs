@@ -475,7 +475,7 @@ namespace MecaBestias
             GameObject go = Make(root, name, pos, rot, scale);
             KitMesh.Attach(go.transform, key, Mats1(mat), draw);
             if (meshy != null)
-                MeshyWorld.Dress(go.transform, meshy);
+                MeshyWorld.Dress(go.transform, meshy, MeshyWorld.Fit.Stretch);
             if (collider)
                 go.AddComponent<BoxCollider>();
             float half = Mathf.Max(scale.x, Mathf.Max(scale.y, scale.z)) * 0.6f;

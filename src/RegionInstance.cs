@@ -509,7 +509,7 @@ namespace MecaBestias
             ForgedWeapon w = Forge.Drop(b != null ? b.data.level : MaxLvl, 0.08f, 0f, 75f, 23f, 2f);
             string drop = w != null ? w.name + " (" + Forge.RarityName(w.Rarity) + ")" : Forge.Consuelo(gm, MaxLvl, 3f);
             if (w != null) gm.Profile.forged.Add(w);
-            Forge.MaybeCore(gm);
+            Forge.MaybeCore(gm, 0.3f);
             RegionMats.Add(gm, Index, 25, BossName);
             RegionMats.AddBoss(gm.Profile, Index);
             League.AddPoints(gm, 300, BossName.ToLower());

@@ -216,7 +216,7 @@ namespace MecaBestias
             root.gameObject.SetActive(true);
             Active = true;
             gm.PrepareForArena();
-            gm.Deployed.TeleportTo(Hub + new Vector3(0, 2.0f, 6f));
+            gm.Deployed.TeleportTo(Hub + new Vector3(0, 2.0f, 6f), Quaternion.identity);
             gm.PlaceCompanionNearPlayer();
             SpawnEnemies(gm);
             gm.Say(L.T("El Archipiélago Celeste... islas flotando sobre las nubes. Bestias Nv 22+ y vetas de los tres materiales. Cuidado con caer al vacío."), 9f, true);
@@ -332,7 +332,7 @@ namespace MecaBestias
             {
                 // Only the player pays for a fall, losing 15% of max HP. If that kills it, the
                 // IsAlive check below skips the teleport.
-                b.TakeDamage(b.stats.maxHp * 0.15f, b.transform.position);
+                b.TakeDamage(b.stats.maxHp * 0.15f, b.transform.position, null);
                 gm.Toast(L.T("¡Caíste al vacío! Volviste a la isla central (−15% de vida)."), 4f);
             }
             if (b != null && b.IsAlive)

@@ -178,7 +178,7 @@ namespace MecaBestias
                 if (Time.time >= nextStorm)
                 {
                     // Tormenta propia del bioma donde estás.
-                    Biome b = gm.Biomes != null ? gm.Biomes.Current : Biome.Prado;
+                    Biome b = gm.Biomes != null ? gm.Biomes.Current : Biome.Pradera;
                     // Any other biome, including the Prado fallback, gets the electric storm.
                     CurrentStorm = b == Biome.Tundra ? Storm.Ventisca
                                  : b == Biome.Volcan ? Storm.Ceniza

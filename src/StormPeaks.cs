@@ -68,7 +68,7 @@ namespace MecaBestias
             BuildFloorAndWalls(root, rng, "crater", new Color(0.78f, 0.86f, 1.05f), 13f,
                 new Color(0.32f, 0.36f, 0.44f), roof, "roca", col);
 
-            var mat = Mats.Solid(roof, stripes: 0.05f, bright: 0.25f);
+            var mat = Mats.Solid(roof, metallic: 0.05f, smoothness: 0.25f);
             var used = StartUsed();
             // Decorate may refill this list. StormBolts keeps this same list, not a copy, so
             // clearing it changes what it strikes.
@@ -104,7 +104,7 @@ namespace MecaBestias
             }
 
             // Pinos nevados.
-            var stoneMat = Mats.Solid(new Color(0.30f, 0.30f, 0.34f), stripes: 0.1f, bright: 0.3f);
+            var stoneMat = Mats.Solid(new Color(0.30f, 0.30f, 0.34f), metallic: 0.1f, smoothness: 0.3f);
             int trees = 0;
             for (int t = 0; t < 2500 && trees < 110; t++)
             {

@@ -156,7 +156,7 @@ namespace MecaBestias
                 float s = 4.2f - i * 0.7f;
                 GameObject ring = Shapes.Make(PrimitiveType.Cube, basePivot,
                     localCenter + new Vector3(0f, 1.2f + i * 2.2f, 0f), new Vector3(s, 2.2f, s), dark,
-                    Quaternion.Euler(0f, i * 12f, 0f), castShadow: true);
+                    Quaternion.Euler(0f, i * 12f, 0f), keepCollider: true);
                 GameObject seam = Shapes.Make(PrimitiveType.Cube, basePivot,
                     localCenter + new Vector3(0f, 2.3f + i * 2.2f, 0f), new Vector3(s + 0.15f, 0.12f, s + 0.15f),
                     glow, Quaternion.Euler(0f, i * 12f, 0f));
@@ -172,8 +172,8 @@ namespace MecaBestias
                 localCenter + new Vector3(0f, hasTorrecita ? 12.2f : 13f, 0f), Vector3.one * 1.3f, glow);
             Vector3 toTown = gm.World.townCenter - pos;
             if (MeshyWorld.PortalRing(basePivot, localCenter + new Vector3(0f, hasTorrecita ? 11.25f : 12.05f, 0f),
-                sign: 3f, fallback: new Color(0.35f, 0.75f, 1f),
-                yawToTown: Mathf.Atan2(-toTown.x, -toTown.z) * Mathf.Rad2Deg, baseSpins: true) != null)
+                alto: 3f, tint: new Color(0.35f, 0.75f, 1f),
+                yawDeg: Mathf.Atan2(-toTown.x, -toTown.z) * Mathf.Rad2Deg, sinBase: true) != null)
                 MeshyWorld.Hide(orb);
             for (int i = 0; i < 6; i++)
             {
@@ -358,7 +358,7 @@ namespace MecaBestias
                 // Boss index is floor/10 + 2 modulo the pool size. Floor 10 takes entry 3, floor
                 // 20 entry 4, and the cycle repeats every 70 floors.
                 string boss = Pool[(Floor / 10 + 2) % Pool.Length];
-                BeastController b = gm.Spawner.SpawnExtra(c + new Vector3(0f, 0f, 8f), cap, boss, guardian: true, boss: Random.Range(1, 4), track: true);
+                BeastController b = gm.Spawner.SpawnExtra(c + new Vector3(0f, 0f, 8f), cap, boss, elite: true, trait: Random.Range(1, 4), arena: true);
                 // For a boss, floor 10 gives 1 × 1.4 and floor 40 gives 1.78 × 1.7 ≈ 3.03.
                 Scale(b, scale * (1.3f + Floor * 0.01f));
                 if (Floor >= 30) b.Enrage(1.25f);
@@ -388,7 +388,7 @@ namespace MecaBestias
                 // 1 picks from two names and floor 25 onward from all seven.
                 string name = Pool[Random.Range(0, Mathf.Min(Pool.Length, 2 + Floor / 5))];
                 BeastController b = gm.Spawner.SpawnExtra(c + new Vector3(Mathf.Sin(ang) * 16f, 0f, Mathf.Cos(ang) * 12f),
-                                                          cap, name, boss2, -1, track: true);
+                                                          cap, name, boss2, -1, arena: true);
                 Scale(b, scale);
                 enemies.Add(b);
             }
@@ -601,10 +601,10 @@ namespace MecaBestias
             copy.evoRoute = trialRoute;
             copy.hpFraction = 1f;
             copy.sync = 100f;
-            BeastController e = BeastController.Spawn(copy, Team.Wild, pos, Quaternion.Euler(0f, 180f, 0f), track: true);
+            BeastController e = BeastController.Spawn(copy, Team.Wild, pos, Quaternion.Euler(0f, 180f, 0f));
             e.guardianIndex = -2;
             e.noTame = true;
-            e.gameObject.AddComponent<WildBeastAI>().Init(pos, guardian: true);
+            e.gameObject.AddComponent<WildBeastAI>().Init(pos, arena: true);
             gm.Spawner.AdoptExtra(e);
             e.stats.maxHp *= hpK;
             e.stats.firepower *= fireK;

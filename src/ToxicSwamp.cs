@@ -60,7 +60,7 @@ namespace MecaBestias
             flat.y = 0f;
             // The portal spot must lie in the Desert biome and be more than 40 units past the town
             // radius, with height ignored.
-            return WorldGenerator.BiomeAt(p, out _) == WorldGenerator.Biome.Desert
+            return WorldGenerator.BiomeAt(p, out _) == Biome.Desierto
                 && flat.magnitude > w.townRadius + 40;
         }
 
@@ -104,7 +104,7 @@ namespace MecaBestias
             // A null, dead or out-of-pool beast takes no damage and does not count towards the
             // warning.
             if (b == null || !b.IsAlive || !InPool(b.transform.position)) return false;
-            b.TakeDamage(b.stats.maxHp * ToxicPerSecond * dt, b.transform.position);
+            b.TakeDamage(b.stats.maxHp * ToxicPerSecond * dt, b.transform.position, null);
             return true;
         }
 
@@ -112,7 +112,7 @@ namespace MecaBestias
         {
             Color trunk = new Color(0.4f, 0.46f, 0.3f);
             BuildFloorAndWalls(root, rng, "crater", new Color(0.72f, 0.74f, 0.42f), 12f,
-                new Color(0.24f, 0.26f, 0.14f), new Color(0.22f, 0.26f, 0.16f), "roca", hueTrunk: trunk);
+                new Color(0.24f, 0.26f, 0.14f), new Color(0.22f, 0.26f, 0.16f), "roca", rockTint: trunk);
 
             var used = StartUsed();
             // Pools is emptied first so that decorating again does not keep old hazard circles.
@@ -123,15 +123,15 @@ namespace MecaBestias
             // Charca tóxica: charco verde + burbujas.
             Action<float, float, float, bool> pond = (px, pz, pr, big) =>
             {
-                Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(px, ToxicPerSecond, pz), new Vector3(pr * 2f, ToxicPerSecond, pr * 2f), waterEdge, label: "CharcoToxico");
-                Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(px, 0.05f, pz), new Vector3(pr * 1.45f, ToxicPerSecond, pr * 1.45f), waterGlow, label: "CharcoToxicoCentro");
+                Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(px, ToxicPerSecond, pz), new Vector3(pr * 2f, ToxicPerSecond, pr * 2f), waterEdge, name: "CharcoToxico");
+                Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(px, 0.05f, pz), new Vector3(pr * 1.45f, ToxicPerSecond, pr * 1.45f), waterGlow, name: "CharcoToxicoCentro");
                 int burbs = big ? 4 : 1;
                 for (int j = 0; j < burbs; j++)
                 {
                     float am = (float)rng.NextDouble() * Mathf.PI * 2f;
                     float ar = (float)rng.NextDouble() * pr * 0.6f;
                     float s = 0.4f + (float)rng.NextDouble() * (big ? 0.9f : 0.4f);
-                    Shapes.Make(PrimitiveType.Sphere, root, new Vector3(px + Mathf.Sin(am) * ar, 0.06f, pz + Mathf.Cos(am) * ar), new Vector3(s, s * 0.45f, s), bubble, label: "BurbujaToxica");
+                    Shapes.Make(PrimitiveType.Sphere, root, new Vector3(px + Mathf.Sin(am) * ar, 0.06f, pz + Mathf.Cos(am) * ar), new Vector3(s, s * 0.45f, s), bubble, name: "BurbujaToxica");
                 }
             };
             // Hasta 42 charcas (pequeñas dentro de las zonas, grandes fuera), cada una con 1–2 charcos satélite.
@@ -187,7 +187,7 @@ namespace MecaBestias
                 used.Add(new Vector4(x, z, r));
                 mesas.Add(new Vector4(x, z, r + 1f));
                 float h = 18f + (float)rng.NextDouble() * 16f;
-                var col = Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(x, h * 0.25f, z), new Vector3(r, h * 0.25f, r), totemM, isObstacle: true, label: "TroncoPantano");
+                var col = Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(x, h * 0.25f, z), new Vector3(r, h * 0.25f, r), totemM, keepCollider: true, name: "TroncoPantano");
                 var m = MeshyWorld.Put(root, "arbol", MeshyWorld.Fit.Height,
                     new Bounds(new Vector3(x, h * 0.5f, z), new Vector3(r * 5f, h, r * 5f)),
                     (float)rng.NextDouble() * 360f, tint: totemTint * (0.8f + 0.35f * (float)rng.NextDouble()));

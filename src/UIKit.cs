@@ -301,3 +301,6 @@ namespace MecaBestias
         }
     }
 }
+
+// Espacio de la interfaz: VideoTour lo importa.
+namespace MecaBestias.UI { }

@@ -221,7 +221,7 @@ namespace MecaBestias
             // Titans not on the player team are removed so they do not appear in later shots. The
             // legendary and villain sections below repeat this pattern.
             foreach (var b in Object.FindObjectsByType<BeastController>(FindObjectsSortMode.None))
-                if (b.titan && b.team != BeastController.Team.Player) Destroy(b.gameObject);
+                if (b.titan && b.team != Team.Player) Destroy(b.gameObject);
 
             // 10) Legendaria
             if (gm.Legendaries != null)
@@ -232,7 +232,7 @@ namespace MecaBestias
                 rec = true;
                 yield return Shot("Legendarias", "Una por bioma, con ataques especiales", 6f, () => Fight(Nearest(300, b => b.legendary) ?? Nearest(120), 28));
                 foreach (var b in Object.FindObjectsByType<BeastController>(FindObjectsSortMode.None))
-                    if (b.legendary && b.team != BeastController.Team.Player) Destroy(b.gameObject);
+                    if (b.legendary && b.team != Team.Player) Destroy(b.gameObject);
             }
 
             // 11) Villano
@@ -250,7 +250,7 @@ namespace MecaBestias
                 rec = true;
                 yield return Shot("El villano", "El jefe de la historia te espera en el cráter", 6f, () => Fight(Nearest(300, b => b.rival && b.titan) ?? Nearest(150), 30));
                 foreach (var b in Object.FindObjectsByType<BeastController>(FindObjectsSortMode.None))
-                    if (b.rival && b.team != BeastController.Team.Player) Destroy(b.gameObject);
+                    if (b.rival && b.team != Team.Player) Destroy(b.gameObject);
             }
 
             // 12) Día y noche

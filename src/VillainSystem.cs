@@ -316,12 +316,12 @@ namespace MecaBestias
                 { forcedSp = night.id; lvl = Mathf.Max(lvl, night.minLevel); }   // de noche, con el modo Caza activo
                 else if (!novice && flyer != null && gh > 58.8f && Content.On(Content.Feature.Voladoras) && Random.value < 0.5f)
                 { forcedSp = flyer.id; lvl = Mathf.Max(lvl, flyer.minLevel); }   // en las cimas
-                else if (!novice && biome != Biome.Llanura && Random.value < 0.4f)
+                else if (!novice && biome != Biome.Pradera && Random.value < 0.4f)
                 {
                     SpeciesDef sp = Catalog.RandomBiomeSpecies((int)biome, lvl);   // lo raro de ese bioma
                     if (sp != null) { forcedSp = sp.id; lvl = Mathf.Max(lvl, sp.minLevel); }
                 }
-                else if (!novice && biome == Biome.Llanura && Content.On(Content.Feature.Historias) && Random.value < 0.18f)
+                else if (!novice && biome == Biome.Pradera && Content.On(Content.Feature.Historias) && Random.value < 0.18f)
                 {
                     // Historias: una especie propia a veces se cruza por la Llanura
                     SpeciesDef muir = Catalog.MeadowSpecies();

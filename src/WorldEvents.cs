@@ -133,7 +133,7 @@ namespace MecaBestias
                     // level, within 8..30. Example: area 3, beast 10 gives 14.
                     int tl = Mathf.Clamp(Mathf.Max(lvl, act0 != null ? act0.level : lvl) + 4, 8, 30);
                     // The Suelo biome, or no matching species, falls back to "coloso".
-                    var sd = biome != Biome.Suelo ? Catalog.RandomBiomeSpecies((int)biome, tl) : null; // titán del bioma en el que está
+                    var sd = biome != Biome.Pradera ? Catalog.RandomBiomeSpecies((int)biome, tl) : null; // titán del bioma en el que está
                     string tsp = sd != null ? sd.id : "coloso";
                     // Static flag set just before the spawn so that spawn is built as a titan.
                     BeastController.nextSpawnIsTitan = true;
@@ -373,7 +373,7 @@ namespace MecaBestias
                         Capsules.Add(gm, 1, L.T("titán"));
                         Guilds.Track(gm, Guilds.Task.Rival);    // el gremio: "derroté a un rival"
                         League.AddPoints(gm, 200, L.T("titán"));
-                        Ranks.Add(gm, Ranks.Activity.BigBoss);
+                        Ranks.Add(gm, Ranks.Activity.BigBoss, 20);
                         if (UnityEngine.Random.value < 0.3f) Relics.Grant(gm); // a veces una reliquia
                         // material de bioma de la zona del titán
                         float _b; int bi = BiomeMats.ForBiome(WorldGenerator.BiomeAt(ev.pos, out _b));

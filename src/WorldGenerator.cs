@@ -828,7 +828,7 @@ namespace MecaBestias
             // The box spans 0 to 2.5 m above the vein, covering the stone and crystals.
             box.size = new Vector3(2.4f, 2.6f, 2.4f);
             var o = nest.gameObject.AddComponent<OreNode>();
-            o.Init(mat, vis, box, cdKey);
+            o.Init(mat, vis.gameObject, box, cdKey);
         }
 
         // ---------------- mapa ----------------
