@@ -226,8 +226,15 @@ namespace MecaBestias
             }
             string why = PartRefusal(d, PartSlot.Weapon, id);
             if (why != null) { Toast(why, 4f); return; }
-            if (d.weaponId == id) { Toast(L.T("Ya la lleva en la ranura 1."), 3f); return; }
-            if (id.StartsWith("f:")) UnequipForgedFromOthers(id, d);
+            if (d.weaponId == id)
+            {
+                // Pasarla de la ranura 1 a la 2: la 1 se queda con la que había en la 2 (o la de
+                // serie), porque nunca queda vacía.
+                string prev = d.weapon2Id;
+                if (string.IsNullOrEmpty(prev) && id == "w_pulse_1") { Toast(L.T("Ya la lleva en la ranura 1."), 3f); return; }
+                d.SetSlot(PartSlot.Weapon, prev);
+            }
+            else if (id.StartsWith("f:")) UnequipForgedFromOthers(id, d);
             d.weapon2Id = id;
             RefreshOnField(d);
             Toast(L.F("{0} lleva {1} en la ranura 2.", d.DisplayName, Catalog.GetPart(id).name), 3f);

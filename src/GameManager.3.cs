@@ -88,7 +88,7 @@ namespace MecaBestias
             if (Ranch != null && Ranch.Near)
             {
                 interact = () => Ranch.Open(this);
-                return L.T("[E] Rancho de ") + L.T(RanchSystem.Keeper);
+                return L.T("[E] Rancho: hablar con ") + RanchSystem.Keeper;
             }
             if (RankCamp != null && RankCamp.Near)
             {

@@ -21,7 +21,7 @@ namespace MecaBestias
         bool tameNoted;
 
         /// <summary>Alcance de la doma más allá del radio de la bestia pilotada.</summary>
-        const float TameReach = 16f;
+        const float TameReach = 24f;
 
         /// <summary>Probabilidad de que la doma salga bien, de 0 a 1.</summary>
         public float TameChance(BeastController b)
@@ -133,7 +133,8 @@ namespace MecaBestias
                 CancelTame(L.T("¡Te golpearon! La doma se interrumpió."));
                 return;
             }
-            float secs = (tt.legendary ? 6f : 3.5f) * Commander.TameTimeMult(Profile);
+            // The base time fits in the 2.5 s stun of a beast that has just been weakened.
+            float secs = (tt.legendary ? 5f : 2.5f) * Commander.TameTimeMult(Profile);
             TameProgress = Mathf.Min(1f, TameProgress + dt / Mathf.Max(0.5f, secs));
             if (TameProgress >= 1f) FinishTame(tt);
         }

@@ -189,7 +189,9 @@ namespace MecaBestias
             // through these fields.
             wantPid = pid;
             found = IntPtr.Zero;
-            EnumWindows(onWindow, IntPtr.Zero);
+            // Sin user32 (fuera de Windows) no hay ventanas que recorrer: no se encuentra ninguna.
+            try { EnumWindows(onWindow, IntPtr.Zero); }
+            catch (DllNotFoundException) { }
             return found;
         }
     }
