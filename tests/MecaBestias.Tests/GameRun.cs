@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -39,11 +40,50 @@ namespace MecaBestias.Tests
         }
 
         /// <summary>Starts the game, runs the commands (a quit is added at the end) and keeps what it printed.</summary>
-        public string Play(params string[] commands)
+        public string Play(params string[] commands) => Play((IEnumerable<string>)commands);
+
+        /// <summary>
+        /// The same with a script that is read one command at a time, as the player asks for it, so
+        /// a test can look at the game between two commands and decide the next (e.g. aim at a beast).
+        /// </summary>
+        public string Play(IEnumerable<string> script)
         {
             var w = new StringWriter();
-            Player.Program.Run(new StringReader(string.Join("\n", commands.Concat(new[] { "quit" })) + "\n"), w);
+            Player.Program.Run(new ScriptReader(script.Concat(new[] { "quit" })), w);
             Output = w.ToString();
+            return Output;
+        }
+
+        /// <summary>Hands the player one command a line, pulled from the script only when it is read.</summary>
+        sealed class ScriptReader : TextReader
+        {
+            readonly IEnumerator<string> lines;
+            public ScriptReader(IEnumerable<string> script) { lines = script.GetEnumerator(); }
+            public override string ReadLine() => lines.MoveNext() ? lines.Current : null;
+        }
+
+        /// <summary>
+        /// Starts the player as its own process with command-line flags (the game reads them from
+        /// the process's arguments), feeds it the input and returns what it printed.
+        /// </summary>
+        public string Launch(string input, params string[] args)
+        {
+            var psi = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+            };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+            foreach (string a in args) psi.ArgumentList.Add(a);
+            psi.Environment["MB_DATA"] = DataDir;
+            using (Process p = Process.Start(psi))
+            {
+                var err = p.StandardError.ReadToEndAsync();
+                p.StandardInput.Write(input);
+                p.StandardInput.Close();
+                Output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Output += err.Result;
+            }
             return Output;
         }
 
