@@ -163,7 +163,7 @@ namespace MecaBestias
             Guilds.AddTitles(p, t);
             Ranks.AddTitles(p, t);
             // Inserted at index 0 so this title is always listed first.
-            if (Shop.Founder(p)) t.Insert(0, "Piloto Fundador");
+            if (Shop.Founder(p)) t.Insert(0, L.T("Piloto Fundador"));
             return t;
         }
 
@@ -171,14 +171,14 @@ namespace MecaBestias
         {
             var list = new List<string>();
             if (a.credits > 0) list.Add(a.credits + " cr");
-            if (a.fragments > 0) list.Add(a.fragments + " fragmentos");
-            if (a.scrap > 0) list.Add(a.scrap + " chatarra");
+            if (a.fragments > 0) list.Add(a.fragments + L.T(" fragmentos"));
+            if (a.scrap > 0) list.Add(a.scrap + L.T(" chatarra"));
             if (a.cores > 0) list.Add(a.cores + L.T(" Núcleo Antiguo"));
             // A null title adds nothing to the reward text.
             if (a.title != null) list.Add(L.T("título \"") + a.title + "\"");
             // paint must be a valid index into Paints.Names. Zero leaves paint out of the reward
             // text.
-            if (a.paint > 0) list.Add("pintura " + Paints.Names[a.paint]);
+            if (a.paint > 0) list.Add(L.T("pintura ") + Paints.Names[a.paint]);
             return string.Join(" · ", list.ToArray());
         }
 

@@ -249,8 +249,8 @@ namespace MecaBestias
         {
             var def = SlotAbility(s);
             if (def == null) return L.T("Sin habilidad.");
-            if (!SlotUnlocked(s)) return def.name + " bloqueada: " + Abilities.UnlockText(Abilities.SlotsOf(data)[s]) + ".";
-            if (slotCd[s] > 0f) return def.name + " recargando: " + slotCd[s].ToString("F1") + " s";
+            if (!SlotUnlocked(s)) return def.name + L.T(" bloqueada: ") + Abilities.UnlockText(Abilities.SlotsOf(data)[s]) + ".";
+            if (slotCd[s] > 0f) return def.name + L.T(" recargando: ") + slotCd[s].ToString("F1") + " s";
             if (energy < def.energy) return L.T("Energía insuficiente (") + Mathf.RoundToInt(def.energy) + ").";
             return null;
         }

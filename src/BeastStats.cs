@@ -135,7 +135,6 @@ namespace MecaBestias
             s.maxHp *= 1f + d.potential;       // lo criado con cuidado aguanta más
             s.firepower *= 1f + d.potential;   // y pega más
 
-            EvoRoutes.Apply(ref s, d);
             // Rasgo de la bestia.
             switch (d.Trait)
             {
@@ -162,6 +161,8 @@ namespace MecaBestias
             // de_campo counts only once de_reparacion has a rank.
             s.selfRepair = Talents.Value(d, "de_reparacion") > 0 ? Talents.Sum(d, "de_reparacion", "de_campo") : 0f;
             s.dmgReduction = Talents.Sum(d, "de_reduccion", "de_adaptativo", "de_inquebrantable");
+            // The route goes after the talents, which set crit and damage reduction outright.
+            EvoRoutes.Apply(ref s, d);
             s.lastStand = Talents.Rank(d, "de_ultima") > 0;
             // Added after the overweight penalty, so it raises capacity and affects Overweight but
             // not overweightPenalty.

@@ -81,8 +81,8 @@ namespace MecaBestias
             switch (milestone)
             {
                 case 0: return (100 + 50 * m) + L.T(" créditos");
-                case 1: return (2 + m) + " fragmentos";
-                case 2: return (15 + 5 * m) + " chatarra";
+                case 1: return (2 + m) + L.T(" fragmentos");
+                case 2: return (15 + 5 * m) + L.T(" chatarra");
                 default: return L.T("1 pieza forjada Épica");
             }
         }

@@ -167,7 +167,7 @@ namespace MecaBestias
             if (fw != null) gm.Profile.forged.Add(fw);
             string what = fw != null ? (fw.name + " (" + Forge.RarityName(fw.Rarity) + ")") : Forge.Consuelo(gm, lvl, 1.5f);
             gm.Profile.campDefenses++;
-            gm.AddBiomeMat(camp, 5, "defensa");
+            gm.AddBiomeMat(camp, 5, L.T("defensa"));
             // For example, lvl 20 pays 3500 and 120.
             gm.GrantReward(1500 + 100 * lvl, 40 + 4 * lvl, 4, L.T("¡") + CampSystem.CampNames[camp] + L.T(" a salvo! +120 de reputación y ") + what + ".");
             League.AddPoints(gm, 150, "defensa");

@@ -599,7 +599,7 @@ namespace MecaBestias
                 // existing title is kept.
                 if (!wasFounder && Shop.Founder(gm.Profile))
                 {
-                    if (string.IsNullOrEmpty(gm.Profile.title)) gm.Profile.title = "Piloto Fundador";
+                    if (string.IsNullOrEmpty(gm.Profile.title)) gm.Profile.title = L.T("Piloto Fundador");
                     if (!gm.InTitle)
                         gm.Toast(L.T("¡Paquete Fundador! Título «") + L.T("Piloto Fundador") + L.T("» y 20 Shadow de regalo en tu cuenta."), 7f);
                 }
@@ -993,7 +993,7 @@ namespace MecaBestias
                 Debug.LogWarning(e.Message);
                 // If a new process cannot be started, the import stays on disk and the player
                 // restarts by hand.
-                Message = "Partida bajada. Cierra y vuelve a abrir el juego.";
+                Message = L.T("Partida bajada. Cierra y vuelve a abrir el juego.");
                 yield break;
             }
             Application.Quit();
@@ -1576,7 +1576,7 @@ namespace MecaBestias
             float w = box.width - 100f;
             GUIStyle wrap = new GUIStyle(UIKit.Label) { wordWrap = true };
             Color shadowCol = new Color(0.75f, 0.6f, 1f);
-            string who = rpList.Count == 1 ? rpList[0].DisplayName : rpList.Count + " bestias";
+            string who = rpList.Count == 1 ? rpList[0].DisplayName : rpList.Count + L.T(" bestias");
             GUI.Label(new Rect(x, y, w, 50f), L.T("<b>Reparar con Shadow</b>"), UIKit.Title);
             y += 60f;
             GUI.Label(new Rect(x, y, w, 60f), L.T("No te alcanzan los créditos para reparar a ") + UIKit.Col(who, UIKit.Accent) + L.T(".\nPuedes repararla") + (rpList.Count == 1 ? "" : "s") + L.T(" con ") + UIKit.Col("<b>" + rpPrice + L.T(" Shadow</b>"), shadowCol) + L.T(" de tu cuenta JalraTro."), wrap);
@@ -1649,7 +1649,7 @@ namespace MecaBestias
             GUI.enabled = !ModalOpen;
             if (LoggedIn)
             {
-                GUI.Label(new Rect(x, y, w, 30f), L.T("<b>Cuenta JalraTro</b>  ") + UIKit.Col(string.IsNullOrEmpty(Email) ? "conectada" : MaskedEmail, UIKit.Accent), UIKit.Label);
+                GUI.Label(new Rect(x, y, w, 30f), L.T("<b>Cuenta JalraTro</b>  ") + UIKit.Col(string.IsNullOrEmpty(Email) ? L.T("conectada") : MaskedEmail, UIKit.Accent), UIKit.Label);
                 GUI.Label(new Rect(x, y + 32f, w, 30f), UIKit.Col(StatusLine(), new Color(0.82f, 0.85f, 0.92f)), UIKit.Small);
                 if (!OnSite && GUI.Button(new Rect(x + w - 190f, y + 64f, 190f, 34f), L.T("Cerrar sesión"), UIKit.Button)) Logout();
                 if (Status == State.Offline && GUI.Button(new Rect(x, y + 64f, 190f, 34f), L.T("Reintentar"), UIKit.Button)) StartCoroutine(Sync(true));

@@ -197,6 +197,7 @@ namespace MecaBestias
         const float DUEL_LIMIT = 300f; // 5 minutos de plazo para ganar
         public const float DuelCooldown = 60f; // espera entre duelos
         static float nextDuelAt = 0f; // Time.time a partir del cual se permite desafiar de nuevo
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetCooldown() { nextDuelAt = 0f; notice = ""; } // cada partida empieza sin espera
 
         public static void StartDuel(GameManager gm)

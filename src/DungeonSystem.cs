@@ -663,7 +663,7 @@ namespace MecaBestias
                     if (to == trapPad) to = (to + 1) % 4;
                     if (to == p) to = (to + 1) % 4;
                     TeleportParty(gm, W(PadPos[to]) + new Vector3(0f, 2f, 9f));
-                    gm.Toast("Portal " + PadNames[p] + " → " + ZoneNames[ZoneOf(PadPos[to])], 3f);
+                    gm.Toast(L.T("Portal ") + L.T(PadNames[p]) + " → " + ZoneNames[ZoneOf(PadPos[to])], 3f);
                     Sfx.Play2D(Sfx.Special, 0.5f);
                     break;
                 }
@@ -783,7 +783,7 @@ namespace MecaBestias
                 if (r != null) r.sharedMaterial = padTrapMat;
                 MeshyWorld.Reglow(pads[trapPad].Find("Meshy_e_plataforma_portal"), "e_plataforma_portal", new Color(1f, 0.25f, 0.2f), 1.2f);
             }
-            gm.Toast(why + L.T(": el portal ") + PadNames[trapPad].ToUpper() + L.T(" es una trampa (ahora se ve rojo)."), 5f);
+            gm.Toast(why + L.T(": el portal ") + L.T(PadNames[trapPad]).ToUpper() + L.T(" es una trampa (ahora se ve rojo)."), 5f);
             Sfx.Play2D(Sfx.Mission, 0.7f);
         }
 
@@ -805,7 +805,7 @@ namespace MecaBestias
                     ambushEnemies.Add(b);
                 }
             }
-            gm.Toast(L.T("¡EMBOSCADA! El portal ") + PadNames[from] + L.T(" era una trampa: derrota a ") + n + L.T(" enemigos para salir."), 5f);
+            gm.Toast(L.T("¡EMBOSCADA! El portal ") + L.T(PadNames[from]) + L.T(" era una trampa: derrota a ") + n + L.T(" enemigos para salir."), 5f);
             Sfx.Play2D(Sfx.Special, 0.9f);
         }
 
@@ -999,13 +999,13 @@ namespace MecaBestias
             councilBoss = gm.Spawner.SpawnExtra(W(new Vector3(0f, 3f, 30f)), Mathf.Min(100, lvl), "coloso", true, 2, true);
             if (councilBoss != null)
             {
-                councilBoss.data.nickname = "Némesis";
+                councilBoss.data.nickname = L.T("Némesis");
                 WildBeastAI ai = councilBoss.GetComponent<WildBeastAI>();
                 if (ai != null) ai.MakeRival();
                 councilBoss.StartOverdrive(45f);
                 enemies.Add(councilBoss);
             }
-            gm.Say(L.T("Simulacro: \"") + "Varkos" + L.T(" pilota a ") + "Némesis" + L.T(" en furia.\" Es blindado: el daño Perforante le hace mucho. Apunto a la cabeza."), 9f, true);
+            gm.Say(L.T("Simulacro: \"") + "Varkos" + L.T(" pilota a ") + L.T("Némesis") + L.T(" en furia.\" Es blindado: el daño Perforante le hace mucho. Apunto a la cabeza."), 9f, true);
             Sfx.Play2D(Sfx.Special, 1f);
         }
 
@@ -1013,7 +1013,7 @@ namespace MecaBestias
         {
             if (councilPhase == 0) return L.T("preparando el simulacro...");
             if (councilPhase == 1) return L.T("escuadrón ") + councilSquad.Count + "/5";
-            return L.T("¡") + "Némesis" + L.T(" en furia!");
+            return L.T("¡") + L.T("Némesis") + L.T(" en furia!");
         }
 
         // --- Cripta de los Sellos -------------------------------------------
@@ -1040,7 +1040,7 @@ namespace MecaBestias
 
             System.Random rng = new System.Random(Random.Range(1, int.MaxValue));
             float R(float a, float b) { return a + (float)rng.NextDouble() * (b - a); }
-            string N(int k) { return "sello " + SealNames[sealOrder[k]]; }
+            string N(int k) { return L.T("sello ") + SealNames[sealOrder[k]]; }
 
             Material floor = Mats.Solid(new Color(0.3f, 0.27f, 0.24f), 0.05f, 0.15f);
             Material wall = Mats.Solid(new Color(0.18f, 0.16f, 0.15f), 0.05f, 0.1f);
@@ -1570,14 +1570,14 @@ namespace MecaBestias
             string msg = L.T("Cofre de la tumba: +") + credits + L.T(" créditos, +") + scrap + L.T(" chatarra");
             if (Random.value < 0.4f)
             {
-                gm.AddBiomeMat(0, 2 + Tier, "tumba");
+                gm.AddBiomeMat(0, 2 + Tier, L.T("tumba"));
                 msg += L.T(", Cristal ámbar");
             }
             ForgedWeapon weapon = Forge.Drop(lvl, 0.05f, 75f - Tier * 10f, 25f + Tier * 10f, 0f, 0f);
             if (weapon != null)
             {
                 prof.forged.Add(weapon);
-                msg = msg + " y " + weapon.name + " (" + Forge.RarityName(weapon.Rarity) + ")";
+                msg = msg + L.T(" y ") + weapon.name + " (" + Forge.RarityName(weapon.Rarity) + ")";
             }
             gm.Toast(msg + ".", 6f);
             Sfx.Play2D(Sfx.Coin, 1f);
@@ -1605,7 +1605,7 @@ namespace MecaBestias
         private string UnreadFloor()
         {
             foreach (Engraving e in engravings)
-                if (!e.read) return "las " + TierFloorNames[FloorOf(e.pos)];
+                if (!e.read) return L.T("las ") + TierFloorNames[FloorOf(e.pos)];
             return L.T("ningún lado: ya los leíste todos");
         }
 
@@ -2156,7 +2156,7 @@ namespace MecaBestias
                     float before = genHp[g];
                     genHp[g] = Mathf.Max(0f, genHp[g] - GenDps * Time.deltaTime);
                     if (before > 50f && genHp[g] <= 50f)
-                        gm.Toast(L.T("¡El generador ") + GenNames[g] + L.T(" está a la mitad!"), 3f);
+                        gm.Toast(L.T("¡El generador ") + L.T(GenNames[g]) + L.T(" está a la mitad!"), 3f);
                     if (genHp[g] <= 0f && before > 0f) GeneratorDown(gm, g);
                 }
             }
@@ -2209,7 +2209,7 @@ namespace MecaBestias
                 Light light = genT[i].GetComponentInChildren<Light>();
                 if (light != null) light.intensity = 0.3f;
             }
-            gm.Say(L.T("¡Perdimos el generador ") + GenNames[i] + L.T("! Quedan ") + GensAlive + ".", 6f, false);
+            gm.Say(L.T("¡Perdimos el generador ") + L.T(GenNames[i]) + L.T("! Quedan ") + GensAlive + ".", 6f, false);
             Sfx.Play2D(Sfx.Special, 0.8f);
         }
 
@@ -2910,7 +2910,7 @@ namespace MecaBestias
                 }
             }
             prof.fragments += Econ.Fr(Mathf.RoundToInt((4 + Mathf.Min(Index, 2) * 2) * mult));
-            gm.AddBiomeMat(Index < 3 ? Index : Random.Range(0, 3), 6 + Tier * 3, "cofre");
+            gm.AddBiomeMat(Index < 3 ? Index : Random.Range(0, 3), 6 + Tier * 3, L.T("cofre"));
             prof.dungeonClears++;
             BeastData pilot = gm.Deployed != null ? gm.Deployed.data : null;
             if (pilot != null)

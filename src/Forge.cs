@@ -278,7 +278,7 @@ namespace MecaBestias
             // the name takes the first affix.
             ApplyAffixes(w, PartSlot.Armor, rarity, tl);
             Round(w);
-            w.name = "Armadura " + db.name + (w.affixes.Count > 0 ? " " + AffixNames[w.affixes[0]] : "");
+            w.name = L.T("Armadura ") + db.name + (w.affixes.Count > 0 ? " " + AffixNames[w.affixes[0]] : "");
             // Reports the finished item with the open ticket, if any, and clears the ticket state.
             EndItem(w);
             return w;
@@ -580,11 +580,11 @@ namespace MecaBestias
             // Skips the stats the slot already prints as its own.
             if (w.Slot != PartSlot.Plate && w.defense > 0f)
             {
-                s = s + ", +" + w.defense + " defensa";
+                s = s + ", +" + w.defense + L.T(" defensa");
             }
             if (w.Slot != PartSlot.Plate && w.hp > 0f)
             {
-                s = s + ", +" + w.hp + " vida";
+                s = s + ", +" + w.hp + L.T(" vida");
             }
             if (w.Slot != PartSlot.Engine && w.speedBonus > 0f)
             {

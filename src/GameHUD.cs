@@ -442,7 +442,7 @@ namespace MecaBestias
                         UIKit.Col(l2, active == 1 ? cy : gray) + L.T("   Vel ") + s.speed.ToString("F1");
                 }
                 else extra = s.weapon.name + L.T("   Vel ") + s.speed.ToString("F1") + " m/s";
-                if (pts > 0) extra += "   " + UIKit.Col(pts + " pto" + (pts == 1 ? "" : "s") + " talento", MiniMap.GoalColor);
+                if (pts > 0) extra += "   " + UIKit.Col(pts + L.T(" pto") + (pts == 1 ? "" : "s") + L.T(" talento"), MiniMap.GoalColor);
                 if (b.FuryActive) extra += "   " + UIKit.Col(L.T("FURIA"), new Color(1f, 0.35f, 0.25f));
                 if (s.Overweight) extra += "   " + UIKit.Col(L.T("SOBREPESO"), new Color(1f, 0.4f, 0.3f));
                 if (b.ShieldActive) extra += "   " + UIKit.Col(L.T("ESCUDO"), UIKit.Cyan);

@@ -88,7 +88,7 @@ namespace MecaBestias
             if (Ranch != null && Ranch.Near)
             {
                 interact = () => Ranch.Open(this);
-                return L.T("[E] Rancho: hablar con ") + RanchSystem.Keeper;
+                return L.T("[E] Rancho: hablar con ") + L.T(RanchSystem.Keeper);
             }
             if (RankCamp != null && RankCamp.Near)
             {

@@ -367,7 +367,7 @@ namespace MecaBestias
         {
             PlayerProfile p = Profile;
             var want = new List<BeastData>();
-            if (p != null && !InTitle && Deployed != null && !DungeonSystem.ExamNoCompanions)
+            if (p != null && !InTitle && Deployed != null && !DungeonSystem.ExamNoCompanions && !TowerSystem.SoloTrial)
                 foreach (BeastData d in p.CompanionList())
                     if (d != Deployed.data && d.hpFraction > 0.001f && !d.onRanch && !Expeditions.IsAway(p, d)) want.Add(d);
             for (int i = Companions.Count - 1; i >= 0; i--)

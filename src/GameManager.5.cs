@@ -41,6 +41,8 @@ namespace MecaBestias
             float frac = b.stats.maxHp > 0f ? b.hp / b.stats.maxHp : 1f;
             c += Mathf.Clamp01((BeastController.WeakThreshold - frac) / BeastController.WeakThreshold) * 0.15f;
             c += Bestiary.TameBonus(b.data.speciesId) + Relics.TameBonus + ExtremeWeather.TameBonus + Town.TameBonus(p) + Commander.TameChanceAdd(p);
+            // Dentro de una trampa de doma, +10%.
+            if (GadgetSystem.InTrap(b.transform.position)) c += 0.1f;
             return Mathf.Clamp(c, 0.05f, 0.95f);
         }
 
@@ -229,6 +231,7 @@ namespace MecaBestias
             {
                 float cm = Commander.KillCreditMult(p) * Relics.CreditMult * boss;
                 float sm = Commander.KillScrapMult(p) * Relics.ScrapMult * boss * DroneSystem.ScrapMult(p)
+                           * (Recipes.Of(source) == 4 ? 1.25f : 1f)
                            * (Events != null ? Events.ScrapMultiplierAt(wild.transform.position) : 1f);
                 credits = Econ.Kill(Mathf.RoundToInt((40 + 25 * lvl) * size * cm));
                 scrap = Econ.Sc(Mathf.RoundToInt((3 + lvl) * size * sm));

@@ -590,7 +590,7 @@ namespace MecaBestias
             string extra = ""; // suerte: el comandante puede hacer los objetos más frecuentes
             // The base chance is 3%, plus 10% per unit of item bonus.
             if (UnityEngine.Random.value < .03f + Commander.TreasureItemBonus(p) * .1f)
-            { ForgedWeapon fw = Forge.RandomItem(p.ActiveBeast != null ? p.ActiveBeast.level : 8, Forge.RollRarityMin(Rarity.Rara)); p.forged.Add(fw); extra = " y " + fw.name + " (" + Forge.RarityName(fw.Rarity) + ")"; }
+            { ForgedWeapon fw = Forge.RandomItem(p.ActiveBeast != null ? p.ActiveBeast.level : 8, Forge.RollRarityMin(Rarity.Rara)); p.forged.Add(fw); extra = L.T(" y ") + fw.name + " (" + Forge.RarityName(fw.Rarity) + ")"; }
             p.lakeTreasures++;
             Effects.Ring(spots[i], 8f, new Color(1f, .8f, .3f));
             Sfx.Play2D(Sfx.LevelUp);

@@ -172,7 +172,7 @@ namespace MecaBestias
             }
             else
             {
-                GUILayout.Label(L.T("Despiértala venciendo a su Eco en la ") + "Torre del Eco" + L.T(": +35% vida, fuego y energía, +25% tamaño y su forma Ω."), UIKit.Small);
+                GUILayout.Label(L.T("Despiértala venciendo a su Eco en la ") + L.T("Torre del Eco") + L.T(": +35% vida, fuego y energía, +25% tamaño y su forma Ω."), UIKit.Small);
                 GUILayout.Label(UIKit.Ok(d.level >= 40, L.T("Nivel ") + 40 + L.T(" (núcleo purificado)")), UIKit.Label);
                 GUILayout.Label(UIKit.Ok(Ranks.Rank(p) >= 4, L.T("Rango ") + Ranks.Names[4] + L.T(" o más")), UIKit.Label);
                 // Counts are capped at the requirement, so the display stops at 10/10 and 1/1 even
@@ -186,7 +186,7 @@ namespace MecaBestias
                     L.T("Si pierde, su sincronía baja a 50 % y pierde 2 mazmorras del vínculo. Elige bien: la ruta es para siempre."), UIKit.Muted), UIKit.Small);
                 // A prepared trial shows only on the beast whose uid matches awakenUid.
                 if (p.awakenUid == d.uid)
-                    GUILayout.Label(UIKit.Col(L.T("Prueba lista: ") + EvoRoutes.Names[Mathf.Clamp(p.awakenRoute, 0, 2)] + L.T(". Despliégala y entra a la ") + "Torre del Eco.", UIKit.Accent), UIKit.Small);
+                    GUILayout.Label(UIKit.Col(L.T("Prueba lista: ") + EvoRoutes.Names[Mathf.Clamp(p.awakenRoute, 0, 2)] + L.T(". Despliégala y entra a la ") + L.T("Torre del Eco") + ".", UIKit.Accent), UIKit.Small);
                 string er; GUI.enabled = Progression.CanEvolve(d, p, out er);
                 { var d2 = d; string[] ste = { L.T("pelea normal contra su Eco"), L.T("gánale antes de ") + 75 + " s", L.T("aguanta ") + 90 + L.T(" s de oleadas") };
                   // Route 0 is always offered, and routes 1–2 only when EvoRoutes.Enabled. ste

@@ -68,7 +68,7 @@ namespace MecaBestias
                     foreach (HuntZones.Zone z in HuntZones.Instance.Zones) if (HuntZones.SpeciesIn(z).Contains(s)) where.Add(z.name + L.T(" (Nv ") + z.min + "-" + z.max + ")");
                     // At most 4 zones are named. With 6 zones, the first 4 are listed, followed by
                     // "y 2 más".
-                    if (where.Count > 0) GUILayout.Label(UIKit.Col(L.T("Zonas de caza: ") + (where.Count > 4 ? string.Join(", ", where.GetRange(0, 4)) + " y " + (where.Count - 4) + L.T(" más") : string.Join(", ", where)), new Color(0.6f, 0.9f, 0.6f)), UIKit.Small);
+                    if (where.Count > 0) GUILayout.Label(UIKit.Col(L.T("Zonas de caza: ") + (where.Count > 4 ? string.Join(", ", where.GetRange(0, 4)) + L.T(" y ") + (where.Count - 4) + L.T(" más") : string.Join(", ", where)), new Color(0.6f, 0.9f, 0.6f)), UIKit.Small);
                 }
                 string tr = "";
                 EnemyTrait[] order = { EnemyTrait.Agil, EnemyTrait.Blindada, EnemyTrait.Pesada };

@@ -127,7 +127,7 @@ namespace MecaBestias
             var p = gm.Profile;
             GUILayout.Label(L.T("<b>MEJORAS DEL PUEBLO</b>"), UIKit.Title);
             GUILayout.Label(L.T("Bonos permanentes. Cada mejora tiene 3 niveles y cuesta créditos, ")
-                + UIKit.Col("chatarra", new Color(0.85f, 0.7f, 0.5f)) + L.T(" y fragmentos: no alcanza para todo, elige qué te conviene primero.   ")
+                + UIKit.Col(L.T("chatarra"), new Color(0.85f, 0.7f, 0.5f)) + L.T(" y fragmentos: no alcanza para todo, elige qué te conviene primero.   ")
                 + UIKit.Col(L.T("Chatarra ") + p.scrap, new Color(0.85f, 0.7f, 0.5f)), UIKit.Small);
             for (int i = 0; i < 6; i++)
             {
@@ -260,7 +260,7 @@ namespace MecaBestias
             GUILayout.BeginVertical(UIKit.Panel);
             GUILayout.Label(L.T("<b>FUSIÓN</b> — potencial ") + UIKit.Col(BeastData.PotentialName(d.potential)
                     + " (" + (d.potential >= 0 ? "+" : "") + Mathf.RoundToInt(d.potential * 100) + "%)", BeastData.PotentialColor(d.potential))
-                + UIKit.Col("   fusiones: " + d.fusions, UIKit.Muted), UIKit.Big);
+                + UIKit.Col(L.T("   fusiones: ") + d.fusions, UIKit.Muted), UIKit.Big);
             // Barra del potencial (-15% … +15%): verla acumular da la motivación de mejorarla.
             UIKit.Bar(GUILayoutUtility.GetRect(100f, 18f, GUILayout.ExpandWidth(true)), (d.potential + 0.15f) / 0.3f, BeastData.PotentialColor(d.potential));
             GUILayout.Label(L.T("Sacrifica otra bestia de la <b>misma especie</b>: esta gana potencial (+2% si la otra es Baja … +8% si es Perfecta, máximo +15%), ")

@@ -14,7 +14,7 @@ namespace MecaBestias
             var data = Target(gm);
             int tg = data != null ? data.level : 1;
             GUILayout.Label(
-                L.T("Forja armas y piezas con ") + UIKit.Col("chatarra", new Color(0.85f, 0.7f, 0.5f)) + L.T(" (la sueltan las bestias que derribas) y créditos. ") +
+                L.T("Forja armas y piezas con ") + UIKit.Col(L.T("chatarra"), new Color(0.85f, 0.7f, 0.5f)) + L.T(" (la sueltan las bestias que derribas) y créditos. ") +
                 L.T("Salen del nivel de la bestia elegida (") + (data != null ? data.DisplayName : "-") + "): " + UIKit.Col(L.T("") + tg + "</b>", MiniMap.GoalColor) + ".",
                 UIKit.Label);
             GUILayout.Label(UIKit.Col(L.T("Chatarra "), new Color(0.85f, 0.7f, 0.5f))
@@ -27,7 +27,7 @@ namespace MecaBestias
             var ec = p.economy;
             if (ec != null && ec.ScrapPerMin >= 0f)
                 GUILayout.Label(UIKit.Col(L.T("Tu ritmo (últimos ") + Mathf.RoundToInt(ec.WindowMinutes) + L.T(" min jugando): "), UIKit.Muted)
-                    + UIKit.Col(ec.ScrapPerMin.ToString("0.#") + " chatarra/min", new Color(0.85f, 0.7f, 0.5f))
+                    + UIKit.Col(ec.ScrapPerMin.ToString("0.#") + L.T(" chatarra/min"), new Color(0.85f, 0.7f, 0.5f))
                     + UIKit.Col(" · ", UIKit.Muted) + UIKit.Col(Mathf.RoundToInt(ec.CreditsPerMin) + " cr/min", UIKit.Accent)
                     + UIKit.Col(L.T("   → debajo de cada botón ves cuánto tiempo de juego te cuesta."), UIKit.Muted), UIKit.Small);
             else

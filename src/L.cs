@@ -34,7 +34,7 @@ namespace MecaBestias
                 // Lo que manda es lo forzado desde fuera (el argumento -mblang o el enlace con ?lang=);
                 // después la preferencia guardada y, sin ella, el idioma del sistema.
                 string force = Forced();
-                if (force != null) { english = force == "en"; return; }
+                if (force != null) { english = force == "en"; if (english) Load(); return; }
 
                 // -1 means nothing is saved. Any saved value other than 1 reads as Spanish.
                 int pref = PlayerPrefs.GetInt(PrefKey, -1);   // Hereda las preferencias existentes sin tocar nada.

@@ -206,7 +206,7 @@ namespace MecaBestias
                 p.seasonsPlayed++;
                 gm.Say(L.T("Terminó la temporada ")+SeasonName(p.seasonId)+L.T(": llegué a ")+TierNames[t]+L.T(". Premio: ")
                   +TierCredits[t]+L.T(" cr y ")+TierFragments[t]+L.T(" fragmentos")
-                  +(t>=4 ? " y "+(t-3)+L.T(" Núcleo(s) Antiguo(s)") : "")+".", 9f, true);
+                  +(t>=4 ? L.T(" y ")+(t-3)+L.T(" Núcleo(s) Antiguo(s)") : "")+".", 9f, true);
             }
             p.seasonId = id;
             p.seasonPoints = 0;

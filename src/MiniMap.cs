@@ -322,8 +322,8 @@ namespace MecaBestias
             if (mapLegendText == null)
                 mapLegendText = UIKit.Col("■", OwnBeastColor) + L.T(" tu bestia   ")
                     + UIKit.Col("■", EnemyColor) + L.T(" salvajes   ")
-                    + UIKit.Col("■", GuardianColor) + " guardianes   "
-                    + UIKit.Col("■", GoalColor) + " objetivo   " + UIKit.Col("■", new Color(1f, 0.4f, 0.1f)) + " lava";
+                    + UIKit.Col("■", GuardianColor) + L.T(" guardianes   ")
+                    + UIKit.Col("■", GoalColor) + L.T(" objetivo   ") + UIKit.Col("■", new Color(1f, 0.4f, 0.1f)) + " lava";
             GUI.Label(new Rect(r.x, r.yMax + 8, r.width, 30), mapLegendText, UIKit.Small);
         }
 

@@ -309,8 +309,8 @@ namespace MecaBestias
         {
             // Credits are always listed, even when they are 0.
             string t = "+" + m.rewardCredits + L.T(" créditos");
-            if (m.rewardFragments > 0) t += ", +" + m.rewardFragments + " fragmentos";
-            if (m.rewardScrap > 0) t += ", +" + m.rewardScrap + " chatarra";
+            if (m.rewardFragments > 0) t += ", +" + m.rewardFragments + L.T(" fragmentos");
+            if (m.rewardScrap > 0) t += ", +" + m.rewardScrap + L.T(" chatarra");
             if (m.rewardCores > 0) t += ", +" + m.rewardCores + L.T(" Núcleo Antiguo");
             return t;
         }

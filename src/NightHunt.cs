@@ -188,7 +188,7 @@ namespace MecaBestias
                 default:
                     // Si la reliquia sale repetida, se avisa; sin reliquia, pieza Legendaria.
                     string relicMsg = Content.On(Content.Feature.Reliquias) ? Relics.Grant(gm) : "";
-                    if (relicMsg.Contains("repetida")) gm.Toast(relicMsg, 4f);
+                    if (relicMsg.StartsWith(L.T("reliquia repetida ("))) gm.Toast(relicMsg, 4f);
                     if (string.IsNullOrEmpty(relicMsg))
                     {
                         var lg = Forge.RandomItem(lv, Rarity.Legendaria);

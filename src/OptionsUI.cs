@@ -12,6 +12,7 @@ namespace MecaBestias
         /// <summary>0 sin pedir nada · 1 falta la confirmación de borrar · 2 falta la segunda.</summary>
         private static int resetStep;
 
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetStatics()
         {
             IsOpen = false;

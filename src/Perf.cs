@@ -108,7 +108,7 @@ namespace MecaBestias
             {
                 fpsShown = f; stepShown = Step;
                 Color c = Fps >= 50 ? new Color(0.5f, 1f, 0.5f) : Fps >= LowFps ? new Color(1f, 0.85f, 0.3f) : new Color(1f, 0.4f, 0.35f);
-                fpsText = "<color=#" + ColorUtility.ToHtmlStringRGB(c) + ">" + f + " FPS</color>" + (Step > 0 ? "  <size=12>(" + StepNames[Step] + ")</size>" : "");
+                fpsText = "<color=#" + ColorUtility.ToHtmlStringRGB(c) + ">" + f + " FPS</color>" + (Step > 0 ? "  <size=12>(" + L.T(StepNames[Step]) + ")</size>" : "");
             }
             var r = new Rect(Screen.width - 230, Screen.height - 30, 220, 26);
             GUI.color = new Color(0, 0, 0, 0.55f);

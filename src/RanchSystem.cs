@@ -472,7 +472,7 @@ namespace MecaBestias
             UIKit.Fill(new Rect(0, 0, sw, UIKit.H), new Color(0f, 0f, 0f, 0.5f));
             GUI.Box(win, GUIContent.none, UIKit.Panel);
             GUILayout.BeginArea(new Rect(win.x + 30f, win.y + 22f, win.width - 60f, win.height - 44f));
-            GUILayout.Label("<b>" + UIKit.Col(L.T("RANCHO"), new Color(0.55f, 0.85f, 0.4f)) + "</b>  " + UIKit.Col(Keeper, Color.gray), UIKit.Big);
+            GUILayout.Label("<b>" + UIKit.Col(L.T("RANCHO"), new Color(0.55f, 0.85f, 0.4f)) + "</b>  " + UIKit.Col(L.T(Keeper), Color.gray), UIKit.Big);
             GUILayout.Label(L.T("Deja aquí bestias que no uses: producen chatarra, fragmentos y el material de su bioma, incluso con el juego cerrado ") +
                 L.T("(hasta ") + MaxHours + L.T(" h acumuladas). Mientras están aquí no se pueden desplegar."), UIKit.Small);
             GUILayout.Space(8);

@@ -259,7 +259,7 @@ namespace MecaBestias
             for (int i = 0; i < 4; i++)
             {
                 if (DecalAtRank[i] == r) s.Add(L.T("calcomanía ") + Decals.Names[FirstDecal + i] + " (" + InsigniaNames[i] + ")");
-                if (PaintAtRank[i] == r) s.Add("pintura " + Paints.Names[FirstPaint + i]);
+                if (PaintAtRank[i] == r) s.Add(L.T("pintura ") + Paints.Names[FirstPaint + i]);
             }
             if (r == HighRankBoard) s.Add(L.T("encargos de alto rango en el tablón"));
             if (r == SpecialHunt) s.Add(L.T("cacerías especiales"));

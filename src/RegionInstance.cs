@@ -482,7 +482,7 @@ namespace MecaBestias
             GameManager gm = GameManager.Instance; if (gm == null || b == null) return;
             // Integer Random.Range excludes its top value: elites give 3–5 and other beasts give
             // 1–2.
-            RegionMats.Add(gm, Index, b.elite ? UnityEngine.Random.Range(3, 6) : UnityEngine.Random.Range(1, 3), "salvaje");
+            RegionMats.Add(gm, Index, b.elite ? UnityEngine.Random.Range(3, 6) : UnityEngine.Random.Range(1, 3), L.T("salvaje"));
         }
 
         void OnAlphaDied(int zi, BeastController b, object src)
@@ -544,7 +544,7 @@ namespace MecaBestias
         public string Banner()
         {
             if (!Active) return null;
-            return UIKit.Col(RegionName.ToUpper(), Color) + "   " + UIKit.Col(L.T("Nv ") + MinLvl + "–" + MaxLvl + L.T(" · enemigos: ") + enemies.Count + (boss != null && boss.IsAlive ? " · " + BossName + " activo" : "") + " · " + RegionMats.Name(Index) + ": " + RegionMats.Get(GameManager.Instance.Profile, Index) + L.T(" · portal de salida en el centro"), Color.gray);
+            return UIKit.Col(RegionName.ToUpper(), Color) + "   " + UIKit.Col(L.T("Nv ") + MinLvl + "–" + MaxLvl + L.T(" · enemigos: ") + enemies.Count + (boss != null && boss.IsAlive ? " · " + BossName + L.T(" activo") : "") + " · " + RegionMats.Name(Index) + ": " + RegionMats.Get(GameManager.Instance.Profile, Index) + L.T(" · portal de salida en el centro"), Color.gray);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace MecaBestias
             p.relics.Add(Ids[i]);
             gm.Toast(L.T("¡RELIQUIA NUEVA! ") + Names[i] + ": " + Desc[i] + L.T(". Equípala en hangar → Registro → Reliquias."), 7f);
             Sfx.Play2D(Sfx.LevelUp);
-            return "reliquia " + Names[i];
+            return L.T("reliquia ") + Names[i];
         }
 
         public static void Toggle(GameManager gm, string id)

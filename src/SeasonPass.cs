@@ -104,17 +104,17 @@ namespace MecaBestias
             switch (r.kind)
             {
                 case Kind.Credits: return r.n + " cr";
-                case Kind.Fragments: return r.n + " fragmentos";
+                case Kind.Fragments: return r.n + L.T(" fragmentos");
                 case Kind.RegionMat:
                 {
                     int t = TopRegion(gm);
                     return t >= 0 ? (r.n + " " + RegionMats.Name(t)) : L.T("3 fragmentos");
                 }
                 case Kind.Capsule: return r.n == 1 ? L.T("1 cápsula") : (r.n + L.T(" cápsulas"));
-                case Kind.Paint: return "pintura " + Themes[theme];
+                case Kind.Paint: return L.T("pintura ") + Themes[theme];
                 case Kind.Decal: return L.T("calcomanía ") + Decals.Names[FirstDecal + theme];
-                case Kind.Suit: return "traje " + Themes[theme];
-                case Kind.Aura: return "aura " + Themes[theme];
+                case Kind.Suit: return L.T("traje ") + Themes[theme];
+                case Kind.Aura: return L.T("aura ") + Themes[theme];
                 case Kind.FichaSpec: return L.T("ficha de especialización");
                 case Kind.FichaTalents: return L.T("ficha de talentos");
                 case Kind.FichaCmd: return L.T("ficha de comandante");
@@ -134,7 +134,7 @@ namespace MecaBestias
                 case Kind.RegionMat:
                 {
                     int t = TopRegion(gm);
-                    if (t >= 0) RegionMats.Add(gm, t, r.n, "pase");
+                    if (t >= 0) RegionMats.Add(gm, t, r.n, L.T("pase"));
                     else p.fragments += 3;
                     break;
                 }
@@ -274,8 +274,8 @@ namespace MecaBestias
 
         public static string CosmeticName(string id)
         {
-            if (id.StartsWith("cap_pint_")) return "pintura " + Paints.Names[FirstPaint + int.Parse(id.Substring(9))];
-            if (id.StartsWith("cap_casco_")) return "casco " + Outfits.HelmetNames[FirstHelmet + int.Parse(id.Substring(10))];
+            if (id.StartsWith("cap_pint_")) return L.T("pintura ") + Paints.Names[FirstPaint + int.Parse(id.Substring(9))];
+            if (id.StartsWith("cap_casco_")) return L.T("casco ") + Outfits.HelmetNames[FirstHelmet + int.Parse(id.Substring(10))];
             return id;
         }
 
@@ -306,7 +306,7 @@ namespace MecaBestias
                 {
                     int f = UnityEngine.Random.Range(2, 5);
                     p.fragments += f;
-                    txt = f + " fragmentos";
+                    txt = f + L.T(" fragmentos");
                 }
                 else if (top >= 0)
                 {

@@ -118,6 +118,9 @@ namespace MecaBestias
             string pidFile = System.IO.Path.Combine(key, "instancia.pid");
             int yo = System.Diagnostics.Process.GetCurrentProcess().Id;
 
+            // A new start in the same process (the tests) already holds the lock: it is no other window.
+            if (mutex != null) return;
+
             bool primera;
             // The Local\ prefix scopes the mutex to the current logon session.
             try { mutex = new Mutex(true, @"Local\MecaBestias_" + Fnv(key.ToLowerInvariant()).ToString("x8"), out primera); }

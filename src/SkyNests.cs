@@ -101,7 +101,7 @@ public class SkyNests : MonoBehaviour
         if (Random.value < 0.03f + Commander.TreasureItemBonus(p)*0.10f) {
             var b = p.ActiveBeast; var F = Forge.RandomItem(b != null ? b.level : 10, Forge.RollRarityMin(Rarity.Rara));
             p.forged.Add(F);
-            item = " y " + F.name + " (" + Forge.RarityName(F.Rarity) + ")";
+            item = L.T(" y ") + F.name + " (" + Forge.RarityName(F.Rarity) + ")";
         }
         p.nestsLooted++;
         Effects.Ring(spots[i], 8f, new Color(0.4f,1f,0.9f), 24);

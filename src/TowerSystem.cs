@@ -206,7 +206,7 @@ namespace MecaBestias
                     + L.T(" contra su Eco → ") + EvoRoutes.Names[Mathf.Clamp(gm.Profile.awakenRoute, 0, 2)]
                     + (free ? L.T(" (gratis)") : L.T(" · cuesta ") + ca + L.T(" créditos y ") + fa + L.T(" fragmentos aunque pierdas"));
             }
-            return L.T("[E] Entrar a la ") + TowerName + L.T(" (empiezas en el piso ") + Checkpoint(gm.Profile)
+            return L.T("[E] Entrar a la ") + L.T(TowerName) + L.T(" (empiezas en el piso ") + Checkpoint(gm.Profile)
                 + L.T(" · récord ") + gm.Profile.towerBest + ")";
         }
 
@@ -328,7 +328,7 @@ namespace MecaBestias
             // One below the checkpoint, because NextFloor increments before spawning. The first
             // fought floor is therefore the checkpoint itself.
             Floor = Checkpoint(gm.Profile) - 1;
-            gm.Say(L.T("La ") + TowerName + L.T(". Cada piso es una oleada; cada 10, un jefe. Entre pisos puedo subir (plataforma verde) o salir (morada)."), 9f, true);
+            gm.Say(L.T("La ") + L.T(TowerName) + L.T(". Cada piso es una oleada; cada 10, un jefe. Entre pisos puedo subir (plataforma verde) o salir (morada)."), 9f, true);
             NextFloor(gm);
         }
 
@@ -663,7 +663,7 @@ namespace MecaBestias
             {
                 // CeilToInt shows 1 until the time is fully spent, and Max keeps the display from
                 // going negative.
-                string left = trialRoute == 1 ? "tiempo: " + Mathf.CeilToInt(Mathf.Max(0f, FuriaTime - trialT)) + " s"
+                string left = trialRoute == 1 ? L.T("tiempo: ") + Mathf.CeilToInt(Mathf.Max(0f, FuriaTime - trialT)) + " s"
                             : (trialRoute == 2 ? L.T("aguanta: ") + Mathf.CeilToInt(Mathf.Max(0f, TitanTime - trialT)) + L.T(" s · oleada ") + trialWave + "/3"
                                                : L.T("Ecos: ") + enemies.Count);
                 return UIKit.Col(L.T("DESPERTAR Ω"), EvoRoutes.Glow[Mathf.Clamp(trialRoute, 0, 2)]) + "  <b>" + EvoRoutes.Names[Mathf.Clamp(trialRoute, 0, 2)] + "</b>   "

@@ -109,7 +109,7 @@ namespace MecaBestias
             int lvl = Mathf.Clamp(Mathf.Max(24, gm.ThreatLevel + 3), 1, 30);
             BeastData d = WildSpawner.MakeWildData(lvl, "coloso");
             d.uid = "villano";
-            d.nickname = BossName;
+            d.nickname = L.T(BossName);
             d.trait = (int)EnemyTrait.Blindada;
             d.weaponId = "w_rail_2";
             // These next-spawn flags are set just before BeastController.Spawn. Keep no other
@@ -132,7 +132,7 @@ namespace MecaBestias
             gm.Spawner.AdoptExtra(boss);
             boss.Died += OnBossDied;
             phase = 1;
-            gm.Say(VillainName + L.T(" aparece pilotando a ") + BossName + L.T(", un Coloso colosal corrompido. ¡Es blindado: el daño Perforante (riel) le hace mucho! Apunta a la cabeza."), 10f, true);
+            gm.Say(VillainName + L.T(" aparece pilotando a ") + L.T(BossName) + L.T(", un Coloso colosal corrompido. ¡Es blindado: el daño Perforante (riel) le hace mucho! Apunta a la cabeza."), 10f, true);
             Sfx.Play2D(Sfx.Special);
         }
 
@@ -153,7 +153,7 @@ namespace MecaBestias
             Forge.MaybeCore(gm, 0.5f);
             profile.ancientCores += 2;
             Relics.Grant(gm);
-            gm.GrantReward(20000, 300, 20, L.T("¡") + VillainName + L.T(" y ") + BossName + L.T(" han caído!"));
+            gm.GrantReward(20000, 300, 20, L.T("¡") + VillainName + L.T(" y ") + L.T(BossName) + L.T(" han caído!"));
             gm.Say(L.T("¡Lo logré! El Núcleo Negro se apaga... ") + VillainName + L.T(" escapó a pie, pero su máquina dejó ") + swName + L.T(" y 2 Núcleos Antiguos."), 10f, true);
             boss = null;
             ReleaseGuards(gm);
@@ -166,7 +166,7 @@ namespace MecaBestias
             pos = Vector3.zero; label = null;
             GameManager gm = GameManager.Instance;
             if (gm == null || gm.World == null) return false;
-            if (Boss != null) { pos = boss.transform.position; label = BossName; return true; }
+            if (Boss != null) { pos = boss.transform.position; label = L.T(BossName); return true; }
             return false;
         }
     }

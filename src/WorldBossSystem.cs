@@ -19,10 +19,10 @@ namespace MecaBestias
         public class BossDef { public string name, title, species; public Biome biome; public int paint; }
         public static readonly BossDef[] Bosses = new[]
         {
-            new BossDef { name = "Rey Chatarra", title = L.T("el devorador de pueblos"), species = "coloso",  biome = Biome.Pradera, paint = 8 },
-            new BossDef { name = "Sultán de Ámbar", title = L.T("la tormenta con aguijón"), species = "aguijon", biome = Biome.Desierto, paint = 9 },
-            new BossDef { name = "Corazón de Magma", title = L.T("el que nunca se enfría"), species = "brasero", biome = Biome.Volcan, paint = 10 },
-            new BossDef { name = "Patriarca Glacial", title = L.T("el mamut del fin del mundo"), species = "tempano", biome = Biome.Tundra, paint = 11 }
+            new BossDef { name = L.T("Rey Chatarra"), title = L.T("el devorador de pueblos"), species = "coloso",  biome = Biome.Pradera, paint = 8 },
+            new BossDef { name = L.T("Sultán de Ámbar"), title = L.T("la tormenta con aguijón"), species = "aguijon", biome = Biome.Desierto, paint = 9 },
+            new BossDef { name = L.T("Corazón de Magma"), title = L.T("el que nunca se enfría"), species = "brasero", biome = Biome.Volcan, paint = 10 },
+            new BossDef { name = L.T("Patriarca Glacial"), title = L.T("el mamut del fin del mundo"), species = "tempano", biome = Biome.Tundra, paint = 11 }
         };
         readonly Vector3[] spots = new Vector3[4];
         long doneHour = -1, warnedHour = -1, spawnedHour = -1;
@@ -197,7 +197,7 @@ namespace MecaBestias
             int cr = Econ.Cr(3000 + lv * 150);
             p.credits += cr; p.fragments += 3; p.ancientCores++;
             ForgedWeapon w = Forge.Drop(lv, 0.08f, 0f, 75f, 23f, 2f);
-            string wtxt = w != null ? " y " + w.name + " (" + Forge.RarityName(w.Rarity) + ")" : ", " + Forge.Consuelo(gm, lv, 3f);
+            string wtxt = w != null ? L.T(" y ") + w.name + " (" + Forge.RarityName(w.Rarity) + ")" : ", " + Forge.Consuelo(gm, lv, 3f);
             if (w != null) p.forged.Add(w);
             Forge.MaybeCore(gm, 0.5f);
             // The material index is the biome value minus one, clamped to 0..2. Pradera gets no

@@ -109,7 +109,7 @@ namespace MecaBestias
                     // the field current when it runs, which is this event then.
                     for (int i = 0; i < n; i++) current.pending.Enqueue(() => current.beasts.Add(gm.Spawner.SpawnExtra(Around(gm, pos, 18f), lvl, sp, false, trait)));
                     current.total = n; current.radius = 30f; current.endTime = Time.time + 300f;
-                    current.title = L.T("Manada de ") + Catalog.GetSpecies(sp).name + (trait > 0 ? " " + Catalog.TraitName((EnemyTrait)trait) + "s" : "");
+                    current.title = L.T("Manada de ") + Catalog.GetSpecies(sp).name + (trait > 0 ? " " + Catalog.TraitName((EnemyTrait)trait) + L.T("s") : "");
                     break;
                 case Kind.Jefe:
                     int jl = Mathf.Min(30, lvl + 5);
@@ -420,7 +420,7 @@ namespace MecaBestias
                 // Remaining includes members not spawned yet.
                 case Kind.Manada: extra = L.T("quedan ") + (ev.beasts.Count + ev.pending.Count) + "/" + ev.total; break;
                 case Kind.Jefe: extra = ev.beasts.Count > 0 ? L.T("jefe con vida") : ""; break;
-                case Kind.Cristales: extra = "cristales " + (ev.total - ev.crystals.Count) + "/" + ev.total; break;
+                case Kind.Cristales: extra = L.T("cristales ") + (ev.total - ev.crystals.Count) + "/" + ev.total; break;
                 case Kind.Tormenta: extra = L.T("caza dentro del anillo"); break;
                 case Kind.Titan: extra = L.T("fase ") + ev.phase + "/3"; break;
             }

@@ -74,6 +74,7 @@ namespace MecaBestias.Server
     {
         public const int AccessSeconds = 3600;
         public const int LinkSeconds = 600;
+        public const int RefreshReuseSeconds = 10;
         public static readonly object Lock = new object();
         public static Data D = New();
         static string file;
