@@ -12,8 +12,8 @@ namespace MecaBestias.Tests
             // Español for the next start.
             using (var run = new GameRun(false))
             {
-                run.Launch("wait 300\nscreen\nclick Options\nwait 5\nclick Language\nwait 5\nscreen\nclick Done\n" +
-                           "click New game\nwait 300\nhold W\nwait 300\nrelease W\nkey E\nwait 30\nscreen\nquit\n",
+                run.Launch("wait 30\nscreen\nclick Options\nwait 5\nclick Language\nwait 5\nscreen\nclick Done\n" +
+                           "click New game\nwait 10\nhold W\nwait 300\nrelease W\nkey E\nwait 30\nscreen\nquit\n",
                            "-mblang", "en");
                 var title = run.Screen(0);
                 Assert.Contains("[button] ►  Play", title);
@@ -30,7 +30,7 @@ namespace MecaBestias.Tests
                 Assert.Contains("[label] Fang  Wolf · quadruped", hangar);
 
                 // The next start, without the flag, reads the choice saved in the options.
-                run.Play("wait 300", "screen", "click Opciones", "wait 5", "screen");
+                run.Play("wait 30", "screen", "click Opciones", "wait 5", "screen");
                 Assert.Contains("[button] ►  Jugar", run.Screen(0));
                 Assert.Contains("[button] Nueva partida", run.Screen(0));
                 Assert.Contains("[label] OPCIONES", run.Screen(1));

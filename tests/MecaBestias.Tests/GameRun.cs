@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using MecaBestias;
 using UnityEngine;
 using Xunit;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static MecaBestias.Tests.PlayerSteps;
 
 namespace MecaBestias.Tests
 {
@@ -40,7 +41,7 @@ namespace MecaBestias.Tests
         {
             using (var run = new GameRun())
             {
-                run.Play(Then(PlayerSteps.NewGameToHangar(), "screen", "click Comprar", "wait 3", "screen"));
+                run.Play(Then(NewGameToHangar(), "screen", "click Comprar", "wait 3", "screen"));
                 var shop = run.Screen(0);
                 Assert.Contains("[label] HANGAR", shop);
                 Assert.Contains("[label] " + Colmillo + "  " + Catalog.GetSpecies("colmillo").animal + " · cuadrúpedo", shop);
@@ -53,7 +54,7 @@ namespace MecaBestias.Tests
                 Assert.False(Gm.HangarOpen);
                 Assert.Same(Gm.Deployed, Gm.IntroBeast);
                 Assert.True(Gm.Cam.Focusing);
-                var saved = PlayerSteps.SavedProfile(run);
+                var saved = Saved(run);
                 BeastData b = saved.beasts.Single();
                 Assert.Equal("colmillo", b.speciesId);
                 Assert.Equal(b.uid, saved.activeBeastUid);
@@ -69,17 +70,17 @@ namespace MecaBestias.Tests
             {
                 // Level 4, and the scrap and credits of a few hours' hunting: the forge makes the
                 // parts and armors (Asalto asks for level 4), and its rows equip them.
-                var p = PlayerSteps.ProfileWithBeast();
+                var p = ProfileWithBeast();
                 p.beasts[0].level = 4;
                 p.scrap = 500;
                 p.credits = 5000;
-                PlayerSteps.SaveProfile(run, p);
-                run.Play(Then(PlayerSteps.ContinueToHangar(),
+                Save(run, p);
+                run.Play(Then(ContinueToHangar(),
                               "click Forja", "wait 2", "click Motor", "wait 2", "click FORJAR AL AZAR", "wait 2",
                               "click Equipar", "wait 2",
                               "click " + Catalog.GetArmor("asalto").name, "wait 2", "click FORJAR AL AZAR", "wait 2",
                               "click Equipar", "wait 2", "screen"));
-                var saved = PlayerSteps.SavedProfile(run);
+                var saved = Saved(run);
                 ForgedWeapon engine = saved.forged.Single(f => f.Slot == PartSlot.Engine);
                 ForgedWeapon armor = saved.forged.Single(f => f.IsArmor);
                 var s = run.Screen();
@@ -99,15 +100,15 @@ namespace MecaBestias.Tests
             using (var run = new GameRun())
             {
                 // Scrap from hunting.
-                var p = PlayerSteps.ProfileWithBeast();
+                var p = ProfileWithBeast();
                 p.scrap = 100;
                 p.credits = 1000;
-                PlayerSteps.SaveProfile(run, p);
+                Save(run, p);
                 int scrapAfterForge = 0, credits = 0;
                 ForgedWeapon forged = null;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in PlayerSteps.ContinueToHangar()) yield return c;
+                    foreach (string c in ContinueToHangar()) yield return c;
                     yield return "click Forja";
                     yield return "wait 2";
                     yield return "screen";
@@ -123,8 +124,8 @@ namespace MecaBestias.Tests
                 }
                 run.Play(Script());
                 var before = run.Screen(0);
-                int scrapCost = PlayerSteps.Number(before, @"^\[button\] FORJAR AL AZAR / (\d+) chatarra \+ \d+ cr$");
-                int creditCost = PlayerSteps.Number(before, @"^\[button\] FORJAR AL AZAR / \d+ chatarra \+ (\d+) cr$");
+                int scrapCost = Number(before, @"^\[button\] FORJAR AL AZAR / (\d+) chatarra \+ \d+ cr$");
+                int creditCost = Number(before, @"^\[button\] FORJAR AL AZAR / \d+ chatarra \+ (\d+) cr$");
                 Assert.NotNull(forged);
                 Assert.Equal(PartSlot.Weapon, forged.Slot);
                 Assert.Equal(100 - scrapCost, scrapAfterForge);
@@ -132,11 +133,11 @@ namespace MecaBestias.Tests
                 var made = run.Screen(1);
                 Assert.Contains("[label] Recién forjada", made);
                 Assert.Contains(made, l => l.StartsWith("[label] ¡Forjaste " + forged.name + "!"));
-                int value = PlayerSteps.Number(made, @"^\[button\] Desguazar \(\+(\d+)\)$");
+                int value = Number(made, @"^\[button\] Desguazar \(\+(\d+)\)$");
 
                 var after = run.Screen(2);
                 Assert.Contains("[label] Todavía no has forjado nada.", after);
-                var saved = PlayerSteps.SavedProfile(run);
+                var saved = Saved(run);
                 Assert.Empty(saved.forged);
                 Assert.Equal(scrapAfterForge + value, saved.scrap);
                 Assert.Equal(1, saved.forgeRolls);
@@ -149,14 +150,14 @@ namespace MecaBestias.Tests
             using (var run = new GameRun())
             {
                 // Three beasts knocked out in fights; nothing waits on the pad.
-                var p = PlayerSteps.ProfileWithBeast();
+                var p = ProfileWithBeast();
                 p.beasts[0].hpFraction = 0f;
                 Second(p, 0f);
                 Second(p, 0.5f);
                 p.credits = 2000;
-                PlayerSteps.SaveProfile(run, p);
+                Save(run, p);
                 int bothCost = Progression.RepairCost(p.beasts[1]) + Progression.RepairCost(p.beasts[2]);
-                run.Play(Then(PlayerSteps.ContinueToHangar(),
+                run.Play(Then(ContinueToHangar(),
                               "click Garaje y party", "wait 2", "screen",
                               "click Reparar (gratis)", "wait 2", "screen",
                               "click Curar todas", "wait 2", "screen"));
@@ -176,7 +177,7 @@ namespace MecaBestias.Tests
                 var all = run.Screen(2);
                 Assert.Contains(all, l => l.Contains("2 bestia(s) reparada(s) por " + bothCost + " cr."));
                 Assert.Contains("[button] (disabled) Todas sanas", all);
-                var saved = PlayerSteps.SavedProfile(run);
+                var saved = Saved(run);
                 Assert.All(saved.beasts, b => Assert.Equal(1f, b.hpFraction));
                 Assert.True(saved.firstRepairUsed);
                 Assert.Equal(2000 - bothCost, saved.credits);
@@ -188,7 +189,7 @@ namespace MecaBestias.Tests
         {
             using (var run = new GameRun())
             {
-                var p = PlayerSteps.ProfileWithBeast();
+                var p = ProfileWithBeast();
                 p.beasts[0].hpFraction = 0f;
                 Second(p, 0f);
                 Second(p, 0.5f);
@@ -196,11 +197,11 @@ namespace MecaBestias.Tests
                 // Enough for the cheaper one only; the dearer one comes first in the queue.
                 p.credits = cheap + 1;
                 Assert.True(Progression.RepairCost(p.beasts[1]) > p.credits);
-                PlayerSteps.SaveProfile(run, p);
-                run.Play(Then(PlayerSteps.ContinueToHangar(), "click Garaje y party", "wait 2", "click Curar todas", "wait 2", "screen"));
+                Save(run, p);
+                run.Play(Then(ContinueToHangar(), "click Garaje y party", "wait 2", "click Curar todas", "wait 2", "screen"));
                 var s = run.Screen();
                 Assert.Contains(s, l => l.Contains("2 bestia(s) reparada(s) por " + cheap + " cr.") && l.Contains(Colmillo + ", gratis.") && l.Contains("No alcanzó para 1."));
-                var saved = PlayerSteps.SavedProfile(run);
+                var saved = Saved(run);
                 Assert.Equal(1, saved.credits);
                 Assert.Equal(1f, saved.beasts[0].hpFraction);
                 Assert.Equal(0f, saved.beasts[1].hpFraction);
@@ -215,13 +216,13 @@ namespace MecaBestias.Tests
             using (var run = new GameRun())
             {
                 // A second beast to send (the active one stays).
-                var p = PlayerSteps.ProfileWithBeast();
+                var p = ProfileWithBeast();
                 Second(p);
-                PlayerSteps.SaveProfile(run, p);
+                Save(run, p);
                 int credits = 0;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in PlayerSteps.ContinueToHangar()) yield return c;
+                    foreach (string c in ContinueToHangar()) yield return c;
                     yield return "click Pueblo";
                     yield return "wait 2";
                     yield return "click Expediciones";
@@ -246,9 +247,9 @@ namespace MecaBestias.Tests
                 Assert.Contains("[button] Recoger", run.Screen(1));
                 var back = run.Screen(2);
                 string toast = back.Single(l => l.Contains("de «" + patrol + "»:"));
-                int got = PlayerSteps.Number(back, "de «" + patrol + @"»: \+(\d+) cr");
+                int got = Number(back, "de «" + patrol + @"»: \+(\d+) cr");
                 Assert.True(got > 0, toast);
-                var saved = PlayerSteps.SavedProfile(run);
+                var saved = Saved(run);
                 Assert.Empty(saved.expeditions);
                 Assert.Equal(1, saved.expeditionsDone);
                 Assert.Equal(credits + got, saved.credits);
@@ -263,20 +264,20 @@ namespace MecaBestias.Tests
             {
                 // 50 kills and the first beast: the achievements that give the "Rojo cazador"
                 // paint (1) and the "Novato" title.
-                var p = PlayerSteps.ProfileWithBeast();
+                var p = ProfileWithBeast();
                 p.kills = 50;
                 p.achievements.Add("primera");
                 p.achievements.Add("caza50");
-                PlayerSteps.SaveProfile(run, p);
+                Save(run, p);
                 string novato = Achievements.All.Single(a => a.id == "primera").title;
-                run.Play(Then(PlayerSteps.ContinueToHangar(),
+                run.Play(Then(ContinueToHangar(),
                               "click Garaje y party", "wait 2", "click Pintura: ", "wait 2", "screen",
                               "click Registro", "wait 2", "click Logros y títulos", "wait 2", "click " + novato, "wait 2", "screen"));
                 var garage = run.Screen(0);
                 Assert.Contains("[button] Pintura: " + Paints.Names[1] + "  ►", garage);
                 Assert.Contains("[label] " + Colmillo + ": pintura " + Paints.Names[1] + ".", garage);
                 Assert.Contains("[label] Ahora muestras el título «" + novato + "».", run.Screen(1));
-                var saved = PlayerSteps.SavedProfile(run);
+                var saved = Saved(run);
                 Assert.Equal(1, saved.beasts[0].paint);
                 Assert.Equal(novato, saved.title);
             }
@@ -287,16 +288,20 @@ namespace MecaBestias.Tests
         {
             // The pilot's suits are sold in the full version's garage, and their button is there
             // whatever the credits.
-            GameRun.SetPhase(6);
             using (var run = new GameRun())
             {
-                var p = PlayerSteps.ProfileWithBeast();
+                GameRun.SetPhase(6);
+                var p = ProfileWithBeast();
                 p.credits = 120;
-                PlayerSteps.SaveProfile(run, p);
+                // The clock held at half past the next hour, when no world boss's notice comes.
+                DateTime half = DateTime.Today.AddHours(DateTime.Now.Hour + 1.5);
+                p.localSeen = half.Ticks;
+                p.clockSeen = half.ToUniversalTime().Ticks;
+                Save(run, p);
                 string before = null, after = null;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in PlayerSteps.ContinueToHangar()) yield return c;
+                    foreach (string c in ContinueToHangar()) yield return c;
                     yield return "click Garaje y party";
                     yield return "wait 2";
                     before = Snapshot();
@@ -307,10 +312,10 @@ namespace MecaBestias.Tests
                 }
                 run.Play(Script());
                 var s = run.Screen();
-                string price = PlayerSteps.Number(s, @"^\[button\] Comprar traje .* \((\d+) cr\)$").ToString();
+                string price = Number(s, @"^\[button\] Comprar traje .* \((\d+) cr\)$").ToString();
                 Assert.Contains(s, l => l.Contains(" cuesta " + price + " cr. Te falta: " + (int.Parse(price) - 120) + " cr."));
                 Assert.Equal(before, after);
-                Assert.Equal(before, Snapshot(PlayerSteps.SavedProfile(run)));
+                Assert.Equal(before, Snapshot(Saved(run)));
                 Assert.Equal(120, Gm.Profile.credits);
                 Assert.Equal(0, Gm.Profile.pilotSuit);
             }
@@ -321,13 +326,13 @@ namespace MecaBestias.Tests
         {
             using (var run = new GameRun())
             {
-                var p = PlayerSteps.ProfileWithBeast();
+                var p = ProfileWithBeast();
                 p.credits = 3000;
-                PlayerSteps.SaveProfile(run, p);
-                run.Play(Then(PlayerSteps.ContinueToHangar(), "click Concesionario", "wait 2", "screen", "click Comprar", "wait 2", "screen"));
+                Save(run, p);
+                run.Play(Then(ContinueToHangar(), "click Concesionario", "wait 2", "screen", "click Comprar", "wait 2", "screen"));
                 var shop = run.Screen(0);
                 // The price rises with each purchase.
-                int price = PlayerSteps.Number(shop, @"^\[label\] (\d+) cr$");
+                int price = Number(shop, @"^\[label\] (\d+) cr$");
                 Assert.True(price > 500);
                 Assert.Contains("[label] Normal: 500 cr. Sube con cada compra; domar sale gratis.", shop);
                 var s = run.Screen(1);
@@ -335,7 +340,7 @@ namespace MecaBestias.Tests
                 Assert.Contains("[label] HANGAR", s);
                 Assert.True(Gm.HangarOpen);
                 Assert.Equal("b1", Gm.Deployed.data.uid);
-                var saved = PlayerSteps.SavedProfile(run);
+                var saved = Saved(run);
                 Assert.Equal(2, saved.beasts.Count);
                 Assert.Equal("b1", saved.activeBeastUid);
                 Assert.Equal(3000 - price, saved.credits);

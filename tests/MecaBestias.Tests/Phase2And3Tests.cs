@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static MecaBestias.Tests.PlayerSteps;
 
 namespace MecaBestias.Tests
 {
@@ -23,10 +24,10 @@ namespace MecaBestias.Tests
             {
                 // Two beasts of the breeding level (8+) take hours of hunting: the save has them.
                 BeastData a = Beast("colmillo", 8), b = Beast("garra", 9);
-                WriteSave(run, Profile(a, b));
+                Save(run, Profile(a, b));
                 PlayerProfile laid = null;
                 int before = 0;
-                run.Play(Breed(() => before = GameManager.Instance.Profile.credits, () => laid = ReadSave(run)));
+                run.Play(Breed(() => before = GameManager.Instance.Profile.credits, () => laid = Saved(run)));
 
                 Assert.Contains("[button] Criar  (1500 cr + 5 fragmentos)", run.Screen(0));
                 var egg = run.Screen(1);
@@ -45,7 +46,7 @@ namespace MecaBestias.Tests
                 Assert.Contains("[label] INCUBADORA  0/2 huevos", born);
                 Assert.Contains(born, l => l.StartsWith("[label] ¡Nació ") && l.Contains(" cría"));
 
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Empty(p.eggs);
                 Assert.Equal(1, p.hatched);
                 BeastData child = Assert.Single(p.beasts, d => d.uid != a.uid && d.uid != b.uid);
@@ -88,7 +89,7 @@ namespace MecaBestias.Tests
                 for (int i = 0; i < 5; i++) beasts.Add(Beast("colmillo", 1));
                 PlayerProfile save = Profile(beasts.ToArray());
                 save.eggs.Add(new EggState { speciesA = "colmillo", speciesB = "garra", parentNames = "A × B", startTicks = DateTime.UtcNow.AddMinutes(-61).Ticks });
-                WriteSave(run, save);
+                Save(run, save);
                 run.Play(ToBreeding().Concat(new[] { "screen", "click Eclosionar", "wait 2", "screen" }));
 
                 var page = run.Screen(0);
@@ -99,7 +100,7 @@ namespace MecaBestias.Tests
                 Assert.Contains("[label] El garaje está lleno (8/8): haz sitio antes de eclosionar.", run.Screen(1));
                 Assert.Contains("[button] Eclosionar", run.Screen(1));
 
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Single(p.eggs);
                 Assert.Equal(8, p.beasts.Count);
                 Assert.Equal(0, p.hatched);
@@ -109,7 +110,7 @@ namespace MecaBestias.Tests
         /// <summary>Continue, walk to the hangar terminal, E, Pueblo → Cría.</summary>
         static IEnumerable<string> ToBreeding()
         {
-            foreach (string c in Continue()) yield return c;
+            foreach (string c in Continue(30, 2)) yield return c;
             var gm = GameManager.Instance;
             foreach (string c in WalkTo(() => gm.World.terminalPos, 3f)) yield return c;
             yield return "key E";
@@ -129,7 +130,7 @@ namespace MecaBestias.Tests
             using (var run = new GameRun())
             {
                 // Act 1 done up to its last report: the third guardian fell, the reward waits.
-                WriteSave(run, ActOneDone());
+                Save(run, ActOneDone());
                 run.Play(ActTwo());
 
                 Assert.Contains("[button] Recibir recompensa", run.Screen(0));
@@ -143,7 +144,7 @@ namespace MecaBestias.Tests
                 Assert.Contains(second, l => l.Contains("Recompensa: +800 créditos"));
                 Assert.Contains(second, l => l.Contains("Nueva misión: " + Story.Steps[12].title));
 
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Equal(12, p.storyStep);
                 Assert.True(p.storyStarted);
                 Assert.Equal(Story.Steps[12].title, p.story.title);
@@ -153,7 +154,7 @@ namespace MecaBestias.Tests
 
         IEnumerable<string> ActTwo()
         {
-            foreach (string c in Continue()) yield return c;
+            foreach (string c in Continue(30, 2)) yield return c;
             var gm = GameManager.Instance;
             foreach (string c in WalkTo(() => gm.Missions.CommanderPos, 3f)) yield return c;
             yield return "key E";
@@ -196,7 +197,7 @@ namespace MecaBestias.Tests
                 save.titansKilled = 3;
                 save.achievements.AddRange(new[] { "historia", "titan" });
                 save.story = new MissionState { type = (int)MissionType.KillTitan, count = 3, progress = 2, rewardCredits = 10000, rewardFragments = 10, rewardCores = 2, title = "Leyenda de las tierras exteriores" };
-                WriteSave(run, save);
+                Save(run, save);
                 run.Play(TalkToVega(true).Concat(new[] { "key E", "wait 2" }).Concat(TalkToVega(false)));
 
                 var last = run.Screen(0);
@@ -206,7 +207,7 @@ namespace MecaBestias.Tests
                 Assert.Contains(after, l => l.Contains("Los tres guardianes han caído gracias a ti."));
                 Assert.DoesNotContain("[button] Recibir recompensa", after);
 
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Equal(Story.Act2End, p.storyStep);
                 Assert.False(p.storyStarted);
                 Assert.Equal(2, p.ancientCores);
@@ -219,11 +220,11 @@ namespace MecaBestias.Tests
             string demoSave;
             using (var run = new GameRun())
             {
-                WriteSave(run, ActOneDone());
+                Save(run, ActOneDone());
                 run.Play(TalkToVega(true));
                 Assert.Contains(run.Screen(0), l => l.Contains("¡Terminaste la demo!"));
                 Assert.DoesNotContain(run.Screen(0), l => l.Contains("Nueva misión"));
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Equal(Story.Act1End, p.storyStep);
                 Assert.False(p.storyStarted);
                 demoSave = File.ReadAllText(Path.Combine(run.DataDir, "perfil.json"));
@@ -235,7 +236,7 @@ namespace MecaBestias.Tests
                 run.Play(TalkToVega(false));
                 var s = run.Screen(0);
                 Assert.Contains(s, l => l.Contains(Story.Steps[11].intro) && l.Contains("Objetivo: Llega al corazón de: "));
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Equal(Story.Act1End, p.storyStep);
                 Assert.True(p.storyStarted);
                 Assert.Equal(Story.Steps[11].title, p.story.title);
@@ -246,7 +247,7 @@ namespace MecaBestias.Tests
         static IEnumerable<string> TalkToVega(bool reward)
         {
             var gm = GameManager.Instance;
-            if (gm == null || gm.InTitle) foreach (string c in Continue()) yield return c;
+            if (gm == null || gm.InTitle) foreach (string c in Continue(30, 2)) yield return c;
             gm = GameManager.Instance;
             foreach (string c in WalkTo(() => gm.Missions.CommanderPos, 3f)) yield return c;
             yield return "key E";
@@ -288,7 +289,7 @@ namespace MecaBestias.Tests
             GameRun.SetPhase(Content.PhaseOf(Content.Feature.Mazmorras));
             using (var run = new GameRun())
             {
-                WriteSave(run, Profile(Beast("colmillo", 10)));
+                Save(run, Profile(Beast("colmillo", 10)));
                 run.Play(CavernWon());
 
                 var panel = run.Screen(0);
@@ -305,7 +306,7 @@ namespace MecaBestias.Tests
                 Assert.DoesNotContain(outside, l => l.StartsWith("[label] MAZMORRA"));
                 Assert.Contains("[label] " + DungeonSystem.Names[3] + ": se recarga en 15 min", outside);
 
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Equal(1, p.dungeonClears);
                 Assert.Equal(1, p.dungeonTier[3]);
                 Assert.Contains("mazmorra3", p.cdKey);
@@ -317,7 +318,6 @@ namespace MecaBestias.Tests
         {
             foreach (string c in Mount()) yield return c;
             foreach (string c in EnterFrom(3)) yield return c;
-            var gm = GameManager.Instance;
             Vector3 o = Named("Mazmorra_3")[0].position;
             yield return "screen";
             // The lasers go off at their switch, the cracked wall comes down.
@@ -366,7 +366,7 @@ namespace MecaBestias.Tests
             GameRun.SetPhase(Content.PhaseOf(Content.Feature.Mazmorras));
             using (var run = new GameRun())
             {
-                WriteSave(run, Profile(Beast("colmillo", 10)));
+                Save(run, Profile(Beast("colmillo", 10)));
                 run.Play(CavernLost());
 
                 var s = run.Screen(1);
@@ -375,7 +375,7 @@ namespace MecaBestias.Tests
                 Assert.Contains("[label] ¡COLMILLO CAYÓ!", s);
                 Assert.Contains("[label] Sin bestia desplegada", s);
 
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Equal(0, p.dungeonClears);
                 Assert.Equal(0, p.dungeonTier[3]);
                 Assert.DoesNotContain("mazmorra3", p.cdKey);
@@ -404,7 +404,7 @@ namespace MecaBestias.Tests
             GameRun.SetPhase(Content.PhaseOf(Content.Feature.Mazmorras));
             using (var run = new GameRun())
             {
-                WriteSave(run, Profile(Beast("colmillo", 10)));
+                Save(run, Profile(Beast("colmillo", 10)));
                 run.Play(CryptWon());
 
                 Assert.Contains(run.Screen(1), l => l.Contains(DungeonSystem.Names[0] + " Normal   sellos 0/4 · grabados 0/4"));
@@ -419,7 +419,7 @@ namespace MecaBestias.Tests
                 Assert.Contains(loot, l => l.StartsWith("[label] Cofre: "));
                 Assert.DoesNotContain(run.Screen(7), l => l.StartsWith("[label] MAZMORRA"));
 
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Equal(1, p.dungeonClears);
                 Assert.Equal(1, p.dungeonTier[0]);
                 Assert.Equal(1, p.resonantCores);
@@ -479,7 +479,7 @@ namespace MecaBestias.Tests
             GameRun.SetPhase(Content.PhaseOf(Content.Feature.Mazmorras));
             using (var run = new GameRun())
             {
-                WriteSave(run, Profile(Beast("colmillo", 10)));
+                Save(run, Profile(Beast("colmillo", 10)));
                 run.Play(RoomsWon());
 
                 Assert.Contains(run.Screen(1), l => l.Contains(DungeonSystem.Names[1] + " Normal   sala 1/4"));
@@ -489,7 +489,7 @@ namespace MecaBestias.Tests
                 Assert.Contains(run.Screen(5), l => l.EndsWith("completada · vuelve al portal"));
                 Assert.DoesNotContain(run.Screen(6), l => l.StartsWith("[label] MAZMORRA"));
 
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Equal(1, p.dungeonClears);
                 Assert.Equal(1, p.dungeonTier[1]);
                 Assert.Contains("mazmorra1", p.cdKey);
@@ -529,7 +529,7 @@ namespace MecaBestias.Tests
             GameRun.SetPhase(Content.PhaseOf(Content.Feature.Mazmorras));
             using (var run = new GameRun())
             {
-                WriteSave(run, Profile(Beast("colmillo", 10)));
+                Save(run, Profile(Beast("colmillo", 10)));
                 var log = new List<string>();
                 run.Play(CavernLocksAndPads(log));
 
@@ -601,12 +601,16 @@ namespace MecaBestias.Tests
             GameRun.SetPhase(Content.PhaseOf(Content.Feature.Mazmorras));
             using (var run = new GameRun())
             {
-                // The foundry beaten once in Normal; the cavern beaten a few minutes ago.
+                // The foundry beaten once in Normal; the cavern beaten a few minutes ago, 570 s of
+                // its recharge left. The save's clock mark, a day ahead of the machine's time, holds
+                // the game's clock there, so the time the run takes doesn't count.
                 PlayerProfile save = Profile(Beast("colmillo", 10));
                 save.dungeonTier[1] = 1;
+                DateTime clock = DateTime.UtcNow.AddDays(1);
+                save.clockSeen = clock.Ticks;
                 save.cdKey.Add("mazmorra3");
-                save.cdUntil.Add(DateTime.UtcNow.AddSeconds(570).Ticks);
-                WriteSave(run, save);
+                save.cdUntil.Add(clock.AddSeconds(570).Ticks);
+                Save(run, save);
                 run.Play(PortalsFromTheSave());
 
                 var cavern = run.Screen(0);
@@ -621,7 +625,7 @@ namespace MecaBestias.Tests
                 Assert.Contains("[label] Tuve que salir de la mazmorra... la próxima vez iré mejor preparado.", left);
                 Assert.Contains(left, l => l.StartsWith("[label] [E] Entrar a " + DungeonSystem.Names[1]));
 
-                PlayerProfile p = ReadSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.Equal(0, p.dungeonClears);
                 Assert.Equal(1, p.dungeonTier[1]);
                 Assert.DoesNotContain("mazmorra1", p.cdKey);
@@ -651,14 +655,7 @@ namespace MecaBestias.Tests
         }
 
         /// <summary>Continue, call the beast (C) and get on (F).</summary>
-        static IEnumerable<string> Mount()
-        {
-            foreach (string c in Continue()) yield return c;
-            yield return "key C";
-            yield return "wait 1";
-            yield return "key F";
-            yield return "wait 2";
-        }
+        static IEnumerable<string> Mount() => Join(Continue(30, 2), CallAndBoard(1, 2));
 
         /// <summary>At portal k: E, Entrar (Normal).</summary>
         static IEnumerable<string> EnterFrom(int k)
@@ -702,13 +699,6 @@ namespace MecaBestias.Tests
 
         // ---------------- The player ----------------
 
-        static IEnumerable<string> Continue()
-        {
-            yield return "wait 30";
-            yield return "click Continuar";
-            yield return "wait 2";
-        }
-
         /// <summary>Runs (Shift + W) with the camera turned toward the target until within reach.</summary>
         static IEnumerable<string> WalkTo(Func<Vector3> target, float reach)
         {
@@ -749,11 +739,5 @@ namespace MecaBestias.Tests
             p.cdUntil = new List<long>();
             return p;
         }
-
-        static void WriteSave(GameRun run, PlayerProfile p) =>
-            File.WriteAllText(Path.Combine(run.DataDir, "perfil.json"), JsonUtility.ToJson(p));
-
-        static PlayerProfile ReadSave(GameRun run) =>
-            JsonUtility.FromJson<PlayerProfile>(File.ReadAllText(Path.Combine(run.DataDir, "perfil.json")));
     }
 }

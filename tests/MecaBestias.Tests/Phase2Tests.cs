@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using MecaBestias;
 using UnityEngine;
 using Xunit;
+using static MecaBestias.Tests.PlayerSteps;
 
 namespace MecaBestias.Tests
 {
@@ -25,7 +24,7 @@ namespace MecaBestias.Tests
                 PlayerProfile savedAfterKill = null;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in NewGame()) yield return c;
+                    foreach (string c in NewGame(30, 30)) yield return c;
                     GameManager gm = GameManager.Instance;
                     // F9 is one of the editor's test keys.
                     GameManager.DebugKeys = true;
@@ -65,7 +64,7 @@ namespace MecaBestias.Tests
                 bool fought = false;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in NewGame()) yield return c;
+                    foreach (string c in NewGame(30, 30)) yield return c;
                     GameManager gm = GameManager.Instance;
                     foreach (string c in Mount(gm, 4)) yield return c;
                     foreach (string c in RideTo(gm, OutOfTown, 5f)) yield return c;
@@ -104,7 +103,7 @@ namespace MecaBestias.Tests
                 int creditsBefore = 0;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in NewGame()) yield return c;
+                    foreach (string c in NewGame(30, 30)) yield return c;
                     GameManager gm = GameManager.Instance;
                     // Seven kills of an eight-kill contract already done: the contract drawn at
                     // random is set so that one kill completes it.
@@ -159,7 +158,7 @@ namespace MecaBestias.Tests
                 float slowed = 0f;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in NewGame()) yield return c;
+                    foreach (string c in NewGame(30, 30)) yield return c;
                     GameManager gm = GameManager.Instance;
                     // Bought in the hangar: 4800 credits and 15 fragments, far from a new game.
                     gm.Profile.gadgets = new[] { true, true, true };
@@ -205,18 +204,17 @@ namespace MecaBestias.Tests
                 int helpers = 0;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in NewGame()) yield return c;
+                    foreach (string c in NewGame(30, 30)) yield return c;
                     GameManager gm = GameManager.Instance;
                     GameManager.DebugKeys = true;
                     yield return "key F9";
                     foreach (string c in Until(() => gm.Events.Titan != null, 60)) yield return c;
                     BeastController titan = gm.Events.Titan;
-                    int before = gm.Spawner.All().Count();
                     HurtTo(titan, 0.6f);
                     foreach (string c in Until(() => Toasting(gm, "(fase 2)"), 120)) yield return c;
                     yield return "wait 10";
                     yield return "screen";
-                    helpers = gm.Spawner.All().Count(b => b != titan && b.data.speciesId == titan.data.speciesId && b.data.level == titan.data.level - 4) ;
+                    helpers = gm.Spawner.All().Count(b => b != titan && b.data.speciesId == titan.data.speciesId && b.data.level == titan.data.level - 4);
                     HurtTo(titan, 0.3f);
                     foreach (string c in Until(() => Toasting(gm, "(fase 3)"), 120)) yield return c;
                     yield return "screen";
@@ -252,7 +250,7 @@ namespace MecaBestias.Tests
                 int level = 0;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in NewGame()) yield return c;
+                    foreach (string c in NewGame(30, 30)) yield return c;
                     GameManager gm = GameManager.Instance;
                     // Every rival already beaten twice (rank 2).
                     foreach (RivalDef d in RivalSystem.Roster) RivalSystem.State(gm.Profile, d.id).rank = 2;
@@ -297,7 +295,7 @@ namespace MecaBestias.Tests
                 int amberProgress = -1;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in NewGame()) yield return c;
+                    foreach (string c in NewGame(30, 30)) yield return c;
                     GameManager gm = GameManager.Instance;
                     // The Boreal camp found earlier, its species contract two kills short of done;
                     // the Amber camp not found yet, with a kill contract.
@@ -337,9 +335,10 @@ namespace MecaBestias.Tests
             using (var run = new GameRun())
             {
                 float hpBefore = 0f, hpAfter = 0f;
+                bool hurt = true;
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in NewGame()) yield return c;
+                    foreach (string c in NewGame(30, 30)) yield return c;
                     GameManager gm = GameManager.Instance;
                     foreach (string c in Mount(gm, 10)) yield return c;
                     foreach (string c in RideTo(gm, OutOfTown, 5f)) yield return c;
@@ -351,13 +350,16 @@ namespace MecaBestias.Tests
                     yield return "wait 2";
                     wild.TakeDamage(1f, wild.transform.position, gm.Deployed);
                     hpBefore = gm.Deployed.hp;
+                    float since = Time.time;
                     yield return "wait 600";
                     hpAfter = gm.Deployed.hp;
+                    hurt = gm.Deployed.LastHurtTime >= since;
                     yield return "screen";
                 }
                 run.Play(Script());
 
-                // Nothing hurt the beast: it is at least as whole as it came in.
+                // Nothing hurt the beast (its self-repair would hide a bite from its life alone).
+                Assert.False(hurt, "the beast was hit in the camp");
                 Assert.True(hpAfter >= hpBefore, hpBefore + " → " + hpAfter);
                 Assert.Contains(run.Screen(), l => l.StartsWith("[label] [E] Comerciar con " + CampSystem.Merchants[Boreal]));
             }
@@ -371,7 +373,7 @@ namespace MecaBestias.Tests
             {
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in NewGame()) yield return c;
+                    foreach (string c in NewGame(30, 30)) yield return c;
                     GameManager gm = GameManager.Instance;
                     yield return "key Z";
                     foreach (string c in Until(() => Toasting(gm, "todavía no lo tienes"), 60)) yield return c;
@@ -402,7 +404,7 @@ namespace MecaBestias.Tests
             {
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in NewGame()) yield return c;
+                    foreach (string c in NewGame(30, 30)) yield return c;
                     GameManager gm = GameManager.Instance;
                     gm.Profile.gadgets = new[] { false, true, false };
                     foreach (string c in Mount(gm, 1)) yield return c;
@@ -442,13 +444,6 @@ namespace MecaBestias.Tests
         /// <summary>Past the town's north gate.</summary>
         static readonly Vector3 OutOfTown = new Vector3(0f, 0f, 150f);
 
-        static IEnumerable<string> NewGame()
-        {
-            yield return "wait 300";
-            yield return "click Nueva partida";
-            yield return "wait 30";
-        }
-
         /// <summary>
         /// The pilot calls the active beast (C) and boards it (F). A beast of this level is hours of
         /// play away, so it is put in the hangar first.
@@ -478,19 +473,6 @@ namespace MecaBestias.Tests
             }
             yield return "release W";
         }
-
-        /// <summary>Lets frames run until done, at most this many.</summary>
-        static IEnumerable<string> Until(Func<bool> done, int frames)
-        {
-            for (int f = 0; f < frames && !done(); f += 10) yield return "wait 10";
-        }
-
-        static bool Toasting(GameManager gm, string text) => gm.Toasts.Any(t => t.text.Contains(text));
-
-        static bool Said(GameManager gm, string text) => gm.SpeechText != null && gm.SpeechText.StartsWith(text) && Time.time < gm.SpeechUntil;
-
-        static PlayerProfile Saved(GameRun run) =>
-            JsonUtility.FromJson<PlayerProfile>(File.ReadAllText(Path.Combine(run.DataDir, "perfil.json")));
 
         static BeastController WildIn(GameManager gm, Biome biome) =>
             gm.Spawner.All().FirstOrDefault(b => b.IsAlive && b.team == Team.Wild && WorldGenerator.BiomeAt(b.transform.position, out _) == biome);

@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static MecaBestias.Tests.PlayerSteps;
 
 namespace MecaBestias.Tests
 {
@@ -25,149 +24,21 @@ namespace MecaBestias.Tests
         static void SaveProfile(GameRun run, Action<PlayerProfile> set = null, string species = "coloso", int party = 0)
         {
             var p = new PlayerProfile { version = GameVersion.SaveFormat, storyStep = Story.Act2End, tutorialsOff = true };
-            for (int i = 0; i <= party; i++)
-            {
-                p.beasts.Add(new BeastData
-                {
-                    uid = "b" + i, speciesId = species, level = 100, purity = 11, sync = 100f, evolved = true,
-                    weaponId = "w_missile_4", armorId = "bastion", plateId = "p_5", engineId = "e_5", generatorId = "g_5"
-                });
-                if (i > 0) p.companionUids.Add("b" + i);
-            }
-            p.activeBeastUid = "b0";
+            AddTopBeasts(p, species, 100, party);
             set?.Invoke(p);
-            File.WriteAllText(Path.Combine(run.DataDir, "perfil.json"), JsonUtility.ToJson(p));
+            Save(run, p);
         }
-
-        static PlayerProfile Saved(GameRun run) =>
-            JsonUtility.FromJson<PlayerProfile>(File.ReadAllText(Path.Combine(run.DataDir, "perfil.json")));
-
-        static void Shows(List<string> screen, string text) => Assert.Contains(screen, l => l.Contains(text));
-
-        static void DoesNotShow(List<string> screen, string text) => Assert.DoesNotContain(screen, l => l.Contains(text));
 
         // ============================ The player's hands ============================
 
-        /// <summary>Continues the saved game from the title, as soon as the world is built.</summary>
-        static IEnumerable<string> Continue()
+        /// <summary>Continues, boards, rides to the sky portal by the town's centre, E and looks.</summary>
+        static IEnumerable<string> BoardToTheSkyPortal()
         {
-            for (int f = 0; f < 600 && (GameManager.Instance == null || GameManager.Instance.World == null); f += 5)
-                yield return "wait 5";
+            foreach (string c in Board()) yield return c;
+            foreach (string c in Go(GameManager.Instance.World.townCenter + new Vector3(16f, 0f, 30f), 5f, 600)) yield return c;
+            yield return "key E";
             yield return "wait 2";
-            yield return "click Continuar";
-            yield return "wait 30";
-        }
-
-        /// <summary>Continues the saved game, calls the beast from the pad (C) and gets on (F).</summary>
-        static IEnumerable<string> Board()
-        {
-            foreach (string c in Continue()) yield return c;
-            yield return "key C";
-            yield return "wait 10";
-            yield return "key F";
-            yield return "wait 5";
-        }
-
-        /// <summary>
-        /// Waits (a second at a time, for at most `seconds`) until a notice or the radio shows the
-        /// text, then looks at the screen: notices take turns two at a time, so after a fight a
-        /// reward's notice comes after those of the last kills.
-        /// </summary>
-        static IEnumerable<string> WaitFor(string text, int seconds)
-        {
-            var gm = GameManager.Instance;
-            for (int i = 0; i < seconds; i++)
-            {
-                if (gm.Toasts.Any(t => t.text.Contains(text)) || (gm.SpeechText ?? "").Contains(text)) break;
-                yield return "wait 60";
-            }
             yield return "screen";
-        }
-
-        static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
-        static float Sens => GameManager.Instance.Cam.sensitivity * Settings.Sensitivity;
-
-        /// <summary>The mouse move that turns the camera to face a point.</summary>
-        static string Face(Vector3 to)
-        {
-            var gm = GameManager.Instance;
-            Vector3 d = to - gm.PlayerPosition;
-            return "mouse " + F(Mathf.DeltaAngle(gm.Cam.yaw, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg) / Sens) + " 0";
-        }
-
-        /// <summary>Goes to a point (piloting or on foot): the camera turns to it and W and Shift are held.</summary>
-        static IEnumerable<string> Go(Vector3 to, float reach, int maxFrames)
-        {
-            var gm = GameManager.Instance;
-            bool sprint = false;
-            yield return "hold W";
-            for (int f = 0; f < maxFrames; f += 5)
-            {
-                Vector3 d = to - gm.PlayerPosition;
-                d.y = 0f;
-                if (d.magnitude < reach) break;
-                // Full speed only far from it, or a big beast circles round the point.
-                if ((d.magnitude > 40f) != sprint)
-                {
-                    sprint = !sprint;
-                    yield return (sprint ? "hold" : "release") + " LeftShift";
-                }
-                yield return Face(to);
-                // Close by, a beast that faces away stops first: on the run it only circles.
-                if (d.magnitude < 20f && gm.Piloting && Vector3.Angle(gm.Deployed.transform.forward, d) > 60f)
-                {
-                    yield return "release W";
-                    yield return "wait 20";
-                    yield return "hold W";
-                }
-                yield return "wait 5";
-            }
-            yield return "release W";
-            if (sprint) yield return "release LeftShift";
-        }
-
-        /// <summary>
-        /// Goes to a point outside the town through the wall's gate (north, east or west: the
-        /// hangar stands before the south one) that faces it.
-        /// </summary>
-        static IEnumerable<string> GoOut(Vector3 to, float reach, int maxFrames)
-        {
-            var gm = GameManager.Instance;
-            Vector3 c = gm.World.townCenter, d = to - c;
-            float toward = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-            float gate = new[] { 0f, 90f, 270f }.OrderBy(g => Mathf.Abs(Mathf.DeltaAngle(g, toward))).First() * Mathf.Deg2Rad;
-            Vector3 dir = new Vector3(Mathf.Sin(gate), 0f, Mathf.Cos(gate));
-            foreach (string s in Go(c + dir * 40f, 4f, 600)) yield return s;
-            foreach (string s in Go(c + dir * 70f, 4f, 600)) yield return s;
-            foreach (string s in Go(to, reach, maxFrames)) yield return s;
-        }
-
-        /// <summary>
-        /// Aims the camera at a beast (mouse moves) and fires (left button) until it falls, walking
-        /// up to it when it is out of range; `key`, if given, is pressed once a second.
-        /// </summary>
-        static IEnumerable<string> Fight(BeastController t, int maxFrames, string key = null, bool approach = true)
-        {
-            var gm = GameManager.Instance;
-            bool walking = false;
-            for (int f = 0; f < maxFrames && t != null && t.IsAlive && gm.Deployed != null; f += 4)
-            {
-                bool far = approach && (t.transform.position - gm.PlayerPosition).magnitude > 70f;
-                if (far != walking)
-                {
-                    walking = far;
-                    yield return far ? "hold W" : "release W";
-                }
-                Vector3 d = AimAssist.Chest(t) - Camera.main.transform.position;
-                float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-                float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-                yield return "mouse " + F(Mathf.DeltaAngle(gm.Cam.yaw, yaw) / Sens) + " " + F((gm.Cam.pitch - pitch) / Sens);
-                yield return "lmb";
-                yield return key != null && f % 60 == 0 ? "key " + key : "wait 1";
-                yield return "wait 1";
-            }
-            if (walking) yield return "release W";
         }
 
         /// <summary>Fights the wild beasts that `which` picks, nearest first, while `until` is false.</summary>
@@ -177,8 +48,7 @@ namespace MecaBestias.Tests
             int start = Time.frameCount;
             while (!until() && gm.Deployed != null && Time.frameCount - start < maxFrames)
             {
-                BeastController t = gm.Spawner.All().Where(b => b.IsAlive && b.team == Team.Wild && which(b))
-                    .OrderBy(b => (b.transform.position - gm.PlayerPosition).sqrMagnitude).FirstOrDefault();
+                BeastController t = Nearest(which);
                 if (t == null) { yield return "wait 10"; continue; }
                 foreach (string c in Fight(t, 600, key)) yield return c;
             }
@@ -198,14 +68,7 @@ namespace MecaBestias.Tests
                 run.Play(Script());
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in Continue()) yield return c;
-                    var gm = GameManager.Instance;
-                    foreach (string c in Go(gm.Missions.CommanderPos, 2.5f, 600)) yield return c;
-                    yield return "key E";
-                    yield return "wait 2";
-                    yield return "click Recibir recompensa";
-                    yield return "wait 2";
-                    yield return "screen";
+                    foreach (string c in RewardFromCommander()) yield return c;
                     yield return "key E";
                     yield return "wait 2";
                     yield return "key E";
@@ -281,7 +144,7 @@ namespace MecaBestias.Tests
             {
                 GameRun.SetPhase(4);
                 // Last week's points: more than any rival's target, so first place.
-                SaveProfile(run, p => { p.leagueWeek = League.CurrentWeek() - 1; p.leaguePoints = 5000; });
+                SaveProfile(run, p => { p.clockSeen = MidWeek.Ticks; p.leagueWeek = Week - 1; p.leaguePoints = 5000; });
                 int credits = 0;
                 run.Play(Script());
                 IEnumerable<string> Script()
@@ -305,7 +168,7 @@ namespace MecaBestias.Tests
                 Shows(s, "Ligas ganadas: 1");
                 PlayerProfile p = Saved(run);
                 Assert.Equal(1, p.leagueWins);
-                Assert.Equal(League.CurrentWeek(), p.leagueWeek);
+                Assert.Equal(Week, p.leagueWeek);
                 Assert.Equal(0, p.leaguePoints);
                 Assert.Single(p.forged);
                 Assert.True(credits >= 700 + League.PrizeCredits[0]);
@@ -482,7 +345,7 @@ namespace MecaBestias.Tests
                     BeastController t = gm.Spawner.All().Where(b => b.IsAlive && !b.IsBoss)
                         .OrderBy(b => (b.transform.position - gm.PlayerPosition).sqrMagnitude).First();
                     // They come to the pilot: out on the bridges a beast falls into the void.
-                    foreach (string c in Fight(t, 1200, "Q", false)) yield return c;
+                    foreach (string c in Fight(t, 1200, "Q", float.PositiveInfinity)) yield return c;
                     felled = !t.IsAlive;
                     kills = gm.Profile.kills;
                     yield return "screen";
@@ -536,14 +399,8 @@ namespace MecaBestias.Tests
                 run.Play(Script());
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in Continue()) yield return c;
+                    foreach (string c in RewardFromCommander()) yield return c;
                     var gm = GameManager.Instance;
-                    foreach (string c in Go(gm.Missions.CommanderPos, 2.5f, 600)) yield return c;
-                    yield return "key E";
-                    yield return "wait 2";
-                    yield return "click Recibir recompensa";
-                    yield return "wait 2";
-                    yield return "screen";
                 }
 
                 List<string> s = run.Screen();
@@ -567,12 +424,8 @@ namespace MecaBestias.Tests
                 run.Play(Script());
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in Board()) yield return c;
+                    foreach (string c in BoardToTheSkyPortal()) yield return c;
                     var gm = GameManager.Instance;
-                    foreach (string c in Go(gm.World.townCenter + new Vector3(16f, 0f, 30f), 5f, 600)) yield return c;
-                    yield return "key E";
-                    yield return "wait 2";
-                    yield return "screen";
                     inSky = gm.InSky;
                 }
 
@@ -596,12 +449,8 @@ namespace MecaBestias.Tests
                 run.Play(Script());
                 IEnumerable<string> Script()
                 {
-                    foreach (string c in Board()) yield return c;
+                    foreach (string c in BoardToTheSkyPortal()) yield return c;
                     var gm = GameManager.Instance;
-                    foreach (string c in Go(gm.World.townCenter + new Vector3(16f, 0f, 30f), 5f, 600)) yield return c;
-                    yield return "key E";
-                    yield return "wait 2";
-                    yield return "screen";
                     // Off the central island between two bridges (they leave it every 60 degrees).
                     Vector3 off = gm.Sky.Hub + new Vector3(Mathf.Sin(30f * Mathf.Deg2Rad), 0f, Mathf.Cos(30f * Mathf.Deg2Rad)) * 60f;
                     yield return Face(off);
@@ -689,7 +538,7 @@ namespace MecaBestias.Tests
             using (var run = new GameRun())
             {
                 GameRun.SetPhase(4);
-                SaveProfile(run, p => { p.leagueWeek = League.CurrentWeek() - 1; p.leaguePoints = 0; });
+                SaveProfile(run, p => { p.clockSeen = MidWeek.Ticks; p.leagueWeek = Week - 1; p.leaguePoints = 0; });
                 run.Play(Script());
                 IEnumerable<string> Script()
                 {
@@ -699,7 +548,7 @@ namespace MecaBestias.Tests
 
                 DoesNotShow(run.Screen(), "Resultado de la liga semanal");
                 PlayerProfile p = Saved(run);
-                Assert.Equal(League.CurrentWeek(), p.leagueWeek);
+                Assert.Equal(Week, p.leagueWeek);
                 Assert.Equal(0, p.leagueWins);
                 Assert.Empty(p.forged);
             }

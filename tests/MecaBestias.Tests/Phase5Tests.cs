@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using MecaBestias;
 using UnityEngine;
 using Xunit;
+using static MecaBestias.Tests.PlayerSteps;
 
 namespace MecaBestias.Tests
 {
@@ -369,7 +368,7 @@ namespace MecaBestias.Tests
                 GameRun.SetPhase(5);
                 // Last week's scroll, two tasks paid, and the reputation they gave.
                 PlayerProfile p = Smith(6, 2, 9, 0b011, 150);
-                p.guildWeek = League.CurrentWeek() - 1;
+                p.guildWeek = Week - 1;
                 Save(run, p);
                 run.Play(Join(Start(), ToTerminal(), new[] { "key E", "wait 5", "click Rango y academias", "wait 2", "screen" }));
 
@@ -379,7 +378,7 @@ namespace MecaBestias.Tests
                 // The reputation earned stays.
                 Assert.Contains($"[label] {Smiths}  ·  rango 2/5  ·  siguiente rango: 150/250", s);
                 PlayerProfile saved = Saved(run);
-                Assert.Equal(League.CurrentWeek(), saved.guildWeek);
+                Assert.Equal(Week, saved.guildWeek);
                 Assert.Equal(0, saved.guildClaimed);
                 Assert.Equal(new[] { 0, 0, 0 }, saved.guildProg);
             }
@@ -466,7 +465,7 @@ namespace MecaBestias.Tests
             return p;
         }
 
-        /// <summary>A commander of level 5 who chose the smith (Academia de Forja), with this week's scroll.</summary>
+        /// <summary>A commander of level 5 who chose the smith (Academia de Forja), with that week's scroll.</summary>
         static PlayerProfile Smith(int forged, int dungeons, int floors, int claimed, int rep = 0)
         {
             PlayerProfile p = Veteran();
@@ -474,7 +473,8 @@ namespace MecaBestias.Tests
             p.spec = 1;
             p.academyVer = 1;
             p.guild = 1;
-            p.guildWeek = League.CurrentWeek();
+            p.clockSeen = MidWeek.Ticks;
+            p.guildWeek = Week;
             p.guildProg = new List<int> { forged, dungeons, floors };
             p.guildClaimed = claimed;
             p.guildRep = new List<int> { 0, rep, 0, 0, 0, 0 };
@@ -488,12 +488,6 @@ namespace MecaBestias.Tests
         static string RouteName(int r) => EvoRoutes.Names[r];
         static string Smiths => Guilds.Names[1] + "  " + Guilds.Leaders[1];
 
-        static void Save(GameRun run, PlayerProfile p) =>
-            File.WriteAllText(Path.Combine(run.DataDir, "perfil.json"), JsonUtility.ToJson(p));
-
-        static PlayerProfile Saved(GameRun run) =>
-            JsonUtility.FromJson<PlayerProfile>(File.ReadAllText(Path.Combine(run.DataDir, "perfil.json")));
-
         /// <summary>The beast's maximum life on the HUD ("Vida 1557/1557").</summary>
         static float MaxHp(List<string> screen)
         {
@@ -502,8 +496,6 @@ namespace MecaBestias.Tests
         }
 
         // ============================ The player's hands ============================
-
-        static IEnumerable<string> Join(params IEnumerable<string>[] parts) => parts.SelectMany(x => x);
 
         /// <summary>Runs an action at this point of the script (between two commands).</summary>
         static IEnumerable<string> Then(Action a)
@@ -526,16 +518,7 @@ namespace MecaBestias.Tests
         }
 
         /// <summary>Continue the saved game, call the beast (C) and get on it (F).</summary>
-        static IEnumerable<string> Start()
-        {
-            yield return "wait 300";
-            yield return "click Continuar";
-            yield return "wait 30";
-            yield return "key C";
-            yield return "wait 5";
-            yield return "key F";
-            yield return "wait 5";
-        }
+        static IEnumerable<string> Start() => Join(Continue(300, 30), CallAndBoard(5, 5));
 
         /// <summary>F2–F10 are the editor's test keys.</summary>
         static IEnumerable<string> DebugKeys() => Then(() => GameManager.DebugKeys = true);

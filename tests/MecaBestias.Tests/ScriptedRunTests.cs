@@ -73,7 +73,7 @@ namespace MecaBestias.Tests
 
                 run.Launch("", "-mbunica", log);
                 // -mbvarias leaves sibling windows alone: that start runs to its title.
-                string sibling = run.Launch("wait 300\nscreen\nquit\n", "-mbunica", log, "-mbvarias");
+                string sibling = run.Launch("wait 30\nscreen\nquit\n", "-mbunica", log, "-mbvarias");
                 bool firstRan = !Process.GetProcessById(firstPid).HasExited;
                 Process.GetProcessById(firstPid).Kill();
                 await first;

@@ -2,99 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
+using static MecaBestias.Tests.PlayerSteps;
 
 namespace MecaBestias.Tests
 {
-    /// <summary>
-    /// What the player does with their hands that more than one test needs: walking (or driving
-    /// the piloted beast) somewhere by turning the camera to it and holding W, and a saved game
-    /// written before the start.
-    /// </summary>
-    internal static class PlayerSteps
-    {
-        static GameManager Gm => GameManager.Instance;
-
-        /// <summary>
-        /// Turns the camera to the point and holds W until the player is within reach of it (on
-        /// the flat), or until arrived says so.
-        /// </summary>
-        public static IEnumerable<string> GoTo(Func<Vector3> target, float reach, Func<bool> arrived = null, int maxSteps = 150)
-        {
-            for (int i = 0; i < maxSteps; i++)
-            {
-                Vector3 d = target() - Gm.PlayerPosition;
-                d.y = 0f;
-                if (d.magnitude < reach || (arrived != null && arrived())) break;
-                Gm.Cam.yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-                yield return "hold W";
-                yield return "wait 10";
-            }
-            yield return "release W";
-        }
-
-        /// <summary>From the title: a new game, then on foot to the hangar's terminal and E.</summary>
-        public static IEnumerable<string> NewGameToHangar()
-        {
-            yield return "wait 60";
-            yield return "click Nueva partida";
-            yield return "wait 5";
-            foreach (string c in OpenHangar()) yield return c;
-        }
-
-        /// <summary>From the title: Continuar, then on foot to the hangar's terminal and E.</summary>
-        public static IEnumerable<string> ContinueToHangar()
-        {
-            yield return "wait 60";
-            yield return "click Continuar";
-            yield return "wait 5";
-            foreach (string c in OpenHangar()) yield return c;
-        }
-
-        static IEnumerable<string> OpenHangar()
-        {
-            foreach (string c in GoTo(() => Gm.World.terminalPos, 3f)) yield return c;
-            yield return "key E";
-            yield return "wait 3";
-        }
-
-        /// <summary>A profile with one bought Colmillo, the active beast, as a purchase leaves it.</summary>
-        public static PlayerProfile ProfileWithBeast()
-        {
-            var p = new PlayerProfile { version = GameVersion.SaveFormat };
-            p.beasts.Add(new BeastData { uid = "b1", speciesId = "colmillo", level = 1, hpFraction = 1f });
-            p.boughtSpecies.Add("colmillo");
-            p.activeBeastUid = "b1";
-            // With the achievement the first beast earns already paid.
-            p.achievements.Add("primera");
-            return p;
-        }
-
-        /// <summary>Writes the saved game the next start reads.</summary>
-        public static void SaveProfile(GameRun run, PlayerProfile p)
-        {
-            File.WriteAllText(Path.Combine(run.DataDir, "perfil.json"), JsonUtility.ToJson(p));
-        }
-
-        public static PlayerProfile SavedProfile(GameRun run)
-        {
-            return JsonUtility.FromJson<PlayerProfile>(File.ReadAllText(Path.Combine(run.DataDir, "perfil.json")));
-        }
-
-        /// <summary>The number in the first screen line that matches the pattern's group 1.</summary>
-        public static int Number(List<string> screen, string pattern)
-        {
-            foreach (string l in screen)
-            {
-                Match m = Regex.Match(l, pattern);
-                if (m.Success) return int.Parse(m.Groups[1].Value.Replace(",", ""));
-            }
-            throw new Xunit.Sdk.XunitException("no line matches " + pattern + " in:\n" + string.Join("\n", screen));
-        }
-    }
-
     /// <summary>The start: the title, a new game, the town, saving and loading, the map and options, kills.</summary>
     public class SessionTests
     {
@@ -127,10 +40,10 @@ namespace MecaBestias.Tests
                 Assert.False(Gm.Piloting);
                 Assert.True(Gm.IsInTown(Gm.PlayerPosition, 0f));
                 // Walking towards the terminal, which the pilot faces at the start.
-                int far = PlayerSteps.Number(before, @"^\[label\] Terminal del hangar  (\d+) m$");
-                int near = PlayerSteps.Number(run.Screen(1), @"^\[label\] Terminal del hangar  (\d+) m$");
+                int far = Number(before, @"^\[label\] Terminal del hangar  (\d+) m$");
+                int near = Number(run.Screen(1), @"^\[label\] Terminal del hangar  (\d+) m$");
                 Assert.InRange(far - near, 7, 13);
-                Assert.Equal(700, PlayerSteps.SavedProfile(run).credits);
+                Assert.Equal(700, Saved(run).credits);
             }
         }
 
@@ -139,10 +52,8 @@ namespace MecaBestias.Tests
         {
             IEnumerable<string> Script()
             {
-                yield return "wait 60";
-                yield return "click Nueva partida";
-                yield return "wait 5";
-                foreach (string c in PlayerSteps.GoTo(() => Gm.Missions.CommanderPos, 2.5f)) yield return c;
+                foreach (string c in NewGame(60, 5)) yield return c;
+                foreach (string c in GoTo(() => Gm.Missions.CommanderPos, 2.5f)) yield return c;
                 yield return "wait 5";
                 yield return "screen";
                 yield return "key E";
@@ -171,7 +82,7 @@ namespace MecaBestias.Tests
         {
             IEnumerable<string> FirstRun()
             {
-                foreach (string c in PlayerSteps.NewGameToHangar()) yield return c;
+                foreach (string c in NewGameToHangar()) yield return c;
                 yield return "click Comprar";
                 yield return "wait 5";
             }
@@ -226,11 +137,9 @@ namespace MecaBestias.Tests
             BeastController wild = null;
             IEnumerable<string> Script()
             {
-                yield return "wait 60";
-                yield return "click Continuar";
-                yield return "wait 5";
+                foreach (string c in Continue(60, 5)) yield return c;
                 // On foot to the beast waiting on the pad, and up with F.
-                foreach (string c in PlayerSteps.GoTo(() => Gm.Deployed.transform.position, Gm.Deployed.Radius + 2f)) yield return c;
+                foreach (string c in GoTo(() => Gm.Deployed.transform.position, Gm.Deployed.Radius + 2f)) yield return c;
                 yield return "key F";
                 yield return "wait 10";
                 // The compass leads a novice out through a gate to a level-1 beast outside the hunt zones.
@@ -238,18 +147,16 @@ namespace MecaBestias.Tests
                 if (wild == null) yield break;
                 Vector3 way;
                 string label;
-                foreach (string c in PlayerSteps.GoTo(() => Gm.Missions.TryGetWaypoint(out way, out label) ? way : wild.transform.position,
+                foreach (string c in GoTo(() => Gm.Missions.TryGetWaypoint(out way, out label) ? way : wild.transform.position,
                                                       0f, () => (wild.transform.position - Gm.PlayerPosition).magnitude < 20f))
                     yield return c;
                 creditsBefore = Gm.Profile.credits;
-                Console.Error.WriteLine("DBG near wild " + (wild.transform.position - Gm.PlayerPosition).magnitude + " piloting " + Gm.Piloting + " frame " + Time.frameCount + " wild " + wild.transform.position);
                 for (int i = 0; i < 300 && wild != null && wild.IsAlive; i++)
                 {
                     Vector3 d = wild.transform.position - Gm.PlayerPosition;
                     Gm.Cam.yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
                     yield return "lmb";
                     yield return "wait 3";
-                    if (i % 25 == 0) Console.Error.WriteLine("DBG hp " + wild.hp + " d " + d.magnitude + " my " + (Gm.Deployed != null ? Gm.Deployed.hp : -1) + " lock " + Cursor.lockState + " piloting " + Gm.Piloting);
                 }
                 // At most two notices show at once: the kill's may wait its turn.
                 for (int i = 0; i < 10 && !Gm.Toasts.Any(t => t.text.StartsWith("Derribada: ")); i++) yield return "wait 30";
@@ -258,19 +165,19 @@ namespace MecaBestias.Tests
             using (var run = new GameRun())
             {
                 // A beast already bought and the second story step on, as the first step leaves them.
-                var p = PlayerSteps.ProfileWithBeast();
+                var p = ProfileWithBeast();
                 p.storyStep = 1;
-                PlayerSteps.SaveProfile(run, p);
+                Save(run, p);
                 run.Play(Script());
                 Assert.NotNull(wild);
                 Assert.True(Gm.Piloting);
                 Assert.False(wild.IsAlive);
                 var s = run.Screen();
-                int credits = PlayerSteps.Number(s, @"^\[label\] Derribada: .+ Nv 1  \+(\d+) cr, \+\d+ chatarra, \+\d+ XP");
-                int scrap = PlayerSteps.Number(s, @"^\[label\] Derribada: .* \+(\d+) chatarra");
+                int credits = Number(s, @"^\[label\] Derribada: .+ Nv 1  \+(\d+) cr, \+\d+ chatarra, \+\d+ XP");
+                int scrap = Number(s, @"^\[label\] Derribada: .* \+(\d+) chatarra");
                 Assert.True(credits > 0 && scrap > 0);
                 Assert.Contains("[label] Derriba bestias salvajes   1 / 3", s);
-                var saved = PlayerSteps.SavedProfile(run);
+                var saved = Saved(run);
                 Assert.Equal(creditsBefore + credits, saved.credits);
                 Assert.Equal(scrap, saved.scrap);
                 Assert.Equal(1, saved.kills);
@@ -296,7 +203,7 @@ namespace MecaBestias.Tests
                 string aside = Directory.GetFiles(run.DataDir, "perfil.danada-*.json").Single();
                 Assert.Equal("{\"credits\": 9", File.ReadAllText(aside));
                 // The new game is saved in its place.
-                Assert.Equal(700, PlayerSteps.SavedProfile(run).credits);
+                Assert.Equal(700, Saved(run).credits);
             }
         }
 
@@ -305,7 +212,7 @@ namespace MecaBestias.Tests
         {
             using (var run = new GameRun())
             {
-                var p = PlayerSteps.ProfileWithBeast();
+                var p = ProfileWithBeast();
                 p.credits = 1234;
                 File.WriteAllText(Path.Combine(run.DataDir, "perfil.json.bak"), JsonUtility.ToJson(p));
                 File.WriteAllText(Path.Combine(run.DataDir, "perfil.json"), "garbage");
@@ -315,7 +222,7 @@ namespace MecaBestias.Tests
                 Assert.Contains(s, l => l.StartsWith("[label] Partida guardada: 1 bestia  ·  1234 créditos"));
                 Assert.Equal("b1", Gm.Profile.ActiveBeast.uid);
                 // Playing on writes the recovered game over the damaged one.
-                Assert.Equal("b1", PlayerSteps.SavedProfile(run).activeBeastUid);
+                Assert.Equal("b1", Saved(run).activeBeastUid);
             }
         }
 
@@ -324,7 +231,7 @@ namespace MecaBestias.Tests
         {
             using (var run = new GameRun())
             {
-                var p = PlayerSteps.ProfileWithBeast();
+                var p = ProfileWithBeast();
                 p.version = GameVersion.SaveFormat + 1;
                 string path = Path.Combine(run.DataDir, "perfil.json");
                 File.WriteAllText(path, JsonUtility.ToJson(p));

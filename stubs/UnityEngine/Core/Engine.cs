@@ -601,13 +601,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutine(Coroutine co)
-        {
-            if (co.m_Done) return;
-            Terminate(co);
-            if (co.m_Owner.m_Coroutines != null) co.m_Owner.m_Coroutines.Remove(co);
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             List<Coroutine> list = owner.m_Coroutines;

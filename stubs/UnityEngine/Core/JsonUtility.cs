@@ -65,15 +65,6 @@ namespace UnityEngine
             return obj;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json)) return;
-            if (objectToOverwrite == null) throw new ArgumentNullException("objectToOverwrite");
-            if (objectToOverwrite is Object && !(objectToOverwrite is MonoBehaviour) && !(objectToOverwrite is ScriptableObject))
-                throw new ArgumentException("Engine types cannot be overwritten from JSON outside of the Editor.");
-            Read(json, objectToOverwrite, objectToOverwrite.GetType());
-        }
-
         static void Read(string json, object obj, Type type)
         {
             JsonDocument doc;

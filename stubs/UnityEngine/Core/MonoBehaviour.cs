@@ -34,25 +34,6 @@ namespace UnityEngine
             }
             return Engine.StartCoroutine(this, routine);
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if ((object)routine != null && ReferenceEquals(routine.m_Owner, this)) Engine.StopCoroutine(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            if (m_Coroutines == null || routine == null) return;
-            for (int i = m_Coroutines.Count - 1; i >= 0; i--)
-            {
-                if (i < m_Coroutines.Count && ReferenceEquals(m_Coroutines[i].m_Routine, routine)) Engine.StopCoroutine(m_Coroutines[i]);
-            }
-        }
-
-        public void StopAllCoroutines()
-        {
-            Engine.StopAllCoroutines(this);
-        }
     }
 
     public class ScriptableObject : Object

@@ -341,11 +341,6 @@ namespace UnityEngine
             return localToWorldMatrix.MultiplyPoint3x4(position);
         }
 
-        public Vector3 TransformDirection(Vector3 direction)
-        {
-            return rotation * direction;
-        }
-
         public Vector3 TransformVector(Vector3 vector)
         {
             return localToWorldMatrix.MultiplyVector(vector);
@@ -439,7 +434,7 @@ namespace UnityEngine
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
-            if (relativeTo == Space.Self) RotateAroundInternal(TransformDirection(axis), angle);
+            if (relativeTo == Space.Self) RotateAroundInternal(rotation * axis, angle);
             else RotateAroundInternal(axis, angle);
         }
 
