@@ -10,6 +10,7 @@ using MecaBestias.Server;
 using Microsoft.AspNetCore.Builder;
 using UnityEngine;
 using Xunit;
+using static MecaBestias.Tests.PlayerSteps;
 
 namespace MecaBestias.Tests
 {
@@ -79,8 +80,6 @@ namespace MecaBestias.Tests
         }
 
         static void WriteSave(GameRun run, string json) => File.WriteAllText(Path.Combine(run.DataDir, "perfil.json"), json);
-
-        static PlayerProfile LocalSave(GameRun run) => JsonUtility.FromJson<PlayerProfile>(File.ReadAllText(Path.Combine(run.DataDir, "perfil.json")));
 
         /// <summary>The title's "Iniciar sesión" with e-mail and password.</summary>
         static IEnumerable<string> SignIn(string email, string password)
@@ -202,7 +201,7 @@ namespace MecaBestias.Tests
                 Assert.Equal(0, firstCredits);
                 Account a = studio.Account;
                 Assert.True(a.Rev > 1);
-                Assert.Equal(200, LocalSave(run).credits);
+                Assert.Equal(200, Saved(run).credits);
                 Assert.Equal(File.ReadAllText(Path.Combine(run.DataDir, "perfil.json")), a.Save);
             }
         }
@@ -227,7 +226,7 @@ namespace MecaBestias.Tests
                     {
                         // The account's save is written here and the game restarts to load it.
                         Assert.Contains("[label] Cierra y vuelve a abrir el juego para usar la partida importada", run.Screen());
-                        Assert.Equal(2222, LocalSave(run).credits);
+                        Assert.Equal(2222, Saved(run).credits);
                         Assert.Equal(1, studio.Account.Rev);
                         // Started again, it plays the account's save without asking.
                         run.Play("wait 60", "screen");
@@ -237,7 +236,7 @@ namespace MecaBestias.Tests
                     else
                     {
                         Assert.Contains("[label] Tu partida está al día en la nube.", run.Screen());
-                        Assert.Equal(1111, LocalSave(run).credits);
+                        Assert.Equal(1111, Saved(run).credits);
                         Assert.Equal(2, studio.Account.Rev);
                         Assert.Equal(1111, JsonUtility.FromJson<PlayerProfile>(studio.Account.Save).credits);
                     }
@@ -283,7 +282,7 @@ namespace MecaBestias.Tests
                 Assert.Contains("[label] Tienes 0 Shadow", repair);
                 Assert.Contains(repair, l => l.StartsWith("[label] Te faltan 2 Shadow."));
                 Assert.DoesNotContain(repair, l => l.Contains("Pagar"));
-                PlayerProfile p = LocalSave(run);
+                PlayerProfile p = Saved(run);
                 Assert.DoesNotContain(p.shopOwned, id => id.StartsWith("pase_"));
                 Assert.Equal(0f, p.beasts[0].hpFraction);
                 Assert.Equal(0, studio.Account.Shadow);
@@ -308,7 +307,7 @@ namespace MecaBestias.Tests
                 Assert.Contains("[label] 100 Shadow", run.Screen(0));
                 Assert.Contains("[label] ¡Listo! Ya tienes el pase de temporada: te llega lo de los niveles que ya alcanzaste.", run.Screen(1));
                 Assert.Contains("[label] Tienes la ruta de pago de este mes. Si la compraste a medio mes, ya te llegó lo de los niveles anteriores.", run.Screen(1));
-                PlayerProfile p = LocalSave(run);
+                PlayerProfile p = Saved(run);
                 string pass = SeasonPass.ItemId(p.seasonId);
                 Assert.Contains(pass, p.shopOwned);
                 Assert.Equal(1f, p.beasts[0].hpFraction);
@@ -326,7 +325,7 @@ namespace MecaBestias.Tests
                 run.Play(new[] { "wait 60" }.Concat(SignIn(studio.Email, "otraclave")).Concat(new[] { "screen", "click Cancelar", "click Nueva partida", "wait 60", "screen" }));
                 Assert.Contains("[label] Correo o contraseña incorrectos.", run.Screen(0));
                 Assert.Contains("[label] Créditos 700", run.Screen());
-                Assert.Equal(700, LocalSave(run).credits);
+                Assert.Equal(700, Saved(run).credits);
                 Assert.False(PlayerPrefs.HasKey("mb_cloud_rt"));
                 Assert.Equal(0, studio.Account.Rev);
             }
@@ -343,7 +342,7 @@ namespace MecaBestias.Tests
                 Assert.Contains("[label] Sin conexión: tu partida se guarda en esta compu.", run.Screen(0));
                 Assert.Contains("[label] No hay conexión con el servidor. Inténtalo en un rato.", run.Screen(1));
                 Assert.Contains("[label] Créditos 700", run.Screen());
-                Assert.Equal(700, LocalSave(run).credits);
+                Assert.Equal(700, Saved(run).credits);
             }
         }
     }

@@ -1,17 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
+using static MecaBestias.Tests.PlayerSteps;
 
 namespace MecaBestias.Tests
 {
     /// <summary>
     /// Phase 3 behind the demo gate: legendaries, recipes, races and the support drone, each
-    /// played through the player, then the rules they rest on.
+    /// played through the player, then the rules they rest on. Each sets the phase once its run
+    /// has chosen Spanish: the game's tables keep the language of their first use, and the saves
+    /// below make some of them (the forge's) before the game starts.
     /// </summary>
     public class Phase3Tests
     {
@@ -20,9 +21,9 @@ namespace MecaBestias.Tests
         [Fact]
         public void LegendaryAppearsAtNightInItsBiomeAndFallsWithItsLoot()
         {
-            GameRun.SetPhase(3);
             using (var run = new GameRun())
             {
+                GameRun.SetPhase(3);
                 // A mythic railgun: a legendary has five times the life of a wild beast.
                 PlayerProfile saved = Tank(10, Forge.Create(PartSlot.Weapon, WeaponType.Rail, Rarity.Mitica, 10));
                 saved.beasts[0].hpFraction = 1f;
@@ -35,11 +36,13 @@ namespace MecaBestias.Tests
                     GameManager gm = GameManager.Instance;
                     // Night in the meadow: the clock starts at 09:00 and night comes after 11.5 h
                     // of game time (11.5 minutes of play).
-                    SkySystem.Instance.hour = 21f;
-                    for (int i = 0; i < 75 && gm.Legendaries.Current == null; i++) yield return "wait 300";
+                    foreach (string c in NightUntilALegendary(gm)) yield return c;
                     lumen = gm.Legendaries.Current;
-                    yield return "screen";
                     if (lumen == null) yield break;
+                    // Turned toward it: the compass names only what lies ahead.
+                    yield return Face(lumen.transform.position, "F1");
+                    yield return "wait 2";
+                    yield return "screen";
                     yield return "hold W";
                     foreach (string c in LeaveTownToward(gm, lumen.transform.position)) yield return c;
                     yield return "release W";
@@ -57,7 +60,7 @@ namespace MecaBestias.Tests
                 Assert.Contains(fell, l => l.StartsWith("[label] Derribada: Colmillo Nv 12  +"));
                 Assert.False(lumen.IsAlive);
                 Assert.Null(GameManager.Instance.Legendaries.Current);
-                PlayerProfile p = Load(run);
+                PlayerProfile p = PlayerSteps.Saved(run);
                 Assert.Equal(new[] { "lumen" }, p.legendariesSeen);
                 Assert.Empty(p.legendaries);
                 Assert.True(p.kills >= 1);
@@ -67,9 +70,9 @@ namespace MecaBestias.Tests
         [Fact]
         public void RecipeIsAppliedToAForgedWeaponInTheHangar()
         {
-            GameRun.SetPhase(3);
             using (var run = new GameRun())
             {
+                GameRun.SetPhase(3);
                 // A forged weapon and biome materials: both come from long play.
                 ForgedWeapon pulse = Forge.Create(PartSlot.Weapon, WeaponType.Pulse, Rarity.Comun, 10);
                 PlayerProfile saved = Saved(new BeastData { uid = "b1", speciesId = "colmillo", level = 10, weaponId = pulse.Id });
@@ -79,7 +82,7 @@ namespace MecaBestias.Tests
                 Save(run, saved);
                 IEnumerable<string> Script()
                 {
-                    yield return "wait 300";
+                    yield return "wait 30";
                     yield return "click Continuar";
                     yield return "wait 30";
                     GameManager gm = GameManager.Instance;
@@ -107,7 +110,7 @@ namespace MecaBestias.Tests
                 Assert.Contains(after, l => l.EndsWith(": receta Vampírica. 6% del daño que haces cura a tu bestia."));
                 Assert.Equal(credits - Recipes.Credits, Money(after));
                 Assert.Contains(after, l => l.StartsWith("[label] Chatarra ") && l.EndsWith("   Ámbar 6   Magma 6   Hielo 10"));
-                PlayerProfile p = Load(run);
+                PlayerProfile p = PlayerSteps.Saved(run);
                 Assert.Equal(1, p.forged.Single().recipe);
                 Assert.Equal(new[] { 6, 6, 10 }, p.mats);
             }
@@ -116,9 +119,9 @@ namespace MecaBestias.Tests
         [Fact]
         public void RaceFromThePadThroughTheRingsGivesATimeAndAMedal()
         {
-            GameRun.SetPhase(3);
             using (var run = new GameRun())
             {
+                GameRun.SetPhase(3);
                 Save(run, Saved(new BeastData { uid = "b1", speciesId = "colmillo", level = 10 }));
                 int creditsBefore = 0;
                 IEnumerable<string> Script()
@@ -135,7 +138,7 @@ namespace MecaBestias.Tests
 
                 Assert.Contains(run.Screen(0), l => Regex.IsMatch(l, @"^\[label\] \[E\] Carrera: Circuito de la Pradera  ·  oro en 0:\d\d\.\d$"));
                 Assert.Contains(run.Screen(1), l => l.StartsWith("[label] CARRERA  Circuito de la Pradera   "));
-                PlayerProfile p = Load(run);
+                PlayerProfile p = PlayerSteps.Saved(run);
                 RaceRecord rec = p.races.Single(r => r.track == 0);
                 Assert.InRange(rec.medal, 1, 3);
                 // The map marks the pad with the medal; back on the pad, the prompt gives the time.
@@ -150,9 +153,9 @@ namespace MecaBestias.Tests
         [Fact]
         public void DroneModesCycleWithBAndEachActs()
         {
-            GameRun.SetPhase(3);
             using (var run = new GameRun())
             {
+                GameRun.SetPhase(3);
                 // A level-3 drone (19000 credits, 53 fragments, 15 of each material): long play.
                 PlayerProfile saved = Tank(30, Forge.Create(PartSlot.Weapon, WeaponType.Rail, Rarity.Comun, 30));
                 saved.droneLevel = 3;
@@ -213,7 +216,7 @@ namespace MecaBestias.Tests
                 float v = Mathf.RoundToInt((3 + harvested.data.level) * 1.3f) * Econ.Scrap;
                 Assert.InRange(scrap, Mathf.FloorToInt(v), Mathf.CeilToInt(v));
                 Assert.Contains("[label] B Dron: Reparación", run.Screen(9));
-                PlayerProfile p = Load(run);
+                PlayerProfile p = PlayerSteps.Saved(run);
                 Assert.Equal((int)DroneSystem.Mode.Ataque, p.droneMode);
                 Assert.True(p.kills >= killsBefore + 2);
             }
@@ -224,9 +227,9 @@ namespace MecaBestias.Tests
         [Fact]
         public void LegendaryLeavesWhenDayComesAndThePlayerIsFarButStaysSeen()
         {
-            GameRun.SetPhase(3);
             using (var run = new GameRun())
             {
+                GameRun.SetPhase(3);
                 PlayerProfile saved = Saved(new BeastData { uid = "b1", speciesId = "colmillo", level = 10 });
                 Tracker(saved);
                 Save(run, saved);
@@ -236,8 +239,7 @@ namespace MecaBestias.Tests
                     foreach (string c in ContinueAndBoard()) yield return c;
                     GameManager gm = GameManager.Instance;
                     // Night, then day: a day is 24 minutes of play.
-                    SkySystem.Instance.hour = 21f;
-                    for (int i = 0; i < 75 && gm.Legendaries.Current == null; i++) yield return "wait 300";
+                    foreach (string c in NightUntilALegendary(gm)) yield return c;
                     lumen = gm.Legendaries.Current;
                     if (lumen == null) yield break;
                     Vector3 spot = lumen.transform.position;
@@ -273,7 +275,7 @@ namespace MecaBestias.Tests
                 Assert.DoesNotContain(run.Screen(), l => l.StartsWith("[label] LEGENDARIA"));
                 Assert.Null(GameManager.Instance.Legendaries.Current);
                 Assert.False((bool)lumen);
-                PlayerProfile p = Load(run);
+                PlayerProfile p = PlayerSteps.Saved(run);
                 Assert.Equal(new[] { "lumen" }, p.legendariesSeen);
                 Assert.Empty(p.legendaries);
             }
@@ -282,9 +284,9 @@ namespace MecaBestias.Tests
         [Fact]
         public void RecipesActInBattleVampiricHealsTheShooterAndCosechaAddsAQuarterOfScrap()
         {
-            GameRun.SetPhase(3);
             using (var run = new GameRun())
             {
+                GameRun.SetPhase(3);
                 // Two forged railguns with their recipes (applying one in the hangar is the job's
                 // test).
                 ForgedWeapon harvest = Forge.Create(PartSlot.Weapon, WeaponType.Rail, Rarity.Comun, 30);
@@ -343,9 +345,9 @@ namespace MecaBestias.Tests
         [Fact]
         public void RaceMedalPaysOnceTheBestTimeStaysAndGettingOffCancels()
         {
-            GameRun.SetPhase(3);
             using (var run = new GameRun())
             {
+                GameRun.SetPhase(3);
                 // Gold already won here in 20 s: a record that takes races to reach.
                 PlayerProfile saved = Saved(new BeastData { uid = "b1", speciesId = "colmillo", level = 10 });
                 saved.races.Add(new RaceRecord { track = 0, medal = 3, best = 20f });
@@ -369,7 +371,7 @@ namespace MecaBestias.Tests
                 Assert.Contains("[label] Carrera (ORO)", run.Screen(1));
                 Assert.Contains("[label] [E] Carrera: Circuito de la Pradera (récord 0:20.0)", run.Screen(2).Select(l => l.Split("  ·  ")[0]));
                 Assert.Contains("[label] Carrera cancelada.", Screens(run, 3, 3));
-                PlayerProfile p = Load(run);
+                PlayerProfile p = PlayerSteps.Saved(run);
                 RaceRecord rec = p.races.Single(r => r.track == 0);
                 Assert.Equal(3, rec.medal);
                 Assert.Equal(20f, rec.best);
@@ -380,9 +382,9 @@ namespace MecaBestias.Tests
         [Fact]
         public void DroneIsBoughtInTheHangarAndBDoesNothingWithoutItOrInThere()
         {
-            GameRun.SetPhase(3);
             using (var run = new GameRun())
             {
+                GameRun.SetPhase(3);
                 // The first drone's price, earned over play.
                 PlayerProfile saved = Saved(new BeastData { uid = "b1", speciesId = "colmillo", level = 10 });
                 saved.credits = DroneSystem.UpCredits[0];
@@ -390,7 +392,7 @@ namespace MecaBestias.Tests
                 Save(run, saved);
                 IEnumerable<string> Script()
                 {
-                    yield return "wait 300";
+                    yield return "wait 30";
                     yield return "click Continuar";
                     yield return "wait 30";
                     GameManager gm = GameManager.Instance;
@@ -428,7 +430,7 @@ namespace MecaBestias.Tests
                 List<string> field = run.Screen(3);
                 Assert.Contains("[label] B Dron: Ataque", field);
                 Assert.Contains(field, l => l.StartsWith("[label] Dron: modo Ataque — "));
-                PlayerProfile p = Load(run);
+                PlayerProfile p = PlayerSteps.Saved(run);
                 Assert.Equal(1, p.droneLevel);
                 Assert.Equal((int)DroneSystem.Mode.Ataque, p.droneMode);
                 Assert.Equal(0, p.fragments);
@@ -478,45 +480,8 @@ namespace MecaBestias.Tests
             return p;
         }
 
-        static void Save(GameRun run, PlayerProfile p) =>
-            File.WriteAllText(Path.Combine(run.DataDir, "perfil.json"), JsonUtility.ToJson(p));
-
-        static PlayerProfile Load(GameRun run) =>
-            JsonUtility.FromJson<PlayerProfile>(File.ReadAllText(Path.Combine(run.DataDir, "perfil.json")));
-
         /// <summary>Continue the saved game, call the beast with C and get on with F.</summary>
-        static IEnumerable<string> ContinueAndBoard()
-        {
-            yield return "wait 300";
-            yield return "click Continuar";
-            yield return "wait 30";
-            yield return "key C";
-            yield return "wait 10";
-            yield return "key F";
-            yield return "wait 10";
-        }
-
-        /// <summary>The mouse move that turns the camera, and with it the way W goes, toward a point.</summary>
-        static string Face(GameManager gm, Vector3 at)
-        {
-            Vector3 d = at - gm.PlayerPosition;
-            float delta = Mathf.DeltaAngle(gm.Cam.yaw, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg);
-            float dx = delta / (gm.Cam.sensitivity * Settings.Sensitivity);
-            return "mouse " + dx.ToString("F1", CultureInfo.InvariantCulture) + " 0";
-        }
-
-        /// <summary>With W held: steer toward a point until it is within reach (on the ground plane).</summary>
-        static IEnumerable<string> DriveTo(GameManager gm, Func<Vector3> at, float reach, int steps = 300)
-        {
-            for (int i = 0; i < steps; i++)
-            {
-                Vector3 d = at() - gm.PlayerPosition;
-                d.y = 0f;
-                if (d.magnitude < reach) yield break;
-                yield return Face(gm, at());
-                yield return "wait 6";
-            }
-        }
+        static IEnumerable<string> ContinueAndBoard() => Join(Continue(30, 30), CallAndBoard(10, 10));
 
         /// <summary>
         /// With W held: out of the walled town by its north gate (the hangar stands before the
@@ -539,6 +504,13 @@ namespace MecaBestias.Tests
                 points.Add(new Vector3(Mathf.Sin(next) * 78f, 0f, Mathf.Cos(next) * 78f));
             }
             return points;
+        }
+
+        /// <summary>Night from now on, then waits (at most 75 × 300 frames) until a legendary comes.</summary>
+        static IEnumerable<string> NightUntilALegendary(GameManager gm)
+        {
+            SkySystem.Instance.hour = 21f;
+            for (int i = 0; i < 75 && gm.Legendaries.Current == null; i++) yield return "wait 300";
         }
 
         /// <summary>Drive onto the start pad of a track.</summary>
@@ -564,37 +536,12 @@ namespace MecaBestias.Tests
             for (int i = 0; i < 2000 && gm.Races.Active; i++)
             {
                 gm.Races.TryGetMarker(out Vector3 ring);
-                yield return Face(gm, ring);
+                yield return Face(ring, "F1");
                 yield return "wait 6";
             }
             yield return "release W";
             yield return "release LeftShift";
             yield return "wait 2";
-        }
-
-        /// <summary>
-        /// Shoots at a beast until it falls (or the pilot's own beast does): W closes in while it
-        /// is farther than 45 m, and Q raises the coloso's wall, a shield, every four seconds.
-        /// After each shot <paramref name="step"/>, if any, looks at the game.
-        /// </summary>
-        static IEnumerable<string> Fight(GameManager gm, BeastController foe, Action step = null)
-        {
-            bool closing = false;
-            for (int i = 0; i < 2000 && foe.IsAlive && gm.Deployed != null; i++)
-            {
-                if (i % 120 == 0) yield return "key Q";
-                Vector3 d = foe.transform.position - gm.PlayerPosition;
-                d.y = 0f;
-                if (d.magnitude > 45f != closing)
-                {
-                    closing = !closing;
-                    yield return closing ? "hold W" : "release W";
-                }
-                yield return Face(gm, foe.transform.position);
-                yield return "lmb";
-                step?.Invoke();
-            }
-            if (closing) yield return "release W";
         }
 
         /// <summary>M for the map and M again, then back onto the pad, where the prompt shows.</summary>
@@ -639,9 +586,5 @@ namespace MecaBestias.Tests
             string line = screen.First(l => l.StartsWith("[label] Derribada: " + wild.species.name + " Nv " + wild.data.level + "  +"));
             return int.Parse(Regex.Match(line, @"\+(\d+) chatarra").Groups[1].Value);
         }
-
-        /// <summary>The hangar's credits («Créditos  5,200»).</summary>
-        static int Money(List<string> screen) =>
-            int.Parse(screen.Single(l => l.StartsWith("[label] Créditos  ")).Substring(18).Replace(",", ""));
     }
 }
