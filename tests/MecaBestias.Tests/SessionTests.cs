@@ -155,9 +155,12 @@ namespace MecaBestias.Tests
                 {
                     Vector3 d = wild.transform.position - Gm.PlayerPosition;
                     Gm.Cam.yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
+                    // A beast that backs off is followed, so it stays in reach.
+                    yield return d.magnitude > 12f ? "hold W" : "release W";
                     yield return "lmb";
                     yield return "wait 3";
                 }
+                yield return "release W";
                 // At most two notices show at once: the kill's may wait its turn.
                 for (int i = 0; i < 10 && !Gm.Toasts.Any(t => t.text.StartsWith("Derribada: ")); i++) yield return "wait 30";
                 yield return "screen";
