@@ -688,10 +688,19 @@ namespace MecaBestias
 
         // ============================ Reparar ============================
 
-        /// <summary>La primera reparación de la partida sale gratis.</summary>
+        /// <summary>La primera reparación de la partida sale gratis; con «Cliente frecuente», la primera de cada día.</summary>
         public bool FirstRepairFree(BeastData b)
         {
-            return Profile != null && !Profile.firstRepairUsed && b != null && Progression.RepairCost(b) > 0;
+            return Profile != null && FreeRepairLeft(Profile) && b != null && Progression.RepairCost(b) > 0;
+        }
+
+        static bool FreeRepairLeft(PlayerProfile p) =>
+            !p.firstRepairUsed || (Commander.Has(p, "mc_gratis") && p.freeRepairDay != Commander.TodayKey());
+
+        static void UseFreeRepair(PlayerProfile p)
+        {
+            if (p.firstRepairUsed) p.freeRepairDay = Commander.TodayKey();
+            p.firstRepairUsed = true;
         }
 
         /// <summary>Las que necesitan taller, la activa primero; las que están de expedición no están.</summary>
@@ -719,7 +728,7 @@ namespace MecaBestias
             int budget = p.credits;
             foreach (BeastData b in RepairQueue())
             {
-                if (free == null && !p.firstRepairUsed) { free = b; continue; }
+                if (free == null && FreeRepairLeft(p)) { free = b; continue; }
                 int c = Progression.RepairCost(b);
                 cost += c;
                 if (c <= budget) { budget -= c; if (pay != null) pay.Add(b); }
@@ -757,7 +766,7 @@ namespace MecaBestias
                 return;
             }
             bool free = FirstRepairFree(d);
-            if (free) p.firstRepairUsed = true;
+            if (free) UseFreeRepair(p);
             else if (!PayOrSay(L.F("Reparar a {0}", d.DisplayName), cost, 0, 0)) return;
             FixBeast(d);
             Guilds.Track(this, Guilds.Task.Repair);
@@ -798,7 +807,7 @@ namespace MecaBestias
             }
             int spent = 0, n = 0;
             var fixedOnes = new List<BeastData>();
-            if (free != null) { p.firstRepairUsed = true; FixBeast(free); fixedOnes.Add(free); n++; }
+            if (free != null) { UseFreeRepair(p); FixBeast(free); fixedOnes.Add(free); n++; }
             foreach (BeastData b in pay)
             {
                 // The cost is read before the repair, which brings it to zero.
@@ -1165,6 +1174,8 @@ namespace MecaBestias
                 + (levels > 0 ? L.F(" (¡Nv {0}!)", d.level) : "") + ".";
             Sfx.Play2D(r.success ? Sfx.Coin : Sfx.Click, 0.8f);
             Toast(r.text, 7f);
+            // «Escolta»: también trae material de bioma.
+            if (Commander.Has(p, "ex_escolta")) AddBiomeMat(Random.Range(0, BiomeMats.Count), 1 + ex.kind, L.T("escolta"));
             Save();
         }
 

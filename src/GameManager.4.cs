@@ -25,6 +25,10 @@ namespace MecaBestias
 
         /// <summary>Usos del kit de campo en esta salida (se recarga en el hangar).</summary>
         int fieldKits;
+        /// <summary>«Sin baja» y «Sin límite» ya se usaron en esta salida.</summary>
+        bool noFallUsed, noLimitUsed;
+        /// <summary>Hasta cuándo pega más la manada porque cayó una compañera («Unidas»).</summary>
+        float unitedUntil;
 
         // ============================ Novato ============================
 
@@ -68,12 +72,44 @@ namespace MecaBestias
             if (p == null || b == null || hp >= b.stats.maxHp * 0.25f) return hp;
             bool ours = b == Deployed || (Companions.Contains(b) && Commander.Has(p, "mc_kitmanada"));
             int uses = Commander.KitUses(p);
-            if (!ours || fieldKits >= uses) return hp;
-            fieldKits++;
-            hp = Mathf.Max(hp, 0f) + b.stats.maxHp * Commander.KitAmount(p);
-            Effects.Ring(b.transform.position + Vector3.up, 4f * b.Size, new Color(0.5f, 1f, 0.6f), 18);
-            Toast(L.T("Kit de campo: ") + b.data.DisplayName + L.T(" se reparó sola (quedan ") + (uses - fieldKits) + L.T(" usos en esta salida)."), 4f);
+            if (ours && fieldKits < uses)
+            {
+                fieldKits++;
+                hp = Mathf.Max(hp, 0f) + b.stats.maxHp * Commander.KitAmount(p);
+                Effects.Ring(b.transform.position + Vector3.up, 4f * b.Size, new Color(0.5f, 1f, 0.6f), 18);
+                Toast(L.T("Kit de campo: ") + b.data.DisplayName + L.T(" se reparó sola (quedan ") + (uses - fieldKits) + L.T(" usos en esta salida)."), 4f);
+                // «Brigada»: la manada cercana recupera también.
+                foreach (BeastController c in PartyMembers())
+                    if (c != b && NearYou(c)) c.Heal(Commander.Value(p, "mc_brigada"));
+            }
+            // «Sin baja»: la primera caída de la salida se levanta con 25%.
+            if (hp <= 0f && b == Deployed && !noFallUsed && Commander.Has(p, "mc_sinbaja"))
+            {
+                noFallUsed = true;
+                hp = b.stats.maxHp * 0.25f;
+                ShowBigNotice(L.T("¡SIN BAJA!"), L.F("{0} se levantó con 25% de vida.", b.data.DisplayName), new Color(0.5f, 0.8f, 1f), 3f);
+            }
             return hp;
+        }
+
+        /// <summary>La bestia está a 40 m o menos del jugador (los nodos de manada del comandante).</summary>
+        bool NearYou(BeastController b) => b != null && (b.transform.position - PlayerPosition).sqrMagnitude <= 40f * 40f;
+
+        /// <summary>
+        /// Cada segundo: «Aura de taller» repara a las compañeras cercanas fuera de combate y
+        /// «Arenga» les da energía mientras dura tu Sobrecarga.
+        /// </summary>
+        void PackTick()
+        {
+            PlayerProfile p = Profile;
+            bool calm = Time.time - BeastController.LastPlayerShot >= 3f;
+            bool overdrive = Deployed != null && Deployed.OverdriveTime > 0f;
+            foreach (BeastController c in Companions)
+            {
+                if (c == null || !c.IsAlive) continue;
+                if (calm && NearYou(c) && Time.time - c.LastHurtTime >= 4f) c.Heal(Commander.Value(p, "mc_aura"));
+                if (overdrive) c.AddEnergy(Commander.Value(p, "ta_arenga"));
+            }
         }
 
         /// <summary>Fuera de pelea (sin golpes ni disparos recientes) la party se repara poco a poco.</summary>
@@ -189,6 +225,7 @@ namespace MecaBestias
             b.Died += OnDeployedDied;
             Deployed = b;
             fieldKits = 0;
+            noFallUsed = noLimitUsed = false;
             if (board || (wasPiloting && InArena)) Board();
             SyncCompanions();
             Save();
@@ -377,9 +414,18 @@ namespace MecaBestias
                 if (!want.Contains(c.data)) { Destroy(c.gameObject); Companions.RemoveAt(i); }
             }
             foreach (BeastData d in want) if (CompanionOf(d) == null) SpawnCompanion(d);
-            // Academias: cuantas más compañeras en el campo, menos pega cada una.
+            // Academias: cuantas más compañeras en el campo, menos pega cada una; los nodos del
+            // comandante suman según lo cerca que estén y lo que pase.
             float mult = Guilds.Enabled ? Guilds.CompanionDamageMult(Companions.Count) : 1f;
-            foreach (BeastController c in Companions) c.cmdDamageMult = mult;
+            bool nearBeast, nearYou, overdrive = Deployed != null && Deployed.OverdriveTime > 0f;
+            foreach (BeastController c in Companions)
+            {
+                nearBeast = Deployed != null && (c.transform.position - Deployed.transform.position).sqrMagnitude <= 40f * 40f;
+                nearYou = NearYou(c);
+                c.cmdDamageMult = mult * (1f + (nearBeast ? Commander.Value(p, "do_alfa") : 0f) + (nearYou ? Commander.Value(p, "do_formacion") : 0f)
+                    + (Time.time < unitedUntil ? Commander.Value(p, "do_unidas") : 0f) + (overdrive ? Commander.Value(p, "ta_compartida") : 0f));
+                c.cmdDamageTaken = 1f - Commander.Value(p, "do_guardia") - (nearYou ? Commander.Value(p, "do_formacion") : 0f);
+            }
         }
 
         void SpawnCompanion(BeastData d)
@@ -425,6 +471,7 @@ namespace MecaBestias
         void OnCompanionDied(BeastController b, object source)
         {
             if (b == null || b.data == null) return;
+            unitedUntil = Time.time + 10f;
             Durability.Wear(this, b.data, Durability.PerKnockout);
             Toast(b.data.DisplayName + L.T(" quedó fuera de combate: repárala en el hangar."), 4f);
             Save();
@@ -456,11 +503,29 @@ namespace MecaBestias
         {
             Guilds.Track(this, Guilds.Task.Overdrive);
             ThirdPersonCamera.Shake(0.25f, 0.4f);
+            // «Asalto combinado»: la manada entra también en Sobrecarga.
+            float s = Commander.Value(Profile, "ta_asalto");
+            if (b == Deployed && s > 0f) foreach (BeastController c in Companions) c.StartOverdrive(s);
         }
 
         public void OnOverdriveEnded(BeastController b)
         {
             if (b == Deployed && Piloting) Toast(L.T("La sobrecarga terminó."), 2f);
+            if (b != Deployed) return;
+            PlayerProfile p = Profile;
+            // «Golpe final»: una onda de daño alrededor, como el aterrizaje de un salto.
+            if (Commander.Has(p, "ta_onda"))
+            {
+                CombatUtil.AreaDamage(b.transform.position + Vector3.up, 7f * b.Size, 85f * b.stats.firepower * b.stats.specialMult, b.team, b, null, false, DamageType.Neutral);
+                Effects.Ring(b.transform.position, 8f * b.Size, new Color(1f, 0.45f, 0.4f), 24);
+            }
+            // «Sin límite»: una vez por salida, la Sobrecarga se recarga al instante.
+            if (!noLimitUsed && Commander.Has(p, "ta_sinlimite"))
+            {
+                noLimitUsed = true;
+                b.ResetOverdriveCooldown();
+                Toast(L.T("Sin límite: la Sobrecarga ya está lista otra vez."), 3f);
+            }
         }
 
         /// <summary>Una pieza forjada se rompió y se quitó: la bestia en el campo rehace sus stats.</summary>

@@ -53,6 +53,8 @@ namespace MecaBestias
             if (float.IsNaN(b.tamePotential))
             {
                 float v = b.legendary ? Progression.PotentialMax : BeastData.RollPotential() + Commander.PotentialAdd(Profile);
+                // «Linaje puro»: nunca «Bajo».
+                if (Commander.Has(Profile, "do_puro")) v = Mathf.Max(v, -0.05f);
                 b.tamePotential = Mathf.Clamp(Mathf.Round(v * 100f) / 100f, -Progression.PotentialMax, Progression.PotentialMax);
             }
             return b.tamePotential;
@@ -113,9 +115,9 @@ namespace MecaBestias
                     tameNoted = true;
                     return;
                 }
-                if (Profile.beasts.Count >= PlayerProfile.MaxBeasts)
+                if (Profile.beasts.Count >= Town.BeastCap(Profile))
                 {
-                    if (!tameNoted) Toast(L.T("El hangar está lleno (") + PlayerProfile.MaxBeasts + L.T(" bestias): libera una antes de domar."), 4f);
+                    if (!tameNoted) Toast(L.T("El hangar está lleno (") + Town.BeastCap(Profile) + L.T(" bestias): libera una antes de domar."), 4f);
                     tameNoted = true;
                     return;
                 }
@@ -174,19 +176,20 @@ namespace MecaBestias
             if (d.shiny) p.shinyTamed++;
             if (wild.zoneAlpha) p.alphaTameWeek = Commander.WeekKey();
             BestiaryEntry e = Bestiary.Get(p, d.speciesId, true);
+            string fresh = e.seen ? null : NewSpecies(e);
             e.seen = true;
             e.tames++;
             if (Missions != null) Missions.OnTame();
             if (Villagers != null) Villagers.OnTame();
             if (Legendaries != null) Legendaries.OnTamed(this, wild, d);
             Guilds.Track(this, Guilds.Task.Tame);
-            Bestiary.Claim(this, e);
+            Bestiary.Claim(this, e, fresh);
             Effects.Ring(wild.transform.position + Vector3.up, 5f * wild.Size, new Color(0.3f, 0.9f, 1f), 24);
             Sfx.Play2D(Sfx.LevelUp, 1f);
             // No muere: se la lleva el hangar, así que no cuenta como derribo.
             Destroy(wild.gameObject);
             if (!wild.legendary)
-                Say(L.T("¡Domé a ") + d.DisplayName + " " + L.T("Nv ") + d.level + L.T("! Ya está en el hangar (") + p.beasts.Count + "/" + PlayerProfile.MaxBeasts + ").", 7f, true);
+                Say(L.T("¡Domé a ") + d.DisplayName + " " + L.T("Nv ") + d.level + L.T("! Ya está en el hangar (") + p.beasts.Count + "/" + Town.BeastCap(p) + ").", 7f, true);
             Achievements.CheckAll(this);
             Save();
         }
@@ -210,6 +213,7 @@ namespace MecaBestias
             p.kills++;
 
             BestiaryEntry e = Bestiary.Get(p, wild.data.speciesId, true);
+            string fresh = e.seen ? null : NewSpecies(e);
             e.seen = true;
             e.kills++;
             int trait = wild.data.trait;
@@ -229,9 +233,14 @@ namespace MecaBestias
             // La arena paga por oleada, no por derribo.
             if (!(Arena != null && Arena.Active))
             {
-                float cm = Commander.KillCreditMult(p) * Relics.CreditMult * boss;
-                float sm = Commander.KillScrapMult(p) * Relics.ScrapMult * boss * DroneSystem.ScrapMult(p)
+                // «Presa del día»: el primer Alfa o élite del día paga doble.
+                float presa = (wild.zoneAlpha || wild.elite) && Commander.Has(p, "ex_presa") && p.presaDay != Commander.TodayKey() ? 2f : 1f;
+                if (presa > 1f) p.presaDay = Commander.TodayKey();
+                float cm = Commander.KillCreditMult(p) * Relics.CreditMult * boss * presa;
+                float sm = Commander.KillScrapMult(p) * Relics.ScrapMult * boss * DroneSystem.ScrapMult(p) * presa
                            * (Recipes.Of(source) == 4 ? 1.25f : 1f)
+                           * (SkySystem.IsNight ? 1.3f : 1f)
+                           * (wild.BrokenParts > 0 ? 1f + Commander.Value(p, "ta_chatarrero") : 1f)
                            * (Events != null ? Events.ScrapMultiplierAt(wild.transform.position) : 1f);
                 credits = Econ.Kill(Mathf.RoundToInt((40 + 25 * lvl) * size * cm));
                 scrap = Econ.Sc(Mathf.RoundToInt((3 + lvl) * size * sm));
@@ -253,6 +262,8 @@ namespace MecaBestias
                 c.data.sync = Mathf.Min(100f, c.data.sync + Commander.CompanionSyncMult(p));
             }
             Commander.AddXp(this, xpBase);
+            // «Cadena»: cada derribo durante la Sobrecarga la alarga.
+            if (Deployed != null) Deployed.ExtendOverdrive(Commander.Value(p, "ta_cadena"));
 
             // Las piezas forjadas de quien dio el golpe se gastan.
             BeastController wearer = by != null ? by : Deployed;
@@ -260,9 +271,9 @@ namespace MecaBestias
             Guilds.Track(this, Guilds.Task.Kill);
             if (wild.elite) Guilds.Track(this, Guilds.Task.Elite);
             if (wild.titan) Guilds.Track(this, Guilds.Task.Titan);
-            if (wild.zoneAlpha) Ranks.Add(this, Ranks.Activity.Alpha, 4);
+            if (wild.zoneAlpha) Ranks.Add(this, Ranks.Activity.Alpha, 5);
 
-            Bestiary.Claim(this, e);
+            Bestiary.Claim(this, e, fresh);
             if (credits > 0 || extra.Length > 0)
                 Toast(L.T("Derribada: ") + wild.species.name + " " + L.T("Nv ") + lvl + "  +" + credits + L.T(" cr, +") + scrap + L.T(" chatarra, +")
                       + Mathf.RoundToInt(xp) + " XP" + extra, 3f);
@@ -270,6 +281,9 @@ namespace MecaBestias
             Achievements.CheckAll(this);
             Save();
         }
+
+        /// <summary>Aviso de especie nueva que encabeza la primera recompensa del bestiario.</summary>
+        static string NewSpecies(BestiaryEntry e) => L.T("Nueva especie: ") + Catalog.GetSpecies(e.speciesId).name;
 
         /// <summary>XP de un derribo para una bestia de la party (nada si le saca 5 niveles o más a la salvaje).</summary>
         string GiveKillXp(BeastController b, int wildLevel, float xp)
@@ -338,7 +352,7 @@ namespace MecaBestias
                 fresh.Add(e);
             }
             if (fresh == null) return;
-            foreach (BestiaryEntry e in fresh) Bestiary.Claim(this, e);
+            foreach (BestiaryEntry e in fresh) Bestiary.Claim(this, e, NewSpecies(e));
             Save();
         }
     }

@@ -232,6 +232,8 @@ namespace MecaBestias.Tests
                         run.Play("wait 60", "screen");
                         Assert.Contains("[label] Partida guardada: 1 bestia  ·  2222 créditos  ·  activa: Astado Nv 7", run.Screen());
                         Assert.DoesNotContain("[label] Tienes dos partidas distintas", run.Screen());
+                        // Nor is it sent back to the account as a new revision.
+                        Assert.Equal(1, studio.Account.Rev);
                     }
                     else
                     {
