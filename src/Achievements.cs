@@ -317,6 +317,7 @@ namespace MecaBestias
                 case PartSlot.Weapon: return weaponId;
                 case PartSlot.Engine: return engineId;
                 case PartSlot.Plate: return plateId;
+                case PartSlot.Armor: return armorId;
                 // Any slot not listed above, not only Generator, reads generatorId.
                 default: return generatorId;
             }

@@ -439,9 +439,8 @@ namespace MecaBestias
 
         public static string SlotName(PartSlot s)
         {
-            // Any slot that is not Weapon, Engine or Plate is named "Generador", so a new slot
-            // needs its own case here.
-            switch(s){case PartSlot.Weapon:return L.T("Arma");case PartSlot.Engine:return L.T("Motor");case PartSlot.Plate:return L.T("Blindaje");default:return L.T("Generador");}
+            // Any slot without a case here is named "Generador", so a new slot needs its own case.
+            switch(s){case PartSlot.Weapon:return L.T("Arma");case PartSlot.Engine:return L.T("Motor");case PartSlot.Plate:return L.T("Blindaje");case PartSlot.Armor:return L.T("Armadura");default:return L.T("Generador");}
         }
     }
 }

@@ -49,11 +49,20 @@ namespace MecaBestias
             return true;
         }
 
-        /// <summary>La bestia en el campo (desplegada o compañera) recalcula sus stats.</summary>
+        /// <summary>
+        /// La bestia en el campo (desplegada o compañera) recalcula sus stats. La desplegada sale de
+        /// nuevo: su aspecto y sus bocas de fuego se montan al desplegarla.
+        /// </summary>
         void RefreshOnField(BeastData d, float heal = 0f)
         {
             if (d == null) return;
-            if (Deployed != null && Deployed.data == d) Deployed.RefreshStats(heal);
+            if (Deployed != null && Deployed.data == d)
+            {
+                Deployed.RefreshStats(heal);
+                bool piloting = Piloting;
+                Recall(true);
+                Deploy(d, piloting);
+            }
             if (Companions != null)
                 foreach (BeastController c in Companions)
                     if (c != null && c.data == d) c.RefreshStats(heal);
@@ -1176,6 +1185,7 @@ namespace MecaBestias
             if (p == null || d == null || paint < 0 || paint >= Paints.Names.Length) return;
             if (!Paints.Unlocked(p, paint)) { Toast(L.T("Desbloquea pinturas con logros (Registro → Logros)."), 4f); return; }
             d.paint = paint;
+            RefreshOnField(d);
             Toast(L.F("{0}: pintura {1}.", d.DisplayName, Paints.Names[paint]), 3f);
             Save();
         }
@@ -1193,6 +1203,7 @@ namespace MecaBestias
                 Sfx.Play2D(Sfx.Coin, 0.8f);
             }
             d.decal = decal;
+            RefreshOnField(d);
             Toast(L.F("{0}: calcomanía {1}.", d.DisplayName, Decals.Names[decal]), 3f);
             Save();
         }

@@ -44,12 +44,12 @@ namespace MecaBestias
                 if (cached == null)
                 {
                     var t = Resources.Load<TextAsset>("MecaBestiasVersion");
-                    // Trimmed before the length check, so a file holding only spaces or a trailing
-                    // newline counts as empty. The fallback goes through L.T, so it is cached in
-                    // whatever language is active on first read.
-                    cached = t != null && t.text.Trim().Length > 0 ? t.text.Trim() : L.T("sin número");
+                    // Trimmed, so a file holding only spaces or a trailing newline counts as empty.
+                    // The fallback goes through L.T on every read, so it follows the language
+                    // chosen after the start.
+                    cached = t != null ? t.text.Trim() : "";
                 }
-                return cached;
+                return cached.Length > 0 ? cached : L.T("sin número");
             }
         }
     }

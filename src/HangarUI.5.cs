@@ -47,7 +47,7 @@ namespace MecaBestias
             UIKit.Bar(GUILayoutUtility.GetRect(300, 18, GUILayout.Height(18), GUILayout.MaxWidth(520)), syv,
                 cur.sync >= 100f ? new Color(1f, .75f, .2f) : new Color(.85f, .6f, .2f),
                 L.T("Sincronía ") + $"{Mathf.FloorToInt(cur.sync)}%");
-            GUILayout.Label(UIKit.Col(L.T("Vida ") + $"{Mathf.RoundToInt(cur.hpFraction * 100)}" + L.T("%   ·   Pureza ") + $"{cur.purity}/11" + (multi ? $"   ·   {ci + 1} de {ordered.Count}" : ""), new Color(.6f, .66f, .74f)), UIKit.Small);
+            GUILayout.Label(UIKit.Col(L.T("Vida ") + $"{Mathf.RoundToInt(cur.hpFraction * 100)}" + L.T("%   ·   Pureza ") + $"{cur.purity}/11" + (multi ? $"   ·   {ci + 1}" + L.T(" de ") + ordered.Count : ""), new Color(.6f, .66f, .74f)), UIKit.Small);
             GUILayout.EndVertical();
             GUILayout.FlexibleSpace();
             if (multi)

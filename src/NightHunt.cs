@@ -109,7 +109,8 @@ namespace MecaBestias
                 float g = gm.GroundHeight(pos);
                 if (g < gm.World.waterLevel + 0.5f) continue;
                 pos.y = g + 1f;
-                alpha = gm.Spawner.SpawnExtra(pos, lv, nd.id, elite: true,
+                BeastController.nextSpawnIsLegendary = true;
+                alpha = gm.Spawner.SpawnExtra(pos, lv, nd.id, elite: false,
                     trait: UnityEngine.Random.Range(1, 4), arena: false);
                 alpha.gameObject.name = "AlfaNocturno";
                 alpha.noTame = true;

@@ -157,8 +157,8 @@ namespace MecaBestias
             if (gm != null) gm.Toast(L.T("[Prueba] Hora: ") + ClockText(), 3f);
         }
 
-        public static readonly string[] StormNames = { "", L.T("Tormenta eléctrica"), L.T("Tormenta de arena"), L.T("Lluvia de ceniza"), L.T("Ventisca") };
-        public static readonly string[] StormEffects = { "",
+        public static string[] StormNames => new[] { "", L.T("Tormenta eléctrica"), L.T("Tormenta de arena"), L.T("Lluvia de ceniza"), L.T("Ventisca") };
+        public static string[] StormEffects => new[] { "",
             L.T("rayos caen cerca de ti · daño de Energía +20%"),
             L.T("poca visibilidad · todos se mueven 15% más lento"),
             L.T("ceniza ardiente · daño Explosivo +20%"),

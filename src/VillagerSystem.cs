@@ -260,15 +260,15 @@ namespace MecaBestias
                 case Goal.Bestiary: return Bestiary.TotalLevels(p);
                 case Goal.OwnBeasts: return p.beasts.Count;
                 case Goal.VisitBiome:
-                    // Counts as 1 only while the player is in the target biome and BiomeAt's
-                    // second output exceeds 0.6, not merely when the biome matches. Otherwise the
-                    // stored progress is returned.
-                    return ((int)WorldGenerator.BiomeAt(gm.PlayerPosition, out float s2) == Parse(q.target) && s2 > 0.6f) ? 1 : s.progress;
+                    // Counts as 1 once the player has been in the target biome with BiomeAt's
+                    // second output over 0.6, not merely when the biome matches: being there
+                    // stores it, so it still counts back in town.
+                    return ((int)WorldGenerator.BiomeAt(gm.PlayerPosition, out float s2) == Parse(q.target) && s2 > 0.6f) ? s.progress = 1 : s.progress;
                 case Goal.ReachRuin:
                     int ri = Parse(q.target);
                     // An out-of-range ruin index never satisfies the goal. Within range, the
-                    // player must be closer than 45 units to that ruin.
-                    return (ri < gm.World.ruins.Count && Vector3.Distance(gm.PlayerPosition, gm.World.ruins[ri]) < 45f) ? 1 : s.progress;
+                    // player must have come closer than 45 units to that ruin (stored, as above).
+                    return (ri < gm.World.ruins.Count && Vector3.Distance(gm.PlayerPosition, gm.World.ruins[ri]) < 45f) ? s.progress = 1 : s.progress;
                 default: return s.progress;
             }
         }

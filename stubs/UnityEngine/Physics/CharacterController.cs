@@ -14,7 +14,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Move works as the character controller of the physics engine does, in three passes: up (by
+    /// Move works as the character controller of the physics engine does: out of the other
+    /// controllers the capsule overlaps first, then in three passes: up (by
     /// the motion's rise plus stepOffset when walking on ground), sideways (sliding along what it
     /// meets; slopes steeper than slopeLimit are walls), and down (by the motion's fall plus the step
     /// taken). The capsule is swept as a column of spheres against solid colliders and stays
@@ -156,10 +157,12 @@ namespace UnityEngine
 
             bool walking = new Vector3(motion.x, 0f, motion.z).sqrMagnitude > 1e-12f;
             float step = walking && m_Grounded ? Math.Max(m_StepOffset, 0f) : 0f;
+            // Overlap recovery: first out of the controllers it overlaps, as Unity's does.
+            Vector3 from = Recover(start, motion);
             CollisionFlags flags;
-            Vector3 pos = Passes(start, motion, step, out flags, out bool steepLanding);
+            Vector3 pos = Passes(from, motion, step, out flags, out bool steepLanding);
             // A step that ends on a slope too steep to stand on is not taken.
-            if (step > 0f && steepLanding && pos.y > start.y + 1e-4f) pos = Passes(start, motion, 0f, out flags, out _);
+            if (step > 0f && steepLanding && pos.y > from.y + 1e-4f) pos = Passes(from, motion, 0f, out flags, out _);
 
             tr.position = pos;
             Internal_Sync();
@@ -194,6 +197,31 @@ namespace UnityEngine
                 if ((flags & ~was & CollisionFlags.Below) != 0 && normal.y < m_CosLimit) steepLanding = SteepBelow(pos);
             }
             TerrainFloor(ref pos, ref flags, drop < 0f);
+            return pos;
+        }
+
+        // Each sphere of the column that overlaps another controller goes out along the way out of
+        // it (when its centre lies on the other's axis, the way it moves, else forward), as deep as
+        // a sweep back in from outside finds it. Other solids keep only stopping it going further in.
+        Vector3 Recover(Vector3 pos, Vector3 motion)
+        {
+            Vector3 way = new Vector3(motion.x, 0f, motion.z);
+            if (way.sqrMagnitude < 1e-12f) way = new Vector3(transform.forward.x, 0f, transform.forward.z);
+            way = way.sqrMagnitude < 1e-12f ? Vector3.forward : way.normalized;
+            float r = m_WorldRadius;
+            int count = Math.Min((int)Math.Ceiling((m_HighOff - m_LowOff).magnitude / Math.Max(r, 1e-3f)), 12) + 1;
+            for (int i = 0; i < s_Solids.Count; i++)
+            {
+                if (!(s_Solids[i] is CharacterController)) continue;
+                float far = 2f * r + s_Solids[i].bounds.size.magnitude;
+                for (int k = 0; k < count; k++)
+                {
+                    Vector3 at = pos + (count == 1 ? m_LowOff : Vector3.Lerp(m_LowOff, m_HighOff, k / (count - 1f)));
+                    if (!s_Solids[i].Internal_Sweep(at, r, -way, 0f, out float t, out Vector3 n) || t > 0f) continue;
+                    if (s_Solids[i].Internal_Sweep(at + n * far, r, -n, far, out t, out _) && t > 0f)
+                        pos += n * (far - t + Math.Max(m_SkinWidth, 0f));
+                }
+            }
             return pos;
         }
 
