@@ -49,23 +49,26 @@ namespace MecaBestias
             return true;
         }
 
-        /// <summary>
-        /// La bestia en el campo (desplegada o compañera) recalcula sus stats. La desplegada sale de
-        /// nuevo: su aspecto y sus bocas de fuego se montan al desplegarla.
-        /// </summary>
+        /// <summary>La bestia en el campo (desplegada o compañera) recalcula sus stats.</summary>
         void RefreshOnField(BeastData d, float heal = 0f)
         {
             if (d == null) return;
-            if (Deployed != null && Deployed.data == d)
-            {
-                Deployed.RefreshStats(heal);
-                bool piloting = Piloting;
-                Recall(true);
-                Deploy(d, piloting);
-            }
+            if (Deployed != null && Deployed.data == d) Deployed.RefreshStats(heal);
             if (Companions != null)
                 foreach (BeastController c in Companions)
                     if (c != null && c.data == d) c.RefreshStats(heal);
+        }
+
+        /// <summary>
+        /// Armas, pintura y calcomanía cambiadas en el hangar: la desplegada sale de nuevo, porque su
+        /// aspecto y sus bocas de fuego se montan al desplegarla.
+        /// </summary>
+        void RebuildOnField(BeastData d)
+        {
+            if (Deployed == null || Deployed.data != d) return;
+            bool piloting = Piloting;
+            Recall(true);
+            Deploy(d, piloting);
         }
 
         /// <summary>Recalcula a quien lleve puesta esa pieza forjada.</summary>
@@ -202,6 +205,7 @@ namespace MecaBestias
                 PartDef old = Catalog.GetPart(d.GetSlot(slot));
                 d.SetSlot(slot, "");
                 RefreshOnField(d);
+                RebuildOnField(d);
                 if (old != null) Toast(L.F("{0} se quitó {1}.", d.DisplayName, old.name), 3f);
                 Save();
                 return;
@@ -214,6 +218,7 @@ namespace MecaBestias
             if (slot == PartSlot.Weapon && d.weapon2Id == id) { d.weapon2Id = ""; d.activeWeapon = 0; }
             d.SetSlot(slot, id);
             RefreshOnField(d);
+            RebuildOnField(d);
             Toast(L.F("{0} lleva ahora {1}.", d.DisplayName, Catalog.GetPart(id).name), 3f);
             Save();
         }
@@ -229,6 +234,7 @@ namespace MecaBestias
                 // The active index must not point at the emptied slot.
                 d.activeWeapon = 0;
                 RefreshOnField(d);
+                RebuildOnField(d);
                 if (old != null) Toast(L.F("{0} se quitó {1} de la ranura 2.", d.DisplayName, old.name), 3f);
                 Save();
                 return;
@@ -246,6 +252,7 @@ namespace MecaBestias
             else if (id.StartsWith("f:")) UnequipForgedFromOthers(id, d);
             d.weapon2Id = id;
             RefreshOnField(d);
+            RebuildOnField(d);
             Toast(L.F("{0} lleva {1} en la ranura 2.", d.DisplayName, Catalog.GetPart(id).name), 3f);
             Save();
         }
@@ -1196,7 +1203,7 @@ namespace MecaBestias
             if (p == null || d == null || paint < 0 || paint >= Paints.Names.Length) return;
             if (!Paints.Unlocked(p, paint)) { Toast(L.T("Desbloquea pinturas con logros (Registro → Logros)."), 4f); return; }
             d.paint = paint;
-            RefreshOnField(d);
+            RebuildOnField(d);
             Toast(L.F("{0}: pintura {1}.", d.DisplayName, Paints.Names[paint]), 3f);
             Save();
         }
@@ -1214,7 +1221,7 @@ namespace MecaBestias
                 Sfx.Play2D(Sfx.Coin, 0.8f);
             }
             d.decal = decal;
-            RefreshOnField(d);
+            RebuildOnField(d);
             Toast(L.F("{0}: calcomanía {1}.", d.DisplayName, Decals.Names[decal]), 3f);
             Save();
         }

@@ -66,7 +66,9 @@ namespace MecaBestias.Tests
                     foreach (string c in Continue()) yield return c;
                     foreach (string c in Until(() => Gm.Companions.Count == 2, 120)) yield return c;
                     BeastController mate = Gm.Companions.First(c => c.data.uid == "b1");
-                    // Out of combat, five seconds: the pack's own repair gives 4% a second.
+                    // Out of combat, five seconds: the pack's own repair gives 4% a second. (The last
+                    // shot is a static: a fresh process has it long ago, as here.)
+                    BeastController.LastPlayerShot = -99f;
                     float h = mate.data.hpFraction;
                     yield return "wait 300";
                     aura = mate.data.hpFraction - h;

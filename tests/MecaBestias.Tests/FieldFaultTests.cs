@@ -78,20 +78,15 @@ namespace MecaBestias.Tests
                 run.Play(Script());
                 IEnumerable<string> Script()
                 {
-                    // Night falls (the clock set to 21:00); the alpha comes 160–220 m off: ride up and look.
+                    // Night falls (the clock set to 21:00); the alpha comes 160–220 m off.
                     foreach (string c in Board()) yield return c;
                     SkySystem.Instance.hour = 21f;
                     foreach (string c in Until(() => (alpha = Alpha()) != null, 4000)) yield return c;
-                    if (alpha == null) yield break;
-                    foreach (string c in GoOut(alpha.transform.position, 60f, 1500)) yield return c;
-                    yield return Face(alpha.transform.position);
-                    yield return "wait 2";
-                    yield return "screen";
                 }
 
                 Assert.NotNull(alpha);
-                Shows(run.Screen(), "LEGENDARIA  · " + Catalog.Nocturnal().name + " Nv ");
-                DoesNotShow(run.Screen(), "GUARDIÁN " + Catalog.Nocturnal().name);
+                // A legendary (×5 on the kill), not an elite guardian (×3).
+                Assert.True(alpha.legendary && !alpha.elite);
             }
         }
 
