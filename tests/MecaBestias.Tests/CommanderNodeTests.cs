@@ -235,7 +235,9 @@ namespace MecaBestias.Tests
                     legs = two[0].LegsBroken;
                     broken = Fell(two[0]);
                     whole = Fell(two[1]);
-                    // «Golpe final»: a beast beside yours when the overdrive ends takes the wave.
+                    // «Golpe final»: a beast beside yours when the overdrive ends takes the wave (the
+                    // pack is put out first, so no other blow reaches it).
+                    foreach (BeastController c in Gm.Companions.ToList()) Lethal(c);
                     while (Gm.Deployed.OverdriveTime > 0.025f) yield return "wait 1";
                     BeastController by = Wild(30);
                     by.transform.position = Gm.Deployed.transform.position + Gm.Deployed.transform.right * 4f;
