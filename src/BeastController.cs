@@ -200,6 +200,7 @@ namespace MecaBestias
         /// <summary>
         /// Static state outlives any single beast; this resets the taunt to none.
         /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetAbilityStatics()
         {
             Taunter = null;
@@ -2800,6 +2801,7 @@ namespace MecaBestias
             return s;
         }
 
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetPops() { Pops.Clear(); }
 
         static void AddPop(BeastController b, string text, Color c, bool big = false)

@@ -8,8 +8,8 @@ using static MecaBestias.Tests.PlayerSteps;
 namespace MecaBestias.Tests
 {
     /// <summary>
-    /// Faults seen in play: the hangar's changes reaching the beast that is out, the night alpha,
-    /// the villagers' visits, text fixed before the language was chosen, the armor slot's list,
+    /// Faults seen in play: the hangar's changes reaching the beast that is out, the villagers'
+    /// visits, text fixed before the language was chosen, the armor slot's list,
     /// and a beast put back at the sky hub.
     /// </summary>
     public class FieldFaultTests
@@ -64,34 +64,6 @@ namespace MecaBestias.Tests
                 Assert.True(decal);
             }
         }
-
-        [Fact]
-        public void TheNightAlphaIsALegendary()
-        {
-            using (var run = new GameRun())
-            {
-                GameRun.SetPhase(5);
-                var p = new PlayerProfile { version = GameVersion.SaveFormat, storyStarted = true, storyStep = 3, tutorialsOff = true };
-                AddTopBeasts(p, "colmillo", 100, 0);
-                Save(run, p);
-                BeastController alpha = null;
-                run.Play(Script());
-                IEnumerable<string> Script()
-                {
-                    // Night falls (the clock set to 21:00); the alpha comes 160–220 m off.
-                    foreach (string c in Board()) yield return c;
-                    SkySystem.Instance.hour = 21f;
-                    foreach (string c in Until(() => (alpha = Alpha()) != null, 4000)) yield return c;
-                }
-
-                Assert.NotNull(alpha);
-                // A legendary (×5 on the kill), not an elite guardian (×3).
-                Assert.True(alpha.legendary && !alpha.elite);
-            }
-        }
-
-        static BeastController Alpha() =>
-            UnityEngine.Object.FindObjectsByType<BeastController>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == "AlfaNocturno" && b.IsAlive);
 
         [Theory]
         [InlineData(0)]

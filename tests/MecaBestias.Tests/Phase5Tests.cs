@@ -189,7 +189,7 @@ namespace MecaBestias.Tests
             using (var run = new GameRun())
             {
                 GameRun.SetPhase(5);
-                // The Alpha is a level-30 elite: a beast able to face it takes long play.
+                // The Alpha is a level-30 legendary: a beast able to face it takes long play.
                 Save(run, Veteran(100));
                 BeastController alpha = null;
                 run.Play(Join(Start(), DebugKeys(), Repeat(4, "key F8", "wait 2"), new[] { "wait 10", "screen" },
@@ -199,6 +199,8 @@ namespace MecaBestias.Tests
 
                 Assert.Contains(run.Screen(0), l => l.StartsWith("[label] Cae la noche: las Umbras salen a cazar"));
                 Assert.Contains("[label] ¡Un ALFA NOCTURNO apareció! Búscalo con la brújula (violeta).", run.Screen(1));
+                // A legendary (×5 on the kill), not an elite guardian (×3).
+                Assert.True(alpha.legendary && !alpha.elite);
                 Assert.Contains(run.Screen(2), l => l.StartsWith("[label] ¡Cayó el Alfa Nocturno! +10 Esencia lunar y "));
                 PlayerProfile saved = Saved(run);
                 Assert.Equal(1, saved.nightAlphas);
