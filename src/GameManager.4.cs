@@ -102,24 +102,25 @@ namespace MecaBestias
         void PackTick()
         {
             PlayerProfile p = Profile;
-            bool calm = Time.time - BeastController.LastPlayerShot >= 3f;
             bool overdrive = Deployed != null && Deployed.OverdriveTime > 0f;
             foreach (BeastController c in Companions)
             {
                 if (c == null || !c.IsAlive) continue;
-                if (calm && NearYou(c) && Time.time - c.LastHurtTime >= 4f) c.Heal(Commander.Value(p, "mc_aura"));
+                if (NearYou(c) && OutOfCombat(c)) c.Heal(Commander.Value(p, "mc_aura"));
                 if (overdrive) c.AddEnergy(Commander.Value(p, "ta_arenga"));
             }
         }
+
+        /// <summary>Fuera de pelea: sin disparos del jugador en 3 s ni golpes a esta bestia en 4 s.</summary>
+        static bool OutOfCombat(BeastController b) => Time.time - BeastController.LastPlayerShot >= 3f && Time.time - b.LastHurtTime >= 4f;
 
         /// <summary>Fuera de pelea (sin golpes ni disparos recientes) la party se repara poco a poco.</summary>
         void SelfRepair(float dt)
         {
             if (InArena) return;
-            if (Time.time - BeastController.LastPlayerShot < 3f) return;
             foreach (BeastController b in PartyMembers())
             {
-                if (b.hp >= b.stats.maxHp || Time.time - b.LastHurtTime < 4f) continue;
+                if (b.hp >= b.stats.maxHp || !OutOfCombat(b)) continue;
                 b.Heal(0.04f * dt);
             }
         }
@@ -417,11 +418,11 @@ namespace MecaBestias
             // Academias: cuantas más compañeras en el campo, menos pega cada una; los nodos del
             // comandante suman según lo cerca que estén y lo que pase.
             float mult = Guilds.Enabled ? Guilds.CompanionDamageMult(Companions.Count) : 1f;
-            bool nearBeast, nearYou, overdrive = Deployed != null && Deployed.OverdriveTime > 0f;
+            bool overdrive = Deployed != null && Deployed.OverdriveTime > 0f;
             foreach (BeastController c in Companions)
             {
-                nearBeast = Deployed != null && (c.transform.position - Deployed.transform.position).sqrMagnitude <= 40f * 40f;
-                nearYou = NearYou(c);
+                bool nearBeast = Deployed != null && (c.transform.position - Deployed.transform.position).sqrMagnitude <= 40f * 40f;
+                bool nearYou = NearYou(c);
                 c.cmdDamageMult = mult * (1f + (nearBeast ? Commander.Value(p, "do_alfa") : 0f) + (nearYou ? Commander.Value(p, "do_formacion") : 0f)
                     + (Time.time < unitedUntil ? Commander.Value(p, "do_unidas") : 0f) + (overdrive ? Commander.Value(p, "ta_compartida") : 0f));
                 c.cmdDamageTaken = 1f - Commander.Value(p, "do_guardia") - (nearYou ? Commander.Value(p, "do_formacion") : 0f);
