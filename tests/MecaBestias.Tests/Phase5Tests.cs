@@ -456,7 +456,9 @@ namespace MecaBestias.Tests
         static PlayerProfile ReadyToAwaken()
         {
             PlayerProfile p = Veteran();
-            p.beasts[0].weaponId = "w_rail_3";
+            // A fast-firing weapon, so a trial against its Eco (a copy of it) is won on many hits,
+            // not on who lands the first of two rail shots.
+            p.beasts[0].weaponId = "w_laser_3";
             p.beasts[0].bondDungeons = 10;
             p.beasts[0].bondCrypts = 1;
             p.rank = Progression.AwakenRank;
