@@ -59,7 +59,7 @@ namespace MecaBestias.Tests
                 p.beasts[1].hpFraction = 0.1f;
                 p.beasts.Add(new BeastData { uid = "b3", speciesId = "colmillo", level = 20, hpFraction = 0f });
                 Save(run, p);
-                float aura = 0f, brigade = 0f, afterKit = 0f, afterFall = 0f;
+                float aura = 0f, paused = 1f, brigade = 0f, afterKit = 0f, afterFall = 0f;
                 bool fell = false;
                 IEnumerable<string> Script()
                 {
@@ -72,6 +72,12 @@ namespace MecaBestias.Tests
                     float h = mate.data.hpFraction;
                     yield return "wait 300";
                     aura = mate.data.hpFraction - h;
+                    // Paused (Esc), five seconds mend nothing: the aura counts seconds of play.
+                    yield return "key Escape";
+                    h = mate.data.hpFraction;
+                    yield return "wait 300";
+                    paused = mate.data.hpFraction - h;
+                    yield return "key Escape";
                     // Three blows that would each knock the beast out: the kit, «Sin baja», the fall.
                     h = mate.data.hpFraction;
                     Lethal(Gm.Deployed);
@@ -97,6 +103,7 @@ namespace MecaBestias.Tests
 
                 // «Aura de taller», 3 ranks: 1.5% more a second.
                 Assert.InRange(aura, 0.26f, 0.29f);
+                Assert.Equal(0f, paused);
                 // «Brigada»: the kit fired and the pack got 15% too.
                 Assert.InRange(afterKit, 0.29f, 0.31f);
                 Assert.InRange(brigade, 0.149f, 0.151f);
@@ -205,7 +212,7 @@ namespace MecaBestias.Tests
             {
                 Save(run, Learned(Spec.Tactico, ("ta_compartida", 1), ("ta_arenga", 3), ("ta_asalto", 1), ("ta_cadena", 1),
                     ("ta_onda", 1), ("ta_sinlimite", 1), ("ta_chatarrero", 1)));
-                float mateOverdrive = 0f, shared = 0f, energy = 0f, regen = 0f, chain = 0f, waveHp = 0f, again = 0f;
+                float mateOverdrive = 0f, pausedEnergy = 1f, shared = 0f, energy = 0f, regen = 0f, chain = 0f, waveHp = 0f, again = 0f;
                 (int credits, int scrap) broken = default, whole = default;
                 bool legs = false, wave = false;
                 IEnumerable<string> Script()
@@ -217,7 +224,12 @@ namespace MecaBestias.Tests
                     yield return "wait 2";
                     // «Asalto combinado»: the pack goes into overdrive for 5 s.
                     mateOverdrive = mate.OverdriveTime;
+                    // Paused (Esc) «Arenga» gives nothing; back in play it does.
+                    yield return "key Escape";
                     mate.energy = 0f;
+                    yield return "wait 120";
+                    pausedEnergy = mate.energy;
+                    yield return "key Escape";
                     yield return "wait 60";
                     energy = mate.energy / mate.stats.maxEnergy;
                     regen = mate.stats.regen * 3f / mate.stats.maxEnergy;
@@ -257,6 +269,7 @@ namespace MecaBestias.Tests
                 Assert.Equal(1.15f, shared, 3);
                 // «Arenga» 3 ranks: 30% of the energy a second on top of the overdrive's regeneration.
                 Assert.True(energy >= regen + 0.29f, energy + " with regen " + regen);
+                Assert.Equal(0f, pausedEnergy);
                 Assert.InRange(chain, 0.99f, 1.01f);
                 Assert.True(legs);
                 Assert.InRange(broken.scrap, whole.scrap * 1.5f - 2f, whole.scrap * 1.5f + 2f);

@@ -10,7 +10,7 @@ namespace MecaBestias.Tests
     /// <summary>
     /// Faults seen in play: the hangar's changes reaching the beast that is out, the villagers'
     /// visits, text fixed before the language was chosen, the armor slot's list,
-    /// and a beast put back at the sky hub.
+    /// and a beast put back at the sky hub with its pack.
     /// </summary>
     public class FieldFaultTests
     {
@@ -150,16 +150,25 @@ namespace MecaBestias.Tests
         }
 
         [Fact]
-        public void ABeastPutBackAtTheSkyHubWalksOn()
+        public void ABeastPutBackAtTheSkyHubStandsOnTheTopWalksOnAndLeavesWithItsPack()
         {
             using (var run = new GameRun())
             {
                 GameRun.SetPhase(4);
                 var p = new PlayerProfile { version = GameVersion.SaveFormat, storyStep = Story.Act2End, tutorialsOff = true };
-                AddTopBeasts(p, "coloso", 100, 0);
+                AddTopBeasts(p, "coloso", 100, 2);
                 Save(run, p);
-                float moved = 0f;
-                run.Play(Script());
+                // What the void takes: the hurts that come from nothing.
+                int falls = 0;
+                Action<BeastController, float, object, Vector3, bool> hurt = (b, amount, from, at, dot) =>
+                {
+                    if (from == null && b == Gm.Deployed) falls++;
+                };
+                float top = 0f, low = float.MaxValue, high = float.MinValue, moved = 0f;
+                bool felled = false, back = false;
+                BeastController.PlayerHurt += hurt;
+                try { run.Play(Script()); }
+                finally { BeastController.PlayerHurt -= hurt; }
                 IEnumerable<string> Script()
                 {
                     foreach (string c in Board()) yield return c;
@@ -167,7 +176,7 @@ namespace MecaBestias.Tests
                     yield return "key E";
                     yield return "wait 30";
                     // Off the central island between two bridges, into the void and back at the hub.
-                    Vector3 off = Gm.Sky.Hub + new Vector3(30f, 0f, 52f);
+                    Vector3 off = Gm.Sky.Hub + new Vector3(35f, 0f, 60f);
                     yield return "hold W";
                     for (int f = 0; f < 300 && Gm.PlayerPosition.y > Gm.Sky.FloorY - 5f; f += 5)
                     {
@@ -176,16 +185,41 @@ namespace MecaBestias.Tests
                     }
                     yield return "release W";
                     foreach (string c in Until(() => Gm.PlayerPosition.y > Gm.Sky.FloorY - 5f, 400)) yield return c;
-                    yield return "wait 60";
-                    Vector3 from = Gm.PlayerPosition;
-                    yield return Face(off);
+                    // From its landing on it stands on the island's top, its skin above it.
+                    top = Gm.Sky.FloorY + Gm.Deployed.GetComponent<CharacterController>().skinWidth;
+                    for (int f = 0; f < 120 && Gm.PlayerPosition.y > top + 0.01f; f++) yield return "wait 1";
+                    for (int f = 0; f < 90; f++)
+                    {
+                        low = Mathf.Min(low, Gm.PlayerPosition.y);
+                        high = Mathf.Max(high, Gm.PlayerPosition.y);
+                        yield return "wait 1";
+                    }
+                    // Along the north bridge: the way on is long and straight.
+                    Vector3 from = Gm.PlayerPosition, pad = Gm.Sky.Hub + new Vector3(0f, 0f, -18f);
+                    yield return Face(Gm.Sky.Hub + new Vector3(0f, 0f, 80f));
                     yield return "hold W";
                     yield return "wait 60";
                     moved = (Gm.PlayerPosition - from).magnitude;
                     yield return "release W";
+                    // The Guardián Celeste comes to the pilot and falls to the pack.
+                    BeastController boss = Gm.Spawner.All().First(b => b.IsAlive && b.name == "GuardianCeleste");
+                    foreach (string c in Fight(boss, 2400, null, float.PositiveInfinity)) yield return c;
+                    felled = !boss.IsAlive;
+                    foreach (string c in Go(Gm.Sky.Hub, 6f, 600)) yield return c;
+                    foreach (string c in Go(pad, 4f, 600)) yield return c;
+                    yield return "screen";
+                    yield return "key E";
+                    yield return "wait 2";
+                    back = !Gm.InSky && Gm.Companions.Count == 2;
                 }
 
+                Assert.True(felled);
+                // One fall, one toll (15% of its life, less its defence).
+                Assert.Equal(1, falls);
+                Assert.True(low > top - 0.01f && high < top + 0.01f, "stood between " + low + " and " + high + " on a top at " + top);
                 Assert.True(moved > 5f, "moved " + moved);
+                Shows(run.Screen(), "[E] Volver al pueblo");
+                Assert.True(back);
             }
         }
     }

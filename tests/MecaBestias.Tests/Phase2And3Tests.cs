@@ -404,7 +404,10 @@ namespace MecaBestias.Tests
             GameRun.SetPhase(Content.PhaseOf(Content.Feature.Mazmorras));
             using (var run = new GameRun())
             {
-                Save(run, Profile(Beast("colmillo", 10)));
+                // A party: the beast out and two companions.
+                PlayerProfile party = Profile(Beast("coloso", 30), Beast("coloso", 30), Beast("coloso", 30));
+                party.companionUids.AddRange(party.beasts.Skip(1).Select(b => b.uid));
+                Save(run, party);
                 run.Play(CryptWon());
 
                 Assert.Contains(run.Screen(1), l => l.Contains(DungeonSystem.Names[0] + " Normal   sellos 0/4 · grabados 0/4"));
@@ -457,9 +460,9 @@ namespace MecaBestias.Tests
                 Fight();
             }
             yield return "screen";
-            // Into the chamber (the chest will stand at its centre).
-            Go(d.VideoChamber + new Vector3(0f, 0f, -12f));
-            yield return "wait 2";
+            // From the north, straight through the chamber's door (the chest will stand at its centre).
+            Go(d.VideoChamber + new Vector3(-3f, 0f, 64f));
+            foreach (float z in new[] { 48f, 8f }) foreach (string c in WalkTo(() => d.VideoChamber + new Vector3(-3f, 0f, z), 3f)) yield return c;
             yield return "screen";
             Fight();
             yield return "wait 3";

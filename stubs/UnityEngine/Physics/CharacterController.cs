@@ -200,27 +200,30 @@ namespace UnityEngine
             return pos;
         }
 
-        // Each sphere of the column that overlaps another controller goes out along the way out of
-        // it (when its centre lies on the other's axis, the way it moves, else forward), as deep as
-        // a sweep back in from outside finds it. Other solids keep only stopping it going further in.
+        // Out of each other controller the capsule overlaps, sideways (both stand upright): away
+        // from the other's axis (the way it moves, else forward, when the two axes meet), by as
+        // much as parts them by skinWidth, and only as far as the other solids let it slide.
         Vector3 Recover(Vector3 pos, Vector3 motion)
         {
             Vector3 way = new Vector3(motion.x, 0f, motion.z);
             if (way.sqrMagnitude < 1e-12f) way = new Vector3(transform.forward.x, 0f, transform.forward.z);
             way = way.sqrMagnitude < 1e-12f ? Vector3.forward : way.normalized;
-            float r = m_WorldRadius;
-            int count = Math.Min((int)Math.Ceiling((m_HighOff - m_LowOff).magnitude / Math.Max(r, 1e-3f)), 12) + 1;
+            CollisionFlags none = CollisionFlags.None;
             for (int i = 0; i < s_Solids.Count; i++)
             {
-                if (!(s_Solids[i] is CharacterController)) continue;
-                float far = 2f * r + s_Solids[i].bounds.size.magnitude;
-                for (int k = 0; k < count; k++)
-                {
-                    Vector3 at = pos + (count == 1 ? m_LowOff : Vector3.Lerp(m_LowOff, m_HighOff, k / (count - 1f)));
-                    if (!s_Solids[i].Internal_Sweep(at, r, -way, 0f, out float t, out Vector3 n) || t > 0f) continue;
-                    if (s_Solids[i].Internal_Sweep(at + n * far, r, -n, far, out t, out _) && t > 0f)
-                        pos += n * (far - t + Math.Max(m_SkinWidth, 0f));
-                }
+                if (!(s_Solids[i] is CharacterController o)) continue;
+                Vector3 a = pos + m_LowOff, b = pos + m_HighOff;
+                float gap = Math.Max(0f, Math.Max(a.y - o.m_B.y, o.m_A.y - b.y)), reach = m_WorldRadius + o.m_WorldRadius;
+                Vector3 d = new Vector3(a.x - o.m_A.x, 0f, a.z - o.m_A.z);
+                if (gap * gap + d.sqrMagnitude >= reach * reach) continue;
+                reach += Math.Max(m_SkinWidth, 0f);
+                float apart = (float)Math.Sqrt(reach * reach - gap * gap) - d.magnitude;
+                // The other is no wall to its own way out.
+                s_Solids.RemoveAt(i);
+                Vector3 before = pos;
+                pos = Slide(pos, (d.sqrMagnitude > 1e-8f ? d.normalized : way) * apart, CollisionFlags.Sides, ref none, out _);
+                pos = TerrainSide(before, pos, ref none);
+                s_Solids.Insert(i, o);
             }
             return pos;
         }
