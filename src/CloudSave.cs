@@ -46,7 +46,7 @@ namespace MecaBestias
         /// <summary>
         /// Other UI checks this to ignore input while any dialog here is shown.
         /// </summary>
-        public static bool ModalOpen => I != null && (I.showLogin || I.askCloud != null || I.askFirstUpload || I.linkCode != null || I.rpList != null);
+        public static bool ModalOpen => I != null && (I.showLogin || I.askCloud != null && GameManager.Instance != null && GameManager.Instance.InTitle || I.askFirstUpload || I.linkCode != null || I.rpList != null);
         public static string Platform => "windows";
         private static bool OnSite => false;
 
@@ -79,7 +79,7 @@ namespace MecaBestias
 
         private static bool dirty, conflict;
         private static float nextUpload;
-        private static bool cloudNewer, startupDone, started;
+        private static bool cloudNewer, startupDone, started, firstDeclined;
         private static float nextRetry, nextTitleCheck, nextRefill;
         private bool wasLogin;
         private bool showLogin;
@@ -322,6 +322,7 @@ namespace MecaBestias
             verified = null;
             verifiedFor = null;
             cloudNewer = false;
+            firstDeclined = false;
             startupDone = false;
             started = false;
             Restarting = false;
@@ -689,7 +690,7 @@ namespace MecaBestias
             }
             // In the title, a synced and clean save is rechecked every 20 s, so a save made on
             // another machine can still be adopted silently.
-            if (gm.InTitle && Status == State.Synced && !dirty && Time.unscaledTime >= nextTitleCheck)
+            if (gm.InTitle && Status == State.Synced && !dirty && !firstDeclined && Time.unscaledTime >= nextTitleCheck)
             {
                 nextTitleCheck = Time.unscaledTime + 20f;
                 StartCoroutine(Sync(true));
@@ -715,7 +716,7 @@ namespace MecaBestias
             GameManager.Instance.SaveOnQuit();
             // The local save is written on quit first. The cloud part is then skipped in the same
             // cases in which Upload refuses to send.
-            if (GameManager.SaveBlocked || cloudNewer || Distrust) return;
+            if (GameManager.SaveBlocked || cloudNewer || Distrust || firstDeclined) return;
             // Coroutines no longer run during quit, so a JWT that expires within 10 s cannot be
             // refreshed. In that case the upload waits for the next launch.
             if (!dirty || !HasAuth || string.IsNullOrEmpty(gameToken) && NowUnix() > accessExpires - 10) return;
@@ -767,6 +768,7 @@ namespace MecaBestias
         // ---- Sincronizar ----------------------------------------------------------
         private IEnumerator Sync(bool startup)
         {
+            firstDeclined = false;
             SetStatus(State.Busy, L.T("Revisando tu partida en la nube…"));
             CloudResp cloud = null;
             yield return Api_("GET", "/api/mb/save", null, (code, text) =>
@@ -856,7 +858,7 @@ namespace MecaBestias
         private IEnumerator Upload(bool force)
         {
             GameManager gm = GameManager.Instance;
-            if (gm == null || GameManager.SaveBlocked || cloudNewer) yield break;
+            if (gm == null || GameManager.SaveBlocked || cloudNewer || !force && firstDeclined) yield break;
             // Automatic uploads stop once the local save is distrusted. Only an explicit choice
             // forces one.
             if (!force && Distrust)
@@ -1742,6 +1744,7 @@ namespace MecaBestias
             if (GUI.Button(new Rect(x + 340f, y, 320f, 56f), L.T("Todavía no"), UIKit.Button))
             {
                 askFirstUpload = false;
+                firstDeclined = true;
                 SetStatus(State.Synced, L.T("Tu partida no se subió. Puedes subirla al volver a entrar."));
                 // Forgetting the rev makes the next sync ask again, since an empty cloud with rev
                 // -1 leads back to this dialog.

@@ -207,6 +207,33 @@ namespace MecaBestias.Tests
         }
 
         [Fact]
+        public void FirstUploadDeclinedIsNotAskedAgainInTheTitleNorSentDuringPlay()
+        {
+            using (var studio = new Studio())
+            using (var run = NewRun(studio))
+            {
+                WriteSave(run, SavedGame(0, 3));
+                IEnumerable<string> Script()
+                {
+                    yield return "wait 60";
+                    foreach (string c in SignIn(studio.Email, Password)) yield return c;
+                    yield return "click Todavía no";
+                    // The title rechecks a synced save every 20 s.
+                    yield return "wait 1500";
+                    yield return "screen";
+                    // Into the world: the first achievement's save would be uploaded within a second.
+                    yield return "click Continuar";
+                    yield return "wait 300";
+                }
+                run.Play(Script());
+                Assert.Contains("[label] Tu partida no se subió. Puedes subirla al volver a entrar.", run.Screen(0));
+                Assert.DoesNotContain("[label] ¿Subir esta partida a tu cuenta?", run.Screen(0));
+                Assert.Equal(200, Saved(run).credits);
+                Assert.True(string.IsNullOrEmpty(studio.Account.Save));
+            }
+        }
+
+        [Fact]
         public void TwoDifferentSavesAskAndEachAnswerKeepsItsSave()
         {
             foreach (bool useCloud in new[] { true, false })
