@@ -142,8 +142,10 @@ namespace MecaBestias
                 System.Random rnd = new System.Random(week * 104729 + 7);
                 int k0 = 0; int tries = 0;
                 do { k0 = rnd.Next(0, Desc.Length); if (KindOn((Kind)k0)) break; } while (++tries < 40);
+                if (tries >= 40) k0 = 0;             // cazar bestias siempre está disponible
                 tries = 0;
                 int k1; do { k1 = rnd.Next(0, Desc.Length); if (k1 != k0 && KindOn((Kind)k1)) break; } while (++tries < 40);
+                if (tries >= 40) { k1 = k0; for (int k = 0; k < Desc.Length; k++) if (k != k0 && KindOn((Kind)k)) { k1 = k; break; } }
                 int[] ks = { k0, k1 };
                 for (int i = 0; i < 2; i++)
                 {
