@@ -2147,7 +2147,7 @@ namespace MecaBestias
             // The floor per frame keeps only a fraction salto of the feet's rise above their
             // lowest frame. Example: salto 0.25, lowest 0, frame 0.4 gives 0.1. With 0, every
             // frame uses the lowest.
-            for (int f = 0; f < 8; f++) suelo[f] = minimo + (1f - salto) * (suelo[f] - minimo);
+            for (int f = 0; f < 8; f++) suelo[f] = minimo + salto * (suelo[f] - minimo);
             float Hundido(float ang)
             {
                 float peor = float.MinValue;
@@ -2319,8 +2319,8 @@ namespace MecaBestias
                 float tope = Stands(id) ? orden[orden.Length - 1] : orden[orden.Length - 1 - orden.Length / 8];
                 float guarda = Stands(id) ? LeapKeep : 1f;
                 // Standing species keep only 25 % of each dip below tope, the others all of it.
-                // Example: tope 0.3 and a sample of 0.1 become 0.15.
-                for (int j = 0; j < run.Length; j++) run[j] = tope - (1f - guarda) * Mathf.Max(0f, tope - run[j]);
+                // Example: tope 0.3 and a sample of 0.1 become 0.25.
+                for (int j = 0; j < run.Length; j++) run[j] = tope - guarda * Mathf.Max(0f, tope - run[j]);
                 gd.run = run;
                 gd.jump = tope;
             }
