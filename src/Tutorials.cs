@@ -380,7 +380,7 @@ namespace MecaBestias
             if (gm.Piloting && !Seen(p, UntilShot)) return UntilShot;
             if (gm.TameTarget != null) return "domar";
             if (HuntZones.Instance != null && HuntZones.Instance.Current != null) return "zona_caza";
-            if (gm.Piloting && GadgetSystem.AnyOwned(p)) return "aparatos";
+            if (gm.Piloting && GadgetSystem.AnyOwned(p) && !Seen(p, "aparatos")) return "aparatos";
             if (gm.Piloting && DroneSystem.Level(p) > 0) return "dron";
 
             return null;

@@ -222,6 +222,25 @@ namespace MecaBestias.Tests
             }
         }
 
+        [Fact]
+        public void DroneCardComesOnceTheGadgetsCardWasSeen()
+        {
+            using (var run = new GameRun())
+            {
+                GameRun.SetPhase(3);
+                PlayerProfile saved = Saved(new BeastData { uid = "b1", speciesId = "colmillo", level = 10 });
+                saved.droneLevel = 1;
+                saved.gadgets[0] = true;
+                saved.tutorialsOff = false;
+                saved.tutorialsSeen = new List<string> { "primeros_pasos", "pilotar", "aparatos" };
+                Save(run, saved);
+                // No shot yet, as at a fresh start: a card waits 4 s after the last one.
+                BeastController.LastPlayerShot = -99f;
+                run.Play(ContinueAndBoard().Concat(new[] { "wait 60", "screen" }));
+                Assert.Contains("[label] Dron de apoyo", run.Screen(0));
+            }
+        }
+
         // ---------------- the rules they rest on ----------------
 
         [Fact]
