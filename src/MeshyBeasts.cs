@@ -1762,7 +1762,7 @@ namespace MecaBestias
                 if (smr == null) return;
                 var baked = new Mesh();
                 // Scale is baked in, so the frozen object only needs position and rotation.
-                smr.BakeMesh(baked, true);
+                smr.BakeMesh(baked, false);
                 var go = new GameObject("Meshy_cuerpo");
                 go.transform.SetPositionAndRotation(tr.position, tr.rotation);
                 go.AddComponent<MeshFilter>().sharedMesh = baked;
