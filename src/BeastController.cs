@@ -1090,7 +1090,7 @@ namespace MecaBestias
                 {
                     Vector3 aim = (A == a ? a : a).AimDir();
                     Vector3 dash = a.transform.position;
-                    float trail = ComboRange;
+                    float trail = 30f;
                     for (int i = 1; i <= 8; i++) Effects.Spark(dash + Vector3.up * 2f + aim * trail * i / 8f, new Color(1f, 0.85f, 0.4f), 2.5f, 0.3f);
                     // The query sphere sits halfway along the 30 m line with radius 18, which
                     // holds its 15 m half-length plus the side band. The checks below keep only

@@ -273,7 +273,7 @@ namespace MecaBestias
             switch (pattern)
             {
                 case Peck: case PeckBig: dm = 1.45f; break;
-                default: dm = IsSting(pattern) ? FallTime : IsPinch(pattern) ? 1.15f : 1f; break;
+                default: dm = IsSting(pattern) ? 1.25f : IsPinch(pattern) ? 1.15f : 1f; break;
             }
             Sfx.Melee(typeId, at, b.Size, charged, dm);
 
@@ -281,7 +281,7 @@ namespace MecaBestias
             Effects.Spark(at, Color.white, 0.34f * s, 0.07f);
             Effects.Spark(at, b.rig.glow, 0.28f * s, 0.14f);
             var rig = Mats.Glow(new Color(1f, 0.8f, 0.4f), 5f);
-            int n = charged ? BiteBig : 7;
+            int n = charged ? 12 : 7;
             for (int k = 0; k < n; k++)
             {
                 Vector3 d = UnityEngine.Random.onUnitSphere + b.transform.forward * 0.8f + Vector3.up * 0.5f;
@@ -925,8 +925,8 @@ namespace MecaBestias
             {
                 fallT += dt;
                 // vuelca de costado, queda tumbado un instante y se levanta
-                float tlt = fallT < HitDelayCharged ? EaseIn(fallT / HitDelayCharged) : fallT < 0.72f ? 1f : 1f - Smooth((fallT - 0.72f) / (FallTime - 0.72f));
-                float plant = fallT > HitDelayCharged && fallT < 0.5f ? Mathf.Sin((fallT - HitDelayCharged) / (0.5f - HitDelayCharged) * Mathf.PI) * 0.06f : 0f;
+                float tlt = fallT < 0.22f ? EaseIn(fallT / 0.22f) : fallT < 0.72f ? 1f : 1f - Smooth((fallT - 0.72f) / (FallTime - 0.72f));
+                float plant = fallT > 0.22f && fallT < 0.5f ? Mathf.Sin((fallT - 0.22f) / (0.5f - 0.22f) * Mathf.PI) * 0.06f : 0f;
                 fallRoll = 84f * tlt * fallSide;
                 // va para donde le pegaron
                 recoil += reactDir * (1.1f * beast.Size * Mathf.Clamp01(fallT / 0.3f) * tlt);
@@ -1077,7 +1077,7 @@ namespace MecaBestias
                             float rTo = new Vector2(to.x, to.z).magnitude;
                             // One segment per 12 degrees of sweep, at least one. A 50 degree sweep
                             // gives 5 segments.
-                            int steps = Mathf.Clamp(Mathf.CeilToInt(Mathf.Abs(swipe) / 12f), 1, TailL);
+                            int steps = Mathf.Clamp(Mathf.CeilToInt(Mathf.Abs(swipe) / 12f), 1, 14);
                             Vector3 prevPt = trailPrev[ei];
                             for (int k2 = 1; k2 <= steps; k2++)
                             {

@@ -134,7 +134,7 @@ namespace MecaBestias
 
             // Toasts start below the recruit card while it shows (58 + 110 + 10 = 178), otherwise
             // at 110.
-            DrawToasts(gm, W, !clean && IntroShowing(gm) ? IntroTop + IntroHeight + 10 : IntroHeight);
+            DrawToasts(gm, W, !clean && IntroShowing(gm) ? IntroTop + IntroHeight + 10 : 110);
         }
 
         readonly TextMemo[] resMemo = { new TextMemo(), new TextMemo(), new TextMemo() };
@@ -462,9 +462,9 @@ namespace MecaBestias
         {
             PilotController p = gm.Pilot;
             if (p == null) return;
-            // The height is IntroHeight (110), the same as the pilot rect reserved in
+            // The height is 110, the same as the pilot rect reserved in
             // CollectPanels; the two must stay in step.
-            Rect r = new Rect(20f, H - 130f, 480f, IntroHeight);
+            Rect r = new Rect(20f, H - 130f, 480f, 110f);
             GUI.Box(r, GUIContent.none, UIKit.Panel);
             float x = r.x + 16;
             Texture2D retrato = ArtLibrary.Get("piloto_retrato");

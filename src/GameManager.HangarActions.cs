@@ -1073,7 +1073,7 @@ namespace MecaBestias
             if (!reroute)
             {
                 d.evolved = true;
-                p.resonantCores = Mathf.Max(0, p.resonantCores - Progression.AwakenBondCrypts);
+                p.resonantCores = Mathf.Max(0, p.resonantCores - 1);
                 p.ancientCores = Mathf.Max(0, p.ancientCores - Progression.AwakenAncientCores);
             }
             d.evoRoute = route;

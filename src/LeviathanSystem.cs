@@ -236,7 +236,7 @@ namespace MecaBestias
             BiomeMats.Ensure(p);
             for (int i = 0; i < 3; i++) gm.AddBiomeMat(i, 5, L.T("Leviatán"));
             // For example, level 20 gives 3000 + 3000 = 6000.
-            gm.GrantReward(3000 + 150 * b.data.level, 150, MinLevel, L.T("¡EL LEVIATÁN HA CAÍDO!"));
+            gm.GrantReward(3000 + 150 * b.data.level, 150, 15, L.T("¡EL LEVIATÁN HA CAÍDO!"));
             string extra = "";
             if (Random.value < 0.5f)
             {

@@ -116,7 +116,7 @@ namespace MecaBestias
             if (tex == null) { m = Mats.Solid(prim, 0.15f, 0.3f); }  // sin mapa: color plano
             else
             {
-                m = Mats.TexturedLit(recolor ? Recolor(tex, sp.primary, prim) : tex, tintC, LeapKeep, 0.35f);
+                m = Mats.TexturedLit(recolor ? Recolor(tex, sp.primary, prim) : tex, tintC, 0.25f, 0.35f);
             }
             mats[key] = m;
             return m;
@@ -155,7 +155,7 @@ namespace MecaBestias
                 // Full weight within 0.04 of the source hue, fading to zero at 0.075. Saturation
                 // fades in from 0.25 to 0.40, so greys stay untouched. Example: distance 0.055
                 // gives 0.57.
-                float wgt = Mathf.Clamp01((0.075f - dd) / 0.035f) * Mathf.Clamp01((s0 - LeapKeep) / 0.15f);
+                float wgt = Mathf.Clamp01((0.075f - dd) / 0.035f) * Mathf.Clamp01((s0 - 0.25f) / 0.15f);
                 if (wgt <= 0f) continue;
                 Color c = Color.HSVToRGB(th, Mathf.Clamp01(s0 * ks), Mathf.Clamp01(v0 * kv));
                 px[i] = Color32.Lerp(p, (Color32)c, wgt);

@@ -814,7 +814,7 @@ namespace MecaBestias
                 }
             }
 
-            if (dist < NoviceZoneGap)
+            if (dist < 50f)
             {
                 float best = float.MaxValue;
                 // Pass 0 honours onlyGate. Pass 1 runs only when a gate was forced and yielded
@@ -946,7 +946,7 @@ namespace MecaBestias
                     noviceVia = null;
                     Vector3 rel = me - gm.World.townCenter;
                     rel.y = 0f;
-                    if (rel.magnitude < NoviceZoneGap)
+                    if (rel.magnitude < 50f)
                     {
                         // dentro del pueblo sin camino limpio: la puerta que mira hacia el objetivo
                         Vector3 toGoal = noviceGoal - gm.World.townCenter;

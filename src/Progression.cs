@@ -57,9 +57,8 @@ namespace MecaBestias
         /// <summary>Coste en fragmentos del salto de pureza.</summary>
         public static int PurityCostFragments(int purity)
         {
-            // The purity-2 cost is tied to AwakenBond, so changing that constant also changes this
-            // price. Any other purity, including MaxPurity, gets 9999.
-            switch (purity) { case 1: return 4; case 2: return AwakenBond; case 3: return 20; case 4: return 35; case 5: return 50; case 6: return 70; case 7: return 90; case 8: return 120; case 9: return 160; case 10: return 200; default: return 9999; }
+            // Any other purity, including MaxPurity, gets 9999.
+            switch (purity) { case 1: return 4; case 2: return 10; case 3: return 20; case 4: return 35; case 5: return 50; case 6: return 70; case 7: return 90; case 8: return 120; case 9: return 160; case 10: return 200; default: return 9999; }
         }
         public static int PurityCostCredits(int purity)
         {
@@ -68,10 +67,10 @@ namespace MecaBestias
         public static int PurityCostRust(int purity) { return purity == 6 ? Purity7Rust : 0; }
         /// <summary>
         /// Only the steps from purity 6 to 10 use region materials, at index 0..4. The amount is 40
-        /// plus AwakenBond per step above 6: purity 6 needs 40, purity 10 needs 80.
+        /// plus 10 per step above 6: purity 6 needs 40, purity 10 needs 80.
         /// </summary>
         public static int PurityMatIndex(int purity) { return purity >= 6 && purity < MaxPurity ? purity - 6 : -1; }
-        public static int PurityCostMat(int purity) { return purity < 6 || purity >= MaxPurity ? 0 : 40 + AwakenBond * (purity - 6); }
+        public static int PurityCostMat(int purity) { return purity < 6 || purity >= MaxPurity ? 0 : 40 + 10 * (purity - 6); }
 
         /// <summary>
         /// One unit per started 1000 credits, never below 2. 1500 gives 2 and 4200 gives 5.
@@ -119,8 +118,7 @@ namespace MecaBestias
         }
         /// <summary>
         /// Checks run in this order and the first failure supplies the message. Nothing is spent
-        /// here. p must not be null. AwakenBondCrypts counts both the crypt runs and the resonant
-        /// cores required.
+        /// here. p must not be null.
         /// </summary>
         public static bool CanEvolve(BeastData d, PlayerProfile p, out string reason)
         {
@@ -129,7 +127,7 @@ namespace MecaBestias
             if (Ranks.Rank(p) < AwakenRank) { reason = L.T("Requiere rango ") + Ranks.Names[AwakenRank] + "."; return false; }
             if (d.bondDungeons < AwakenBond || d.bondCrypts < AwakenBondCrypts) { reason = L.T("Vínculo: ") + d.bondDungeons + "/" + AwakenBond + L.T(" mazmorras con ella desplegada (") + Mathf.Min(d.bondCrypts, AwakenBondCrypts) + L.T("/1 Cripta)."); return false; }
             if (d.sync < OverdriveSync) { reason = L.T("Requiere sincronía 100%."); return false; }
-            if (p.resonantCores < AwakenBondCrypts) { reason = L.T("Requiere 1 Núcleo Resonante (solo lo suelta el Guardián de la Cripta)."); return false; }
+            if (p.resonantCores < 1) { reason = L.T("Requiere 1 Núcleo Resonante (solo lo suelta el Guardián de la Cripta)."); return false; }
             if (p.ancientCores < AwakenAncientCores) { reason = L.T("Requiere ") + AwakenAncientCores + L.T(" Núcleos Antiguos."); return false; }
             int cCr, cFrag; AwakenAttemptCost(p, false, out cCr, out cFrag);
             if (p.credits < cCr || p.fragments < cFrag) { reason = L.T("Cada intento cuesta ") + cCr + L.T(" créditos y ") + cFrag + L.T(" fragmentos."); return false; }
@@ -139,9 +137,9 @@ namespace MecaBestias
         /// <summary>Potencial que aporta el donante: más cuanto mejor haya sido criado.</summary>
         public static float FusionGain(BeastData donor)
         {
-            // OverdriveSync (100) only serves to round to hundredths. Donor potential 0 gives
+            // Rounded to hundredths. Donor potential 0 gives
             // 0.05, and potential 0.15 gives 0.08.
-            return Mathf.Round((0.02f + 0.2f * (donor.potential + PotentialMax)) * OverdriveSync) / OverdriveSync;
+            return Mathf.Round((0.02f + 0.2f * (donor.potential + PotentialMax)) * 100f) / 100f;
         }
         /// <summary>XP total de toda la trayectoria de un ejemplar: lo ya
         /// reunido en su nivel actual, más todo el que necesitaba para
@@ -160,9 +158,9 @@ namespace MecaBestias
             return Mathf.Round(TotalXp(donor) * 0.4f);
         }
         /// <summary>
-        /// WildMaxLevel (30) doubles as the per-level rate, so a level-20 target costs 750.
+        /// 150 plus 30 per level, so a level-20 target costs 750.
         /// </summary>
-        public static int FusionCost(BeastData target) { return 150 + WildMaxLevel * target.level; }
+        public static int FusionCost(BeastData target) { return 150 + 30 * target.level; }
         /// <summary>
         /// The same instance cannot be both target and donor. Level caps and credit cost are not
         /// checked here.

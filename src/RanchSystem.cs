@@ -304,7 +304,7 @@ namespace MecaBestias
             GameObject blTrough = Shapes.Make(PrimitiveType.Cube, trough,
                 new Vector3(0f, 0.4f, 0f), new Vector3(3.2f, 0.8f, 1.2f), wood);
             GameObject blWater = Shapes.Make(PrimitiveType.Cube, trough,
-                new Vector3(0f, 0.75f, 0f), new Vector3(2.8f, FragmentsPerHour, 0.8f),
+                new Vector3(0f, 0.75f, 0f), new Vector3(2.8f, 0.1f, 0.8f),
                 Mats.Glow(new Color(0.3f, 0.6f, 1f), 0.8f), null, false);
             // Si hay modelo, las piezas básicas se ocultan.
             if (MeshyWorld.Put(trough, "e_bebedero", MeshyWorld.Fit.Stretch, new Bounds(new Vector3(0f, 0.58f, 0f), new Vector3(3.4f, 1.16f, 1.25f))) != null)

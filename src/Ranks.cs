@@ -87,8 +87,8 @@ namespace MecaBestias
         public const int StatueRank = 13;       // estatua en la plaza
         public const int RetroMeritCap = 180;
         /// <summary>
-        /// TriesPerDay is both the daily exam attempt limit per rank and the number of full-value
-        /// merit awards per activity per day.
+        /// TriesPerDay is the daily exam attempt limit per rank, and FullPerDay the number of
+        /// full-value merit awards per activity per day.
         /// </summary>
         public const int TriesPerDay = 3, FullPerDay = 3;
         public const int DemoMaxRank = 2;
@@ -159,7 +159,7 @@ namespace MecaBestias
                 // Checked before the increment, so the first three awards of an activity each day
                 // are full. From the fourth on, the award is halved and rounded up with a minimum
                 // of 1: 15 becomes 8, 1 stays 1.
-                if (p.meritToday[i] >= TriesPerDay) amount = Mathf.Max(1, Mathf.CeilToInt(amount * 0.5f));
+                if (p.meritToday[i] >= FullPerDay) amount = Mathf.Max(1, Mathf.CeilToInt(amount * 0.5f));
                 p.meritToday[i]++;
             }
             p.merits += amount;

@@ -73,7 +73,7 @@ namespace MecaBestias
         {
             List<Reward> r = new List<Reward>();
             if (L % 5 == 0) r.Add(new Reward(Kind.Capsule, 1));
-            else if (L % 7 == 0) r.Add(new Reward(Kind.RegionMat, FirstSuit)); // materiales de región: se conceden por la mejor región
+            else if (L % 7 == 0) r.Add(new Reward(Kind.RegionMat, 10)); // materiales de región: se conceden por la mejor región
             else if (L % 5 == 3) r.Add(new Reward(Kind.Fragments, 3));
             else r.Add(new Reward(Kind.Credits, 300 + 50 * L));
             return r;

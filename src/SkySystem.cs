@@ -65,7 +65,7 @@ namespace MecaBestias
             if (Instance == null) return "";
             int h = Mathf.FloorToInt(Instance.hour) % 24;
             // The fractional hour times 60 gives the minutes: 9.75 shows as 09:45.
-            int m = Mathf.FloorToInt((Instance.hour - Mathf.Floor(Instance.hour)) * SecondsPerHour);
+            int m = Mathf.FloorToInt((Instance.hour - Mathf.Floor(Instance.hour)) * 60f);
             return $"{h:00}:{m:00}" + (IsNight ? L.T(" · noche") : "");
         }
 

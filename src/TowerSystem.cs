@@ -421,7 +421,7 @@ namespace MecaBestias
                 // Without an active beast the drop level falls back to the floor number, kept
                 // within 1 to 100.
                 int lv = Mathf.Clamp(d != null ? d.level : Floor, 1, 100);
-                ForgedWeapon dr = Floor >= 30 ? Forge.Drop(lv, 0.10f, 60f, 37f, 3f) : Forge.Drop(lv, 0.10f, FuriaTime, 25f);
+                ForgedWeapon dr = Floor >= 30 ? Forge.Drop(lv, 0.10f, 60f, 37f, 3f) : Forge.Drop(lv, 0.10f, 75f, 25f);
                 if (dr != null)
                 {
                     p.forged.Add(dr);

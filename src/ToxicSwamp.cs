@@ -123,8 +123,8 @@ namespace MecaBestias
             // Charca tóxica: charco verde + burbujas.
             Action<float, float, float, bool> pond = (px, pz, pr, big) =>
             {
-                Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(px, ToxicPerSecond, pz), new Vector3(pr * 2f, ToxicPerSecond, pr * 2f), waterEdge, name: "CharcoToxico");
-                Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(px, 0.05f, pz), new Vector3(pr * 1.45f, ToxicPerSecond, pr * 1.45f), waterGlow, name: "CharcoToxicoCentro");
+                Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(px, 0.03f, pz), new Vector3(pr * 2f, 0.03f, pr * 2f), waterEdge, name: "CharcoToxico");
+                Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(px, 0.05f, pz), new Vector3(pr * 1.45f, 0.03f, pr * 1.45f), waterGlow, name: "CharcoToxicoCentro");
                 int burbs = big ? 4 : 1;
                 for (int j = 0; j < burbs; j++)
                 {

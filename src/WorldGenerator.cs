@@ -433,11 +433,11 @@ namespace MecaBestias
         {
             var root = new GameObject("Pueblo").transform;
             float gy = info.townCenter.y;
-            var mWall = Mats.Solid(new Color(0.55f,0.52f,0.48f), 0.1f, RuinH);
+            var mWall = Mats.Solid(new Color(0.55f,0.52f,0.48f), 0.1f, 0.2f);
             var mStone = Mats.Solid(new Color(0.35f, 0.38f, 0.42f), 0.7f, 0.5f);
-            var mRoof = Mats.Solid(new Color(0.18f, RuinH, 0.23f), 0.6f, 0.4f);
+            var mRoof = Mats.Solid(new Color(0.18f, 0.2f, 0.23f), 0.6f, 0.4f);
             var mGlow = Mats.Glow(new Color(1f, 0.55f, 0.1f), 2f);
-            var mBlue = Mats.Glow(new Color(RuinH,0.85f, 1f), 3f);
+            var mBlue = Mats.Glow(new Color(0.2f,0.85f, 1f), 3f);
             // hangar con cartel + plataforma de teletransporte
             var mHut = Mats.Solid(new Color(0.55f,0.25f,0.18f), 0.1f, 0.3f);
             // The 26 × 24 m hall is centred at z = −22, so its open front sits at z = −10, facing
@@ -505,7 +505,7 @@ namespace MecaBestias
                 Bounds b = rr != null ? MeshyBeasts.RBounds(term, rr) : new Bounds(new Vector3(0f, 1.35f, 0f), new Vector3(1.2f, 2.7f, 0.8f));
                 b.Encapsulate(new Bounds(new Vector3(0f, 1.35f, 0f), new Vector3(1.2f, 2.7f, 0.8f))); // incluye siempre el cuerpo del terminal
                 // Expand adds 0.2 to the size on each axis, which is 0.1 per face.
-                b.Expand(RuinH);
+                b.Expand(0.2f);
                 col.center = b.center; col.size = b.size;
             }
 
@@ -583,7 +583,7 @@ namespace MecaBestias
             var mRune = Mats.Glow(new Color(0.7f, 0.3f, 1f), 1.6f);
 
             // losa de base
-            var notch = Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(0f, RuinH, 0f), new Vector3(30f, 0.4f, 30f), mDark, null, true);
+            var notch = Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(0f, 0.2f, 0f), new Vector3(30f, 0.4f, 30f), mDark, null, true);
             if (MeshyWorld.Put(root, "e_base_ruinas", MeshyWorld.Fit.Stretch,
                     new Bounds(new Vector3(0f, 0.15f, 0f), new Vector3(30.4f, 1.0f, 30.4f))) != null)
                 MeshyWorld.Hide(notch);
@@ -858,7 +858,7 @@ namespace MecaBestias
                         c = Mathf.PerlinNoise(wx * 0.0018f + ox + 700, wz * 0.0018f + oz + 700) > 0.6f || h<info.waterLevel+1.5f ? sand : grass;
                         BiomeAmounts(wx, wz, out float pD, out float pV, out float pT);
                         c = Color.Lerp(c, sand, pD);
-                        c = Color.Lerp(c, new Color(0.24f, RuinH, 0.19f), pV);
+                        c = Color.Lerp(c, new Color(0.24f, 0.2f, 0.19f), pV);
                         c = Color.Lerp(c, snow, pT * 0.9f);
                         if (steep > 30f) c = Color.Lerp(c, stone, 0.8f);
                         if (hN > 0.55f) c = snow;
@@ -923,7 +923,7 @@ namespace MecaBestias
             // Index 0 and 1 get their own colour; any other index takes the third.
             Color fire = i == 0 ? new Color(1f, 0.75f, 0.25f) : i == 1 ? new Color(1f, 0.38f, 0.10f) : new Color(0.5f, 0.85f, 1f);
             var tentCol = Color.Lerp(fire, new Color(0.35f, 0.30f, 0.28f), 0.45f);
-            var mTent = Mats.Solid(tentCol, 0.05f, RuinH);
+            var mTent = Mats.Solid(tentCol, 0.05f, 0.2f);
             var mWood = Mats.Solid(new Color(0.35f, 0.25f, 0.17f), 0.15f, 0.3f);
             var mMetal = Mats.Solid(new Color(0.30f, 0.32f, 0.35f), 0.6f, 0.5f);
             var mFire = Mats.Glow(fire, 2.5f);
@@ -962,7 +962,7 @@ namespace MecaBestias
                 MeshyWorld.Hide(banner);
             Shapes.Make(PrimitiveType.Sphere, root, new Vector3(0f, 12.3f, 0f), Vector3.one * 0.7f, mFire);
             // hoguera y mostrador del puesto
-            Props.Campfire(root, new Vector3(5f, 0.1f, -4f), Mats.Solid(new Color(0.4f, 0.38f, 0.35f), 0.05f, RuinH), mWood, Mats.Glow(new Color(1f, 0.55f, 0.15f), 1.8f));
+            Props.Campfire(root, new Vector3(5f, 0.1f, -4f), Mats.Solid(new Color(0.4f, 0.38f, 0.35f), 0.05f, 0.2f), mWood, Mats.Glow(new Color(1f, 0.55f, 0.15f), 1.8f));
             var cs = new Vector3(-5f, 0f, 3f); // puesto a un lado de la plaza
             var stand = Shapes.Make(PrimitiveType.Cube, root, cs + new Vector3(0, 0.6f, 1.2f), new Vector3(3.4f, 1.2f, 0.8f), mWood, null, true);
             if (MeshyWorld.Put(root, "e_mostrador", MeshyWorld.Fit.Stretch,
@@ -987,7 +987,7 @@ namespace MecaBestias
             var dark = Mats.Solid(new Color(0.08f, 0.07f, 0.09f), 0.3f, 0.7f);
             var glow = Mats.Glow(new Color(0.6f, 0.1f, 1f), 3.0f);
             // meseta rehundida rodeada de agujas de basalto inclinadas
-            MeshyWorld.Floor(Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(0f, 0.1f, 0f), new Vector3(70f, RuinH, 70f), dark), "crater", Color.white, 12f, 0.5f);
+            MeshyWorld.Floor(Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(0f, 0.1f, 0f), new Vector3(70f, 0.2f, 70f), dark), "crater", Color.white, 12f, 0.5f);
             for (int i = 0; i < 14; i++)
             {
                 float a = i * Mathf.PI * 2f / 14f;

@@ -341,7 +341,7 @@ namespace MecaBestias
             GUILayout.Label("<b>" + UIKit.Col(CampNames[i], Colors[i]) + "</b>", UIKit.Title);
             GUILayout.Label(Merchants[i] + " · " + Factions[i] + L.T("   Reputación: ") + UIKit.Col(RepNames[rep] + " (" + c.rep + ")", Colors[i])
                 + (rep < RepLevels.Length ? UIKit.Col(L.T("   siguiente rango a ") + RepLevels[rep], Color.gray) : ""), UIKit.Label);
-            UIKit.Bar(GUILayoutUtility.GetRect(TravelCost, 14f, GUILayout.ExpandWidth(true)),
+            UIKit.Bar(GUILayoutUtility.GetRect(100f, 14f, GUILayout.ExpandWidth(true)),
                 rep >= RepLevels.Length ? 1f : (float)c.rep / RepLevels[rep], Colors[i]);
             GUILayout.Label(UIKit.Col(L.T("Conocido: −10% en el comercio · Aliado: pintura de la facción · Héroe: arma Legendaria infundida de regalo."), Color.gray), UIKit.Small);
             GUILayout.Space(6f);
