@@ -265,8 +265,8 @@ namespace MecaBestias
         private void StartWave(GameManager gm)
         {
             wave++; waveRunning = true;
-            int avg = Mathf.Max(1, gm.Deployed.data.level - 3);
-            int enemyLvl = Mathf.Min(30, avg + wave - 1);   // la oleada escala contigo
+            int baseLvl = Mathf.Max(1, gm.Deployed.data.level - 3);
+            int enemyLvl = Mathf.Min(30, baseLvl + wave - 1);   // la oleada escala contigo
             bool boss = wave % 5 == 0;
             int count = Mathf.Min(2 + wave / 2, 8);
             if (boss) count = Mathf.Max(2, count - 2);

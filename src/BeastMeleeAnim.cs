@@ -280,13 +280,13 @@ namespace MecaBestias
             float s = b.Size * (charged ? 1.5f : 1f);
             Effects.Spark(at, Color.white, 0.34f * s, 0.07f);
             Effects.Spark(at, b.rig.glow, 0.28f * s, 0.14f);
-            var rig = Mats.Glow(new Color(1f, 0.8f, 0.4f), 5f);
+            var sparkMat = Mats.Glow(new Color(1f, 0.8f, 0.4f), 5f);
             int n = charged ? 12 : 7;
             for (int k = 0; k < n; k++)
             {
                 Vector3 d = UnityEngine.Random.onUnitSphere + b.transform.forward * 0.8f + Vector3.up * 0.5f;
                 Vector3 v = d.normalized * UnityEngine.Random.Range(6f, 13f) * b.Size;
-                var fx = Shapes.Make(PrimitiveType.Cube, null, at, new Vector3(0.1f, 0.1f, 0.45f) * s, rig,
+                var fx = Shapes.Make(PrimitiveType.Cube, null, at, new Vector3(0.1f, 0.1f, 0.45f) * s, sparkMat,
                     Quaternion.LookRotation(v));
                 // Layer 2 is Unity's Ignore Raycast layer, so the debris stays out of raycasts.
                 fx.layer = 2;
@@ -836,16 +836,16 @@ namespace MecaBestias
                         nod += Ph(-10, 8);
                         break;
                     case PinchL: case PinchR:
-                        int mix = kind == PinchL ? 0 : 1, otr = 1 - mix;
-                        float sgnP = mix == 0 ? 1f : -1f;
-                        pinLift[mix] += Ph(26, -8);
-                        pinClose[mix] += Ph(38, -30);
-                        pinLift[otr] += 10 * a * (1 - r);
-                        pinClose[otr] += 6 * a * (1 - r);
+                        int lado = kind == PinchL ? 0 : 1, otro = 1 - lado;
+                        float sgnP = lado == 0 ? 1f : -1f;
+                        pinLift[lado] += Ph(26, -8);
+                        pinClose[lado] += Ph(38, -30);
+                        pinLift[otro] += 10 * a * (1 - r);
+                        pinClose[otro] += 6 * a * (1 - r);
                         yaw += Ph(-10 * sgnP, 10 * sgnP);
                         pitch += Ph(-6, 4);
                         tailV += 8 * a * (1 - r);
-                        zone[mix] = hitting;
+                        zone[lado] = hitting;
                         break;
                     case Sting: case StingBig:
                         bool bigS = kind == StingBig;

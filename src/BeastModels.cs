@@ -306,7 +306,7 @@ namespace MecaBestias
             // species id, so the same id always gives the same value. The int multiply wraps on
             // overflow, and & 255 keeps the low eight bits (0..255). Example: "ab" gives 13*31+97
             // = 500, then 500*31+98 = 15598, and 15598 & 255 = 238.
-            int hidden = 13; foreach (char c in sp.id) hidden = hidden * 31 + c; hidden &= 255;
+            int panelSeed = 13; foreach (char c in sp.id) panelSeed = panelSeed * 31 + c; panelSeed &= 255;
             // When (i + 2j) % 3 == 1 the panel takes the secondary colour, so one panel in three
             // uses mid and the pattern shifts along each row. For example, (1,0), (2,1) and (0,2)
             // all come out mid.
@@ -315,19 +315,19 @@ namespace MecaBestias
             // branch are therefore reached only by looks from the fallback in LookOf.
             if (heavy && !look.polished)
             { // thick interlocking chest plates on the barrel
-                k.Panels(rings, 5, 3, Mathf.PI * 0.04f, Mathf.PI * 0.72f, 0.02f, 0.98f, stripe, inset, 1.0f, 0.02f, hidden);
+                k.Panels(rings, 5, 3, Mathf.PI * 0.04f, Mathf.PI * 0.72f, 0.02f, 0.98f, stripe, inset, 1.0f, 0.02f, panelSeed);
             }
             else if (look.polished)
             {
                 if (heavy)
                     // the mecha killers' plate sets run over the whole barrel
-                    k.Panels(rings, 5, 3, Mathf.PI * 0.04f, Mathf.PI * 0.72f, 0.02f, 0.98f, stripe, inset, 0.9f, 0.1f, hidden);
+                    k.Panels(rings, 5, 3, Mathf.PI * 0.04f, Mathf.PI * 0.72f, 0.02f, 0.98f, stripe, inset, 0.9f, 0.1f, panelSeed);
                 else
                 {
                     // sculpted field: chest panels, rear panels and a narrow band between them
-                    k.Panels(rings, 3, 3, Mathf.PI * 0.04f, Mathf.PI * 0.7f, 0.58f, 1f, stripe, inset, 0.84f, 0.18f, hidden);
-                    k.Panels(rings, 2, 3, Mathf.PI * 0.04f, Mathf.PI * 0.6f, 0.02f, 0.36f, stripe, inset, 0.84f, 0.15f, hidden + 3);
-                    k.Panels(rings, 1, 1, Mathf.PI * 0.04f, Mathf.PI * 0.22f, 0.4f, 0.54f, stripe, inset, 0.9f, 0f, hidden + 5);
+                    k.Panels(rings, 3, 3, Mathf.PI * 0.04f, Mathf.PI * 0.7f, 0.58f, 1f, stripe, inset, 0.84f, 0.18f, panelSeed);
+                    k.Panels(rings, 2, 3, Mathf.PI * 0.04f, Mathf.PI * 0.6f, 0.02f, 0.36f, stripe, inset, 0.84f, 0.15f, panelSeed + 3);
+                    k.Panels(rings, 1, 1, Mathf.PI * 0.04f, Mathf.PI * 0.22f, 0.4f, 0.54f, stripe, inset, 0.9f, 0f, panelSeed + 5);
                 }
                 for (int s = -1; s <= 1; s += 2)
                 {
@@ -350,9 +350,9 @@ namespace MecaBestias
             }
             else
             { // plain look: flat facets with a seam between them
-                k.Panels(rings, 3, 3, Mathf.PI * 0.04f, Mathf.PI * 0.74f, 0.56f, 1f, stripe, inset, 1f, 0f, hidden);
-                k.Panels(rings, 2, 3, Mathf.PI * 0.04f, Mathf.PI * 0.64f, 0f, 0.38f, stripe, inset, 1f, 0f, hidden + 3);
-                k.Panels(rings, 1, 1, Mathf.PI * 0.04f, Mathf.PI * 0.26f, 0.38f, 0.56f, stripe, inset, 1f, 0f, hidden + 5);
+                k.Panels(rings, 3, 3, Mathf.PI * 0.04f, Mathf.PI * 0.74f, 0.56f, 1f, stripe, inset, 1f, 0f, panelSeed);
+                k.Panels(rings, 2, 3, Mathf.PI * 0.04f, Mathf.PI * 0.64f, 0f, 0.38f, stripe, inset, 1f, 0f, panelSeed + 3);
+                k.Panels(rings, 1, 1, Mathf.PI * 0.04f, Mathf.PI * 0.26f, 0.38f, 0.56f, stripe, inset, 1f, 0f, panelSeed + 5);
             }
 
             for (int s = -1; s <= 1; s += 2)
@@ -478,9 +478,9 @@ namespace MecaBestias
             // These angles are used for every quadruped tail, not only the croc's. BuildTail
             // indexes them by segment, so they need one entry per segment. Non-flat tails have at
             // most 3 segments, matching the 3 entries here.
-            float[] crocTail = { 8f, -9f, -9f };
-            if (look.flat) { tail = 4; tailThick = BW * 0.5f; tailSeg = 0.95f; crocTail = new[] { 4f, -4f, -3f, -3f }; }
-            BuildTail(sp, rig, pal, look, V(0, BT * (look.flat ? 0.05f : 0.24f), -bodyLen * 0.5f), tail, tailThick, tailSeg, 0f, 0f, crocTail);
+            float[] tailAngles = { 8f, -9f, -9f };
+            if (look.flat) { tail = 4; tailThick = BW * 0.5f; tailSeg = 0.95f; tailAngles = new[] { 4f, -4f, -3f, -3f }; }
+            BuildTail(sp, rig, pal, look, V(0, BT * (look.flat ? 0.05f : 0.24f), -bodyLen * 0.5f), tail, tailThick, tailSeg, 0f, 0f, tailAngles);
 
             // A rough top height: legs, body, and part of the neck and head.
             rig.topHeight = legLen + BT + sp.neckLen * 0.6f + sp.headSize * 0.6f;
@@ -1251,7 +1251,7 @@ namespace MecaBestias
 
         static void DrawTailSeg(Kit k, Look look, float t0, float t1, float len, int index, bool last)
         {
-            Ring[] anch = {
+            Ring[] tailRings = {
                 new Ring(V(0, 0, 0.05f), t0 * 0.42f, t0 * 0.48f, p: 2.6f),
                 new Ring(V(0, 0, -len * 0.5f), t0 * 0.52f, t0 * 0.56f, p: 2.6f),
                 new Ring(V(0, 0, -len), t1 * 0.38f, t1 * 0.4f, p: 2.6f)
@@ -1261,7 +1261,7 @@ namespace MecaBestias
             if (look.polished)
             {
                 // Polished tail: thin dark core with two coloured sleeves per segment, a glowing ring and side joints.
-                k.Loft(MP.Dark, 10, Scale(anch, 0.62f));
+                k.Loft(MP.Dark, 10, Scale(tailRings, 0.62f));
                 for (int b = 0; b < 2; b++)
                 {
                     // Two sleeves per segment, starting at 0.08 and 0.54 of its length, each 0.36
@@ -1306,10 +1306,10 @@ namespace MecaBestias
                 return;
             }
             // Plain tail: dark core with panels around the section and a top plate
-            k.Loft(MP.Dark, 8, Scale(anch, 0.78f));
-            k.Panels(anch, 1, 2, Mathf.PI * 0.05f, Mathf.PI * 0.72f, 0.1f, 0.9f,
+            k.Loft(MP.Dark, 8, Scale(tailRings, 0.78f));
+            k.Panels(tailRings, 1, 2, Mathf.PI * 0.05f, Mathf.PI * 0.72f, 0.1f, 0.9f,
                 (i, j) => (j + index) % 2 == 0 ? look.a : look.b, thick: 0.018f + t0 * 0.05f, fill: 0.95f, skip: 0f, seed: 1);
-            k.PanelAt(anch, 0.5f, 0f, 0.8f, 0.8f, index % 2 == 0 ? look.b : look.a, 0.02f + t0 * 0.05f, 0.95f, shape: 3);
+            k.PanelAt(tailRings, 0.5f, 0f, 0.8f, 0.8f, index % 2 == 0 ? look.b : look.a, 0.02f + t0 * 0.05f, 0.95f, shape: 3);
             // Glow line along the top and side joints
             if (!look.cracks) k.GlowBar(V(0f, t0 * 0.54f + 0.04f, -len * 0.25f), V(0f, t1 * 0.5f + 0.04f, -len * 0.78f), Vector3.up, 0.02f + t0 * 0.03f, 0.025f);
             for (int s = -1; s <= 1; s += 2) k.Joint(V(s * t0 * 0.44f, 0f, 0f), V(s, 0f, 0f), t0 * 0.26f, t0 * 0.12f, MP.Metal);
@@ -1414,12 +1414,12 @@ namespace MecaBestias
                 // The claw hand runs 0.6 forward from the forearm tip, nudged 0.04 toward the
                 // centre line.
                 Vector3 jawEnd = tip + V(-s * 0.04f, 0f, 0.6f);
-                Ring[] clIgni = {
+                Ring[] clawRings = {
                     new Ring(tipLift, 0.2f, 0.17f, p: 2.6f),
                     new Ring(Vector3.Lerp(tipLift, jawEnd, 0.55f), 0.32f, 0.23f, p: 2.6f),
                     new Ring(jawEnd, 0.25f, 0.19f, p: 2.6f) };
-                k.Loft(MP.Dark, 10, Scale(clIgni, 0.88f));
-                k.Panels(clIgni, 2, 2, Mathf.PI * 0.05f, Mathf.PI * 0.8f, 0.05f, 0.95f,
+                k.Loft(MP.Dark, 10, Scale(clawRings, 0.88f));
+                k.Panels(clawRings, 2, 2, Mathf.PI * 0.05f, Mathf.PI * 0.8f, 0.05f, 0.95f,
                     (i, j) => i == 1 && j == 0 ? MP.Accent : MP.Prim, 0.035f, 0.95f, 0f, seed: 1);
                 // Moving and fixed claw fingers
                 k.Claw(MP.Metal, jawEnd + V(s * 0.1f, 0.03f, 0.03f), V(-s * 0.1f, 0.04f, 1f), V(-s, 0, 0), 0.75f, 0.16f, curl: 0.38f, sides: 7, segs: 5);
@@ -1446,7 +1446,7 @@ namespace MecaBestias
 
             // three legs per side on splayed mounts
             float[] offs = { 0.3f, 0f, -0.3f };
-            float[] inns = { 22f, 0f, -22f };
+            float[] yaws = { 22f, 0f, -22f };
             // Mounts go front, middle and rear at ±0.3 × bodyLen and 0, yawed ±22° so the front
             // and rear legs splay away from the middle.
             for (int i = 0; i < 3; i++)
@@ -1456,7 +1456,7 @@ namespace MecaBestias
                     // legs. Each is rolled 28° outward on its side.
                     Transform mount = Shapes.Pivot("Base pata", rig.model,
                         V(s * BW * 0.42f, legLen * 0.82f, bodyLen * offs[i]),
-                        Quaternion.Euler(0f, s * inns[i], s * 28f));
+                        Quaternion.Euler(0f, s * yaws[i], s * 28f));
                     // Right front, left middle and right rear share phase 0; the other three take
                     // π, giving two alternating tripods.
                     float phase = (i % 2 == 0) == (s > 0f) ? 0f : Mathf.PI;

@@ -109,10 +109,10 @@ namespace MecaBestias
             // The commander margin raises the threshold, but the excess is still measured against
             // base capacity, with Mathf.Max guarding against zero. Capacity 100 and weight 120
             // give an excess of 0.2 and a penalty of 0.7, floored at 0.4.
-            float capWV = s.capacity * (1f + (own != null ? Commander.FreeOverweight(own) : 0f));
-            if (s.weight > capWV)
+            float overweightFrom = s.capacity * (1f + (own != null ? Commander.FreeOverweight(own) : 0f));
+            if (s.weight > overweightFrom)
             {
-                float over = (s.weight - capWV) / Mathf.Max(1f, s.capacity);
+                float over = (s.weight - overweightFrom) / Mathf.Max(1f, s.capacity);
                 s.overweightPenalty = Mathf.Clamp(1f - over * 1.5f * (own != null ? Commander.OverweightMult(own) : 1f), 0.4f, 1f);
             }
             s.speed *= s.overweightPenalty;
@@ -122,11 +122,11 @@ namespace MecaBestias
             s.maxEnergy = (sp.energy + bonusEng) * evoMul;
             s.regen = sp.regen + bonusReg;
 
-            float railMul = 1f;
-            if (act.weaponType == WeaponType.Rail) railMul += ar.railBonus;
-            if (act.weaponType == WeaponType.Missile) railMul += ar.missileBonus;
+            float weaponTypeMul = 1f;
+            if (act.weaponType == WeaponType.Rail) weaponTypeMul += ar.railBonus;
+            if (act.weaponType == WeaponType.Missile) weaponTypeMul += ar.missileBonus;
             // The armor bonus for rail or missile weapons follows the active weapon only.
-            s.firepower = sp.firepower * (1 + 0.07f * lvl) * ar.fireMult * (1 + 0.15f * sync) * evoMul * railMul;
+            s.firepower = sp.firepower * (1 + 0.07f * lvl) * ar.fireMult * (1 + 0.15f * sync) * evoMul * weaponTypeMul;
             s.jump = sp.jump * (d.evolved ? 1.15f : 1f);
             s.size = sp.size * (d.evolved ? 1.25f : 1f);
 

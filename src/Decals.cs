@@ -66,7 +66,7 @@ namespace MecaBestias
             // 1.5) × 0.32 = 0.32.
             float k = Mathf.Min(th, len * 0.3f) * 0.32f;           // 1 unidad de decal
             // Every flat piece is this thin across the flank.
-            const float th2 = 0.03f;
+            const float flatThick = 0.03f;
 
             // s is -1, then +1: the left and right flanks.
             for (int s = -1; s <= 1; s += 2)
@@ -81,7 +81,7 @@ namespace MecaBestias
                 // the left.
                 void Bar(float y, float z, float l, float w, float ang) =>
                     Shapes.Make(PrimitiveType.Cube, side, new Vector3(0f, y, z),
-                        new Vector3(th2, w, l), mat, Quaternion.Euler(ang * s, 0f, 0f));
+                        new Vector3(flatThick, w, l), mat, Quaternion.Euler(ang * s, 0f, 0f));
 
                 switch (decal)
                 {
@@ -99,18 +99,18 @@ namespace MecaBestias
                             Bar(0f, 0f, k * 1.8f, k * 0.16f, a * 45f);
                         break;
                     case 4:    // Diana — aro y anillos
-                        // The built-in cylinder is 2 units high, so a y scale of th2 × 0.5 matches
+                        // The built-in cylinder is 2 units high, so a y scale of flatThick × 0.5 matches
                         // the thickness of the bars. The 90° turn about Z points its flat faces
                         // sideways.
                         Shapes.Make(PrimitiveType.Cylinder, side, Vector3.zero,
-                            new Vector3(k * 1.7f, th2 * 0.5f, k * 1.7f), mat, Quaternion.Euler(0f, 0f, 90f));
+                            new Vector3(k * 1.7f, flatThick * 0.5f, k * 1.7f), mat, Quaternion.Euler(0f, 0f, 90f));
                         // Each layer moves 0.01 further out along s so the dark disc covers the
                         // ring beneath it instead of fighting it for depth.
                         Shapes.Make(PrimitiveType.Cylinder, side, new Vector3(s * 0.01f, 0f, 0f),
-                            new Vector3(k * 1.1f, th2 * 0.5f, k * 1.1f),
+                            new Vector3(k * 1.1f, flatThick * 0.5f, k * 1.1f),
                             Mats.Solid(new Color(0.1f, 0.1f, 0.12f), 0.15f, 0.3f), Quaternion.Euler(0f, 0f, 90f));
                         Shapes.Make(PrimitiveType.Cylinder, side, new Vector3(s * 0.02f, 0f, 0f),
-                            new Vector3(k * 0.5f, th2 * 0.5f, k * 0.5f), mat, Quaternion.Euler(0f, 0f, 90f));
+                            new Vector3(k * 0.5f, flatThick * 0.5f, k * 0.5f), mat, Quaternion.Euler(0f, 0f, 90f));
                         break;
                     case 5:    // Chevrón — V marcada
                         Bar(k * 0.3f, -k * 0.1f, k * 1.2f, k * 0.22f, 40f);
@@ -126,19 +126,19 @@ namespace MecaBestias
                         break;
                     case 8:    // Engrane — anillo dentado
                         Shapes.Make(PrimitiveType.Cylinder, side, Vector3.zero,
-                            new Vector3(k * 1.3f, th2 * 0.5f, k * 1.3f), mat, Quaternion.Euler(0f, 0f, 90f));
+                            new Vector3(k * 1.3f, flatThick * 0.5f, k * 1.3f), mat, Quaternion.Euler(0f, 0f, 90f));
                         Shapes.Make(PrimitiveType.Cylinder, side, new Vector3(s * 0.01f, 0f, 0f),
-                            new Vector3(k * 0.55f, th2 * 0.5f, k * 0.55f),
+                            new Vector3(k * 0.55f, flatThick * 0.5f, k * 0.55f),
                             Mats.Solid(new Color(0.1f, 0.1f, 0.12f), 0.15f, 0.3f), Quaternion.Euler(0f, 0f, 90f));
                         for (int a = 0; a < 4; a++)
                             Bar(0f, 0f, k * 1.75f, k * 0.22f, a * 45f);
                         break;
                     case 9:    // Huella — pata y dedos
                         Shapes.Make(PrimitiveType.Cylinder, side, new Vector3(0f, -k * 0.25f, 0f),
-                            new Vector3(k * 0.8f, th2 * 0.5f, k * 0.8f), mat, Quaternion.Euler(0f, 0f, 90f));
+                            new Vector3(k * 0.8f, flatThick * 0.5f, k * 0.8f), mat, Quaternion.Euler(0f, 0f, 90f));
                         for (int a = -1; a <= 1; a++)
                             Shapes.Make(PrimitiveType.Cylinder, side, new Vector3(0f, k * 0.4f - Mathf.Abs(a) * k * 0.12f, a * k * 0.42f),
-                                new Vector3(k * 0.32f, th2 * 0.5f, k * 0.32f), mat, Quaternion.Euler(0f, 0f, 90f));
+                                new Vector3(k * 0.32f, flatThick * 0.5f, k * 0.32f), mat, Quaternion.Euler(0f, 0f, 90f));
                         break;
                     case 10:   // Brújula — cruz y diagonales
                         Bar(0f, 0f, k * 0.2f, k * 1.8f, 0f);
@@ -148,9 +148,9 @@ namespace MecaBestias
                         break;
                     case 11:   // Mira — aro y cruz
                         Shapes.Make(PrimitiveType.Cylinder, side, Vector3.zero,
-                            new Vector3(k * 1.5f, th2 * 0.5f, k * 1.5f), mat, Quaternion.Euler(0f, 0f, 90f));
+                            new Vector3(k * 1.5f, flatThick * 0.5f, k * 1.5f), mat, Quaternion.Euler(0f, 0f, 90f));
                         Shapes.Make(PrimitiveType.Cylinder, side, new Vector3(s * 0.01f, 0f, 0f),
-                            new Vector3(k * 1.2f, th2 * 0.5f, k * 1.2f),
+                            new Vector3(k * 1.2f, flatThick * 0.5f, k * 1.2f),
                             Mats.Solid(new Color(0.1f, 0.1f, 0.12f), 0.15f, 0.3f), Quaternion.Euler(0f, 0f, 90f));
                         Bar(0f, 0f, k * 0.12f, k * 1.9f, 0f);
                         Bar(0f, 0f, k * 1.9f, k * 0.12f, 0f);
@@ -183,10 +183,10 @@ namespace MecaBestias
                         break;
                     case 17:   // Calavera — disco, ojos y dientes
                         Shapes.Make(PrimitiveType.Cylinder, side, new Vector3(0f, k * 0.2f, 0f),
-                            new Vector3(k * 1.4f, th2 * 0.5f, k * 1.4f), mat, Quaternion.Euler(0f, 0f, 90f));
+                            new Vector3(k * 1.4f, flatThick * 0.5f, k * 1.4f), mat, Quaternion.Euler(0f, 0f, 90f));
                         for (int a = -1; a <= 1; a += 2)
                             Shapes.Make(PrimitiveType.Cylinder, side, new Vector3(s * 0.01f, k * 0.3f, a * k * 0.28f),
-                                new Vector3(k * 0.35f, th2 * 0.5f, k * 0.35f),
+                                new Vector3(k * 0.35f, flatThick * 0.5f, k * 0.35f),
                                 Mats.Solid(new Color(0.08f, 0.08f, 0.1f), 0.15f, 0.3f),
                                 Quaternion.Euler(0f, 0f, 90f));
                         for (int a = -1; a <= 1; a++)
@@ -235,7 +235,7 @@ namespace MecaBestias
                         break;
                     case 24:   // Sol — disco y rayos en X
                         Shapes.Make(PrimitiveType.Cylinder, side, Vector3.zero,
-                            new Vector3(k * 0.9f, th2 * 0.5f, k * 0.9f), mat, Quaternion.Euler(0f, 0f, 90f));
+                            new Vector3(k * 0.9f, flatThick * 0.5f, k * 0.9f), mat, Quaternion.Euler(0f, 0f, 90f));
                         for (int a = 0; a < 4; a++)
                             Bar(0f, 0f, k * 2f, k * 0.1f, a * 45f);
                         break;
@@ -254,11 +254,11 @@ namespace MecaBestias
                         // on top of the dark disc.
                         void FBar(float y, float z, float l, float w, float ang) =>
                             Shapes.Make(PrimitiveType.Cube, side, new Vector3(s * 0.01f, y, z),
-                                new Vector3(th2, w, l), gold, Quaternion.Euler(ang * s, 0f, 0f));
+                                new Vector3(flatThick, w, l), gold, Quaternion.Euler(ang * s, 0f, 0f));
                         // The dark disc, 2.1 units wide, is the largest shape and lies behind the
                         // whole emblem.
                         Shapes.Make(PrimitiveType.Cylinder, side, Vector3.zero,
-                            new Vector3(k * 2.1f, th2 * 0.5f, k * 2.1f),
+                            new Vector3(k * 2.1f, flatThick * 0.5f, k * 2.1f),
                             Mats.Solid(new Color(0.07f, 0.06f, 0.1f), 0.15f, 0.3f),
                             Quaternion.Euler(0f, 0f, 90f));
                         FBar(k * 0.25f, 0f, k * 1f, k * 0.16f, 0f);

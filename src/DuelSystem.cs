@@ -224,9 +224,9 @@ namespace MecaBestias
             }
             // The spot is lifted 1 m above the ground.
             spot.y = gm.GroundHeight(spot) + 1f;
-            Vector3 toPlayer = gm.World.townCenter - spot; toPlayer.y = 0;
+            Vector3 toTown = gm.World.townCenter - spot; toTown.y = 0;
             // face points away from town, so LookRotation(−face) turns the rival toward town.
-            Vector3 face = -toPlayer.normalized;
+            Vector3 face = -toTown.normalized;
 
             // Columna de luz: el rival se ve de lejos
             if (gm.HangarOpen) gm.CloseHangar();

@@ -2912,11 +2912,11 @@ namespace MecaBestias
             prof.fragments += Econ.Fr(Mathf.RoundToInt((4 + Mathf.Min(Index, 2) * 2) * mult));
             gm.AddBiomeMat(Index < 3 ? Index : Random.Range(0, 3), 6 + Tier * 3, L.T("cofre"));
             prof.dungeonClears++;
-            BeastData pilot = gm.Deployed != null ? gm.Deployed.data : null;
-            if (pilot != null)
+            BeastData deployed = gm.Deployed != null ? gm.Deployed.data : null;
+            if (deployed != null)
             {
-                pilot.bondDungeons++;
-                if (Index == 0) pilot.bondCrypts++;
+                deployed.bondDungeons++;
+                if (Index == 0) deployed.bondCrypts++;
             }
             if (Index == 0)
             {

@@ -136,7 +136,7 @@ namespace MecaBestias
             var warn = Shapes.Make(PrimitiveType.Cylinder, fx, at + Vector3.up * 0.15f,
                 new Vector3(12f, 0.05f, 12f), Mats.Glow(Colors[0], 2.5f));
             // Mine: 1.6 s warning, radius 6, damage 40 + 6·level. Level 10 gives 100.
-            StartCoroutineSafe(warn.transform, at, 1.6f, 6f, 40f + 6f * PlayerLevel(gm),
+            SpawnImpact(warn.transform, at, 1.6f, 6f, 40f + 6f * PlayerLevel(gm),
                 Colors[0], new Color(0.3f, 0.1f, 0.05f), false);
         }
 
@@ -186,14 +186,14 @@ namespace MecaBestias
                     new Vector3(16f, 0.05f, 16f), Mats.Glow(Colors[2], 2f));
                 // Meteor: 2.6 s warning, radius 8, damage 60 + 8·level. Level 10 gives 140, and it
                 // drops a shard.
-                StartCoroutineSafe(warn.transform, p, 2.6f, 8f, 60f + 8f * PlayerLevel(gm),
+                SpawnImpact(warn.transform, p, 2.6f, 8f, 60f + 8f * PlayerLevel(gm),
                     new Color(0.8f, 0.9f, 1f), new Color(0.25f, 0.25f, 0.3f), true);
                 break;
             }
         }
 
         // Un pequeño temporizador por impacto, hecho con un MonoBehaviour ligero.
-        void StartCoroutineSafe(Transform warn, Vector3 p, float delay, float radius, float damage, Color a, Color b, bool meteor)
+        void SpawnImpact(Transform warn, Vector3 p, float delay, float radius, float damage, Color a, Color b, bool meteor)
         {
             var t = warn.gameObject.AddComponent<WeatherImpact>();
             t.Init(this, p, delay, radius, damage, a, b, meteor);

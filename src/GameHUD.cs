@@ -1147,7 +1147,7 @@ namespace MecaBestias
             if (!goalGoldMemo.Is(0, 0, 0, 0, null, null, label, null))
                 goalGoldMemo.text = UIKit.Col(label, arrowColor);
             string labelGold = goalGoldMemo.text;
-            GUIStyle agoLabel = UIKit.Variant(UIKit.Label, TextAnchor.MiddleCenter);
+            GUIStyle goalLabelStyle = UIKit.Variant(UIKit.Label, TextAnchor.MiddleCenter);
 
             // The target counts as visible only in front of the camera and at least 90 px from
             // every edge.
@@ -1159,7 +1159,7 @@ namespace MecaBestias
                 if (attacker && HurtTagFrame >= Time.frameCount - 1) return;
                 float aw = 56f * pulse;
                 float bob = Mathf.Sin(Time.time * 3f) * 6f;
-                float tagW = Mathf.Max(64f, agoLabel.CalcSize(UIKit.TempContent(label)).x + 20);
+                float tagW = Mathf.Max(64f, goalLabelStyle.CalcSize(UIKit.TempContent(label)).x + 20);
                 // La caja reserva la flecha en su mayor pulso y el rótulo encima de ella.
                 float awMax = 56f * 1.08f;
                 // The card spans gy - 106.48 to gy + 6. That is the arrow at its largest pulse (56
@@ -1172,8 +1172,8 @@ namespace MecaBestias
                 NoteGoal(cardRect);
                 // The texture points up, so a 180° rotation makes it point down at the target.
                 DrawRotated(ArrowTex(), new Rect(gx - aw / 2f, gy - aw + bob, aw, aw), 180f, arrowColor);
-                UIKit.Fill(new Rect(gx - agoLabel.CalcSize(UIKit.TempContent(label)).x / 2f - 10, gy - aw - 40 + bob, agoLabel.CalcSize(UIKit.TempContent(label)).x + 20, 32), new Color(0, 0, 0, 0.55f));
-                GUI.Label(new Rect(gx - 300, gy - aw - 40 + bob, 600, 32), labelGold, agoLabel);
+                UIKit.Fill(new Rect(gx - goalLabelStyle.CalcSize(UIKit.TempContent(label)).x / 2f - 10, gy - aw - 40 + bob, goalLabelStyle.CalcSize(UIKit.TempContent(label)).x + 20, 32), new Color(0, 0, 0, 0.55f));
+                GUI.Label(new Rect(gx - 300, gy - aw - 40 + bob, 600, 32), labelGold, goalLabelStyle);
                 return;
             }
 
@@ -1189,7 +1189,7 @@ namespace MecaBestias
                 labelGold = goalBehindMemo.text;
             }
             float a = 84f * pulse;
-            Vector2 lblSize = agoLabel.CalcSize(UIKit.TempContent(label));
+            Vector2 lblSize = goalLabelStyle.CalcSize(UIKit.TempContent(label));
             Vector2 labelPos, d;
             // Behind the camera, the arrow sits at the bottom spot from EdgeBehind, and the label
             // goes 56 px to its right so the two don't overlap.
@@ -1225,7 +1225,7 @@ namespace MecaBestias
             GoalArrowCenter = center;
             DrawRotated(ArrowTex(), new Rect(center.x - a / 2f, center.y - a / 2f, a, a), drawAngle, arrowColor);
             UIKit.Fill(new Rect(labelPos.x - lblSize.x / 2f - 10, labelPos.y - 16, lblSize.x + 20, 32), new Color(0, 0, 0, 0.55f));
-            GUI.Label(new Rect(labelPos.x - 300, labelPos.y - 16, 600, 32), labelGold, agoLabel);
+            GUI.Label(new Rect(labelPos.x - 300, labelPos.y - 16, 600, 32), labelGold, goalLabelStyle);
         }
 
         // ---------------- marcador de «¡te ataca!» ----------------
@@ -1265,7 +1265,7 @@ namespace MecaBestias
             Vector3 wp = a.transform.position + Vector3.up * a.Height * 0.5f;
             bool behind = EdgeBehind(wp, out Vector2 center, out float drawAngle, W, H);
             // The arrow fades out over the last 0.6 s of the 2.5 s window.
-            float vv = Mathf.Clamp01((HurtShow - (Time.time - HurtT)) / 0.6f);
+            float fade = Mathf.Clamp01((HurtShow - (Time.time - HurtT)) / 0.6f);
             float box = 64f * (1 + 0.1f * Mathf.Sin(Time.time * 10));
             int hd = Mathf.RoundToInt(Vector3.Distance(gm.PlayerPosition, a.transform.position));
             // Level and the behind flag share one key: level * 2, plus 1 when behind.
@@ -1281,14 +1281,14 @@ namespace MecaBestias
             }
             else
             {
-                Vector2 hd2 = EdgeDir(wp, sp, gx, gy, W, H);
+                Vector2 dir = EdgeDir(wp, sp, gx, gy, W, H);
                 // This ellipse (42% and 38%) is wider than the goal arrow's (36% and 32%). When
                 // both arrows point the same way, they sit on different rings.
                 float ex = W * 0.42f, ey = H * 0.38f;
-                float k = 1f / Mathf.Sqrt(hd2.x * hd2.x / (ex * ex) + hd2.y * hd2.y / (ey * ey));
-                center = new Vector2(W / 2f, H / 2f) + hd2 * k;
-                drawAngle = Mathf.Atan2(hd2.x, -hd2.y) * Mathf.Rad2Deg;
-                hLabelPos = center - hd2 * 58f;
+                float k = 1f / Mathf.Sqrt(dir.x * dir.x / (ex * ex) + dir.y * dir.y / (ey * ey));
+                center = new Vector2(W / 2f, H / 2f) + dir * k;
+                drawAngle = Mathf.Atan2(dir.x, -dir.y) * Mathf.Rad2Deg;
+                hLabelPos = center - dir * 58f;
             }
             HurtBehind = behind;
             Rect hBox = new Rect(center.x - 36f, center.y - 36f, 72f, 72f);
@@ -1303,10 +1303,10 @@ namespace MecaBestias
             // This is recorded after the push, so it tells whether the arrow still overlaps a box.
             HurtArrowOverPanel = OverPanel(hBound);
             HurtArrowCenter = center;
-            DrawRotated(ArrowTex(), new Rect(center.x - box / 2f, center.y - box / 2f, box, box), drawAngle, new Color(1f, 0.2f, 0.15f, vv));
-            UIKit.Fill(new Rect(hLabelPos.x - hurtSize.x / 2f - 8, hLabelPos.y - 13, hurtSize.x + 16, 26), new Color(0, 0, 0, 0.6f * vv));
+            DrawRotated(ArrowTex(), new Rect(center.x - box / 2f, center.y - box / 2f, box, box), drawAngle, new Color(1f, 0.2f, 0.15f, fade));
+            UIKit.Fill(new Rect(hLabelPos.x - hurtSize.x / 2f - 8, hLabelPos.y - 13, hurtSize.x + 16, 26), new Color(0, 0, 0, 0.6f * fade));
             Color prev = GUI.color;
-            GUI.color = new Color(1f, 1f, 1f, vv);
+            GUI.color = new Color(1f, 1f, 1f, fade);
             GUI.Label(new Rect(hLabelPos.x - 300, hLabelPos.y - 13, 600, 26), hurtMemo.text, stH);
             GUI.color = prev;
         }
@@ -1427,10 +1427,10 @@ namespace MecaBestias
             GUI.Box(r, GUIContent.none, UIKit.Panel);
             // The potential is shown only with the "do_lectura" commander perk, as a signed
             // percent.
-            string c1 = Commander.Has(gm.Profile, "do_lectura")
+            string potentialText = Commander.Has(gm.Profile, "do_lectura")
                 ? UIKit.Col(L.T("  · potencial ") + BeastData.PotentialName(gm.TamePotential(t)) + " (" + (gm.TamePotential(t) >= 0 ? "+" : "") + Mathf.RoundToInt(gm.TamePotential(t) * 100) + "%)", new Color(0.5f, 1f, 0.55f)) : "";
             GUI.Label(new Rect(r.x + 16, r.y + 6, r.width - 32, 26),
-                L.T("Domando a <b>") + t.species.name + "</b>  " + UIKit.Col(L.T("éxito ") + Mathf.RoundToInt(gm.TameChance(t) * 100) + L.T("%  · no recibas daño"), Color.gray) + c1, UIKit.Small);
+                L.T("Domando a <b>") + t.species.name + "</b>  " + UIKit.Col(L.T("éxito ") + Mathf.RoundToInt(gm.TameChance(t) * 100) + L.T("%  · no recibas daño"), Color.gray) + potentialText, UIKit.Small);
             UIKit.Bar(new Rect(r.x + 16, r.y + 34f, r.width - 32, 18f), gm.TameProgress, new Color(0.3f, 0.9f, 1f), null);
         }
 
@@ -1541,9 +1541,9 @@ namespace MecaBestias
         {
             foreach (GameManager.ToastMsg t in gm.Toasts)
             {
-                float lsTl = t.time - Time.time;
+                float timeLeft = t.time - Time.time;
                 Color prev = GUI.color;
-                GUI.color = new Color(1, 1, 1, Mathf.Clamp01(lsTl * 2f));
+                GUI.color = new Color(1, 1, 1, Mathf.Clamp01(timeLeft * 2f));
                 Vector2 sz = UIKit.Toast.CalcSize(UIKit.TempContent(t.text));
                 // Width is capped at 900 px. Longer text takes the height CalcHeight gives at that
                 // width, never less than 38 px.

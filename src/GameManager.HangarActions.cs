@@ -512,8 +512,8 @@ namespace MecaBestias
             if (!Commander.Is(p, Commander.Spec.Herrero) || cut <= 0f) { Toast(L.T("La tanda es del Herrero (nodo Tanda)."), 4f); return; }
             string why = ForgeRefusal(slot, type, level, armorBase);
             if (why != null) { Toast(why, 4f); return; }
-            Forge.Costs(p, level, -1, out int c1, out int c2);
-            int scrap = Mathf.RoundToInt(c1 * 3 * (1f - cut)), credits = Mathf.RoundToInt(c2 * 3 * (1f - cut));
+            Forge.Costs(p, level, -1, out int baseScrap, out int baseCredits);
+            int scrap = Mathf.RoundToInt(baseScrap * 3 * (1f - cut)), credits = Mathf.RoundToInt(baseCredits * 3 * (1f - cut));
             if (!PayOrSay(L.T("Forjar 3"), credits, scrap, 0)) return;
 
             var names = new List<string>();

@@ -227,7 +227,7 @@ namespace MecaBestias
             NightHunt.OnKill(this, wild, ref extra);
 
             // Recompensa: base por nivel, ×3 élite, ×5 legendaria, ×6 titán.
-            float size = wild.titan ? 6f : wild.legendary ? 5f : wild.elite ? 3f : 1f;
+            float rewardMult = wild.titan ? 6f : wild.legendary ? 5f : wild.elite ? 3f : 1f;
             float boss = wild.IsBoss ? Commander.BossLootMult(p) : 1f;
             int credits = 0, scrap = 0;
             // La arena paga por oleada, no por derribo.
@@ -242,12 +242,12 @@ namespace MecaBestias
                            * (SkySystem.IsNight ? 1.3f : 1f)
                            * (wild.BrokenParts > 0 ? 1f + Commander.Value(p, "ta_chatarrero") : 1f)
                            * (Events != null ? Events.ScrapMultiplierAt(wild.transform.position) : 1f);
-                credits = Econ.Kill(Mathf.RoundToInt((40 + 25 * lvl) * size * cm));
-                scrap = Econ.Sc(Mathf.RoundToInt((3 + lvl) * size * sm));
+                credits = Econ.Kill(Mathf.RoundToInt((40 + 25 * lvl) * rewardMult * cm));
+                scrap = Econ.Sc(Mathf.RoundToInt((3 + lvl) * rewardMult * sm));
                 p.credits += credits;
                 p.scrap += scrap;
             }
-            float xpBase = (20f + 12f * lvl) * size;
+            float xpBase = (20f + 12f * lvl) * rewardMult;
             float xp = xpBase * Relics.XpMult * ExtremeWeather.XpMult;
             string ups = "";
             if (Deployed != null && Deployed.IsAlive)

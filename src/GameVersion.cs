@@ -21,7 +21,7 @@ namespace MecaBestias
         static void LogStartup()
         {
             var pipeline = UnityEngine.Rendering.GraphicsSettings.currentRenderPipeline;
-            string gpu = "[MecaBestias] versión=" + Text
+            string line = "[MecaBestias] versión=" + Text
                 + " plataforma=" + Application.platform
                 + " gráficos=" + SystemInfo.graphicsDeviceType
                 + " pipeline=" + (pipeline != null ? pipeline.name : "ninguno")
@@ -31,10 +31,10 @@ namespace MecaBestias
             foreach (var n in new[] { "MB_Lit", "MB_LitEmission", "MB_Terrain" })
             {
                 var m = Resources.Load<Material>("MecaBestiasMaterials/" + n);
-                gpu += " | " + n + "=" + (m == null ? "NO CARGA" : m.shader == null ? "sin shader"
+                line += " | " + n + "=" + (m == null ? "NO CARGA" : m.shader == null ? "sin shader"
                     : m.shader.name + (m.shader.isSupported ? " (ok)" : " (NO SOPORTADO)"));
             }
-            Debug.Log(gpu);
+            Debug.Log(line);
         }
 
         public static string Text

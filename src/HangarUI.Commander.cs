@@ -238,8 +238,8 @@ namespace MecaBestias
                 // The id must be in Shop.AuraIds, because its position there also indexes
                 // AuraColors.
                 if (it.id.StartsWith("aura_")) sw = Shop.AuraColors[Array.IndexOf(Shop.AuraIds, it.id)];
-                Rect shot = GUILayoutUtility.GetRect(24, 24, GUILayout.Width(24), GUILayout.Height(24));
-                if (sw != Color.clear) UIKit.Fill(shot, sw);
+                Rect swatchRect = GUILayoutUtility.GetRect(24, 24, GUILayout.Width(24), GUILayout.Height(24));
+                if (sw != Color.clear) UIKit.Fill(swatchRect, sw);
                 GUILayout.Space(8);
                 GUILayout.Label("<b>" + it.name + "</b>   " + UIKit.Col(it.desc, UIKit.Muted), UIKit.Label);
                 GUILayout.FlexibleSpace();

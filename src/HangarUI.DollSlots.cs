@@ -99,10 +99,10 @@ namespace MecaBestias
             else if (e.part != null)
             {
                 PartDef q = e.part;
-                string dt = q.desc + L.T("\nPeso ") + q.weight;
+                string txt = q.desc + L.T("\nPeso ") + q.weight;
                 if (q.slot == PartSlot.Weapon)
-                    dt += L.T(" · Daño ") + q.damage + " · " + q.fireRate + L.T(" disp/s · Alcance ") + q.range;
-                GUILayout.Label(dt, UIKit.Small);
+                    txt += L.T(" · Daño ") + q.damage + " · " + q.fireRate + L.T(" disp/s · Alcance ") + q.range;
+                GUILayout.Label(txt, UIKit.Small);
             }
             else
             {

@@ -89,8 +89,8 @@ namespace MecaBestias
             GUILayout.BeginHorizontal();
             GUI.enabled = p.scrap >= c1 && p.credits >= c2;
             var ft = forgeType; var fs = forgeSlot; var fa = forgeArmor; var lv = tg;
-            string money = ec != null && ec.ScrapPerMin >= 0f ? "  (≈" + EconomyStats.TimeText(ec.MinutesFor(c1, c2)) + ")" : "";
-            if (GUILayout.Button(L.T("<b>FORJAR AL AZAR</b>\n") + c1 + L.T(" chatarra + ") + c2 + " cr" + money,
+            string playTime = ec != null && ec.ScrapPerMin >= 0f ? "  (≈" + EconomyStats.TimeText(ec.MinutesFor(c1, c2)) + ")" : "";
+            if (GUILayout.Button(L.T("<b>FORJAR AL AZAR</b>\n") + c1 + L.T(" chatarra + ") + c2 + " cr" + playTime,
                 UIKit.Button, GUILayout.Width(360), GUILayout.Height(64)))
             {
                 Do(() => gm.ForgeWeapon(fs, ft, lv, -1, fa));
@@ -115,9 +115,9 @@ namespace MecaBestias
                 prob += UIKit.Col(Forge.RarityName(rr) + " " + (chance * 100).ToString("0.#") + "%", Forge.RarityColor(rr)) + "   ";
             }
             GUILayout.Label(prob, UIKit.Small);
-            int csr = p.forgeCores + (p.forgeCore ? 1 : 0);
-            if (csr > 0)
-                GUILayout.Label(UIKit.Col(L.T("<b>Núcleos de forja: ") + csr + L.T("</b> · cada uno hace que tu siguiente forja al azar salga Épica o mejor."), new Color(1f, 0.7f, 0.3f)), UIKit.Small);
+            int cores = p.forgeCores + (p.forgeCore ? 1 : 0);
+            if (cores > 0)
+                GUILayout.Label(UIKit.Col(L.T("<b>Núcleos de forja: ") + cores + L.T("</b> · cada uno hace que tu siguiente forja al azar salga Épica o mejor."), new Color(1f, 0.7f, 0.3f)), UIKit.Small);
             GUILayout.EndVertical();
             GUILayout.EndHorizontal();
             GUILayout.Space(8);

@@ -237,10 +237,10 @@ namespace MecaBestias
 
         /// <summary>
         /// Appends a signed, coloured difference b − a and its label to c.s, or nothing when the
-        /// change is smaller than min. fmt defaults to "0" and min to 0.5. Example: a 10, b 12.3
-        /// gives a green "+2 label"; a 10, b 9.7 adds nothing.
+        /// change is smaller than min. Example: with fmt "0" and min 0.5, a 10, b 12.3 gives a
+        /// green "+2 label"; a 10, b 9.7 adds nothing.
         /// </summary>
-        static void xn(string label, float a, float b, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue("0")] string fmt, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(0.5f)] float min, ref pw c)
+        static void AppendDelta(string label, float a, float b, string fmt, float min, ref DeltaLine c)
         {
             // A change under min is treated as no change, so rounding noise never shows up as "+0"
             // or "-0".
@@ -256,8 +256,7 @@ namespace MecaBestias
         readonly Dictionary<string, string> deltaCache = new Dictionary<string, string>();
         int workSlot = -1;                  // slot que se está configurando al armar
         class GearEntry { public ForgedWeapon fw; public PartDef part; public ArmorDef armor; }
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct pw { public string s; }
+        private struct DeltaLine { public string s; }
         static readonly string[] DollSlotNames = { L.T("Arma 1"), L.T("Arma 2"), L.T("Motor"), L.T("Blindaje"), L.T("Generador"), L.T("Armadura") };
         int autoCount = 4; // enemigos rivales para la auto-batalla
 

@@ -117,15 +117,15 @@ namespace MecaBestias
             if (w.IsArmor) d.armorId = saveArmor; else d.SetSlot(w.Slot, saveSlot);
             d.weaponId = saveW1; d.activeWeapon = savedActive;
 
-            var p = new pw { s = "" };
+            var p = new DeltaLine { s = "" };
             // DPS is compared only for weapon-slot items; armor and other parts never add this
             // line.
-            if (!w.IsArmor && w.Slot == PartSlot.Weapon) xn(L.T("daño/s (ranura 1)"), Dps(cur), Dps(after), "0", 0.5f, ref p);
-            xn(L.T("vida"), cur.maxHp, after.maxHp, "0", 0.5f, ref p);
-            xn(L.T("defensa"), cur.defense, after.defense, "0", 0.5f, ref p);
-            xn(L.T("velocidad"), cur.speed, after.speed, "0.0", 0.05f, ref p);
-            xn(L.T("energía"), cur.maxEnergy, after.maxEnergy, "0", 0.5f, ref p);
-            xn(L.T("peso"), cur.weight, after.weight, "0", 0.5f, ref p);
+            if (!w.IsArmor && w.Slot == PartSlot.Weapon) AppendDelta(L.T("daño/s (ranura 1)"), Dps(cur), Dps(after), "0", 0.5f, ref p);
+            AppendDelta(L.T("vida"), cur.maxHp, after.maxHp, "0", 0.5f, ref p);
+            AppendDelta(L.T("defensa"), cur.defense, after.defense, "0", 0.5f, ref p);
+            AppendDelta(L.T("velocidad"), cur.speed, after.speed, "0.0", 0.05f, ref p);
+            AppendDelta(L.T("energía"), cur.maxEnergy, after.maxEnergy, "0", 0.5f, ref p);
+            AppendDelta(L.T("peso"), cur.weight, after.weight, "0", 0.5f, ref p);
             // no basta con que el número suba — si la pieza hace pasar el peso de la capacidad, se avisa del sobrepeso.
             if (!cur.Overweight && after.Overweight) p.s += UIKit.Col(L.T("¡sobrepeso!"), new Color(1f, 0.45f, 0.35f));
             // p.s starts empty and is only appended to, so an empty result falls back to the "same

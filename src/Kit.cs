@@ -131,9 +131,9 @@ namespace MecaBestias
         {
             normal.Normalize();
             // If up is parallel to normal, the projection is zero and the plate is skipped.
-            Vector3 hh2 = Vector3.ProjectOnPlane(up, normal).normalized;
-            if (hh2.sqrMagnitude < 0.01f) return;
-            Vector3 hw2 = Vector3.Cross(hh2, normal);
+            Vector3 upAxis = Vector3.ProjectOnPlane(up, normal).normalized;
+            if (upAxis.sqrMagnitude < 0.01f) return;
+            Vector3 sideAxis = Vector3.Cross(upAxis, normal);
             var s = Shapes2D[Mathf.Clamp(shape, 0, Shapes2D.Length - 1)];
             int vs = s.Length;
             // The bevel is at most 0.7·thick and bevel·min(hw,hh). For thick 0.05, hw 0.2, hh 0.1:
@@ -144,7 +144,7 @@ namespace MecaBestias
             var lower = new Vector3[vs]; var bot = new Vector3[vs]; var top = new Vector3[vs];
             for (int i = 0; i < vs; i++)
             {
-                Vector3 o = hw2 * (s[i].x * hw) + hh2 * (s[i].y * hh); Vector3 io = hw2 * (s[i].x * Mathf.Max(0.01f, hw - bv)) + hh2 * (s[i].y * Mathf.Max(0.01f, hh - bv));
+                Vector3 o = sideAxis * (s[i].x * hw) + upAxis * (s[i].y * hh); Vector3 io = sideAxis * (s[i].x * Mathf.Max(0.01f, hw - bv)) + upAxis * (s[i].y * Mathf.Max(0.01f, hh - bv));
                 // Three outlines: a skirt sunk 0.6·thick below center, the bevel start at
                 // thick−bv, and the top inset by bv. The inset is floored at 0.01 so tiny plates
                 // keep a top face.
@@ -157,25 +157,25 @@ namespace MecaBestias
             }
             Face(m, below, top);
             // Only materials outside these four get cracks, seams and rivets.
-            bool alien = m != MP.Glow && m != MP.Dark && m != MP.Metal && m != MP.Bone;
+            bool detailed = m != MP.Glow && m != MP.Dark && m != MP.Metal && m != MP.Bone;
             // The area thresholds differ: cracks need hw·hh > 0.02, while the seam and rivets need
             // > 0.035.
-            if (Cracks && alien && hw * hh > 0.02f) CrackLines(center + normal * thick, normal, hw2, hh2, hw, hh, shape, below, Mathf.Max(0.004f, thick * 0.05f));
-            if (alien && hw * hh > 0.035f)
+            if (Cracks && detailed && hw * hh > 0.02f) CrackLines(center + normal * thick, normal, sideAxis, upAxis, hw, hh, shape, below, Mathf.Max(0.004f, thick * 0.05f));
+            if (detailed && hw * hh > 0.035f)
             {
                 Vector3 topC = center + normal * thick;
                 float lift = Mathf.Max(0.003f, thick * 0.03f);
                 if (!Cracks)
                 {
                     float lipW = Mathf.Min(hw, hh) * 0.022f + 0.003f, dy = hh * 0.3f, plen = hw * 0.74f;
-                    Vector3 pc = topC + normal * lift + hh2 * dy;
-                    Face(MP.Dark, below, pc - hw2 * plen - hh2 * lipW, pc + hw2 * plen - hh2 * lipW,
-                         pc + hw2 * plen + hh2 * lipW, pc - hw2 * plen + hh2 * lipW);
+                    Vector3 pc = topC + normal * lift + upAxis * dy;
+                    Face(MP.Dark, below, pc - sideAxis * plen - upAxis * lipW, pc + sideAxis * plen - upAxis * lipW,
+                         pc + sideAxis * plen + upAxis * lipW, pc - sideAxis * plen + upAxis * lipW);
                 }
                 float rv = Mathf.Min(hw, hh) * 0.055f + 0.006f;
                 for (int sx = -1; sx <= 1; sx += 2)
                     for (int sy = -1; sy <= 1; sy += 2)
-                        Rivet(topC + hw2 * (sx * hw * 0.6f) + hh2 * (sy * hh * 0.66f), normal, hw2, hh2, rv, below);
+                        Rivet(topC + sideAxis * (sx * hw * 0.6f) + upAxis * (sy * hh * 0.66f), normal, sideAxis, upAxis, rv, below);
             }
         }
 
@@ -191,7 +191,7 @@ namespace MecaBestias
             // along the long side.
             bool long2 = hh >= hw; float reach = shape == 4 && long2 ? 0.4f : 0.8f;
             // Crack half-width is 5% of the smaller half-size, clamped to 0.007..0.026.
-            float rev = Mathf.Clamp(Mathf.Min(hw, hh) * 0.05f, 0.007f, 0.026f);
+            float crackHalfWidth = Mathf.Clamp(Mathf.Min(hw, hh) * 0.05f, 0.007f, 0.026f);
             var spine = new List<Vector2>();
             for (int i = 0; i < 5; i++)
             {
@@ -204,7 +204,7 @@ namespace MecaBestias
                 spine.Add(long2 ? new Vector2(jit * hw, dlong * hh) : new Vector2(dlong * hw, jit * hh));
             }
             Vector3 lp = topC + n * lift;
-            Strip(spine, rev, lp, u, v, inside);
+            Strip(spine, crackHalfWidth, lp, u, v, inside);
             // ответвление: от середины магистрали к случайному краю
             float dirN = h.NextDouble() < 0.5 ? -1f : 1f;
             // off lies in [-0.105, 0.245), so the branch tip mostly lands ahead of the spine
@@ -212,7 +212,7 @@ namespace MecaBestias
             Vector2 a = spine[2]; float off = ((float)h.NextDouble() - 0.3f) * 0.35f;
             Vector2 tip = long2 ? new Vector2(dirN * hw * 0.7f, a.y + off * hh) : new Vector2(a.x + off * hw, dirN * hh * 0.7f);
             Vector2 mid = Vector2.Lerp(a, tip, 0.5f) + (long2 ? new Vector2(0f, -0.12f * hh) : new Vector2(-0.12f * hw, 0f));
-            Strip(new List<Vector2> { a, mid, tip }, rev * 0.7f, lp, u, v, inside);
+            Strip(new List<Vector2> { a, mid, tip }, crackHalfWidth * 0.7f, lp, u, v, inside);
         }
 
         void Strip(List<Vector2> p, float w, Vector3 o, Vector3 u, Vector3 v, Vector3 inside)

@@ -84,8 +84,8 @@ namespace MecaBestias
             // full interval: 30 s with do_rastro, otherwise 45 s.
             checkT = rastro ? 30f : 45f;
 
-            var adm = gm.Profile.ActiveBeast;
-            if (adm == null || adm.level < 8 || !gm.Piloting) return;
+            var activa = gm.Profile.ActiveBeast;
+            if (activa == null || activa.level < 8 || !gm.Piloting) return;
 
             foreach (var d in All)
             {

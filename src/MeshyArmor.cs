@@ -161,10 +161,10 @@ namespace MecaBestias
             Vector3[] verts = src.vertices;
             // Every vertex needs a weight and every bone a bindpose.
             if (bd.w.Length < verts.Length || bones.Length == 0 || bd.bind.Length < bones.Length) return null;
-            Matrix4x4 m2l = rig.model.worldToLocalMatrix;
+            Matrix4x4 worldToModel = rig.model.worldToLocalMatrix;
             bd.mats = new Matrix4x4[bones.Length];
             for (int k = 0; k < bones.Length; k++)
-                bd.mats[k] = bones[k] != null ? m2l * bones[k].localToWorldMatrix * bd.bind[k] : Matrix4x4.identity;
+                bd.mats[k] = bones[k] != null ? worldToModel * bones[k].localToWorldMatrix * bd.bind[k] : Matrix4x4.identity;
 
             bd.pts = new Vector3[verts.Length];
             for (int i = 0; i < verts.Length; i++) {
@@ -182,11 +182,11 @@ namespace MecaBestias
             bd.cat = new Cat[bones.Length];
             // When the skin uses the rig's body bone, categories come from the BeastRig
             // references; otherwise they come from bone names.
-            bool v6 = Array.IndexOf(bones, rig.body) >= 0;
+            bool rigSkinned = Array.IndexOf(bones, rig.body) >= 0;
             for (int k = 0; k < bones.Length; k++) {
                 Transform b = bones[k];
                 if (b == null) { bd.cat[k] = Cat.Other; continue; }
-                if (v6) {
+                if (rigSkinned) {
                     bd.cat[k] = b == rig.body ? Cat.Torso : b == rig.head ? Cat.Head
                         : rig.tail.Contains(b) ? Cat.Tail : Cat.Other;
                     foreach (Leg lg in rig.legs) {
@@ -294,7 +294,7 @@ namespace MecaBestias
                 // Used when no knee is found: one unit straight down in model space.
                 Vector3 knee = hip + Vector3.down;
                 Transform kneeT = null;
-                if (v6) {
+                if (rigSkinned) {
                     foreach (Leg lg in rig.legs) if (lg.hip == bones[k]) kneeT = lg.knee;
                 }
                 else if (bones[k].childCount > 0)
@@ -422,17 +422,17 @@ namespace MecaBestias
                 (bins[r * NT + s] ?? (bins[r * NT + s] = new List<float>())).Add(Mathf.Sqrt(rr * rr + rv * rv));
             }
             float[] g = new float[NZ * NT];
-            float maxRad = 0f; int nonEmpty = 0;
+            float sumRad = 0f; int nonEmpty = 0;
             for (int k = 0; k < g.Length; k++) {
                 if (bins[k] == null) { g[k] = float.NaN; continue; }
                 bins[k].Sort();
                 // The 0.8 percentile: with 10 radii this takes index 8; a single radius gives
                 // index 0.
                 g[k] = bins[k][Mathf.Clamp(Mathf.FloorToInt(bins[k].Count * 0.8f), 0, bins[k].Count - 1)];
-                maxRad += g[k]; nonEmpty++;
+                sumRad += g[k]; nonEmpty++;
             }
             if (nonEmpty == 0) return;
-            float meanRad = maxRad / nonEmpty;
+            float meanRad = sumRad / nonEmpty;
             // NaN cells are filled first, because a NaN would spread through the smoothing.
             FillGrid(g); SmoothGrid(g, true); SmoothGrid(g, false);
 
@@ -457,7 +457,7 @@ namespace MecaBestias
             float[] grid = new float[NZ * NT];
             for (int k = 0; k < grid.Length; k++) grid[k] = float.NaN;
             float[] V = new float[vn], T = new float[vn], Rd = new float[vn];
-            float maxRad2 = 0f; int inRange = 0;
+            float sumRad2 = 0f; int inRange = 0;
             for (int k = 0; k < vn; k++) {
                 float dx = n[k].x - mid.x, ddy = n[k].y - dy;
                 // Maps the piece's z span onto rings t0..t1. For lomo, z = lo gives -0.03 × 14 =
@@ -472,9 +472,9 @@ namespace MecaBestias
                 // el armazón interior de la pieza es la base de su relieve.
                 if (float.IsNaN(grid[ri * NT + si]) || Rd[k] < grid[ri * NT + si]) grid[ri * NT + si] = Rd[k];
             }
-            for (int k = 0; k < grid.Length; k++) if (!float.IsNaN(grid[k])) { maxRad2 += grid[k]; inRange++; }
+            for (int k = 0; k < grid.Length; k++) if (!float.IsNaN(grid[k])) { sumRad2 += grid[k]; inRange++; }
             if (inRange == 0) return;
-            float meanRad2 = maxRad2 / inRange;
+            float meanRad2 = sumRad2 / inRange;
             FillGrid(grid); SmoothGrid(grid, false);
             // Radio de referencia: media del volumen del animal en el tramo que cubre la pieza.
             float refRad = 0f; int refN = 0;
@@ -489,7 +489,7 @@ namespace MecaBestias
             float standOff = refRad * 0.03f;
             // Inflado del relieve que entra bajo la cáscara, con techo suave
             // (tanh): una gibosidad muy acusada no abomba la cáscara sin medida.
-            Vector3[] R2 = new Vector3[vn];
+            Vector3[] placed = new Vector3[vn];
             for (int k = 0; k < vn; k++) {
                 float vv = Mathf.Clamp(V[k], 0f, NZ - 0.001f);
                 float gCyl = Sample(g, vv, T[k]);
@@ -507,14 +507,14 @@ namespace MecaBestias
                 float kf = Mathf.Clamp(V[k] - 0.5f, 0f, NZ - 1.001f);
                 int k0 = (int)kf; float fk = kf - k0;
                 float cyCyl = Mathf.Lerp(axis[k0], axis[k0 + 1], fk), ayCyl = Mathf.Lerp(center[k0], center[k0 + 1], fk);
-                R2[k] = f.o + f.a * (V[k] / NZ * f.len) + R * (ayCyl + Mathf.Sin(ang) * rad) + f.u * (cyCyl + Mathf.Cos(ang) * rad);
+                placed[k] = f.o + f.a * (V[k] / NZ * f.len) + R * (ayCyl + Mathf.Sin(ang) * rad) + f.u * (cyCyl + Mathf.Cos(ang) * rad);
             }
             // --- 4) pintura: hueso rígido o skinning automático por proximidad ---
             Vector3[] verts2 = new Vector3[vn];
             BoneWeight[] bw2 = new BoneWeight[vn];
             // A rigid vertex is stored in the bind space of its bone, through the inverse of that
             // bone's current skin matrix, so skinning in the pose read at bake time puts it back
-            // at R2.
+            // at placed.
             Matrix4x4 fixInv = rigidBone >= 0 ? bd.mats[rigidBone].inverse : Matrix4x4.identity;
             List<int>[] near = null;
             if (rigidBone < 0) {
@@ -527,12 +527,12 @@ namespace MecaBestias
             for (int k = 0; k < vn; k++) {
                 if (rigidBone >= 0) {
                     bw2[k] = new BoneWeight { boneIndex0 = rigidBone, weight0 = 1f };
-                    verts2[k] = fixInv.MultiplyPoint3x4(R2[k]);
+                    verts2[k] = fixInv.MultiplyPoint3x4(placed[k]);
                     continue;
                 }
                 // Cada vértice copia los pesos del punto de la piel más cercano,
                 // buscándolo en bandas cada vez más anchas a lo largo del eje.
-                int r = Mathf.Clamp((int)(Vector3.Dot(R2[k] - f.o, f.a) / f.len * NZ * 2), 0, NZ * 2 - 1);
+                int r = Mathf.Clamp((int)(Vector3.Dot(placed[k] - f.o, f.a) / f.len * NZ * 2), 0, NZ * 2 - 1);
                 int best = -1; float bd2 = float.MaxValue;
                 // The first band width that holds any skin point ends the search, so the match is
                 // the nearest point within that band.
@@ -540,7 +540,7 @@ namespace MecaBestias
                     for (int rr = Mathf.Max(0, r - band); rr <= Mathf.Min(NZ * 2 - 1, r + band); rr++)
                         if (near[rr] != null)
                             foreach (int i in near[rr]) {
-                                float d2 = (bd.pts[i] - R2[k]).sqrMagnitude;
+                                float d2 = (bd.pts[i] - placed[k]).sqrMagnitude;
                                 if (d2 < bd2) { bd2 = d2; best = i; }
                             }
                 // Torso pieces reach here with at least 30 skin points, so skin[0] exists.
@@ -554,8 +554,8 @@ namespace MecaBestias
                 // matrix affine before inverting, even if the weights do not add up exactly to 1.
                 skm.m33 = 1f;
                 // The inverse of the vertex's own blended skin matrix gives the bind-space
-                // position that skins back to R2 in the pose used for the bake.
-                verts2[k] = skm.inverse.MultiplyPoint3x4(R2[k]);
+                // position that skins back to placed in the pose used for the bake.
+                verts2[k] = skm.inverse.MultiplyPoint3x4(placed[k]);
             }
 
             Mesh mesh = new Mesh { name = name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };

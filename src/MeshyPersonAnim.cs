@@ -68,11 +68,11 @@ namespace MecaBestias
             // de que lado queda el rostro (frente) de la cabeza
             System.Func<float> Yaw = () =>
             {
-                Matrix4x4 l2w = transform.worldToLocalMatrix;
+                Matrix4x4 worldToLocal = transform.worldToLocalMatrix;
                 Matrix4x4[] skin = new Matrix4x4[bones.Length];
                 // A null bone gets a zero matrix, so its weight adds nothing to the vertex.
                 for (int i = 0; i < bones.Length; i++)
-                    skin[i] = bones[i] != null ? l2w * bones[i].localToWorldMatrix * bind[i] : Matrix4x4.zero;
+                    skin[i] = bones[i] != null ? worldToLocal * bones[i].localToWorldMatrix * bind[i] : Matrix4x4.zero;
                 // puntos aligerados para el PCA: 1 de cada 4 vertices
                 var pts = new List<Vector3>(verts.Length / 4 + 1);
                 float ymin = float.MaxValue, ymax = float.MinValue;

@@ -325,14 +325,14 @@ namespace MecaBestias
             // El eje que encara al jugador (N/S o E/W) pone el largo y la linea;
             // el espesor (la Z de la linea) y el grosor queda pa los laterales
             bool ew = Mathf.Abs(front.z) > Mathf.Abs(front.x);
-            float long_ = Mathf.Abs(ew ? s.x : s.z), grosor = Mathf.Abs(s.y);
+            float long_ = Mathf.Abs(ew ? s.x : s.z), alto = Mathf.Abs(s.y);
             // El ancho de cada tira conserva la proporción del modelo con filas
             // enteras. `rows` hace muros duros/gruesos; `both` pone las dos caras.
-            Vector3 barro = Get(id).mesh.bounds.size;
+            Vector3 modelSize = Get(id).mesh.bounds.size;
             // Strip width is the row height times the model's width-to-height ratio, with the
             // ratio clamped to at least 0.2. Example: y scale 4, rows 2, model 2 wide and 1 tall
             // give 4. A 20-long wall then gets 5 strips.
-            float fila = grosor / Mathf.Max(1, rows) * Mathf.Max(0.2f, barro.x / Mathf.Max(0.0001f, barro.y));
+            float fila = alto / Mathf.Max(1, rows) * Mathf.Max(0.2f, modelSize.x / Mathf.Max(0.0001f, modelSize.y));
             int n = Mathf.Max(1, Mathf.RoundToInt(long_ / fila));
             float yaw = Mathf.Atan2(front.x, front.z) * Mathf.Rad2Deg;
             for (int k = 0; k < n; k++)
@@ -346,12 +346,12 @@ namespace MecaBestias
                 {
                     float a = -0.5f + (f + 0.5f) / rows;              // de abajo a arriba
                     float sgn = side == 0 ? 1f : -1f;
-                    float gross = both ? 0.5f : 1f;                   // media pared por cara
+                    float espesor = both ? 0.5f : 1f;                   // media pared por cara
                     // Con `both`, cada cara se desplaza a su mitad de la pared
                     float zn = both ? 0.25f * sgn : 0f;
                     Bounds box = ew
-                        ? new Bounds(new Vector3(t, a, zn * Mathf.Sign(front.z)), new Vector3(al, 1f / rows, gross))
-                        : new Bounds(new Vector3(zn * Mathf.Sign(front.x), a, t), new Vector3(gross, 1f / rows, al));
+                        ? new Bounds(new Vector3(t, a, zn * Mathf.Sign(front.z)), new Vector3(al, 1f / rows, espesor))
+                        : new Bounds(new Vector3(zn * Mathf.Sign(front.x), a, t), new Vector3(espesor, 1f / rows, al));
                     // The second side is turned 180 degrees so it faces away from the first.
                     Put(ct, id, Fit.Stretch, box, yaw + (side == 0 ? 0f : 180f), 1f, tint);
                 }

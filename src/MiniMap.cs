@@ -110,14 +110,14 @@ namespace MecaBestias
             Vector3 center = gm.PlayerPosition;
             // This is the full world width (2 × halfSize), not half of it, because it divides
             // positions into 0..1 texture coordinates.
-            float half = gm.World.halfSize * 2f;
+            float worldWidth = gm.World.halfSize * 2f;
             UIKit.Fill(new Rect(r.x - 3, r.y - 3, r.width + 6, r.height + 6), new Color(0, 0, 0, 0.7f));
             // Window of the world texture centred on the player, as UVs. Example: halfSize 1000,
             // radius 170, player at x = 0 gives u = (0 − 170 + 1000) / 2000 = 0.415 and a width of
             // 340 / 2000 = 0.17.
-            Rect src = new Rect((center.x - radius + gm.World.halfSize) / half,
-                (center.z - radius + gm.World.halfSize) / half,
-                radius * 2f / half, radius * 2f / half);
+            Rect src = new Rect((center.x - radius + gm.World.halfSize) / worldWidth,
+                (center.z - radius + gm.World.halfSize) / worldWidth,
+                radius * 2f / worldWidth, radius * 2f / worldWidth);
             GUI.DrawTextureWithTexCoords(r, gm.World.mapTexture, src);
             // radius is passed as the scale, so markers use the same ±radius window as the texture
             // slice.

@@ -97,10 +97,10 @@ namespace MecaBestias
             if (GUI.Button(new Rect(x, y, 440f, 56f), L.T("Ver todos en JalraTro Studios"), UIKit.Button)) Go(StudioUrl);
             if (GUI.Button(new Rect(r.xMax - 50f - 220f, y, 220f, 56f), L.T("<b>Volver</b>"), UIKit.Button)) IsOpen = false;
 
-            Event qe = Event.current;
+            Event e = Event.current;
             // Use() marks the event as consumed, so later GUI code in this pass does not handle
             // the same Escape press again.
-            if (qe.type == EventType.KeyDown && qe.keyCode == KeyCode.Escape) { IsOpen = false; qe.Use(); }
+            if (e.type == EventType.KeyDown && e.keyCode == KeyCode.Escape) { IsOpen = false; e.Use(); }
         }
     }
 }

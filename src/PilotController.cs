@@ -230,7 +230,7 @@ namespace MecaBestias
                 k.Claw(MP.Metal, V(s * 0.1f, 1.69f, 0.045f), V(s * 0.15f, -1f, 0.1f), Vector3.zero, 0.07f, 0.022f, 0f, 4, 2);
             k.Loft(MP.Sec, 14, R(1.775f, 0.121f, 0.126f, -0.005f), R(1.805f, 0.112f, 0.118f, -0.005f));
             // barra luminosa suspendida desde la parte superior
-            Vector3 pivth = V(0, 1.7f, -0.01f);
+            Vector3 arcCenter = V(0, 1.7f, -0.01f);
             float rBig = 0.158f;
             for (int i = 0; i < 6; i++)
             {
@@ -245,9 +245,9 @@ namespace MecaBestias
                 Vector3 nrm = V(0, Mathf.Sin(am), Mathf.Cos(am));
                 Vector3 upn = V(0, Mathf.Cos(am), -Mathf.Sin(am));
                 float len = rBig * (a1 - a0) * 0.5f + 0.002f;
-                k.Plate(MP.Glow, pivth + nrm * rBig, nrm, upn, 0.112f, len, 0.006f, bevel: 0.2f);
+                k.Plate(MP.Glow, arcCenter + nrm * rBig, nrm, upn, 0.112f, len, 0.006f, bevel: 0.2f);
                 for (int s = -1; s <= 1; s += 2)
-                    k.Plate(MP.Sec, pivth + nrm * (rBig - 0.002f) + V(s * 0.118f, 0, 0), nrm, upn, 0.012f, len, 0.012f, bevel: 0.2f);
+                    k.Plate(MP.Sec, arcCenter + nrm * (rBig - 0.002f) + V(s * 0.118f, 0, 0), nrm, upn, 0.012f, len, 0.012f, bevel: 0.2f);
             }
             for (int s = -1; s <= 1; s += 2)
                 k.Cyl(MP.Sec, V(s * 0.125f, 1.68f, 0), V(s * 0.125f, 1.75f, 0.085f), 0.011f, 0.011f, 6);

@@ -91,7 +91,7 @@ namespace MecaBestias
         {
             if (p.boughtSpecies == null) p.boughtSpecies = new System.Collections.Generic.List<string>();
             int fromEsta = 0;
-            foreach (string uid in p.boughtSpecies) if (uid == sp.id) fromEsta++;
+            foreach (string speciesId in p.boughtSpecies) if (speciesId == sp.id) fromEsta++;
             int bought = p.boughtSpecies.Count + 1;                 // contando la de esta compra
             float f = bought <= 5 ? 1f : (bought == 6 ? 1.5f : (bought == 7 ? 2f : (bought == 8 ? 2.5f : bought - 5f)));  // 1,1,1,1,1,1.5,2,2.5,4,5…
             return Mathf.RoundToInt(sp.price * (fromEsta + 1) * f);

@@ -643,13 +643,13 @@ namespace MecaBestias
                     // Sticks start every 360/26 ≈ 13.85° at radius 2.7. Each ends 50 to 74°
                     // further round at 2.9, so they cross instead of pointing outward.
                     float ang = c * 360f / 26f;
-                    float rnd = ang + 50f + (c % 3) * 12f;
+                    float endAng = ang + 50f + (c % 3) * 12f;
                     // Even sticks rise from 0.35 to 0.95, odd ones fall from 0.7 to 0.65.
                     // Neighbours therefore alternate their slope.
                     float lift = 0.35f + (c % 2) * 0.35f;
                     float drop = 0.95f - (c % 2) * 0.3f;
                     Vector3 p = Quaternion.Euler(0, ang, 0) * V(0, 0, 2.7f) + V(0, lift, 0);
-                    Vector3 q = Quaternion.Euler(0, rnd, 0) * V(0, 0, 2.9f) + V(0, drop, 0);
+                    Vector3 q = Quaternion.Euler(0, endAng, 0) * V(0, 0, 2.9f) + V(0, drop, 0);
                     k.Cyl(MP.Prim, p, q, 0.11f, 0.07f, 5);
                 }
             });

@@ -88,7 +88,7 @@ namespace MecaBestias
                 var go = new GameObject("SalidaCarrera_" + t).transform;
                 // The pad sits 12 m behind gate 0, on the side away from gate 1.
                 var sp = pts[0] + (pts[0] - pts[1]).normalized * 12f; sp.y = gm.GroundHeight(sp); go.position = sp;
-                var green = Mats.Glow(new Color(1f, 1f, 1f), 2f);
+                var white = Mats.Glow(new Color(1f, 1f, 1f), 2f);
                 // start flag
                 var poleMat = Mats.Solid(new Color(0.1f, 0.1f, 0.12f), 0.15f, 0.3f);
                 var pole = Shapes.Make(PrimitiveType.Cylinder, go, new Vector3(0, 4f, 0), new Vector3(0.3f, 4f, 0.3f), poleMat);
@@ -96,7 +96,7 @@ namespace MecaBestias
                 if (mesh) MeshyWorld.Hide(pole);
                 for (int s = 0; s < 4; s++)   // a checkered banner (also the no-mesh fallback)
                 {
-                    var cloth = Shapes.Make(PrimitiveType.Cube, go, new Vector3(1.2f + (s % 2) * 0.8f, 7.4f - (s / 2) * 0.8f, 0), new Vector3(0.8f, 0.8f, 0.06f), s % 3 == 0 ? green : poleMat);
+                    var cloth = Shapes.Make(PrimitiveType.Cube, go, new Vector3(1.2f + (s % 2) * 0.8f, 7.4f - (s / 2) * 0.8f, 0), new Vector3(0.8f, 0.8f, 0.06f), s % 3 == 0 ? white : poleMat);
                     if (mesh) MeshyWorld.Hide(cloth);
                 }
                 MeshyWorld.Pad(Shapes.Make(PrimitiveType.Cylinder, go, new Vector3(0, 0.1f, 0), new Vector3(7f, 0.15f, 7f), Mats.Glow(new Color(0.3f, 1f, 0.5f), 1.2f)), "e_plataforma_salida", 0.8f);
@@ -249,8 +249,8 @@ namespace MecaBestias
             if (!Active) return null;
             string status = countdown > 0 ? L.T("prepárate…") : TimeText(Elapsed);
             // Caps the shown count at 10/10 while heading back to the first gate.
-            int next_ = Mathf.Min(next, Checkpoints);
-            return UIKit.Col(L.T("CARRERA"), new Color(0.3f, 1f, 0.5f)) + "  <b>" + Names[Track] + "</b>   " + UIKit.Col(status + L.T("  ·  aro ") + next_ + "/" + Checkpoints + (next >= Checkpoints ? L.T(" · ¡a la meta!") : "") + L.T("  ·  oro ") + TimeText(MedalTime(Track, 3)), Color.gray);
+            int shown = Mathf.Min(next, Checkpoints);
+            return UIKit.Col(L.T("CARRERA"), new Color(0.3f, 1f, 0.5f)) + "  <b>" + Names[Track] + "</b>   " + UIKit.Col(status + L.T("  ·  aro ") + shown + "/" + Checkpoints + (next >= Checkpoints ? L.T(" · ¡a la meta!") : "") + L.T("  ·  oro ") + TimeText(MedalTime(Track, 3)), Color.gray);
         }
 
         /// <summary>

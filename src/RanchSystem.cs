@@ -348,14 +348,14 @@ namespace MecaBestias
                     continue;
                 }
                 SpeciesDef s = Catalog.GetSpecies(b.speciesId);
-                var root2 = new GameObject("RanchoBestia_" + b.uid).transform;
-                root2.SetParent(root, true);
+                var beastRoot = new GameObject("RanchoBestia_" + b.uid).transform;
+                beastRoot.SetParent(root, true);
                 float a = i * 120f * Mathf.Deg2Rad;
                 // En un aro alrededor del bebedero, para que no aparezcan todas en un bulto.
                 Vector3 pos = center + new Vector3(Mathf.Sin(a) * 6f, 0f, Mathf.Cos(a) * 6f);
                 pos.y = gm.GroundHeight(pos);
-                root2.position = pos;
-                root2.rotation = Quaternion.Euler(0, i * 120f + 90f, 0);
+                beastRoot.position = pos;
+                beastRoot.rotation = Quaternion.Euler(0, i * 120f + 90f, 0);
                 // Con su pintura, su ruta evolutiva y sus piezas reales.
                 BeastBuilder.nextPaint = b.paint > 0 && b.paint < Paints.Colors.Length ? Paints.Colors[b.paint] : (Color?)null;
                 BeastBuilder.nextEvoRoute = EvoRoutes.RouteOf(b);
@@ -363,9 +363,9 @@ namespace MecaBestias
                 BeastBuilder.nextDecal = b.decal;
                 BeastBuilder.Build(s, Catalog.GetArmor(b.armorId),
                     Catalog.GetPart(b.weaponId) ?? Catalog.GetPart("w_pulse_1"), false, false,
-                    b.evolved, root2, BeastStats.Compute(b).size,
+                    b.evolved, beastRoot, BeastStats.Compute(b).size,
                     string.IsNullOrEmpty(b.weapon2Id) ? null : Catalog.GetPart(b.weapon2Id));
-                shown[b.uid] = root2;
+                shown[b.uid] = beastRoot;
                 wanderTo[b.uid] = pos;
             }
         }
@@ -421,8 +421,8 @@ namespace MecaBestias
             // Para hablar con la Ranchera hay que estar cerca.
             Vector3 d = gm.PlayerPosition - keeperPos;
             d.y = 0;
-            float r2 = gm.Piloting && gm.Deployed != null ? gm.Deployed.Radius + 6f : 4f;
-            Near = d.magnitude < r2;
+            float talkRange = gm.Piloting && gm.Deployed != null ? gm.Deployed.Radius + 6f : 4f;
+            Near = d.magnitude < talkRange;
         }
 
         public void Open(GameManager gm)

@@ -146,22 +146,22 @@ namespace MecaBestias
             Material blue = Mats.Glow(new Color(0.45f, 0.75f, 1f), 2.2f);
             Material red = Mats.Solid(new Color(0.55f, 0.12f, 0.1f), 0.1f, 0.4f);
             MeshyWorld.Floor(Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(0f, 0.1f, 0f), new Vector3(16f, 0.2f, 16f), painted), "puesto", Color.white, 8f, 0.2f);
-            var fbP = new List<GameObject>();   // piezas del pórtico: si hay modelo, se esconden
+            var piezasPortico = new List<GameObject>();   // piezas del pórtico: si hay modelo, se esconden
             for (int side = -1; side <= 1; side += 2)
             {
-                fbP.Add(Shapes.Make(PrimitiveType.Cube, root, new Vector3(side * 4.5f, 3.5f, 0f), new Vector3(1.2f, 7f, 1.2f), pillar));
-                fbP.Add(Shapes.Make(PrimitiveType.Sphere, root, new Vector3(side * 4.5f, 7.4f, 0f), Vector3.one * 0.8f, blue, null, false));
+                piezasPortico.Add(Shapes.Make(PrimitiveType.Cube, root, new Vector3(side * 4.5f, 3.5f, 0f), new Vector3(1.2f, 7f, 1.2f), pillar));
+                piezasPortico.Add(Shapes.Make(PrimitiveType.Sphere, root, new Vector3(side * 4.5f, 7.4f, 0f), Vector3.one * 0.8f, blue, null, false));
             }
-            fbP.Add(Shapes.Make(PrimitiveType.Cube, root, new Vector3(0f, 7f, 0f), new Vector3(10.5f, 1f, 1.4f), pillar));
-            fbP.Add(Shapes.Make(PrimitiveType.Cube, root, new Vector3(0f, 7f, -0.75f), new Vector3(8f, 0.5f, 0.1f), blue, null, false));
+            piezasPortico.Add(Shapes.Make(PrimitiveType.Cube, root, new Vector3(0f, 7f, 0f), new Vector3(10.5f, 1f, 1.4f), pillar));
+            piezasPortico.Add(Shapes.Make(PrimitiveType.Cube, root, new Vector3(0f, 7f, -0.75f), new Vector3(8f, 0.5f, 0.1f), blue, null, false));
             // un palo con una bandera en la punta
-            fbP.Add(Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(-6.5f, 5f, 4f), new Vector3(0.18f, 5f, 0.18f), pillar, null, false));
-            fbP.Add(Shapes.Make(PrimitiveType.Cube, root, new Vector3(-5.4f, 9f, 4f), new Vector3(2f, 1.2f, 0.06f), red, null, false));
+            piezasPortico.Add(Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(-6.5f, 5f, 4f), new Vector3(0.18f, 5f, 0.18f), pillar, null, false));
+            piezasPortico.Add(Shapes.Make(PrimitiveType.Cube, root, new Vector3(-5.4f, 9f, 4f), new Vector3(2f, 1.2f, 0.06f), red, null, false));
             // The primitives are hidden only when the model was placed; otherwise they stay as the
             // visible gateway.
             if (MeshyWorld.Put(root, "d_portico", MeshyWorld.Fit.Stretch,
                 new Bounds(new Vector3(-0.69f, 4.12f, 0f), new Vector3(14.47f, 9.4f, 13.08f)), 0f, 1f) != null)
-                foreach (var g in fbP) MeshyWorld.Hide(g);
+                foreach (var g in piezasPortico) MeshyWorld.Hide(g);
 
             // Dianas en el patio
             for (int i = 0; i < 3; i++)

@@ -164,9 +164,9 @@ namespace MecaBestias
             { Transform ar = new GameObject("Portal" + ObjectName + "Aro").transform; ar.position = pos;
               Vector3 toT = gm.World.townCenter - pos; // el arco del portal mira siempre hacia el pueblo
               // The yaw from Atan2(x, z) turns the arch to face the town.
-              var rng2 = MeshyWorld.PortalRing(ar, new Vector3(0f, portalPrint ? 1.6f : 0.3f, 0f), 5f, Color, Mathf.Atan2(toT.x, toT.z)*Mathf.Rad2Deg);
+              var printedRing = MeshyWorld.PortalRing(ar, new Vector3(0f, portalPrint ? 1.6f : 0.3f, 0f), 5f, Color, Mathf.Atan2(toT.x, toT.z)*Mathf.Rad2Deg);
               // Without a printed ring, the sphere stays as the visible ring.
-              if (rng2 != null) MeshyWorld.Hide(ring); else Destroy(ar.gameObject); }
+              if (printedRing != null) MeshyWorld.Hide(ring); else Destroy(ar.gameObject); }
         }
 
         // --- interacción ---
@@ -392,18 +392,18 @@ namespace MecaBestias
             // The boss is two levels above the region's maximum, capped at 100.
             BeastData bd = MakeBossData(Mathf.Min(MaxLvl + 2, 100));
             bd.nickname = BossName;
-            bool dino = !string.IsNullOrEmpty(BossModel) && MeshyBeasts.Has(BossModel);
-            if (dino) bd.modelId = BossModel; // modelo propio del jefe
+            bool ownModel = !string.IsNullOrEmpty(BossModel) && MeshyBeasts.Has(BossModel);
+            if (ownModel) bd.modelId = BossModel; // modelo propio del jefe
             BeastController.nextSpawnIsTitan = true;
-            MeshyBeasts.WildTint = dino ? (Color?)null : WildTintColor;
+            MeshyBeasts.WildTint = ownModel ? (Color?)null : WildTintColor;
             // Resetting the titan flag and the tint in finally keeps them from affecting the next
             // spawn if this one throws.
             try { boss = gm.Spawner.SpawnData(pos, bd, true, false); } finally { MeshyBeasts.WildTint = null; BeastController.nextSpawnIsTitan = false; }
             if (boss == null) return;
             // Con modelo propio no se ven las armaduras ni los brazos del build.
-            if (dino && boss.rig != null) { foreach (Renderer r in boss.rig.armorRenderers) if (r != null) r.forceRenderingOff = true;
+            if (ownModel && boss.rig != null) { foreach (Renderer r in boss.rig.armorRenderers) if (r != null) r.forceRenderingOff = true;
                 foreach (Renderer r in boss.GetComponentsInChildren<Renderer>(true)) if (r != null && r.name.StartsWith("Meshy_arm_")) r.forceRenderingOff = true; }
-            if (dino) SeatBossWeapon(boss);
+            if (ownModel) SeatBossWeapon(boss);
             BeastLod lodScript = boss.GetComponent<BeastLod>(); if (lodScript != null) lodScript.MarkDirty();
             boss.noTame = true; // el jefe no se reclama
             boss.gameObject.name = BossObjectName; // el icono de mira dice “Jefe…” (no “Alfa…”) — para no confundirlo con un Alfa de zona
@@ -454,10 +454,10 @@ namespace MecaBestias
                 Bounds modelB = new Bounds(skinned[0], Vector3.zero); foreach (Vector3 v in skinned) modelB.Encapsulate(v);
                 // backZ is a point along the body's length. With min.z -2, size.z 4 and seat.x
                 // 0.25, it lands at -1.
-                float backZ = modelB.min.z + seat.x * modelB.size.z; float tipX = modelB.center.x;
+                float backZ = modelB.min.z + seat.x * modelB.size.z; float midX = modelB.center.x;
                 // The ridge is a narrow strip of vertices within 12% of the width from the centre
                 // line and within 7% of the length from backZ.
-                List<float> ridge = new List<float>(); foreach (Vector3 v in skinned) if (Mathf.Abs(v.x - tipX) < modelB.size.x * 0.12f && Mathf.Abs(v.z - backZ) < modelB.size.z * 0.07f) ridge.Add(v.y);
+                List<float> ridge = new List<float>(); foreach (Vector3 v in skinned) if (Mathf.Abs(v.x - midX) < modelB.size.x * 0.12f && Mathf.Abs(v.z - backZ) < modelB.size.z * 0.07f) ridge.Add(v.y);
                 if (ridge.Count < 5) { Debug.Log("[Region] arma de " + BossName + ": no hay lomo medido"); return; }
                 // seat.y picks a height percentile rather than the maximum, so a single spike
                 // cannot set the seat. With 40 ridge heights and seat.y 0.9, index 36 is used.
@@ -468,12 +468,12 @@ namespace MecaBestias
                 // sinking into it.
                 foreach (Vector3 v in baseMf.sharedMesh.vertices) lowest = Mathf.Min(lowest, toBase.MultiplyPoint3x4(v).y);
                 Vector3 cur = modelT.InverseTransformPoint(b.rig.turretYaw.position);
-                b.rig.turretYaw.position += modelT.TransformVector(new Vector3(tipX - cur.x, ridgeY - lowest, backZ - cur.z));
+                b.rig.turretYaw.position += modelT.TransformVector(new Vector3(midX - cur.x, ridgeY - lowest, backZ - cur.z));
                 // The second mount gets the offset measured from the first mount, so the two keep
                 // their spacing.
-                if (b.rig.turretYaw2 != null) b.rig.turretYaw2.position += modelT.TransformVector(new Vector3(tipX - cur.x, ridgeY - lowest, backZ - cur.z));
+                if (b.rig.turretYaw2 != null) b.rig.turretYaw2.position += modelT.TransformVector(new Vector3(midX - cur.x, ridgeY - lowest, backZ - cur.z));
                 string ch = b.rig.turretYaw.name; for (Transform t = b.rig.turretYaw.parent; t != null && t != b.transform; t = t.parent) ch = t.name + "/" + ch;
-                Debug.Log("[Region] arma de " + BossName + ": movida " + new Vector3(tipX - cur.x, ridgeY - lowest, backZ - cur.z).ToString("0.00") + " (modelo " + modelB.size.ToString("0.0") + ") · cuelga de " + ch); }
+                Debug.Log("[Region] arma de " + BossName + ": movida " + new Vector3(midX - cur.x, ridgeY - lowest, backZ - cur.z).ToString("0.00") + " (modelo " + modelB.size.ToString("0.0") + ") · cuelga de " + ch); }
         }
 
         // --- muertes ---

@@ -86,17 +86,17 @@ public class RivalSystem : MonoBehaviour
             // Unity's null check is also true for a destroyed object, so the def is dropped with
             // it.
             if (currentDef != null) currentDef = null;
-            var b0 = gm.Profile.ActiveBeast;
+            var active = gm.Profile.ActiveBeast;
             // Exige tener bestia lo bastante fuerte (nivel 4 o más)
-            if (Time.time >= nextTime && b0 != null && b0.level >= 4 && gm.Piloting) Spawn(gm);
+            if (Time.time >= nextTime && active != null && active.level >= 4 && gm.Piloting) Spawn(gm);
             return;
         }
         // ancla el rival al jugador para que no se escape del mapa
         homeT -= Time.deltaTime;
-        var wa0 = current.GetComponent<WildBeastAI>();
+        var ai = current.GetComponent<WildBeastAI>();
         // The AI home is moved to the player once a second, so the rival follows instead of going
         // back to where it spawned.
-        if (homeT <= 0f && wa0 != null) { homeT = 1.0f; wa0.SetHome(gm.PlayerPosition); }
+        if (homeT <= 0f && ai != null) { homeT = 1.0f; ai.SetHome(gm.PlayerPosition); }
         // Anuncia cuando el jugador se acerca a menos de 90 m (no al aparecer)
         float pd = Vector3.Distance(current.transform.position, gm.PlayerPosition);
         if (!announced && pd < 90f) {

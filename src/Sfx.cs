@@ -170,10 +170,10 @@ namespace MecaBestias
                     (Mathf.Sin(2f * Mathf.PI * 1420f * t) * 0.07f +
                      Mathf.Sin(2f * Mathf.PI * 2290f * t) * 0.05f +
                      Mathf.Sin(2f * Mathf.PI * 3710f * t) * 0.035f);
-                float ded = Mathf.Min(1f, t / 0.002f) * Mathf.Exp(-t * 30f) *
+                float thud = Mathf.Min(1f, t / 0.002f) * Mathf.Exp(-t * 30f) *
                             Sine(Sweep(t, 150f, 55f, 0.1f)) * 0.4f;
                 // Linear fade over the last 20 ms so the clip ends without a click.
-                return (scrape + resCl + ded) * Mathf.Clamp01((d - t) / 0.02f);
+                return (scrape + resCl + thud) * Mathf.Clamp01((d - t) / 0.02f);
             });
 
             // Choque metálico: golpe grave, chasquido y las resonancias del bloque.
@@ -193,13 +193,13 @@ namespace MecaBestias
             // separados unos 70 ms y una cola con resonancias... no como el choque ancho.
             Crunch = Make("mordida_metal", 0.4f, (t, d) =>
             {
-                float open = 0f;
+                float snap = 0f;
                 for (int p = 0; p < 2; p++)
                 {
                     // The two jaw pulses start 70 ms apart.
                     float u = t - p * 0.07f;
                     if (u < 0f) continue;
-                    open += Mathf.Min(1f, u / 0.002f) * Mathf.Exp(-u * 35f) *
+                    snap += Mathf.Min(1f, u / 0.002f) * Mathf.Exp(-u * 35f) *
                             Mathf.Sin(2f * Mathf.PI * 95f * u) * 0.4f;
                 }
                 // Fricción modulada: entrecortada.
@@ -209,7 +209,7 @@ namespace MecaBestias
                     (Mathf.Sin(2f * Mathf.PI * 980f * t) * 0.1f +
                      Mathf.Sin(2f * Mathf.PI * 1650f * t) * 0.07f +
                      Mathf.Sin(2f * Mathf.PI * 2700f * t) * 0.05f);
-                return (open + rasp + resx) * Mathf.Min(1f, t / 0.001f) *
+                return (snap + rasp + resx) * Mathf.Min(1f, t / 0.001f) *
                        Mathf.Clamp01((d - t) / 0.02f);
             });
 

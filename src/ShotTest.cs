@@ -93,9 +93,9 @@ namespace MecaBestias
             Color32[] px = tex.GetPixels32();
             long suma = 0;
             // Roughly 5000 pixels are sampled. At 1920×1080 the stride is 414.
-            int muestras = Mathf.Max(1, px.Length / 5000);
+            int paso = Mathf.Max(1, px.Length / 5000);
             int n = 0;
-            for (int i = 0; i < px.Length; i += muestras)
+            for (int i = 0; i < px.Length; i += paso)
             { suma += px[i].r + px[i].g + px[i].b; n++; }
             // Average channel value from 0 to 255. Below 8 the image is flagged as black.
             float brillo = suma / (float)(n * 3);

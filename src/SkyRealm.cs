@@ -76,26 +76,26 @@ namespace MecaBestias
             portal = new GameObject("PortalCeleste").transform; portal.position = pos;
             var glow = Mats.Glow(new Color(0.5f, 0.85f, 1f), 3.0f);
             var baseMat = Mats.Solid(new Color(0.85f, 0.88f, 0.92f), 0.10f, 0.5f);
-            bool m2 = MeshyWorld.Ready("d_portal");
-            if (m2)
+            bool hasPortalModel = MeshyWorld.Ready("d_portal");
+            if (hasPortalModel)
             {
                 var modelRoot = new GameObject("PortalCelesteBase").transform; modelRoot.position = pos;
                 MeshyWorld.Put(modelRoot, "d_portal", MeshyWorld.Fit.Footprint, new Bounds(new Vector3(0f, 1.1f, 0f), new Vector3(8.6f, 2.2f, 8.6f)), 0f, 1f, new Color(1.25f, 1.35f, 1.5f));
             }
             var basePad = Shapes.Make(PrimitiveType.Cylinder, portal, new Vector3(0, 0.15f, 0), new Vector3(8, 0.3f, 8), baseMat);
-            if (m2) MeshyWorld.Hide(basePad);
+            if (hasPortalModel) MeshyWorld.Hide(basePad);
             for (int i = 0; i < 6; i++)
             {
                 float a = i * 60f * Mathf.Deg2Rad;
                 var p = Shapes.Make(PrimitiveType.Cube, portal, new Vector3(Mathf.Sin(a) * 3.2f, 2f, Mathf.Cos(a) * 3.2f), new Vector3(0.35f, 4f, 0.35f), glow);
-                if (m2) MeshyWorld.Hide(p);
+                if (hasPortalModel) MeshyWorld.Hide(p);
             }
             var orb = Shapes.Make(PrimitiveType.Sphere, portal, new Vector3(0, 3f, 0), Vector3.one * 1.8f, glow);
             var ringHolder = new GameObject("PortalCelesteAro").transform; ringHolder.position = pos;
             var dir = gm.World.townCenter - pos;
             // The ring's yaw comes from the portal-to-town direction. If no ring is made, the
             // holder is removed and the orb stays visible.
-            if (MeshyWorld.PortalRing(ringHolder, new Vector3(0f, m2 ? 1.6f : 0.3f, 0f), 5f, new Color(0.55f, 0.85f, 1f), Mathf.Atan2(-dir.x, -dir.z) * Mathf.Rad2Deg, false) != null)
+            if (MeshyWorld.PortalRing(ringHolder, new Vector3(0f, hasPortalModel ? 1.6f : 0.3f, 0f), 5f, new Color(0.55f, 0.85f, 1f), Mathf.Atan2(-dir.x, -dir.z) * Mathf.Rad2Deg, false) != null)
                 MeshyWorld.Hide(orb);
             else Destroy(ringHolder.gameObject);
         }
@@ -163,19 +163,19 @@ namespace MecaBestias
                 {
                     var from = Vector3.zero;
                     var to = c;
-                    var dirP = (from + to) * 0.5f;
+                    var mid = (from + to) * 0.5f;
                     // Horizontal span from the central island is always 130, so len = 130 - 50 =
                     // 80, and the bridge is 92 long.
                     var span = (to - from); float len = new Vector2(span.x, span.z).magnitude - 50f;
                     // The rotation includes span.y, so the bridge tilts toward the outer island's
                     // ±8 height offset.
                     var rot = Quaternion.LookRotation(new Vector3(span.x, span.y, span.z).normalized);
-                    var bridge = Shapes.Make(PrimitiveType.Cube, root, dirP + new Vector3(0, -0.5f, 0), new Vector3(10f, 1f, len + 12f), stone, rot, true, "Puente");
+                    var bridge = Shapes.Make(PrimitiveType.Cube, root, mid + new Vector3(0, -0.5f, 0), new Vector3(10f, 1f, len + 12f), stone, rot, true, "Puente");
                     if (MeshyWorld.Ready("e_puente"))
                     {
                         // El cubo de roca queda como colisión invisible y el puente real (modelo) se coloca en trozos.
                         MeshyWorld.Hide(bridge);
-                        var bRoot = Shapes.Pivot("Puente3D", root, dirP + new Vector3(0, -0.5f, 0), rot);
+                        var bRoot = Shapes.Pivot("Puente3D", root, mid + new Vector3(0, -0.5f, 0), rot);
                         float useLen = len + 12f;
                         // At least one piece. With 92 units, round(92 / 30) = 3 pieces of about
                         // 30.7 each, laid end to end along local z.

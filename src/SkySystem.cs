@@ -208,12 +208,12 @@ namespace MecaBestias
                     p.y = gm.GroundHeight(p);
                     // The bolt timer is already reset, so a strike that would land near town is
                     // skipped, not retried.
-                    if (!gm.IsInTown(p, 60f)) StartCoroutineSafe(p);
+                    if (!gm.IsInTown(p, 60f)) StartBolt(p);
                 }
             }
         }
 
-        void StartCoroutineSafe(Vector3 p) { StartCoroutine(Bolt(p)); }
+        void StartBolt(Vector3 p) { StartCoroutine(Bolt(p)); }
 
         IEnumerator Bolt(Vector3 p)
         {

@@ -90,13 +90,13 @@ namespace MecaBestias
                 float h = 55f + (float)rng.NextDouble() * 70f;
                 // A unit cube scaled to h and centred at h/2-1 spans -1 to h-1, sinking its base 1
                 // below the ground.
-                var cone = Shapes.Make(PrimitiveType.Cube, root,
+                var peak = Shapes.Make(PrimitiveType.Cube, root,
                     new Vector3(x, h * 0.5f - 1f, z), new Vector3(d * 1.6f, h, d * 1.6f), mat,
                     Quaternion.Euler(0, (float)rng.NextDouble() * 90f, 0), true, "PicoTormenta");
                 // The primitive is hidden only when the model loads, so it stays as the fallback.
-                if (MeshyWorld.Put(cone.transform, "roca", MeshyWorld.Fit.Stretch, new Bounds(Vector3.zero, Vector3.one),
+                if (MeshyWorld.Put(peak.transform, "roca", MeshyWorld.Fit.Stretch, new Bounds(Vector3.zero, Vector3.one),
                         tint: col * (0.85f + 0.3f * (float)rng.NextDouble())) != null)
-                    MeshyWorld.Hide(cone);
+                    MeshyWorld.Hide(peak);
                 // The top is recorded 1 below the cube's top (h-1) and offset by HubPos.
                 // StormBolts draws in world space.
                 PeakTops.Add(HubPos + new Vector3(x, h - 2f, z));
@@ -121,11 +121,11 @@ namespace MecaBestias
                 float h = 16f + (float)rng.NextDouble() * 14f;
                 // A cylinder primitive is 2 tall, so a y scale of h/4 centred at h/4 gives a trunk
                 // from 0 to h/2.
-                var t0 = Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(x, h * 0.25f, z),
+                var trunk = Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(x, h * 0.25f, z),
                     new Vector3(d, h * 0.25f, d), stoneMat, default, true, "TroncoPicos");
                 if (MeshyWorld.Put(root, "pino_nieve", MeshyWorld.Fit.Height, new Bounds(new Vector3(x, h * 0.5f, z), new Vector3(d * 5f, h, d * 5f)),
                         (float)rng.NextDouble() * 360f, tint: new Color(0.9f, 0.95f, 1.05f)) != null)
-                    MeshyWorld.Hide(t0);
+                    MeshyWorld.Hide(trunk);
                 trees++;
             }
 

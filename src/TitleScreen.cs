@@ -56,7 +56,7 @@ namespace MecaBestias
             bool hasSave = gm.Profile != null && gm.Profile.beasts.Count > 0;
             // `by` is the top of the first button and grows by bh + gap per row. For example, 470,
             // 556, 642.
-            float bx = 420f, by = 470f, bh = 70f, gap = 16f;
+            float bw = 420f, by = 470f, bh = 70f, gap = 16f;
 
             // Mientras llega el veredicto de la nube NO se entra a jugar con un
             // guardado que quizá se va a sustituir. Pasado un tiempo máximo se
@@ -76,21 +76,21 @@ namespace MecaBestias
             bool needRestart = SaveTransfer.NeedsRestart || CloudSave.Restarting;
             // True only when no overlay is open. It gates every button so clicks on the title
             // can't act behind the options, credits, cloud modal or more games screens.
-            bool menusOpen = !OptionsUI.IsOpen && !showCredits && !CloudSave.ModalOpen && !MoreGames.IsOpen;
+            bool noOverlay = !OptionsUI.IsOpen && !showCredits && !CloudSave.ModalOpen && !MoreGames.IsOpen;
 
             // Aviso de carga de guardado fallida (fallo ya marcado en pantalla).
             DrawLoadNotice(x, by - 14f);
 
             // Más juegos de JalraTro (visible siempre en el título).
-            GUI.enabled = menusOpen;
+            GUI.enabled = noOverlay;
             if (GUI.Button(new Rect(W - 470f, H - 150f, 440f, 70f),
                 UIKit.Col(L.T("Más juegos de JalraTro"), UIKit.Accent), UIKit.BigButton))
                 MoreGames.IsOpen = true;
 
             if (!confirmNew)
             {
-                GUI.enabled = menusOpen && !cloudWait && !needRestart;
-                if (GUI.Button(new Rect(x, by, bx, bh), hasSave ? L.T("►  Continuar") : L.T("►  Jugar"), UIKit.BigButton))
+                GUI.enabled = noOverlay && !cloudWait && !needRestart;
+                if (GUI.Button(new Rect(x, by, bw, bh), hasSave ? L.T("►  Continuar") : L.T("►  Jugar"), UIKit.BigButton))
                     pending = () => gm.StartGame(false);
                 // Re-enabled so the side note is not drawn dimmed like the disabled button.
                 GUI.enabled = true;
@@ -101,28 +101,28 @@ namespace MecaBestias
                 {
                     // Built once and reused on later OnGUI calls.
                     if (sideStyle == null) sideStyle = new GUIStyle(UIKit.Label) { alignment = TextAnchor.MiddleLeft, wordWrap = true };
-                    GUI.Label(new Rect(x + bx + 22f, by, 620f, bh), UIKit.Col(note, UIKit.Accent), sideStyle);
+                    GUI.Label(new Rect(x + bw + 22f, by, 620f, bh), UIKit.Col(note, UIKit.Accent), sideStyle);
                 }
                 // Unlike Play, this stays usable when only the imported save is waiting for a
                 // restart.
-                GUI.enabled = menusOpen && !cloudWait && !CloudSave.Restarting;
+                GUI.enabled = noOverlay && !cloudWait && !CloudSave.Restarting;
                 by += bh + gap;
-                if (GUI.Button(new Rect(x, by, bx, bh), L.T("Nueva partida"), UIKit.BigButton))
+                if (GUI.Button(new Rect(x, by, bw, bh), L.T("Nueva partida"), UIKit.BigButton))
                 {
                     // With a save, the first click only opens the confirmation. The save is wiped
                     // only by the confirm button.
                     if (hasSave) confirmNew = true;
                     else pending = () => gm.StartGame(true);
                 }
-                GUI.enabled = menusOpen;
+                GUI.enabled = noOverlay;
                 by += bh + gap;
-                if (GUI.Button(new Rect(x, by, bx, bh), L.T("Opciones"), UIKit.BigButton)) OptionsUI.Open(false);
+                if (GUI.Button(new Rect(x, by, bw, bh), L.T("Opciones"), UIKit.BigButton)) OptionsUI.Open(false);
                 by += bh + gap;
-                if (GUI.Button(new Rect(x, by, bx, bh), L.T("Créditos"), UIKit.BigButton)) showCredits = true;
+                if (GUI.Button(new Rect(x, by, bw, bh), L.T("Créditos"), UIKit.BigButton)) showCredits = true;
                 if (Content.IsDemo)
                 {
                     by += bh + gap;
-                    if (GUI.Button(new Rect(x, by, bx, bh), UIKit.Col(L.T("Versión completa (PC 3D)"), UIKit.Accent), UIKit.BigButton))
+                    if (GUI.Button(new Rect(x, by, bw, bh), UIKit.Col(L.T("Versión completa (PC 3D)"), UIKit.Accent), UIKit.BigButton))
                         Content.OpenFullVersion();
                 }
                 // Salir del juego: la web no permite cerrarse (causaba pantalla blanca), así que sólo va en escritorio/móvil.
@@ -130,7 +130,7 @@ namespace MecaBestias
                 {
                     by += bh + gap;
                     // Quitting is deferred to Update like the other actions.
-                    if (GUI.Button(new Rect(x, by, bx, bh), L.T("Salir"), UIKit.BigButton)) pending = Quit;
+                    if (GUI.Button(new Rect(x, by, bw, bh), L.T("Salir"), UIKit.BigButton)) pending = Quit;
                 }
 
                 if (hasSave)
@@ -146,16 +146,16 @@ namespace MecaBestias
             {
                 GUI.Label(new Rect(x, by, 700f, 40f), UIKit.Col(L.T("¿Empezar de cero? Se borrará tu partida guardada."), new Color(1f, 0.55f, 0.45f)), UIKit.Big);
                 by += 60f;
-                GUI.enabled = menusOpen && !CloudSave.Restarting;
+                GUI.enabled = noOverlay && !CloudSave.Restarting;
                 // Leave the confirmation state before starting, so the title shows the normal menu
                 // if it appears again.
-                if (GUI.Button(new Rect(x, by, bx, bh), L.T("Sí, nueva partida"), UIKit.BigButton)) { confirmNew = false; pending = () => gm.StartGame(true); }
-                GUI.enabled = menusOpen;
+                if (GUI.Button(new Rect(x, by, bw, bh), L.T("Sí, nueva partida"), UIKit.BigButton)) { confirmNew = false; pending = () => gm.StartGame(true); }
+                GUI.enabled = noOverlay;
                 by += bh + gap;
-                if (GUI.Button(new Rect(x, by, bx, bh), L.T("Cancelar"), UIKit.BigButton)) confirmNew = false;
+                if (GUI.Button(new Rect(x, by, bw, bh), L.T("Cancelar"), UIKit.BigButton)) confirmNew = false;
             }
 
-            // Re-enable GUI before the footer and the credits panel. Credits open makes menusOpen
+            // Re-enable GUI before the footer and the credits panel. Credits open makes noOverlay
             // false, and without this reset its back button would be disabled.
             GUI.enabled = true;
             GUI.Label(new Rect(30f, H - 46f, W - 60f, 32f), "<b>" + UIKit.Col("ALPHA", UIKit.Accent) + "</b>" + UIKit.Col(L.T("  ·  Acceso anticipado: el juego sigue en desarrollo  ·  JalraTro Studios"), new Color(0.86f, 0.86f, 0.86f)), UIKit.Small);

@@ -383,12 +383,12 @@ namespace MecaBestias
             {
                 float ang = i * Mathf.PI * 2f / n;
                 // The chance is 1% per floor, capped at 35% from floor 35.
-                bool boss2 = Random.value < Mathf.Min(0.35f, Floor * 0.01f);
+                bool elite = Random.value < Mathf.Min(0.35f, Floor * 0.01f);
                 // The exclusive upper bound widens the choice by one name every five floors. Floor
                 // 1 picks from two names and floor 25 onward from all seven.
                 string name = Pool[Random.Range(0, Mathf.Min(Pool.Length, 2 + Floor / 5))];
                 BeastController b = gm.Spawner.SpawnExtra(c + new Vector3(Mathf.Sin(ang) * 16f, 0f, Mathf.Cos(ang) * 12f),
-                                                          cap, name, boss2, -1, arena: true);
+                                                          cap, name, elite, -1, arena: true);
                 Scale(b, scale);
                 enemies.Add(b);
             }

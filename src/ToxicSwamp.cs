@@ -135,10 +135,10 @@ namespace MecaBestias
                 }
             };
             // Hasta 42 charcas (pequeñas dentro de las zonas, grandes fuera), cada una con 1–2 charcos satélite.
-            int big_ = 0;
-            // This stops after 3000 tries even if fewer than 42 main pools fit; big_ counts every
+            int mainPools = 0;
+            // This stops after 3000 tries even if fewer than 42 main pools fit; mainPools counts every
             // placed main pool, inside zones or outside.
-            for (int tries = 0; tries < 3000 && big_ < 42; tries++)
+            for (int tries = 0; tries < 3000 && mainPools < 42; tries++)
             {
                 float x = ((float)rng.NextDouble() * 2f - 1f) * 360f, z = ((float)rng.NextDouble() * 2f - 1f) * 360f;
                 bool inZone = false;
@@ -166,15 +166,15 @@ namespace MecaBestias
                     pond(px, pz, pr, false);
                 }
                 // Boya junto a algunas charcas grandes.
-                if (!inZone && big_ % 3 == 0)
+                if (!inZone && mainPools % 3 == 0)
                     MeshyWorld.Put(root, "d_boya", MeshyWorld.Fit.Height,
                         new Bounds(new Vector3(x + r * 0.3f, 1.6f, z - r * 0.2f), new Vector3(2.4f, 3.2f, 2.4f)), (float)rng.NextDouble() * 360f, tint: new Color(0.8f, 0.9f, 0.6f));
-                big_++;
+                mainPools++;
             }
 
             // Árboles del pantano.
-            Material totemM = Mats.Solid(new Color(0.24f, 0.25f, 0.18f), 0.1f, 0.2f);
-            Color totemTint = new Color(0.5f, 0.52f, 0.3f);
+            Material trunkMat = Mats.Solid(new Color(0.24f, 0.25f, 0.18f), 0.1f, 0.2f);
+            Color treeTint = new Color(0.5f, 0.52f, 0.3f);
             int made = 0;
             for (int tries = 0; tries < 3000 && made < 150; tries++)
             {
@@ -187,10 +187,10 @@ namespace MecaBestias
                 used.Add(new Vector4(x, z, r));
                 mesas.Add(new Vector4(x, z, r + 1f));
                 float h = 18f + (float)rng.NextDouble() * 16f;
-                var col = Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(x, h * 0.25f, z), new Vector3(r, h * 0.25f, r), totemM, keepCollider: true, name: "TroncoPantano");
+                var col = Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(x, h * 0.25f, z), new Vector3(r, h * 0.25f, r), trunkMat, keepCollider: true, name: "TroncoPantano");
                 var m = MeshyWorld.Put(root, "arbol", MeshyWorld.Fit.Height,
                     new Bounds(new Vector3(x, h * 0.5f, z), new Vector3(r * 5f, h, r * 5f)),
-                    (float)rng.NextDouble() * 360f, tint: totemTint * (0.8f + 0.35f * (float)rng.NextDouble()));
+                    (float)rng.NextDouble() * 360f, tint: treeTint * (0.8f + 0.35f * (float)rng.NextDouble()));
                 // The trunk cylinder is hidden only when Put returned a model.
                 if (m != null) MeshyWorld.Hide(col);
                 made++;
@@ -198,15 +198,15 @@ namespace MecaBestias
 
             // Restos: tocones, huesos, barriles, costillas y nidos.
             string[] remains = { "d_tocon", "d_huesos", "d_barril", "costillas", "d_tocon", "d_nido" };
-            int made2 = 0;
-            for (int tries = 0; tries < 900 && made2 < 70; tries++)
+            int remainsMade = 0;
+            for (int tries = 0; tries < 900 && remainsMade < 70; tries++)
             {
-                // made2 only grows on a successful placement, so the first 26 remains placed go
+                // remainsMade only grows on a successful placement, so the first 26 remains placed go
                 // inside Zones[1] and the rest go across the whole area.
-                bool nearTown = made2 < 26;
+                bool inFosa = remainsMade < 26;
                 Zone zone = Zones[1];
                 float x, z;
-                if (nearTown)
+                if (inFosa)
                 {
                     float a = (float)rng.NextDouble() * Mathf.PI * 2f;
                     // A uniform radius puts more of these points near the zone centre than near
@@ -219,12 +219,12 @@ namespace MecaBestias
                 used.Add(new Vector4(x, z, 3.5f, 1));
                 // "d_tocon" appears twice in the list of six, so stumps make up a third of the
                 // remains.
-                string rk = remains[made2 % remains.Length];
+                string rk = remains[remainsMade % remains.Length];
                 bool big = rk == "costillas";
                 MeshyWorld.Put(root, rk, MeshyWorld.Fit.Footprint,
                     new Bounds(new Vector3(x, big ? 2.5f : 1.2f, z), big ? new Vector3(11f, 5f, 11f) : new Vector3(5f, 2.4f, 5f)),
                     (float)rng.NextDouble() * 360f, tint: rk == "d_barril" ? new Color(0.6f, 1.1f, 0.4f) : new Color(0.8f, 0.85f, 0.6f));
-                made2++;
+                remainsMade++;
             }
 
             // Luz verdosa.

@@ -131,9 +131,9 @@ namespace MecaBestias
         void Pedestal(Vector3 local, Material top, out Vector3 topPos)
         {
             var stone = Mats.Solid(new Color(0.45f, 0.43f, 0.42f), 0.05f, 0.3f);
-            var yetiPedestal = Shapes.Make(PrimitiveType.Cube, content, local + new Vector3(0f, 0.6f, 0f), new Vector3(1.6f, 1.2f, 1.6f), stone);
-            if (MeshyWorld.Put(yetiPedestal.transform, "d_pedestal", MeshyWorld.Fit.Stretch, new Bounds(Vector3.zero, Vector3.one)) != null)
-                MeshyWorld.Hide(yetiPedestal);
+            var block = Shapes.Make(PrimitiveType.Cube, content, local + new Vector3(0f, 0.6f, 0f), new Vector3(1.6f, 1.2f, 1.6f), stone);
+            if (MeshyWorld.Put(block.transform, "d_pedestal", MeshyWorld.Fit.Stretch, new Bounds(Vector3.zero, Vector3.one)) != null)
+                MeshyWorld.Hide(block);
             // The slab spans 1.2 to 1.3, so topPos at 1.3 is its upper face.
             if (top != null) Shapes.Make(PrimitiveType.Cube, content, local + new Vector3(0f, 1.25f, 0f), new Vector3(1.7f, .1f, 1.7f), top, null, false);
             topPos = local + new Vector3(0f, 1.3f, 0f);
@@ -163,13 +163,13 @@ namespace MecaBestias
             {
                 // At least 8 slots keeps 45 degree spacing for up to 8 feats. More feats pack
                 // closer on the 7 unit ring.
-                var cmFeat = Slot(i, Mathf.Max(feats.Count, 8), 7f);
+                var featPos = Slot(i, Mathf.Max(feats.Count, 8), 7f);
                 var glow = Mats.Glow(feats[i].Value, 1.8f);
-                Pedestal(cmFeat, glow, out var top);
+                Pedestal(featPos, glow, out var top);
                 // Remate luminoso de la gesta encima del pedestal.
                 Shapes.Make(PrimitiveType.Sphere, content, top + Vector3.up * .6f, Vector3.one * 1f, glow, null, false);
-                var chapTexture = Shapes.Make(PrimitiveType.Cube, content, top + Vector3.up * .15f, new Vector3(.9f, .3f, .9f), Mats.Solid(new Color(.2f, .2f, .22f), 0.15f, .3f), null, false);
-                if (MeshyWorld.Put(chapTexture.transform, "e_base_trofeo", MeshyWorld.Fit.Stretch, new Bounds(Vector3.zero, new Vector3(1.25f,1f,1.25f))) != null) MeshyWorld.Hide(chapTexture);
+                var featBase = Shapes.Make(PrimitiveType.Cube, content, top + Vector3.up * .15f, new Vector3(.9f, .3f, .9f), Mats.Solid(new Color(.2f, .2f, .22f), 0.15f, .3f), null, false);
+                if (MeshyWorld.Put(featBase.transform, "e_base_trofeo", MeshyWorld.Fit.Stretch, new Bounds(Vector3.zero, new Vector3(1.25f,1f,1.25f))) != null) MeshyWorld.Hide(featBase);
                 labels.Add(new KeyValuePair<Vector3, string>(center + top + Vector3.up*1.8f, UIKit.Col(feats[i].Key, feats[i].Value)));
             }
 
@@ -183,8 +183,8 @@ namespace MecaBestias
                     foreach (var d in LegendarySystem.All) if (d.id == p.legendaries[i]) ld = d;
                     if (ld == null) continue;
                     // One row at z = -12, 4 units apart: -6, -2, 2, 6 for the first four.
-                    var cmLeg = new Vector3(-6f + i * 4f, 0f, -12f);
-                    Pedestal(cmLeg, Mats.Glow(new Color(1f, .85f, .3f), 1.5f), out var top);
+                    var legPos = new Vector3(-6f + i * 4f, 0f, -12f);
+                    Pedestal(legPos, Mats.Glow(new Color(1f, .85f, .3f), 1.5f), out var top);
                     Statue(Catalog.GetSpecies(ld.species), ld.paint, top, .45f);
                     labels.Add(new KeyValuePair<Vector3, string>(center + top + Vector3.up * 3f, UIKit.Col(L.T("Legendaria: ") + ld.name, new Color(1f, .85f, .3f))));
                 }
@@ -203,19 +203,19 @@ namespace MecaBestias
             // —— 4) General del ejército: pedestal mayor con la pareja del piloto.
             if (Ranks.Rank(p) >= 13)
             {
-                var purple = Mats.Glow(new Color(1f, .82f, .3f), 1.2f);
+                var goldGlow = Mats.Glow(new Color(1f, .82f, .3f), 1.2f);
                 var officer = Mats.Solid(new Color(.55f, .42f, .22f), 0.6f, 0.5f);
                 var goldBase = new Vector3(0f, 0f, 13f);
                 // The base drops to meet lower ground but never rises above plaza level.
                 goldBase.y = Mathf.Min(0f, gm.GroundHeight(center + goldBase) - center.y);
                 var gp = Shapes.Make(PrimitiveType.Cube, content, goldBase + new Vector3(0f, .8f, 0f), new Vector3(7f, 1.6f, 4f), Mats.Solid(new Color(.45f, .43f, .42f), 0.05f, .3f), null, true);
-                var gpTop = Shapes.Make(PrimitiveType.Cube, content, goldBase + new Vector3(0f, 1.65f, 0f), new Vector3(7.2f, .1f, 4.2f), purple, null, false);
+                var gpTop = Shapes.Make(PrimitiveType.Cube, content, goldBase + new Vector3(0f, 1.65f, 0f), new Vector3(7.2f, .1f, 4.2f), goldGlow, null, false);
                 if (MeshyWorld.Put(content, "e_pedestal_general", MeshyWorld.Fit.Stretch, new Bounds(goldBase + new Vector3(0f, .29f, 0f), new Vector3(7.2f, 2.9f, 4.2f)), 180f) != null)
                 {
                     MeshyWorld.Hide(gp); MeshyWorld.Hide(gpTop);
                 }
                 var piloto = Props.Person(content, "EstatuaGeneral", goldBase + new Vector3(-1.8f, 1.7f, 0f),
-                    officer, purple, officer, officer, officer, 0f, "piloto", false);
+                    officer, goldGlow, officer, officer, officer, 0f, "piloto", false);
                 piloto.localScale = Vector3.one * 1.6f;
                 var pilotoBody = piloto.GetComponentInChildren<SkinnedMeshRenderer>();
                 // The pilot is frozen into a statue: its material is replaced, its MeshyPersonAnim

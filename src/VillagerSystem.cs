@@ -237,8 +237,8 @@ namespace MecaBestias
                              i == 0 || i == 3 ? "aldeana" : "aldeano", true);
                 if (i == 1) body.localScale = Vector3.one * 0.72f; // Tomi: niño
 
-                CapsuleCollider box = root.gameObject.AddComponent<CapsuleCollider>();
-                box.center = new Vector3(0f, 0.9f, 0f); box.height = 1.8f; box.radius = 0.35f;
+                CapsuleCollider capsule = root.gameObject.AddComponent<CapsuleCollider>();
+                capsule.center = new Vector3(0f, 0.9f, 0f); capsule.height = 1.8f; capsule.radius = 0.35f;
 
                 // Marcador "!" amarillo sobre la cabeza.
                 var mk = Shapes.Pivot("Marcador", root, new Vector3(0f, i == 1 ? 1.9f : 2.4f, 0f));
@@ -263,7 +263,7 @@ namespace MecaBestias
                     // Counts as 1 once the player has been in the target biome with BiomeAt's
                     // second output over 0.6, not merely when the biome matches: being there
                     // stores it, so it still counts back in town.
-                    return ((int)WorldGenerator.BiomeAt(gm.PlayerPosition, out float s2) == Parse(q.target) && s2 > 0.6f) ? s.progress = 1 : s.progress;
+                    return ((int)WorldGenerator.BiomeAt(gm.PlayerPosition, out float strength) == Parse(q.target) && strength > 0.6f) ? s.progress = 1 : s.progress;
                 case Goal.ReachRuin:
                     int ri = Parse(q.target);
                     // An out-of-range ruin index never satisfies the goal. Within range, the

@@ -146,15 +146,15 @@ namespace MecaBestias
             profile.villainDefeated = true;
             // The drop level is never below 20.
             int lvl = Mathf.Max(b.data.level, 20);
-            ForgedWeapon sword = Forge.Drop(lvl, 0.08f, 0f, 75f, 23f, 2f);
+            ForgedWeapon drop = Forge.Drop(lvl, 0.08f, 0f, 75f, 23f, 2f);
             // If the forge gives no weapon, the consolation text is shown instead of a name.
-            string swName = sword != null ? sword.name + " (" + Forge.RarityName(sword.Rarity).ToUpperInvariant() + ")" : Forge.Consuelo(gm, lvl, 4f);
-            if (sword != null) profile.forged.Add(sword);
+            string loot = drop != null ? drop.name + " (" + Forge.RarityName(drop.Rarity).ToUpperInvariant() + ")" : Forge.Consuelo(gm, lvl, 4f);
+            if (drop != null) profile.forged.Add(drop);
             Forge.MaybeCore(gm, 0.5f);
             profile.ancientCores += 2;
             Relics.Grant(gm);
             gm.GrantReward(20000, 300, 20, L.T("¡") + VillainName + L.T(" y ") + L.T(BossName) + L.T(" han caído!"));
-            gm.Say(L.T("¡Lo logré! El Núcleo Negro se apaga... ") + VillainName + L.T(" escapó a pie, pero su máquina dejó ") + swName + L.T(" y 2 Núcleos Antiguos."), 10f, true);
+            gm.Say(L.T("¡Lo logré! El Núcleo Negro se apaga... ") + VillainName + L.T(" escapó a pie, pero su máquina dejó ") + loot + L.T(" y 2 Núcleos Antiguos."), 10f, true);
             boss = null;
             ReleaseGuards(gm);
             gm.Save();
@@ -324,8 +324,8 @@ namespace MecaBestias
                 else if (!novice && biome == Biome.Pradera && Content.On(Content.Feature.Historias) && Random.value < 0.18f)
                 {
                     // Historias: una especie propia a veces se cruza por la Llanura
-                    SpeciesDef muir = Catalog.MeadowSpecies();
-                    if (muir != null && lvl >= muir.minLevel - 1) { forcedSp = muir.id; lvl = Mathf.Max(lvl, muir.minLevel); }
+                    SpeciesDef meadow = Catalog.MeadowSpecies();
+                    if (meadow != null && lvl >= meadow.minLevel - 1) { forcedSp = meadow.id; lvl = Mathf.Max(lvl, meadow.minLevel); }
                 }
                 var b = BeastController.Spawn(MakeWildData(lvl, forcedSp), Team.Wild, p, Quaternion.Euler(0f, Random.value * 360f, 0f));
                 var ai = b.gameObject.AddComponent<WildBeastAI>();
@@ -337,8 +337,8 @@ namespace MecaBestias
                 if (forcedSp == null && !novice && Random.value < 0.35f)
                 {
                     // This adds 1 or 2 members, each 0 or 1 level below the leader.
-                    int extra2 = Random.Range(1, 3);
-                    for (int e = 0; e < extra2 && wild.Count + packQueue.Count < Cap; e++)
+                    int packExtra = Random.Range(1, 3);
+                    for (int e = 0; e < packExtra && wild.Count + packQueue.Count < Cap; e++)
                     {
                         float a2 = Random.value * Mathf.PI * 2f;
                         Vector3 p2 = p + new Vector3(Mathf.Sin(a2), 0f, Mathf.Cos(a2)) * Random.Range(7f, 13f);

@@ -178,10 +178,10 @@ namespace MecaBestias
                 // Clamping to the ±480 square can pull the point closer than 140 m.
                 p.x = Mathf.Clamp(p.x, -480f, 480f); p.z = Mathf.Clamp(p.z, -480f, 480f);
                 if (gm.IsInTown(p, 90f)) continue;
-                bool ok = false;
+                bool nearRuin = false;
                 // Set when any ruin lies within 60 m horizontally; such spots are rejected.
-                foreach (var ru in w.ruins) if (Vector2.Distance(new Vector2(ru.x, ru.z), new Vector2(p.x, p.z)) < 60f) ok = true;
-                if (ok) continue;
+                foreach (var ru in w.ruins) if (Vector2.Distance(new Vector2(ru.x, ru.z), new Vector2(p.x, p.z)) < 60f) nearRuin = true;
+                if (nearRuin) continue;
                 float h = gm.GroundHeight(p);
                 // Rejects ground less than 1 m above the water.
                 if (h < w.waterLevel + 1f) continue;

@@ -125,7 +125,7 @@ namespace MecaBestias
             // A zero z makes Height01 skip the crater, so camp sites and the crater's own height
             // are measured on terrain without the sunken floor.
             craterXZH = Vector3.zero;
-            string[] ruinMonths = { L.T("Templo Ámbar"), L.T("Ciudadela Rota"), L.T("Santuario Gris") };
+            string[] ruinNames = { L.T("Templo Ámbar"), L.T("Ciudadela Rota"), L.T("Santuario Gris") };
             float a0 = (float)rng.NextDouble() * 360f;
             for (int i = 0; i < 3; i++)
             {
@@ -133,7 +133,7 @@ namespace MecaBestias
                 float r = 330f + (float)rng.NextDouble() * 90f;
                 ruinXZ.Add(new Vector2(Mathf.Sin(ang) * r, Mathf.Cos(ang) * r));
                 ruinAngDeg[i] = ang * Mathf.Rad2Deg;
-                info.ruinNames.Add(ruinMonths[i]);
+                info.ruinNames.Add(ruinNames[i]);
             }
 
             // campamentos: altiplanos rudimentarios a ~290 del centro, entre ruinas
@@ -510,10 +510,10 @@ namespace MecaBestias
             }
 
             // ---- CASAS alrededor de la plaza
-            float[] aprons = { 60f, 100f, 140f, 220f, 260f, 300f };
-            for (int i = 0; i < aprons.Length; i++)
+            float[] houseAngles = { 60f, 100f, 140f, 220f, 260f, 300f };
+            for (int i = 0; i < houseAngles.Length; i++)
             {
-                float an = aprons[i]; // esquivan las puertas norte y sur
+                float an = houseAngles[i]; // esquivan las puertas norte y sur
                 float a = an * Mathf.Deg2Rad;
                 var pos = new Vector3(Mathf.Sin(a) * 38f, 0f, Mathf.Cos(a) * 38f);
                 pos.y = ground(pos.x, pos.z);
@@ -729,15 +729,15 @@ namespace MecaBestias
                 float uvX = (x + Size * 0.5f) / Size, uvZ = (z + Size * 0.5f) / Size;
                 float steep = data.GetSteepness(uvX, uvZ);
                 BiomeAmounts(x, z, out float pD, out float pV, out float pT);
-                var x01 = new Vector3(x, y, z);
+                var pos = new Vector3(x, y, z);
                 // A sector must pass 0.6 to get ore, and sector i maps to ore material i.
-                int biome0 = pD > 0.6f ? 0 : (pV > 0.6f ? 1 : (pT > 0.6f ? 2 : -1));
+                int oreSector = pD > 0.6f ? 0 : (pV > 0.6f ? 1 : (pT > 0.6f ? 2 : -1));
                 // vetas de recursos de cada bioma
-                if (biome0 >= 0 && ores[biome0] < 14 && steep < 25f && Rnd() < 0.25f)
+                if (oreSector >= 0 && ores[oreSector] < 14 && steep < 25f && Rnd() < 0.25f)
                 {
                     // The key "veta<sector>_<count>" is unique within one world.
-                    BuildOre(root, x01, biome0, rng, "veta" + biome0 + "_" + ores[biome0]);
-                    ores[biome0]++;
+                    BuildOre(root, pos, oreSector, rng, "veta" + oreSector + "_" + ores[oreSector]);
+                    ores[oreSector]++;
                     continue;
                 }
                 // piscinas de lava y agujas de basalto en el volcánico
@@ -748,9 +748,9 @@ namespace MecaBestias
                         float r = 4f + Rnd() * 5f;
                         // Cylinder primitives are 1 m across, so the basalt rim is 0.8 m wider
                         // than the lava on each side.
-                        Shapes.Make(PrimitiveType.Cylinder, root, x01 + Vector3.up * 0.05f,
+                        Shapes.Make(PrimitiveType.Cylinder, root, pos + Vector3.up * 0.05f,
                             new Vector3(r * 2f + 1.6f, 0.10f, r * 2f + 1.6f), mBasalt);
-                        Shapes.Make(PrimitiveType.Cylinder, root, x01 + Vector3.up * 0.12f,
+                        Shapes.Make(PrimitiveType.Cylinder, root, pos + Vector3.up * 0.12f,
                             new Vector3(r * 2f, 0.10f, r * 2f), mLava);
                         // w holds the lava radius. The map paints it 1 m wider.
                         info.lavaPools.Add(new Vector4(x, y, z, r));
@@ -762,27 +762,27 @@ namespace MecaBestias
                         float h = 4f + Rnd() * 9f;
                         var sc = new Vector3(1.2f + Rnd(), h, 1.2f + Rnd());
                         var rot = Quaternion.Euler(Rnd() * 12f - 6f, Rnd() * 360f, Rnd() * 12f - 6f);
-                        Props.BasaltSpike(root, x01 + Vector3.up * h * 0.45f, rot, sc, mBasaltD);
+                        Props.BasaltSpike(root, pos + Vector3.up * h * 0.45f, rot, sc, mBasaltD);
                         spires++;
                     }
                 }
                 else if (pT > 0.65f && shards < 60)
                 {
                     float h = 2f + Rnd() * 5f;
-                    Props.IceCrystal(root, x01 + Vector3.up * h * 0.4f,
+                    Props.IceCrystal(root, pos + Vector3.up * h * 0.4f,
                         Quaternion.Euler(Rnd() * 30f - 15f, Rnd() * 360f, Rnd() * 30f - 15f), new Vector3(0.9f, h, 0.9f), mIce);
                     if (Rnd() < 0.6f)
-                        Props.IceCrystal(root, x01 + new Vector3(1.1f, h * 0.25f, 0.4f),
+                        Props.IceCrystal(root, pos + new Vector3(1.1f, h * 0.25f, 0.4f),
                             Quaternion.Euler(0, Rnd() * 360f, 25f), new Vector3(0.6f, h * 0.55f, 0.6f), mIce);
                     shards++;
                 }
                 else if (pD > 0.65f && ribs < 30 && steep < 20f)
                 {
-                    var nest = new GameObject("Costillar").transform; nest.SetParent(root, false); nest.position = x01;
+                    var nest = new GameObject("Costillar").transform; nest.SetParent(root, false); nest.position = pos;
                     // Five ribs 1.6 m apart span −3.2 to 3.2 m. They are tallest in the middle (3
                     // m) and tilt from −24° to 24°.
                     for (int k = 0; k < 5; k++)
-                        Props.Rib(nest, x01 + new Vector3(k * 1.6f - 3.2f, 1.2f + Mathf.Sin(k * 0.8f) * 0.6f, 0f),
+                        Props.Rib(nest, pos + new Vector3(k * 1.6f - 3.2f, 1.2f + Mathf.Sin(k * 0.8f) * 0.6f, 0f),
                             Quaternion.Euler(0, 0, (k - 2) * 12f), new Vector3(0.4f, 3f - Mathf.Abs(k - 2) * 0.6f, 0.4f), mBone);
                     Props.RibCage(nest);
                     ribs++;
@@ -1001,10 +1001,10 @@ namespace MecaBestias
                     Quaternion.Euler(Mathf.Sin(a * 3f) * 12f, a * Mathf.Rad2Deg, Mathf.Cos(a * 2f) * 10f), new Vector3(2.4f, h, 2.4f), dark);
             }
             // núcleo: modelo brillante o, si falta, un cristal
-            var frame = MeshyWorld.PutGlow(root, "e_nucleo_crater", MeshyWorld.Fit.Height,
+            var core = MeshyWorld.PutGlow(root, "e_nucleo_crater", MeshyWorld.Fit.Height,
                 new Bounds(new Vector3(0f, 6.2f, 0f), new Vector3(5f, 8.4f, 5f)),
                 Color.white, 0.9f, 30f, 1f);
-            if (frame == null)
+            if (core == null)
                 Props.IceCrystalVisual(root, center + new Vector3(0f, 6f, 0f), Quaternion.Euler(0,30,0),
                     new Vector3(3.2f, 7f, 3.2f), glow);
         }
