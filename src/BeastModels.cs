@@ -336,15 +336,15 @@ namespace MecaBestias
                         float t = 0.4f + i3 * 0.065f;
                         // Three metal bands sit at t = 0.40, 0.465 and 0.53, each spanning 0.3π to
                         // 0.78π around the section on side s.
-                        Vector3 upA = Kkt(rings, t, s * 0.3f * Mathf.PI), upB = Kkt(rings, t, s * 0.78f * Mathf.PI);
+                        Vector3 upA = Surf(rings, t, s * 0.3f * Mathf.PI), upB = Surf(rings, t, s * 0.78f * Mathf.PI);
                         k.Cyl(MP.Metal, upA, upB, th * 0.045f, th * 0.045f, 8, true);
                     }
                     // flank cable and a side port
-                    Vector3 cA = Kkt(rings, 0.62f, s * 0.62f * Mathf.PI), cB = Kkt(rings, 0.3f, s * 0.6f * Mathf.PI);
+                    Vector3 cA = Surf(rings, 0.62f, s * 0.62f * Mathf.PI), cB = Surf(rings, 0.3f, s * 0.6f * Mathf.PI);
                     // Both cable ends are pushed 0.04 outward in x so the cable clears the panels
                     // it runs over.
                     k.Cable(MP.Dark, cA + V(s * 0.04f, 0, 0), cB + V(s * 0.04f, 0, 0), V(s * 0.08f, -th * 0.12f, 0), th * 0.035f, 8);
-                    Vector3 port = Kkt(rings, 0.47f, s * 0.86f * Mathf.PI);
+                    Vector3 port = Surf(rings, 0.47f, s * 0.86f * Mathf.PI);
                     k.Cyl(MP.Dark, port, port + V(s * BW * 0.1f, 0, 0), th * 0.16f, th * 0.14f, 12, true);
                 }
             }
@@ -357,7 +357,7 @@ namespace MecaBestias
 
             for (int s = -1; s <= 1; s += 2)
             {
-                Vector3 chest = Kkt(rings, 0.74f, s * 0.46f * Mathf.PI);
+                Vector3 chest = Surf(rings, 0.74f, s * 0.46f * Mathf.PI);
                 // Plates stand off the surface by multiples of inset. With bodyWidth 2, thickness
                 // 1.5 and a heavy look, inset = 0.05*3.5*0.55 + 0.012 ≈ 0.108, so the chest plate
                 // sits about 0.17 out along x.
@@ -365,7 +365,7 @@ namespace MecaBestias
                     th * 0.46f, len * 0.19f, inset * 1.6f, shape: 0, bevel: 0.2f);
                 k.Plate(mid, chest + V(s * inset * 3f, th * 0.16f, -len * 0.13f), V(s, 0.42f, -0.06f), V(0, 0.3f, 1f),
                     th * 0.24f, len * 0.1f, inset * 1.1f, shape: 1, bevel: 0.2f);
-                Vector3 flank = Kkt(rings, 0.2f, s * 0.46f * Mathf.PI);
+                Vector3 flank = Surf(rings, 0.2f, s * 0.46f * Mathf.PI);
                 k.Plate(hi, flank + V(s * inset * 1.6f, 0, 0), V(s, 0.34f, -0.14f), V(0, 0.15f, 1f),
                     th * 0.44f, len * 0.17f, inset * 1.6f, shape: 2, bevel: 0.2f);
                 // Polished look only: secondary armour band on the flank and a metal joint below it
@@ -377,19 +377,19 @@ namespace MecaBestias
                 }
                 if (!look.cracks)
                 { // glowing flank streaks, skipped on cracked skins
-                    Vector3 a1 = Kkt(rings, 0.56f, s * 0.36f * Mathf.PI), b1 = Kkt(rings, 0.68f, s * 0.62f * Mathf.PI);
+                    Vector3 a1 = Surf(rings, 0.56f, s * 0.36f * Mathf.PI), b1 = Surf(rings, 0.68f, s * 0.62f * Mathf.PI);
                     // The Max keeps the bar at least 0.02 wide. It takes over when th*0.018 would
                     // be smaller, which is for thickness under about 1.11.
                     k.GlowBar(a1 + V(s * inset * 4.6f, 0, 0), b1 + V(s * inset * 4.6f, 0, 0), V(s, 0.2f, 0), Mathf.Max(0.02f, th * 0.018f), 0.03f);
                     float r2 = 0.1f, r3 = 0.28f;
-                    Vector3 c1 = Kkt(rings, r2, s * 0.34f * Mathf.PI), d1 = Kkt(rings, r3, s * 0.42f * Mathf.PI);
+                    Vector3 c1 = Surf(rings, r2, s * 0.34f * Mathf.PI), d1 = Surf(rings, r3, s * 0.42f * Mathf.PI);
                     k.GlowBar(c1 + V(s * inset * 4.6f, 0, 0), d1 + V(s * inset * 4.6f, 0, 0), V(s, 0.25f, 0), Mathf.Max(0.018f, th * 0.015f), 0.03f);
                     if (look.polished)
                     { // extra glow lines over the chest plate, the flank plate and along the side
                         Vector3 up = chest + V(s * inset * 3.5f, 0, 0), lo = flank + V(s * inset * 3.5f, 0, 0);
                         k.GlowBar(up + V(0, th * 0.14f, len * 0.05f), up + V(0, -th * 0.16f, len * 0.01f), V(s, 0.3f, 0.12f), Mathf.Max(0.022f, th * 0.022f), 0.03f);
                         k.GlowBar(lo + V(0, th * 0.12f, -len * 0.03f), lo + V(0, -th * 0.14f, -len * 0.07f), V(s, 0.34f, -0.14f), Mathf.Max(0.02f, th * 0.02f), 0.03f);
-                        Vector3 ch0 = Kkt(rings, 0.4f, s * 0.5f * Mathf.PI), ch1 = Kkt(rings, 0.56f, s * 0.5f * Mathf.PI);
+                        Vector3 ch0 = Surf(rings, 0.4f, s * 0.5f * Mathf.PI), ch1 = Surf(rings, 0.56f, s * 0.5f * Mathf.PI);
                         k.GlowBar(ch0 + V(s * inset * 0.6f, -th * 0.02f, 0), ch1 + V(s * inset * 0.6f, -th * 0.02f, 0), V(s, 0, 0), Mathf.Max(0.016f, th * 0.014f), 0.02f);
                     }
                 }
@@ -411,7 +411,7 @@ namespace MecaBestias
                     for (int s = -1; s <= 1; s += 2)
                     {
                         float t = 0.06f + i * 0.11f;
-                        Vector3 p = Kkt(rings, t, s * 0.16f * Mathf.PI);
+                        Vector3 p = Surf(rings, t, s * 0.16f * Mathf.PI);
                         k.Claw(MP.Dark, p + V(0, inset * 1.2f, 0), V(s * 0.15f, 1, -0.35f), Vector3.back, th * 0.22f, th * 0.07f, 0.15f, 4, 2);
                     }
             }
@@ -421,7 +421,7 @@ namespace MecaBestias
         /// This is shorthand for Kit.Surface: t is the position along the ring list and a is the
         /// angle around the section. Callers flip the sign of a with s to mirror left and right.
         /// </summary>
-        static Vector3 Kkt(Ring[] r, float t, float a) => Kit.Surface(r, t, a);
+        static Vector3 Surf(Ring[] r, float t, float a) => Kit.Surface(r, t, a);
 
         // ===================================================================
         //  Quadruped — body, four two-bone legs, neck, head and tail
@@ -431,14 +431,14 @@ namespace MecaBestias
             float legLen = sp.legLen, bodyLen = sp.bodyLen, BW = sp.bodyWidth, BT = sp.bodyThick;
             rig.legLength = legLen;
             // Hip/knee rest angles for the front and back legs; heavy bodies stand straighter, polished stalkers crouch deeper.
-            float hipF = look.heavy ? -5f : -9f, hipF2 = look.heavy ? 10f : 20f;
-            float hipR = look.heavy ? -14f : -26f, hipR2 = look.heavy ? 28f : 50f;
+            float hipF = look.heavy ? -5f : -9f, kneeF = look.heavy ? 10f : 20f;
+            float hipR = look.heavy ? -14f : -26f, kneeR = look.heavy ? 28f : 50f;
             // Stalker already excludes heavy and flat, so this override applies only to polished
             // lions, wolves and cats. Their net rest pitch becomes 24° in front and 31° at the
             // rear.
-            if (look.polished && Stalker(look)) { hipF = -20f; hipF2 = 44f; hipR = -31f; hipR2 = 62f; }
+            if (look.polished && Stalker(look)) { hipF = -20f; kneeF = 44f; hipR = -31f; kneeR = 62f; }
             // Lift the body so the resting feet land on the ground.
-            float hipFront = HipHeight(legLen, hipF, hipF2), hipBack = HipHeight(legLen, hipR, hipR2);
+            float hipFront = HipHeight(legLen, hipF, kneeF), hipBack = HipHeight(legLen, hipR, kneeR);
 
             // The body sits at the taller of the two hip heights plus a third of its thickness, so
             // the higher leg pair sets the ride height. The legs hang from rig.model, not from the
@@ -450,10 +450,10 @@ namespace MecaBestias
             float hipX = BW * (look.heavy ? 0.52f : 0.56f);
             // Left front and right rear get phase 0, and right front and left rear get π, so
             // diagonal legs move together.
-            AddLeg(sp, rig, pal, look, V(-hipX, hipFront, hipZ), legLen, legThick, 0f, front: true, hipRest: hipF, kneeRest: hipF2);
-            AddLeg(sp, rig, pal, look, V(hipX, hipBack, -hipZ), legLen, legThick, 0f, front: false, hipRest: hipR, kneeRest: hipR2);
-            AddLeg(sp, rig, pal, look, V(hipX, hipFront, hipZ), legLen, legThick, Mathf.PI, front: true, hipRest: hipF, kneeRest: hipF2);
-            AddLeg(sp, rig, pal, look, V(-hipX, hipBack, -hipZ), legLen, legThick, Mathf.PI, front: false, hipRest: hipR, kneeRest: hipR2);
+            AddLeg(sp, rig, pal, look, V(-hipX, hipFront, hipZ), legLen, legThick, 0f, front: true, hipRest: hipF, kneeRest: kneeF);
+            AddLeg(sp, rig, pal, look, V(hipX, hipBack, -hipZ), legLen, legThick, 0f, front: false, hipRest: hipR, kneeRest: kneeR);
+            AddLeg(sp, rig, pal, look, V(hipX, hipFront, hipZ), legLen, legThick, Mathf.PI, front: true, hipRest: hipF, kneeRest: kneeF);
+            AddLeg(sp, rig, pal, look, V(-hipX, hipBack, -hipZ), legLen, legThick, Mathf.PI, front: false, hipRest: hipR, kneeRest: kneeR);
 
             // Neck raise per head type; the head pivot undoes it so the head stays near level
             float neckAng = look.flat ? 2f : look.heavy ? 12f : look.head == HeadType.Deer ? 40f : look.polished && look.head == HeadType.Wolf ? 34f : look.polished && look.head == HeadType.Lion ? 9f : 20f;

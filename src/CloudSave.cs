@@ -586,7 +586,7 @@ namespace MecaBestias
             // -1 while loading, -2 on failure.
             ShopBalance = -1;
             EstadoResp e = null;
-            yield return Api_("GET", "/api/mb/estado", null, (code, text) =>
+            yield return CallApi("GET", "/api/mb/estado", null, (code, text) =>
             {
                 if (code == 200) e = Parse<EstadoResp>(text);
             });
@@ -624,11 +624,11 @@ namespace MecaBestias
             ShopBusy = true;
             ShopMsg = L.T("Comprando…");
             Shop.Item it = Shop.Get(item);
-            // code stays 0 if Api_ finds no usable token and never calls back. That case is
+            // code stays 0 if CallApi finds no usable token and never calls back. That case is
             // reported as an unconfirmed purchase.
             long code = 0;
             string text = null;
-            yield return Api_("POST", "/api/mb/comprar", "{\"item\":\"" + item + "\"}", (c, t) =>
+            yield return CallApi("POST", "/api/mb/comprar", "{\"item\":\"" + item + "\"}", (c, t) =>
             {
                 code = c;
                 text = t;
@@ -771,13 +771,13 @@ namespace MecaBestias
             firstDeclined = false;
             SetStatus(State.Busy, L.T("Revisando tu partida en la nube…"));
             CloudResp cloud = null;
-            yield return Api_("GET", "/api/mb/save", null, (code, text) =>
+            yield return CallApi("GET", "/api/mb/save", null, (code, text) =>
             {
                 if (code == 200) cloud = Parse<CloudResp>(text);
             });
             if (cloud == null)
             {
-                // Busy is overwritten only if still set. Api_ may already have set a more specific
+                // Busy is overwritten only if still set. CallApi may already have set a more specific
                 // status, such as no account or an expired session.
                 if (Status == State.Busy) SetStatus(State.Offline, L.T("No se pudo revisar la nube; se reintenta solo."));
                 yield break;
@@ -1275,7 +1275,7 @@ namespace MecaBestias
             }
         }
 
-        private IEnumerator Api_(string method, string path, string json, Action<long, string> done)
+        private IEnumerator CallApi(string method, string path, string json, Action<long, string> done)
         {
             yield return EnsureToken();
             if (!HasAuth)
@@ -1497,7 +1497,7 @@ namespace MecaBestias
         {
             rpBalance = -1;
             int bal = -2;
-            yield return Api_("GET", "/api/mb/estado", null, (code, text) =>
+            yield return CallApi("GET", "/api/mb/estado", null, (code, text) =>
             {
                 if (code == 200)
                 {
@@ -1521,7 +1521,7 @@ namespace MecaBestias
             string body = "{\"costos\":[" + string.Join(",", costs) + "]}";
             long code = 0;
             string text = null;
-            yield return Api_("POST", "/api/mb/reparar", body, (c, t) =>
+            yield return CallApi("POST", "/api/mb/reparar", body, (c, t) =>
             {
                 code = c;
                 text = t;
@@ -1544,7 +1544,7 @@ namespace MecaBestias
             else if (code == 0 || code >= 500)
             {
                 // With no status code or a 5xx, the charge may or may not have happened, so the
-                // player is asked to check and the balance is reloaded. Api_ never calls back when
+                // player is asked to check and the balance is reloaded. CallApi never calls back when
                 // there is no usable token, which leaves code at 0 and lands here.
                 rpMsg = L.T("No pude confirmar la operación. Revisa tu saldo antes de reintentar.");
                 StartCoroutine(FetchBalance());

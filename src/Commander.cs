@@ -203,7 +203,7 @@ namespace MecaBestias
         //  VETERANOS (nivel 50) y MAESTRÍAS SUPREMAS (nivel 90)
         // ==================================================================
 
-        public static readonly List<CmdNodeDef> Nivel100 = new List<CmdNodeDef>
+        public static readonly List<CmdNodeDef> VeteranosYSupremas = new List<CmdNodeDef>
         {
             V(Commander.Spec.Herrero, "hv_temple", 0, 4, 0.01f, L.T("Temple veterano"), L.T("+1% a las estadísticas de las piezas que forjas, por punto.")),
             V(Commander.Spec.Herrero, "hv_fundidor", 0, 5, 0.02f, L.T("Fundidor veterano"), L.T("-2% de créditos al forjar, por punto.")),
@@ -351,11 +351,11 @@ namespace MecaBestias
             All.Add(M("mc_fortin", 2, 1, 3, 1, 0f, L.T("Fortín"), L.T("MAESTRÍA: las torretas duran el doble y hacen 50% más daño.")));
 
             // Static field initializers run before this body, so DomadorNodes, ExploradorTactico
-            // and Nivel100 are already built here. Herrero and Mecánico go in first. Contains
+            // and VeteranosYSupremas are already built here. Herrero and Mecánico go in first. Contains
             // skips a definition that is already in All.
             foreach (CmdNodeDef d in DomadorNodes) if (!All.Contains(d)) All.Add(d);
             foreach (CmdNodeDef d in ExploradorTactico) if (!All.Contains(d)) All.Add(d);
-            foreach (CmdNodeDef d in Nivel100) if (!All.Contains(d)) All.Add(d);
+            foreach (CmdNodeDef d in VeteranosYSupremas) if (!All.Contains(d)) All.Add(d);
         }
 
         public static CmdNodeDef SupremeOf(Spec s)

@@ -15,7 +15,7 @@ namespace MecaBestias
         // Referencia estática para que otros sistemas lo consulten sin buscarlo en la escena
         public static DroneSystem Instance { get; private set; }
 
-        Transform drone, ring;
+        Transform drone, helices;
         float fireT;
 
         /// <summary>
@@ -99,8 +99,8 @@ namespace MecaBestias
             });                                                                                                 // tablero 'dron_cuerpo'
             // The rotor hangs from its own pivot because Update spins only this transform.
             // Attaching blades to the drone would freeze them.
-            ring = Shapes.Pivot("Helices", drone, Vector3.up * 0.34f);
-            KitMesh.Attach(ring, "dron_rotor", P, k =>
+            helices = Shapes.Pivot("Helices", drone, Vector3.up * 0.34f);
+            KitMesh.Attach(helices, "dron_rotor", P, k =>
             {
                 k.Cyl(MP.Metal, Vector3.down * 0.08f, Vector3.up * 0.03f, 0.06f, 0.05f, 10);
                 // 4 hojas inclinadas
@@ -160,7 +160,7 @@ namespace MecaBestias
             // goal.
             drone.position = Vector3.Lerp(drone.position, goal, Time.deltaTime * 4f);
             // 900°/s is 2.5 rotor turns per second.
-            if (ring != null) ring.Rotate(0, 900f * Time.deltaTime, 0);
+            if (helices != null) helices.Rotate(0, 900f * Time.deltaTime, 0);
 
             var mode = CurrentMode(gm.Profile);
             float pwr = Power(gm.Profile);

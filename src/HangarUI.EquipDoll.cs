@@ -324,10 +324,10 @@ public partial class HangarUI : MonoBehaviour {
         GUILayout.EndHorizontal();
         GUILayout.Space(8);
 
-        float leftW = 440, rightW = 600;
+        float leftW = 440, dollW = 600;
         // The detail panel takes the width that is left, with a minimum of 380. For example,
         // contentW 1600 gives 1600 - 440 - 600 - 40 = 520.
-        float centerW = Mathf.Max(380, contentW - leftW - rightW - 40);
+        float detailW = Mathf.Max(380, contentW - leftW - dollW - 40);
 
         // ---------------- Inventory (gear you own) ----------------
         GUILayout.BeginHorizontal();
@@ -383,7 +383,7 @@ public partial class HangarUI : MonoBehaviour {
         GUILayout.Space(12);
 
         // ---------------- Doll ----------------
-        GUILayout.BeginVertical(UIKit.Panel, GUILayout.Width(rightW), GUILayout.MinHeight(470));
+        GUILayout.BeginVertical(UIKit.Panel, GUILayout.Width(dollW), GUILayout.MinHeight(470));
         GUILayout.BeginHorizontal();
         // left column: slots 0-2
         GUILayout.BeginVertical(GUILayout.Width(100));
@@ -412,7 +412,7 @@ public partial class HangarUI : MonoBehaviour {
         GUILayout.Space(12);
 
         // ---------------- Detail ----------------
-        GUILayout.BeginVertical(UIKit.Panel, GUILayout.Width(centerW), GUILayout.MinHeight(470));
+        GUILayout.BeginVertical(UIKit.Panel, GUILayout.Width(detailW), GUILayout.MinHeight(470));
         if (shown == null)
         {
             GUILayout.Label(UIKit.Col(L.T("Toca una pieza de la izquierda para ver qué hace y equiparla."), UIKit.Muted), UIKit.Label);

@@ -98,8 +98,8 @@ namespace MecaBestias
         {
             // The key covers the beast and every equipped slot plus level, so any equip, unequip
             // or level-up clears the cache on the next call.
-            string base2 = d.uid + "|" + d.weaponId + d.weapon2Id + d.engineId + d.plateId + d.generatorId + d.armorId + d.level;
-            if (base2 != deltaKey) { deltaCache.Clear(); deltaKey = base2; }
+            string stateKey = d.uid + "|" + d.weaponId + d.weapon2Id + d.engineId + d.plateId + d.generatorId + d.armorId + d.level;
+            if (stateKey != deltaKey) { deltaCache.Clear(); deltaKey = stateKey; }
             // Cached text is per forged item Id and stays valid only while the key above is
             // unchanged.
             if (deltaCache.TryGetValue(w.Id, out string hit)) return hit;

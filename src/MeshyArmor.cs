@@ -506,8 +506,8 @@ namespace MecaBestias
                 // 1.
                 float kf = Mathf.Clamp(V[k] - 0.5f, 0f, NZ - 1.001f);
                 int k0 = (int)kf; float fk = kf - k0;
-                float cyCyl = Mathf.Lerp(axis[k0], axis[k0 + 1], fk), ayCyl = Mathf.Lerp(center[k0], center[k0 + 1], fk);
-                placed[k] = f.o + f.a * (V[k] / NZ * f.len) + R * (ayCyl + Mathf.Sin(ang) * rad) + f.u * (cyCyl + Mathf.Cos(ang) * rad);
+                float axisH = Mathf.Lerp(axis[k0], axis[k0 + 1], fk), axisLat = Mathf.Lerp(center[k0], center[k0 + 1], fk);
+                placed[k] = f.o + f.a * (V[k] / NZ * f.len) + R * (axisLat + Mathf.Sin(ang) * rad) + f.u * (axisH + Mathf.Cos(ang) * rad);
             }
             // --- 4) pintura: hueso rígido o skinning automático por proximidad ---
             Vector3[] verts2 = new Vector3[vn];

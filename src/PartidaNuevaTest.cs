@@ -77,13 +77,13 @@ namespace MecaBestias
         /// <summary>
         /// Times are seconds since t0, set in Start. Example entry: "[12.3 s] captura 00_idioma".
         /// </summary>
-        void L(string s) { log.Add("[" + (Time.realtimeSinceStartup - t0).ToString("F1") + " s] " + s); }
+        void Log(string s) { log.Add("[" + (Time.realtimeSinceStartup - t0).ToString("F1") + " s] " + s); }
 
         void Check(bool ok, string what)
         {
             // Any failed check makes the final result line report failures.
             if (!ok) fails++;
-            L((ok ? "OK    " : "FALLA ") + what);
+            Log((ok ? "OK    " : "FALLA ") + what);
         }
 
         GameManager gm;
@@ -107,13 +107,13 @@ namespace MecaBestias
         void Watch()
         {
             foreach (GameManager.ToastMsg s in gm.Toasts)
-                if (seenToasts.Add(s.text + "@" + s.time.ToString("F1"))) L("   aviso: " + s.text);
+                if (seenToasts.Add(s.text + "@" + s.time.ToString("F1"))) Log("   aviso: " + s.text);
             // A line is logged only while the speech is still showing and its text has changed.
             if (Time.time < gm.SpeechUntil && gm.SpeechText != lastSay)
-            { lastSay = gm.SpeechText; L("   radio: " + lastSay); }
-            if (gm.Prompt != lastPrompt) { lastPrompt = gm.Prompt; if (!string.IsNullOrEmpty(lastPrompt)) L("   letrero: " + lastPrompt); }
+            { lastSay = gm.SpeechText; Log("   radio: " + lastSay); }
+            if (gm.Prompt != lastPrompt) { lastPrompt = gm.Prompt; if (!string.IsNullOrEmpty(lastPrompt)) Log("   letrero: " + lastPrompt); }
             string tut = Tutorials.CurrentId;
-            if (tut != lastTut) { lastTut = tut; if (tut != null) { L("   tutorial: " + tut); tutsShown.Add(tut); } }
+            if (tut != lastTut) { lastTut = tut; if (tut != null) { Log("   tutorial: " + tut); tutsShown.Add(tut); } }
             // A tutorial card with timeScale at 0 counts as pausing the game only while the
             // options menu is closed. A pause from the options menu must not fail the check.
             if (tut != null && Time.timeScale == 0f && !OptionsUI.IsOpen) tutPaused = true;
@@ -122,9 +122,9 @@ namespace MecaBestias
             // more than 2 at once" check at the end.
             foreach (GameManager.ToastMsg s in gm.Toasts) if (Time.time < s.time) n++;
             // The maximum is tracked always, but only counts above 2 are logged.
-            if (n > maxToasts) { maxToasts = n; if (n > 2) L("   ¡" + n + " avisos a la vez!"); }
+            if (n > maxToasts) { maxToasts = n; if (n > 2) Log("   ¡" + n + " avisos a la vez!"); }
             string banner = gm.Events != null ? gm.Events.Banner() : null;
-            if (banner != lastBanner) { lastBanner = banner; if (!string.IsNullOrEmpty(banner)) L("   banner: " + banner); }
+            if (banner != lastBanner) { lastBanner = banner; if (!string.IsNullOrEmpty(banner)) Log("   banner: " + banner); }
         }
 
         IEnumerator Run(float seconds)
@@ -193,7 +193,7 @@ namespace MecaBestias
             // The texture is destroyed right after encoding so repeated captures don't keep
             // textures alive.
             Destroy(t);
-            L("captura " + name);
+            Log("captura " + name);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -248,16 +248,16 @@ namespace MecaBestias
                    && Time.realtimeSinceStartup - w0 < 90f) yield return null;
             gm = GameManager.Instance;
             // If the game never appeared, the report is still written and the application quits.
-            if (gm == null) { L("FALLA el juego no cargó"); Finish(); yield break; }
+            if (gm == null) { Log("FALLA el juego no cargó"); Finish(); yield break; }
 
             yield return new WaitForSecondsRealtime(3f);
-            L("versión " + Application.version + " · pantalla " + Screen.width + "x" + Screen.height);
+            Log("versión " + Application.version + " · pantalla " + Screen.width + "x" + Screen.height);
             BotInput.Active = true;
 
             // ------------------------------------------------ 1. Partida nueva
             gm.StartGame(true);
             yield return Run(3f);
-            L("partida nueva: misión «" + (gm.Profile.story != null ? gm.Profile.story.title : "?") +
+            Log("partida nueva: misión «" + (gm.Profile.story != null ? gm.Profile.story.title : "?") +
               "» · storyStep " + gm.Profile.storyStep + " · créditos " + gm.Profile.credits);
             Check(gm.Novice, "jugador nuevo (Novice) al empezar");
             Check(!gm.ShowHelp, "la lista de controles empieza cerrada (queda «F1: controles»)");
@@ -294,36 +294,36 @@ namespace MecaBestias
             yield return Capture("02_hangar");
 
             SpeciesDef marine = Catalog.GetSpecies("colmillo");
-            L("compra: " + marine.name + " por " + Progression.BuyPrice(gm.Profile, marine) + " cr");
+            Log("compra: " + marine.name + " por " + Progression.BuyPrice(gm.Profile, marine) + " cr");
             gm.BuySpecies(marine);
             yield return new WaitForSecondsRealtime(0.3f);
             Check(!gm.HangarOpen, "el hangar se cierra solo al comprar la primera bestia");
             Check(gm.IntroBeast != null, "empieza la presentación (nombre grande y «[F] Súbete»)");
             Check(gm.Cam != null && gm.Cam.Focusing, "la cámara gira sola hacia la bestia");
-            L("avisos en pantalla al comprar: " + gm.Toasts.Count);
+            Log("avisos en pantalla al comprar: " + gm.Toasts.Count);
             yield return Capture("03_compra");
 
             // ------------------------------------------------ 3. Presentación sin tapes
             yield return Run(1.4f);
             // 1.4 s after buying falls in the middle of the camera's turn toward the beast.
             string blocker = Blocker();
-            L("a la mitad: bestia en pantalla " + BeastOnScreen() + " · la tapa: " + (blocker ?? "nada"));
+            Log("a la mitad: bestia en pantalla " + BeastOnScreen() + " · la tapa: " + (blocker ?? "nada"));
             Check(BeastOnScreen().StartsWith("SÍ") && blocker == null,
                   "a la mitad de la presentación la bestia se ve completa (nada la tapa)");
             yield return Capture("04_girando");
             yield return Run(2.6f);
             blocker = Blocker();
-            L("al regresar al piloto: bestia en pantalla " + BeastOnScreen() + " · la tapa: " + (blocker ?? "nada"));
+            Log("al regresar al piloto: bestia en pantalla " + BeastOnScreen() + " · la tapa: " + (blocker ?? "nada"));
             Check(BeastOnScreen().StartsWith("SÍ"), "al regresar al piloto la bestia queda de frente");
             Check(blocker == null, "al regresar al piloto nada tapa a la bestia (" + (blocker ?? "nada") + ")");
             yield return Capture("05_presentacion");
             yield return Run(3f);
 
-            L("avisos en pantalla 4 s después: " + gm.Toasts.Count + " (máx. 2 a la vez para que no se enciman)");
+            Log("avisos en pantalla 4 s después: " + gm.Toasts.Count + " (máx. 2 a la vez para que no se enciman)");
             yield return Capture("06_avisos");
             // el jugador nuevo no recibe un aviso grande de «jefe muy peligroso» por su primera bestia
             int dangerBanner = 0;
-            foreach (string s in seenToasts) if (s.Contains(X("muy peligroso", "very dangerous"))) dangerBanner++;
+            foreach (string s in seenToasts) if (s.Contains(EsEn("muy peligroso", "very dangerous"))) dangerBanner++;
             Check(dangerBanner == 0, "al recibir la bestia en el pueblo no sale «jefe muy peligroso» (" + dangerBanner + ")");
 
             BeastController beast = gm.Deployed;
@@ -337,7 +337,7 @@ namespace MecaBestias
             Vector3 toBeast = beast.transform.position - base0; toBeast.y = 0f;
             gm.Pilot.Teleport(base0, Quaternion.LookRotation(toBeast));
             yield return Run(1f);
-            L("bestia: radio " + beast.Radius.ToString("F2") + " m, alto " + beast.Height.ToString("F2") +
+            Log("bestia: radio " + beast.Radius.ToString("F2") + " m, alto " + beast.Height.ToString("F2") +
               " m, a " + Flat(gm.Pilot.transform.position, beast.transform.position).ToString("F1") + " m del piloto");
 
             // camina de verdad hacia ella hasta que aparezca el letrero
@@ -345,10 +345,10 @@ namespace MecaBestias
             float walk0 = Time.realtimeSinceStartup;
             // Walks for up to 15 s until the mount prompt appears.
             while (Time.realtimeSinceStartup - walk0 < 15f
-                   && (gm.Prompt == null || !gm.Prompt.Contains(X("Subir", "Get on")))) yield return null;
+                   && (gm.Prompt == null || !gm.Prompt.Contains(EsEn("Subir", "Get on")))) yield return null;
             BotInput.Move = Vector2.zero;
             float dNear = Flat(gm.Pilot.transform.position, beast.transform.position);
-            Check(gm.Prompt != null && gm.Prompt.Contains(X("[F] Subir", "[F] Get on")),
+            Check(gm.Prompt != null && gm.Prompt.Contains(EsEn("[F] Subir", "[F] Get on")),
                   "al caminar hacia ella sale «[F] Subir» (a " + dNear.ToString("F1") + " m, tras " +
                   (Time.realtimeSinceStartup - walk0).ToString("F1") + " s)");
             yield return Run(0.3f);
@@ -385,7 +385,7 @@ namespace MecaBestias
                     else goalFrames++;
             }
             yield return Capture("08c_flecha_y_tarjeta");
-            L("flecha con la tarjeta puesta y la cámara girando: " + goalFrames + " cuadros, " +
+            Log("flecha con la tarjeta puesta y la cámara girando: " + goalFrames + " cuadros, " +
               goalOver + " encimada" + (overWhat != null ? " (" + overWhat + ")" : ""));
             Check(goalFrames > 0 && goalOver == 0,
                   "la flecha del objetivo nunca queda debajo de la tarjeta ni encima de las cajas (" +
@@ -414,10 +414,10 @@ namespace MecaBestias
             {
                 // se anota la distancia en el suelo y en 3D, y si la regla de antes (3D) la habría dejado subir
                 float d3 = Vector3.Distance(gm.Pilot.transform.position, beast.transform.position);
-                L("tras llamarla con C: a " + Flat(gm.Pilot.transform.position, beast.transform.position).ToString("F2") +
+                Log("tras llamarla con C: a " + Flat(gm.Pilot.transform.position, beast.transform.position).ToString("F2") +
                   " m en el suelo, " + d3.ToString("F2") + " m en 3D (la regla de antes pedía menos de " +
                   (beast.Radius + 4f).ToString("F2") + " m en 3D: " + (d3 < beast.Radius + 4f ? "sí salía" : "NO salía") + ")");
-                Check(gm.Prompt != null && gm.Prompt.Contains(X("[F] Subir", "[F] Get on")),
+                Check(gm.Prompt != null && gm.Prompt.Contains(EsEn("[F] Subir", "[F] Get on")),
                       "tras llamarla con C sale «[F] Subir»");
                 yield return Capture("09_llamada");
                 yield return Press(GKey.Mount);
@@ -438,7 +438,7 @@ namespace MecaBestias
                 // Each spot faces back toward the beast.
                 gm.Pilot.Teleport(spot, Quaternion.LookRotation(-dirOut));
                 yield return Run(0.5f);
-                if (gm.Prompt != null && gm.Prompt.Contains(X("[F] Subir", "[F] Get on"))) around++;
+                if (gm.Prompt != null && gm.Prompt.Contains(EsEn("[F] Subir", "[F] Get on"))) around++;
             }
             Check(around == 8, "a radio + 3 m sale «[F] Subir» por los 8 lados (" + around + " de 8)");
 
@@ -461,7 +461,7 @@ namespace MecaBestias
             }
             Time.timeScale = 1f;
             Check(evLog.Count == 0, "jugador nuevo: en ~3 min de juego no empezó ningún evento del mundo");
-            L("avisos nuevos en esos 3 min: " + (seenToasts.Count - before));
+            Log("avisos nuevos en esos 3 min: " + (seenToasts.Count - before));
 
             // Mission completion is forced directly so that Novice can flip without playing the
             // mission out.
@@ -492,7 +492,7 @@ namespace MecaBestias
 
             string spoke = "";
             foreach (string s in tutsShown) spoke += (spoke.Length > 0 ? ", " : "") + s;
-            L("tarjetas de tutorial que salieron: " + spoke);
+            Log("tarjetas de tutorial que salieron: " + spoke);
             Check(!tutPaused, "ninguna tarjeta de tutorial pausó el juego");
             bool one = maxToasts <= 2;
             Check(one, "nunca hubo más de 2 avisos a la vez (máximo visto: " + maxToasts + ")");
@@ -502,10 +502,10 @@ namespace MecaBestias
             // These two counts are only logged, not checked.
             foreach (string s in seenToasts)
             {
-                if (s.StartsWith(X("Nueva especie:", "New species:")) && s.Contains(X("bestiario +", "bestiary +"))) dup++;
-                if (s.StartsWith(X("Bestiario · ", "Bestiary · ")) && s.Contains(X(": Avistada", ": Sighted"))) lone++;
+                if (s.StartsWith(EsEn("Nueva especie:", "New species:")) && s.Contains(EsEn("bestiario +", "bestiary +"))) dup++;
+                if (s.StartsWith(EsEn("Bestiario · ", "Bestiary · ")) && s.Contains(EsEn(": Avistada", ": Sighted"))) lone++;
             }
-            L("avisos «Nueva especie + bestiario» juntos: " + dup + " · sueltos de avistamiento: " + lone);
+            Log("avisos «Nueva especie + bestiario» juntos: " + dup + " · sueltos de avistamiento: " + lone);
             Finish();
         }
 
@@ -518,7 +518,7 @@ namespace MecaBestias
             string turned = gm.Missions.TurnInStory();
             yield return Run(1f);
             MissionState st = gm.Profile.story;
-            L("misión ahora: «" + (st != null ? st.title : "?") + "» · storyStep " + gm.Profile.storyStep +
+            Log("misión ahora: «" + (st != null ? st.title : "?") + "» · storyStep " + gm.Profile.storyStep +
               (turned == null ? " (no se pudo entregar)" : ""));
             Check(st != null && st.Type == MissionType.KillAny && gm.Novice, "«Prueba de campo» empieza y sigue siendo jugador nuevo");
             // 6 s real at 4× is about 24 s of game time, letting the world populate before the
@@ -563,12 +563,12 @@ namespace MecaBestias
             // At least one loose beast must be present, so an empty area fails too.
             Check(loose > 0 && strong == 0, "cerca del pueblo (< 250 m) las salvajes sueltas son de nivel 1 (" + loose + " vistas" +
                   (strong > 0 ? "; no:" + strongList : "") + ")");
-            L("de zonas de caza a menos de 250 m del pueblo (no cambian): " + zoned + (zoneList.Length > 0 ? " ·" + zoneList : ""));
+            Log("de zonas de caza a menos de 250 m del pueblo (no cambian): " + zoned + (zoneList.Length > 0 ? " ·" + zoneList : ""));
 
             Vector3 wp; string wpL;
             bool hasWP = gm.Missions.TryGetWaypoint(out wp, out wpL);
             BeastController target = gm.Missions.NoviceTargetBeast;
-            Check(hasWP && target != null && target.data.level == 1 && !HuntZones.InAnyZone(wp, 0f) && wpL.EndsWith(X("Nv 1", "Lv 1")),
+            Check(hasWP && target != null && target.data.level == 1 && !HuntZones.InAnyZone(wp, 0f) && wpL.EndsWith(EsEn("Nv 1", "Lv 1")),
                   "la flecha de «Prueba de campo» apunta a «" + wpL + "» a " +
                   (hasWP ? Flat(gm.PlayerPosition, wp).ToString("F0") : "?") + " m (fuera de las zonas de caza)");
             // The target must be more than 50 m from any zone's edge, not only outside it.
@@ -626,7 +626,7 @@ namespace MecaBestias
             }
             int maxAggro = 0;
             float hpStart = mine.data.hpFraction;
-            L("cerca de la pelea (a menos de 200 m), sin contar las de nivel 1: " + Strong(spot, 200f));
+            Log("cerca de la pelea (a menos de 200 m), sin contar las de nivel 1: " + Strong(spot, 200f));
             float fight0 = Time.realtimeSinceStartup;
             hits = 0; hitSum = 0f; hitBy.Clear(); logHits = true;
             // 12 s sin disparar: cuántas atacan a la vez
@@ -638,14 +638,14 @@ namespace MecaBestias
             logHits = false;
             string by = "";
             foreach (var kv in hitBy) by += "\n        " + kv.Key + ": " + kv.Value.ToString("F0");
-            L("golpes en la pelea: " + hits + " (" + hitSum.ToString("F0") + " de daño)" + (by.Length > 0 ? " · por fuente:" + by : ""));
+            Log("golpes en la pelea: " + hits + " (" + hitSum.ToString("F0") + " de daño)" + (by.Length > 0 ? " · por fuente:" + by : ""));
             yield return Capture("11_pelea");
             if (mine == null || !mine.IsAlive)
             {
                 Check(false, "la pelea de prueba: Colmillo cayó antes de probar el escudo");
                 yield break;
             }
-            L("pelea " + (Time.realtimeSinceStartup - fight0).ToString("F0") + " s sin disparar: atacando a la vez (máx.) " + maxAggro +
+            Log("pelea " + (Time.realtimeSinceStartup - fight0).ToString("F0") + " s sin disparar: atacando a la vez (máx.) " + maxAggro +
               " · vida de " + mine.data.DisplayName + " " + Mathf.RoundToInt(hpStart * 100f) + "% → " +
               Mathf.RoundToInt(mine.data.hpFraction * 100f) + "%");
             // Exactly one attacker is required; a fight where neither wolf attacked also fails.
@@ -657,7 +657,7 @@ namespace MecaBestias
             // The shield leaves 30% health, with a tolerance of ±2 points.
             Check(mine != null && mine.IsAlive && Mathf.Abs(mine.data.hpFraction - 0.3f) < 0.02f && gm.Profile.noviceShieldUsed,
                   "escudo de novato: no cae y queda al " + (mine != null ? Mathf.RoundToInt(mine.data.hpFraction * 100f) : 0) + "%");
-            Check(mine.Invulnerable && gm.BigTitle != null && gm.BigTitle.Contains(X("CASI CAE", "ALMOST FELL")) && Time.time < gm.BigUntil,
+            Check(mine.Invulnerable && gm.BigTitle != null && gm.BigTitle.Contains(EsEn("CASI CAE", "ALMOST FELL")) && Time.time < gm.BigUntil,
                   "sale el aviso grande «" + gm.BigTitle + "» y 3 s sin daño");
             // A second lethal blow during the invulnerable window must not knock it down.
             mine.TakeDamage(mine.stats.maxHp * 10f, mine.transform.position + Vector3.up, wolves[0]);
@@ -685,7 +685,7 @@ namespace MecaBestias
             float hpB = mine != null ? mine.data.hpFraction : 0f;
             yield return Run(5f);
             float hpC = mine != null ? mine.data.hpFraction : 0f;
-            L("curación: quitadas " + removed + " salvajes más a menos de 120 m · " + Mathf.RoundToInt(hpA * 100f) + "% → " +
+            Log("curación: quitadas " + removed + " salvajes más a menos de 120 m · " + Mathf.RoundToInt(hpA * 100f) + "% → " +
               Mathf.RoundToInt(hpB * 100f) + "% (4 s) → " + Mathf.RoundToInt(hpC * 100f) + "% (9 s) · último golpe hace " +
               (Time.time - mine.LastHurtTime).ToString("F1") + " s");
             Check(hpC > hpB + 0.1f, "fuera de pelea se repara sola (" + Mathf.RoundToInt(hpB * 100f) + "% → " +
@@ -697,7 +697,7 @@ namespace MecaBestias
             mine.TakeDamage(mine.stats.maxHp * 10f, mine.transform.position + Vector3.up, null);
             yield return Run(1.5f);
             Check(gm.Deployed == null && data.hpFraction <= 0.001f, "con el escudo ya usado, " + data.DisplayName + " cae");
-            Check(gm.BigTitle != null && gm.BigTitle.Contains(X("CAYÓ", "FELL")) && Time.time < gm.BigUntil,
+            Check(gm.BigTitle != null && gm.BigTitle.Contains(EsEn("CAYÓ", "FELL")) && Time.time < gm.BigUntil,
                   "aviso grande «" + gm.BigTitle + "» · " + (gm.BigSub ?? "").Replace("\n", " "));
             hasWP = gm.Missions.TryGetWaypoint(out wp, out wpL);
             Check(hasWP && wpL.StartsWith(MissionSystem.TerminalLabel), "la flecha lleva a «" + wpL + "»");
@@ -760,13 +760,13 @@ namespace MecaBestias
                 int saves = GameManager.SaveCalls;
                 int kills = gm.Profile.titansKilled;
                 int forged = gm.Profile.forged.Count;
-                L("titán " + (k + 1) + ": " + t.species.name + " Nv " + t.data.level + " a " +
+                Log("titán " + (k + 1) + ": " + t.species.name + " Nv " + t.data.level + " a " +
                   Flat(t.transform.position, gm.Pilot.transform.position).ToString("F0") + " m");
                 t.TakeDamage(t.stats.maxHp * 10f, t.transform.position + Vector3.up, null);
                 w0 = Time.realtimeSinceStartup;
                 while (Time.realtimeSinceStartup - w0 < 3f && gm.Events.Active) yield return null;
                 yield return Run(0.5f);
-                bool said = Time.time < gm.SpeechUntil && gm.SpeechText != null && gm.SpeechText.StartsWith(X("¡Lo logré!", "I did it!"));
+                bool said = Time.time < gm.SpeechUntil && gm.SpeechText != null && gm.SpeechText.StartsWith(EsEn("¡Lo logré!", "I did it!"));
                 // Whether a piece was forged is only reported, not required.
                 string piece = gm.Profile.forged.Count > forged ? "con pieza" : "sin pieza";
                 bool ok = !gm.Events.Active && said && gm.Profile.titansKilled == kills + 1 &&
@@ -785,7 +785,7 @@ namespace MecaBestias
             {
                 errors++;
                 // All errors are counted, but only the first three are logged.
-                if (errors <= 3) L("   ERROR: " + msg);
+                if (errors <= 3) Log("   ERROR: " + msg);
             }
         }
 
@@ -837,7 +837,7 @@ namespace MecaBestias
             gm.Spawner.AdoptExtra(foe);
 
             hits = 0; hitSum = 0f; hitBy.Clear(); logHits = true;
-            L("duelo 1 contra 1: Colmillo Nv 1 (vida " + Mathf.RoundToInt(mine.stats.maxHp) +
+            Log("duelo 1 contra 1: Colmillo Nv 1 (vida " + Mathf.RoundToInt(mine.stats.maxHp) +
               ") contra salvaje Colmillo Nv 1 (vida " + Mathf.RoundToInt(foe.stats.maxHp) + "), jugando mal…");
             float d0 = Time.realtimeSinceStartup;
             float minHp = 1f;
@@ -869,7 +869,7 @@ namespace MecaBestias
             float end = mine != null ? mine.data.hpFraction : 0f;
             string by = "";
             foreach (var kv in hitBy) by += "\n        " + kv.Key + ": " + kv.Value.ToString("F0");
-            L("duelo: " + (won ? "la derribó" : "NO la derribó") + " en " + secs.ToString("F0") + " s · vida al final " +
+            Log("duelo: " + (won ? "la derribó" : "NO la derribó") + " en " + secs.ToString("F0") + " s · vida al final " +
               Mathf.RoundToInt(end * 100f) + "% (mínima " + Mathf.RoundToInt(minHp * 100f) + "%) · golpes recibidos " +
               hits + " (" + hitSum.ToString("F0") + " de daño)" + (by.Length > 0 ? " · por fuente:" + by : ""));
             yield return Capture("10e_duelo");
@@ -961,8 +961,8 @@ namespace MecaBestias
             }
             if (zb == null) { Check(false, "zona de caza tranquila: no hay bestias de zona cerca"); yield break; }
             // hacia el MEDIO de la zona, no hacia la orilla
-            Vector3 back3 = zone.center - zb.transform.position; back3.y = 0f;
-            Vector3 spot = zb.transform.position + (back3.sqrMagnitude > 1f ? back3.normalized : Vector3.forward) * 18f;
+            Vector3 toCenter = zone.center - zb.transform.position; toCenter.y = 0f;
+            Vector3 spot = zb.transform.position + (toCenter.sqrMagnitude > 1f ? toCenter.normalized : Vector3.forward) * 18f;
             spot.y = gm.GroundHeight(spot) + 0.5f;
             mine.TeleportTo(spot, Quaternion.LookRotation(zb.transform.position - spot));
             mine.Heal(1f);
@@ -971,7 +971,7 @@ namespace MecaBestias
             int za = 0;
             while (Time.realtimeSinceStartup - f0 < 8f) { za = Mathf.Max(za, WildBeastAI.ZoneAggroCount()); yield return null; }
             yield return Capture("10c_zona_tranquila");
-            L("dentro de «" + zone.name + "» (Nv " + zone.min + "-" + zone.max + ") 8 s junto a " +
+            Log("dentro de «" + zone.name + "» (Nv " + zone.min + "-" + zone.max + ") 8 s junto a " +
               zb.species.name + " Nv " + zb.data.level + ": atacando " + za + " · vida " +
               Mathf.RoundToInt(hp0 * 100f) + "% → " + Mathf.RoundToInt(mine.data.hpFraction * 100f) + "%");
             Check(za == 0, "jugador nuevo: dentro de la zona de caza nadie de la zona ataca si no le pegas");
@@ -988,8 +988,8 @@ namespace MecaBestias
             while (Time.realtimeSinceStartup - f0 < 3f && !fought) { fought = WildBeastAI.ZoneAggroCount() > 0; yield return null; }
             Check(fought, "si le pegas a una bestia de la zona, esa sí te ataca");
             // lo que tampoco pueden es salir del círculo
-            int dist = WildBeastAI.ZoneOutsideCount(3f, out int nz);
-            Check(dist == 0, "y ninguna sale de su círculo (" + dist + " fuera de " + nz + ")");
+            int outside = WildBeastAI.ZoneOutsideCount(3f, out int nz);
+            Check(outside == 0, "y ninguna sale de su círculo (" + outside + " fuera de " + nz + ")");
             if (zb != null) Destroy(zb.gameObject);          // la que seguía al jugador, para que no estorbe
             mine.Heal(1f);
             yield return Run(0.5f);
@@ -1020,7 +1020,7 @@ namespace MecaBestias
                          s.Contains("banner: ")) && re.IsMatch(s))
                         esp.Add(s);
                 File.WriteAllLines(Path.Combine(outDir, "espanol_en.txt"), esp, new UTF8Encoding(true));
-                L("INFO  inglés: " + miss.Count + " textos sin traducción, " + esp.Count + " líneas de pantalla con pinta de español (faltan_en.txt, espanol_en.txt)");
+                Log("INFO  inglés: " + miss.Count + " textos sin traducción, " + esp.Count + " líneas de pantalla con pinta de español (faltan_en.txt, espanol_en.txt)");
             }
             // lo que ya se traduce antes de que el jugador elija idioma
             List<string> early = new List<string>(MecaBestias.L.Early);
@@ -1042,7 +1042,7 @@ namespace MecaBestias
         {
             // Nothing to do if a beast is out or there is no data to repair.
             if (gm.Deployed != null || d == null) yield break;
-            L("   la bestia no estaba desplegada (¿cayó?): se repara para seguir");
+            Log("   la bestia no estaba desplegada (¿cayó?): se repara para seguir");
             gm.Repair(d);
             yield return Run(2f);
         }
@@ -1094,7 +1094,7 @@ namespace MecaBestias
             }
             if (densest == null) { Check(false, "copas: no encontré un bosque afuera del pueblo"); yield break; }
             Vector3 forest = densest.transform.position;
-            L("bosque de prueba en " + forest.ToString("F0") + " (" + most + " árboles a menos de 14 m)");
+            Log("bosque de prueba en " + forest.ToString("F0") + " (" + most + " árboles a menos de 14 m)");
 
             List<CapsuleCollider> near = new List<CapsuleCollider>(crowns);
             near.Sort((a, b) => (a.transform.position - forest).sqrMagnitude.CompareTo((b.transform.position - forest).sqrMagnitude));
@@ -1132,7 +1132,7 @@ namespace MecaBestias
             Check(tried > 0 && frames > 0 && inside == 0, "a pie de espaldas a " + tried +
                   " árboles la cámara nunca queda dentro de una copa que se ve (" + inside + " de " + frames + " cuadros" +
                   (what != null ? ": «" + what + "»" : "") + ")");
-            L("   a pie: copa escondida en " + hidden + " de " + frames + " cuadros");
+            Log("   a pie: copa escondida en " + hidden + " de " + frames + " cuadros");
 
             // montado cruzando el bosque: primero con copas y luego sin ellas, para comparar los brincos
             BeastController mine = gm.Deployed;
@@ -1206,7 +1206,7 @@ namespace MecaBestias
             foreach (CapsuleCollider cc in crowns) cc.enabled = true;
             Check(fr[0] > 0 && inC[0] == 0, "montado cruzando el bosque la cámara nunca queda dentro de una copa que se ve (" +
                   inC[0] + " de " + fr[0] + " cuadros)");
-            L("   brincos de la cámara al cruzar el bosque: con copas " + snaps[0] + " en " + fr[0] + " cuadros · sin copas " +
+            Log("   brincos de la cámara al cruzar el bosque: con copas " + snaps[0] + " en " + fr[0] + " cuadros · sin copas " +
               snaps[1] + " en " + fr[1] + " · copa escondida en " + hid[0] + " cuadros");
             // With crowns enabled, the test allows up to 3 more snaps than the pass with crowns
             // disabled. For example, 5 against 2 passes and 6 against 2 fails.
@@ -1241,7 +1241,7 @@ namespace MecaBestias
             b.TeleportTo(spot + Vector3.up * 0.5f, Quaternion.identity);
             yield return Run(1f);
             string box = gm.Cam.BoxInfo(b.transform);
-            L("caja de tu bestia: " + box);
+            Log("caja de tu bestia: " + box);
             Bounds own;
             // The box must be between 50% and 140% of the beast's height. A height of 4 m allows 2
             // to 5.6 m.
@@ -1416,7 +1416,7 @@ namespace MecaBestias
             };
             int frames = 0, inside = 0, drawn = 0;
             string what = null, drawWhat = null;
-            L("ruta del inicio: piloto en " + start.ToString("F1") + " · terminal en " + gm.World.terminalPos.ToString("F1") +
+            Log("ruta del inicio: piloto en " + start.ToString("F1") + " · terminal en " + gm.World.terminalPos.ToString("F1") +
               " · cámara giro " + yaw0.ToString("F0") + "°");
             foreach (Vector3 mv in moves)
             {
@@ -1439,7 +1439,7 @@ namespace MecaBestias
                         {
                             what = w;
                             Vector3 cap = gm.Pilot.transform.position + Vector3.up * gm.Cam.height;
-                            L("   primer cuadro dentro: piloto " + gm.Pilot.transform.position.ToString("F2") +
+                            Log("   primer cuadro dentro: piloto " + gm.Pilot.transform.position.ToString("F2") +
                               " · cámara " + camT.position.ToString("F2") +
                               " (a " + Vector3.Distance(camT.position, cap).ToString("F2") + " m del pivote, giro " +
                               camT.eulerAngles.x.ToString("F0") + "°) · caja " + h.bounds.min.ToString("F2") +
@@ -1451,7 +1451,7 @@ namespace MecaBestias
                 }
             }
             BotInput.Move = Vector2.zero;
-            L("ruta del inicio: terminó en " + gm.Pilot.transform.position.ToString("F1") +
+            Log("ruta del inicio: terminó en " + gm.Pilot.transform.position.ToString("F1") +
               " · cámara dentro del dibujo de algo: " + drawn + " de " + frames + " cuadros" +
               (drawWhat != null ? " («" + drawWhat + "»)" : ""));
             yield return Capture("01c_ruta_inicio");
@@ -1512,7 +1512,7 @@ namespace MecaBestias
                         if (inside == 1)
                         {
                             Vector3 cap = gm.Pilot.transform.position + Vector3.up * gm.Cam.height;
-                            L("   primer cuadro dentro: piloto " + gm.Pilot.transform.position.ToString("F2") +
+                            Log("   primer cuadro dentro: piloto " + gm.Pilot.transform.position.ToString("F2") +
                               " · pivote " + cap.ToString("F2") + " · cámara " + camT.position.ToString("F2") +
                               " (a " + Vector3.Distance(camT.position, cap).ToString("F2") + " m del pivote, giro " +
                               camT.eulerAngles.x.ToString("F0") + "°) · caja " + h.GetType().Name + " " + h.bounds.min.ToString("F2") +
@@ -1555,7 +1555,7 @@ namespace MecaBestias
 
             Vector3 wp; string wpL;
             gm.Missions.TryGetWaypoint(out wp, out wpL);
-            Check(wpL != null && (MecaBestias.L.En ? wpL.Contains(" gate") : wpL.StartsWith("Puerta")) && wpL.EndsWith(X("Nv 1", "Lv 1")),
+            Check(wpL != null && (MecaBestias.L.En ? wpL.Contains(" gate") : wpL.StartsWith("Puerta")) && wpL.EndsWith(EsEn("Nv 1", "Lv 1")),
                   "desde Vega la flecha lleva primero a una puerta del pueblo («" + wpL + "»)");
 
             string lastL = null, arrowWhat = null;
@@ -1566,7 +1566,7 @@ namespace MecaBestias
             float lastMove = Time.realtimeSinceStartup;
             float w0 = Time.realtimeSinceStartup, hp0 = mine.data.hpFraction;
             int steps = 0, dangerBefore = 0;
-            foreach (string s in seenToasts) if (s.Contains(X("muy peligroso", "very dangerous"))) dangerBefore++;
+            foreach (string s in seenToasts) if (s.Contains(EsEn("muy peligroso", "very dangerous"))) dangerBefore++;
             // el jefe más cercano que se cruzó en el camino, con quién era y a cuánto
             float minBoss = 9999f; string bossWhat = null;
 
@@ -1587,8 +1587,8 @@ namespace MecaBestias
                 {
                     lastL = wpL; steps++;
                     foreach (string p in new[] { "norte", "este", "sur", "oeste" })
-                        if (wpL.Contains(X("uerta " + p, GateEn(p) + " gate"))) gatesSeen.Add(p);
-                    L("   flecha: «" + wpL + "» a " + Flat(me, wp).ToString("F0") +
+                        if (wpL.Contains(EsEn("uerta " + p, GateEn(p) + " gate"))) gatesSeen.Add(p);
+                    Log("   flecha: «" + wpL + "» a " + Flat(me, wp).ToString("F0") +
                       " m (estoy a " + Flat(me, gm.World.townCenter).ToString("F0") + " m del centro)");
                 }
                 // llega a la bestia de nivel 1 de la misión
@@ -1603,7 +1603,7 @@ namespace MecaBestias
                 if (HuntZones.ZoneAt(me) != null && !inZone)
                 {
                     inZone = true;
-                    L("   ¡entré a la zona " + HuntZones.ZoneAt(me).name + "!");
+                    Log("   ¡entré a la zona " + HuntZones.ZoneAt(me).name + "!");
                 }
                 zAggro = Mathf.Max(zAggro, WildBeastAI.ZoneAggroCount());
                 if (GameHUD.GoalFrame >= Time.frameCount - 1 && GameHUD.GoalOverPanel)
@@ -1617,14 +1617,14 @@ namespace MecaBestias
                 {
                     stuck++;
                     lastMove = Time.realtimeSinceStartup;
-                    L("   atorado (2 s sin avanzar) en (" + me.x.ToString("F0") + ", " + me.z.ToString("F0") + ")");
+                    Log("   atorado (2 s sin avanzar) en (" + me.x.ToString("F0") + ", " + me.z.ToString("F0") + ")");
                 }
                 yield return null;
             }
             BotInput.Move = Vector2.zero;
             Time.timeScale = 1f;
             BeastController tgt = gm.Missions.NoviceTargetBeast;
-            L("siguiendo la flecha: " + (Time.realtimeSinceStartup - w0).ToString("F0") + " s (a doble velocidad) · " +
+            Log("siguiendo la flecha: " + (Time.realtimeSinceStartup - w0).ToString("F0") + " s (a doble velocidad) · " +
               steps + " letreros distintos · vida " + Mathf.RoundToInt(hp0 * 100f) + "% → " +
               Mathf.RoundToInt((gm.Deployed != null ? gm.Deployed.data.hpFraction : 0f) * 100f) + "%");
             yield return Capture("10b_flecha");
@@ -1635,13 +1635,13 @@ namespace MecaBestias
             Check(zAggro == 0, "en el camino ninguna bestia de zona de caza ataca (" + zAggro + ")");
             Check(gatesSeen.Count <= 1, "la flecha no cambia de puerta a medio camino (puertas: " + string.Join(", ", gatesSeen) + ")");
             int dangerNow = 0;
-            foreach (string s in seenToasts) if (s.Contains(X("muy peligroso", "very dangerous"))) dangerNow++;
+            foreach (string s in seenToasts) if (s.Contains(EsEn("muy peligroso", "very dangerous"))) dangerNow++;
             Check(dangerNow == dangerBefore, "siguiendo la flecha no sale «jefe… muy peligroso» (" + (dangerNow - dangerBefore) + ")");
             Check(minBoss > 50f, "siguiendo la flecha ningún jefe queda a menos de 50 m (el más cercano a " + minBoss.ToString("F0") + " m" + (bossWhat != null ? ": " + bossWhat : "") + ")");
             if (HuntZones.Instance != null)
                 foreach (HuntZones.Zone z in HuntZones.Instance.Zones)
                     if (Flat(z.center, gm.World.townCenter) < 320f)
-                        L("   zona «" + z.name + "» Nv " + z.min + "-" + z.max + " en (" + z.center.x.ToString("F0") +
+                        Log("   zona «" + z.name + "» Nv " + z.min + "-" + z.max + " en (" + z.center.x.ToString("F0") +
                           ", " + z.center.z.ToString("F0") + ") · a " + Flat(z.center, gm.World.townCenter + Vector3.right * 97f).ToString("F0") +
                           " m de la salida este" + (z.alpha != null && z.alpha.IsAlive ? " · jefe " + z.alpha.species.name +
                           " Nv " + z.alpha.data.level + " a " + Flat(z.alpha.transform.position, z.center).ToString("F0") + " m del centro" : ""));
@@ -1660,7 +1660,7 @@ namespace MecaBestias
                 yield return HitWatch("en la nieve de la Tundra (" + snow.x.ToString("F0") + ", " + snow.z.ToString("F0") +
                                       ", a " + Flat(snow, gm.World.townCenter).ToString("F0") + " m del pueblo)", null, 0f);
             }
-            else L("no encontré nieve de la Tundra a menos de " + 450 + " m del pueblo");
+            else Log("no encontré nieve de la Tundra a menos de " + 450 + " m del pueblo");
         }
 
         /// <summary>Golpes a la bestia del jugador mientras se vigilan: de quién y cuánto, y si se
@@ -1695,7 +1695,7 @@ namespace MecaBestias
             // A missing key leaves prev at 0, so the first hit from a source starts its total.
             hitBy.TryGetValue(key, out prev);
             hitBy[key] = prev + amount;
-            L("   golpe: -" + amount.ToString("F1") + (dot ? " (por estado: " + me.StatusText() + ")" : "") +
+            Log("   golpe: -" + amount.ToString("F1") + (dot ? " (por estado: " + me.StatusText() + ")" : "") +
               " de " + who + mean + " · vida " + Mathf.RoundToInt(me.data.hpFraction * me.stats.maxHp) + "/" +
               Mathf.RoundToInt(me.stats.maxHp) + " · en (" + me.transform.position.x.ToString("F0") + ", " +
               me.transform.position.z.ToString("F0") + ") " + WorldGenerator.BiomeAt(me.transform.position, out float al));
@@ -1730,7 +1730,7 @@ namespace MecaBestias
         /// <summary>
         /// Picks the English or Spanish text by the current language.
         /// </summary>
-        static string X(string es, string en) { return MecaBestias.L.En ? en : es; }
+        static string EsEn(string es, string en) { return MecaBestias.L.En ? en : es; }
 
         static string GateEn(string g)
         {
@@ -1750,7 +1750,7 @@ namespace MecaBestias
         IEnumerator HitWatch(string where, BeastController near, float dist)
         {
             BeastController mine = gm.Deployed;
-            if (mine == null || !gm.Piloting) { L("vigilar golpes " + where + ": no estoy montado"); yield break; }
+            if (mine == null || !gm.Piloting) { Log("vigilar golpes " + where + ": no estoy montado"); yield break; }
             mine.Heal(1f);
             if (near != null)
             {
@@ -1767,7 +1767,7 @@ namespace MecaBestias
                 BotInput.Move = Vector2.zero;
             }
             hits = 0; hitSum = 0f; hitBy.Clear(); logHits = true;
-            L("vigilando golpes " + where + " (20 s quieto, sin disparar)…");
+            Log("vigilando golpes " + where + " (20 s quieto, sin disparar)…");
             float t0 = Time.realtimeSinceStartup;
             int heals = 0, atkF = 0, shownF = 0, labelF = 0, overF = 0, behindF = 0, behindOk = 0;
             string behindBad = null;
@@ -1777,7 +1777,7 @@ namespace MecaBestias
             {
                 // Below half health the beast is healed, so the novice shield is not spent during
                 // this watch.
-                if (mine.data.hpFraction < 0.5f) { mine.Heal(1f); heals++; L("   (curada al 100 % para seguir mirando y no gastar el escudo)"); }
+                if (mine.data.hpFraction < 0.5f) { mine.Heal(1f); heals++; Log("   (curada al 100 % para seguir mirando y no gastar el escudo)"); }
                 // After 10 s near the prey the camera turns to face directly away from the
                 // attacker. This produces the "attacker behind" case.
                 if (near != null && Time.realtimeSinceStartup - t0 > 10f && GameHUD.HurtActive)
@@ -1818,7 +1818,7 @@ namespace MecaBestias
                     if (GameHUD.HurtTagFrame >= fr || GameHUD.HurtArrowFrame >= fr || GameHUD.GoalAttackerFrame >= fr) shownF++;
                     if (GameHUD.HurtArrowFrame >= fr && GameHUD.HurtArrowOverPanel) overF++;
                     // mientras le pegan, la flecha lleva al que le pega
-                    if (gm.Missions.TryGetWaypoint(out Vector3 hw, out string hl) && hl != null && hl.StartsWith(X("Te ataca", "Attacking you"))) labelF++;
+                    if (gm.Missions.TryGetWaypoint(out Vector3 hw, out string hl) && hl != null && hl.StartsWith(EsEn("Te ataca", "Attacking you"))) labelF++;
                 }
             }
             logHits = false;
@@ -1839,7 +1839,7 @@ namespace MecaBestias
             yield return Capture("10d_golpes_" + (near != null ? "presa" : "nieve"));
             string by = "";
             foreach (var kv in hitBy) by += "\n        " + kv.Key + ": " + kv.Value.ToString("F0");
-            L("golpes " + where + ": " + hits + " (" + hitSum.ToString("F0") + " de daño, curada " + heals + " veces)" + (by.Length > 0 ? " · por fuente:" + by : ""));
+            Log("golpes " + where + ": " + hits + " (" + hitSum.ToString("F0") + " de daño, curada " + heals + " veces)" + (by.Length > 0 ? " · por fuente:" + by : ""));
             mine.Heal(1f);
         }
     }

@@ -710,10 +710,10 @@ namespace MecaBestias
                 for (int i = 0; i < 9; i++)
                 {
                     // Nine stakes from Z -3.2 to 3.2, 0.8 apart. Heights repeat 2.3, 2.55, 2.8.
-                    float x = -3.2f + i * 0.8f;
+                    float z = -3.2f + i * 0.8f;
                     float h = 2.3f + (i % 3) * 0.25f;
-                    k.Cyl(MP.Prim, V(0, 0, x), V(0, h, x), 0.36f, 0.33f, 7);
-                    k.Claw(MP.Prim, V(0, h, x), Vector3.up, Vector3.zero, 0.55f, 0.33f, 0f, 7, 2);
+                    k.Cyl(MP.Prim, V(0, 0, z), V(0, h, z), 0.36f, 0.33f, 7);
+                    k.Claw(MP.Prim, V(0, h, z), Vector3.up, Vector3.zero, 0.55f, 0.33f, 0f, 7, 2);
                 }
                 // Las dos barras que las unen.
                 for (int h = 0; h < 2; h++)

@@ -206,8 +206,8 @@ namespace MecaBestias
             Material gMat = Mats.Solid(groundCol, 0.05f, 0.25f);
             Material wMat = Mats.Solid(wallCol, 0.05f, 0.25f);
             // The floor reaches 20 beyond Half on each side, which is 880 across when Half is 420.
-            GameObject back = Shapes.Make(PrimitiveType.Cube, root, new Vector3(0f, -2f, 0f), new Vector3(Half * 2f + 40f, 4f, Half * 2f + 40f), gMat, null, true, "Piso" + ObjectName);
-            MeshyWorld.Floor(back, floorTex, floorTint, floorTile);
+            GameObject floor = Shapes.Make(PrimitiveType.Cube, root, new Vector3(0f, -2f, 0f), new Vector3(Half * 2f + 40f, 4f, Half * 2f + 40f), gMat, null, true, "Piso" + ObjectName);
+            MeshyWorld.Floor(floor, floorTex, floorTint, floorTile);
             for (int i = 0; i < 4; i++) // 4 muros falsos (arriba/abajo/izq/der) + rocas impresas a lo largo de cada uno
             {
                 bool alongX = i < 2;

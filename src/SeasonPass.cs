@@ -69,26 +69,26 @@ namespace MecaBestias
             return c >= 0 && c < 3 && Has(p, "cap_casco_" + c);
         }
 
-        public static List<Reward> Free(int L)
+        public static List<Reward> Free(int level)
         {
             List<Reward> r = new List<Reward>();
-            if (L % 5 == 0) r.Add(new Reward(Kind.Capsule, 1));
-            else if (L % 7 == 0) r.Add(new Reward(Kind.RegionMat, 10)); // materiales de región: se conceden por la mejor región
-            else if (L % 5 == 3) r.Add(new Reward(Kind.Fragments, 3));
-            else r.Add(new Reward(Kind.Credits, 300 + 50 * L));
+            if (level % 5 == 0) r.Add(new Reward(Kind.Capsule, 1));
+            else if (level % 7 == 0) r.Add(new Reward(Kind.RegionMat, 10)); // materiales de región: se conceden por la mejor región
+            else if (level % 5 == 3) r.Add(new Reward(Kind.Fragments, 3));
+            else r.Add(new Reward(Kind.Credits, 300 + 50 * level));
             return r;
         }
-        public static List<Reward> PaidRewards(int L)
+        public static List<Reward> PaidRewards(int level)
         {
             List<Reward> r = new List<Reward>();
-            if (L == 1) r.Add(new Reward(Kind.Paint, 1));
-            if (L == 10) r.Add(new Reward(Kind.Decal, 1));
-            if (L == 20) r.Add(new Reward(Kind.Suit, 1));
-            if (L == 30) r.Add(new Reward(Kind.Aura, 1));
-            if (L == 6) r.Add(new Reward(Kind.FichaSpec, 1));
-            if (L == 16) r.Add(new Reward(Kind.FichaTalents, 1));
-            if (L == 26) r.Add(new Reward(Kind.FichaCmd, 1));
-            if (L % 3 == 0) r.Add(new Reward(Kind.Capsule, 1));
+            if (level == 1) r.Add(new Reward(Kind.Paint, 1));
+            if (level == 10) r.Add(new Reward(Kind.Decal, 1));
+            if (level == 20) r.Add(new Reward(Kind.Suit, 1));
+            if (level == 30) r.Add(new Reward(Kind.Aura, 1));
+            if (level == 6) r.Add(new Reward(Kind.FichaSpec, 1));
+            if (level == 16) r.Add(new Reward(Kind.FichaTalents, 1));
+            if (level == 26) r.Add(new Reward(Kind.FichaCmd, 1));
+            if (level % 3 == 0) r.Add(new Reward(Kind.Capsule, 1));
             return r;
         }
 

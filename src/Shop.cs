@@ -260,7 +260,7 @@ namespace MecaBestias
         /// <summary>
         /// Countdown to the next rising spark, in seconds.
         /// </summary>
-        static float auraFx;
+        static float sparkTimer;
 
         public static void TickAura(GameManager gm)
         {
@@ -300,12 +300,12 @@ namespace MecaBestias
             // Rotation is in world space at 60 degrees per second, one full turn every 6 seconds,
             // independent of the beast's facing.
             auraRoot.Rotate(0f, 60f * Time.deltaTime, 0f, Space.World);
-            auraFx -= Time.deltaTime;
-            if (auraFx <= 0f)     // chispas que suben y se desvanecen
+            sparkTimer -= Time.deltaTime;
+            if (sparkTimer <= 0f)     // chispas que suben y se desvanecen
             {
                 // At most one spark every 0.18 s, about 5.5 per second. Lower frame rates produce
                 // fewer sparks, since the timer is reset and not accumulated.
-                auraFx = 0.18f;
+                sparkTimer = 0.18f;
                 // Sparks spawn at a random height between 0.3 and Height, jittered inside a sphere
                 // of the beast's Radius, and scale with Size.
                 Effects.Spark(b.transform.position + Vector3.up * Random.Range(0.3f, b.Height) + Random.insideUnitSphere * b.Radius,

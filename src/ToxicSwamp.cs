@@ -110,9 +110,9 @@ namespace MecaBestias
 
         protected override void Decorate(Transform root, System.Random rng)
         {
-            Color trunk = new Color(0.4f, 0.46f, 0.3f);
+            Color rockColor = new Color(0.4f, 0.46f, 0.3f);
             BuildFloorAndWalls(root, rng, "crater", new Color(0.72f, 0.74f, 0.42f), 12f,
-                new Color(0.24f, 0.26f, 0.14f), new Color(0.22f, 0.26f, 0.16f), "roca", rockTint: trunk);
+                new Color(0.24f, 0.26f, 0.14f), new Color(0.22f, 0.26f, 0.16f), "roca", rockTint: rockColor);
 
             var used = StartUsed();
             // Pools is emptied first so that decorating again does not keep old hazard circles.

@@ -61,7 +61,7 @@ namespace MecaBestias {
         }
 
         /// <summary>Gira poco a poco hacia el rumbo dado.</summary>
-        static void Landmark(BeastController q, Vector3 rumbo) {
+        static void GiraHacia(BeastController q, Vector3 rumbo) {
             if (q == null || rumbo.sqrMagnitude <= 1e-3f) return;
             // At most 24 degrees per call.
             q.transform.rotation =

@@ -210,19 +210,19 @@ namespace MecaBestias
             // 0.4, at age 4.0 it is 0.4, and after 4.2 s nothing is drawn.
             float a = Mathf.Clamp01(age * 4f) * Mathf.Clamp01((4.2f - age) * 2f);
             if (a <= 0f) return;
-            // W holds the screen height, so offsets and font sizes scale with height, while the
+            // Sh holds the screen height, so offsets and font sizes scale with height, while the
             // box width scales with screen width.
-            float W = Screen.height, Sw = Screen.width;
-            Rect box = new Rect(0, Sw * 0.0f + W * 0.70f, Sw * 0.62f, W * 0.15f);
+            float Sh = Screen.height, Sw = Screen.width;
+            Rect box = new Rect(0, Sw * 0.0f + Sh * 0.70f, Sw * 0.62f, Sh * 0.15f);
             Color was = GUI.color;
             GUI.color = new Color(0f, 0f, 0f, 0.62f * a);
             GUI.DrawTexture(box, Texture2D.whiteTexture);
             GUI.color = new Color(1f, 0.82f, 0.25f, a);
-            GUI.DrawTexture(new Rect(0f, box.y, W * 0.008f, box.height), Texture2D.whiteTexture);
+            GUI.DrawTexture(new Rect(0f, box.y, Sh * 0.008f, box.height), Texture2D.whiteTexture);
             GUI.color = new Color(1f, 1f, 1f, a);
-            GUI.Label(new Rect(W * 0.035f, box.y + W * 0.005f, box.width, W * 0.08f), title.ToUpperInvariant(), big);
+            GUI.Label(new Rect(Sh * 0.035f, box.y + Sh * 0.005f, box.width, Sh * 0.08f), title.ToUpperInvariant(), big);
             if (!string.IsNullOrEmpty(sub))
-                GUI.Label(new Rect(W * 0.037f, box.y + W * 0.078f, box.width - W * 0.06f, W * 0.065f), sub, small);
+                GUI.Label(new Rect(Sh * 0.037f, box.y + Sh * 0.078f, box.width - Sh * 0.06f, Sh * 0.065f), sub, small);
             GUI.color = was;
         }
 

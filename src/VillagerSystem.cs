@@ -226,8 +226,8 @@ namespace MecaBestias
                 root.position = p;
                 // Flattened so villagers stay upright while facing the town centre. The 30-unit
                 // radius keeps this vector from ever being zero.
-                Vector3 away = c - p; away.y = 0f;
-                root.rotation = Quaternion.LookRotation(away.normalized);
+                Vector3 toCenter = c - p; toCenter.y = 0f;
+                root.rotation = Quaternion.LookRotation(toCenter.normalized);
 
                 Color skin = i == 1 ? new Color(0.85f, 0.65f, 0.5f) : i == 3 ? new Color(0.62f, 0.45f, 0.32f) : new Color(0.75f, 0.58f, 0.42f);
                 Material skinMat = Mats.Solid(skin, 0.15f, 0.3f);

@@ -665,10 +665,10 @@ namespace MecaBestias
                     Quaternion rRot = Quaternion.Euler(Rnd() * 30f, Rnd() * 360f, Rnd() * 30f);
                     Vector3 rPos = pos + Vector3.up * rs * 0.2f;
                     // Round rocks alternate meshes 0 and 1, the rest 2 and 3.
-                    int mat = round ? rocks % 2 : 2 + rocks % 2;
+                    int variant = round ? rocks % 2 : 2 + rocks % 2;
                     string key = (ice || lava || !sandy) ? "roca" : "roca_desierto";
                     Color? tint = lava ? new Color(0.36f, 0.32f, 0.33f) : (ice ? new Color(1.15f, 1.25f, 1.40f) : (Color?)null);
-                    Props.Rock(rockRoot.transform, rPos, rRot, rScale, mat, mr, key, tint);
+                    Props.Rock(rockRoot.transform, rPos, rRot, rScale, variant, mr, key, tint);
                     rocks++;
                 }
                 else if (!lava && trees < 700 && steep <= 30f)
@@ -802,11 +802,11 @@ namespace MecaBestias
             Props.RockVisual(vis, p + Vector3.up * 0.3f, Quaternion.Euler(0f, mat * 47f, 0f),
                 new Vector3(2.6f, 1.10f, 2.4f), 2 + mat % 2, dark, "roca");
             // cristal del modelo generado, si lo hay
-            var slab = MeshyWorld.PutGlow(vis, "e_cristal_veta", MeshyWorld.Fit.Height,
+            var crystal = MeshyWorld.PutGlow(vis, "e_cristal_veta", MeshyWorld.Fit.Height,
                 new Bounds(new Vector3(0f, 1.85f, 0f), new Vector3(2.2f, 2.7f, 2.2f)),
                 BiomeMats.Colors[mat], 1.1f, mat * 47f, 1f);
-            bool mesh = slab != null;
-            if (mesh) DetailCuller.Register(slab.gameObject, 1.6f, 0);
+            bool hasModel = crystal != null;
+            if (hasModel) DetailCuller.Register(crystal.gameObject, 1.6f, 0);
             // cristales sueltos solo si no hay modelo
             for (int k = 0; k < 5; k++)
             {
@@ -815,7 +815,7 @@ namespace MecaBestias
                 // are present.
                 float ang = k * 72f + (float)rng.NextDouble() * 30f;
                 float tallW = 1.2f + (float)rng.NextDouble() * 1.6f;
-                if (!mesh)
+                if (!hasModel)
                 {
                     Vector3 dir = Quaternion.Euler(0, ang, 0) * Vector3.forward;
                     Props.IceCrystalVisual(vis, p + dir * 0.5f + Vector3.up * (0.5f + tallW * 0.4f),
