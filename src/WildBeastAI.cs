@@ -186,13 +186,13 @@ namespace MecaBestias
                         { target = c.transform; tgt = c; dist = d; }
                     }
 
-                foreach (var d0 in Decoy.All)
+                foreach (var lure in Decoy.All)
                 {
-                    if (d0 == null || !d0.IsAlive) continue;
-                    float dd = Vector3.Distance(pos, d0.transform.position);
+                    if (lure == null || !lure.IsAlive) continue;
+                    float dd = Vector3.Distance(pos, lure.transform.position);
                     // Any decoy within 30 units takes the target, and a later decoy in the list
                     // overrides an earlier one.
-                    if (dd < dist || dd < 30f) { target = d0.transform; tgt = d0; dist = dd; }
+                    if (dd < dist || dd < 30f) { target = lure.transform; tgt = lure; dist = dd; }
                 }
 
                 // Taunt: mientras dure, en su radio le pegan a él.

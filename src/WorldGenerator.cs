@@ -583,10 +583,10 @@ namespace MecaBestias
             var mRune = Mats.Glow(new Color(0.7f, 0.3f, 1f), 1.6f);
 
             // losa de base
-            var notch = Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(0f, 0.2f, 0f), new Vector3(30f, 0.4f, 30f), mDark, null, true);
+            var baseSlab = Shapes.Make(PrimitiveType.Cylinder, root, new Vector3(0f, 0.2f, 0f), new Vector3(30f, 0.4f, 30f), mDark, null, true);
             if (MeshyWorld.Put(root, "e_base_ruinas", MeshyWorld.Fit.Stretch,
                     new Bounds(new Vector3(0f, 0.15f, 0f), new Vector3(30.4f, 1.0f, 30.4f))) != null)
-                MeshyWorld.Hide(notch);
+                MeshyWorld.Hide(baseSlab);
             Props.Obelisk(root, mStone, mDark, mRune);
             // Twelve columns stand at 15 m, the edge of the 30 m slab. Fallen columns draw one
             // value from the rng and standing ones draw two.
