@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace MecaBestias
 {
-    /// <summary>Fase C — La Arena: duelo entre oleadas (plataforma con 4 modificadores
+    /// <summary>La Arena: duelo entre oleadas (plataforma con 4 modificadores
     /// que rotan cada semana) con recompensas en Créditos, Chatarra y fragmentos de Forja.</summary>
     public class ArenaSystem : MonoBehaviour
     {

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace MecaBestias
 {
     /// <summary>
-    /// Mazmorras por puntos de interés [Plan · D-15]: cada entrada es distinta.
+    /// Mazmorras por puntos de interés: cada entrada es distinta.
     ///  - Caverna de Chatarra: explora 4 zonas, junta 3 núcleos y abre el Nido.
     ///  - Cripta de los Sellos: 3 pisos, lee 4 grabados, despierta 4 sellos en
     ///    orden (emboscada si te equivocas) y vence al Guardián.

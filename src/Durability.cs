@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace MecaBestias
 {
-    // Durabilidad del equipo forjado (v35).
+    // Durabilidad del equipo forjado.
     // Usar una pieza forjada va gastando su vida útil (wear 0..1); la rarity alarga esa vida. Al llegar
     // a 1 se rompe y se quita sola, y hay que restaurarla (créditos + chatarra). El Mecánico restaura
     // más barato y es el único que puede hacerlo fuera del hangar.

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace MecaBestias
 {
-    /// Estadísticas de economía y tiempo jugado (v30).
+    /// Estadísticas de economía y tiempo jugado.
     [System.Serializable]
     public class EconomyStats
     {

@@ -38,22 +38,22 @@ namespace MecaBestias
 
     public enum MP { Prim, Sec, Accent, Dark, Metal, Bone, Glow }
 
-    // §2.4 — Rasgos de enemigo. Cada uno cambia cómo hay que luchar.
+    // Rasgos de enemigo. Cada uno cambia cómo hay que luchar.
     public enum EnemyTrait { Normal, Agil, Blindada, Pesada }
 
     public enum Biome { Pradera, Desierto, Volcan, Tundra }
 
-    // §3.6 — Estado del Compañero Mecánico (el que vuela).
+    // Estado del Compañero Mecánico (el que vuela).
     public enum CompanionMode { Seguir, Atacar, Defender }
 
     public enum TalentBranch { Ofensiva, Defensa, Movilidad }
 
-    // §4 Fase D — Habilidades de Evolución propias por especie (catálogo ampliable).
+    // Habilidades de Evolución propias por especie (catálogo ampliable).
     public enum AbilityKind { Legacy, Dash, MultiDash, Front, Cone, Nova, Leap, Pull, Push, Blink, Mark, PartySpeed, Speed, Invisible, Reflect, PartBoost,
         Burrow, HighFly, Submerge, Taunt, ThornsHeat, FrostSkin,
         Summon, Decoy, DecoyDash, Swap, Trail, Zone, Bomb, Heal, PartyHeal, PartyShield }
 
-    // §2.2 — Qué le falta al jugador según el árbol de misiones.
+    // Qué le falta al jugador según el árbol de misiones.
     public enum MissionType { BuyBeast, KillAny, KillSpecies, KillMinLevel, KillGuardian,
         EquipPart, ReachPlace, ReachSync, Purify, Evolve, Tame, VisitBiome,
         GatherMat, TameSpecies, Infuse, BeatRival, KillTitan, BestiaryLevels, ClearDungeons, CampRep,

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace MecaBestias
 {
-    /// Pieza forjada en el arsenal (v9).
+    /// Pieza forjada en el arsenal.
     [System.Serializable]
     public class ForgedWeapon
     {
@@ -22,7 +22,7 @@ namespace MecaBestias
         /// <summary>
         /// Kept in 0..1 by Durability.Wear; reaching 1 makes Broken true.
         /// </summary>
-        public float wear; // durabilidad consumida (0 = intacta, 1 = rota y se quita sola; v35)
+        public float wear; // durabilidad consumida (0 = intacta, 1 = rota y se quita sola)
         public bool Broken { get { return wear >= 1f; } }
         public PartSlot Slot { get { return (PartSlot)slot; } }
         public bool IsArmor { get { return slot == (int)PartSlot.Armor; } }

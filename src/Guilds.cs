@@ -5,7 +5,7 @@ using UnityEngine;
 namespace MecaBestias
 {
     /// <summary>
-    /// Las cinco academias de Meca Metropolis (§17.2) y su progreso (§17.5): cada semana hay un pergamino de tres
+    /// Las cinco academias de Meca Metropolis y su progreso: cada semana hay un pergamino de tres
     /// encargos de tu academia y un premio por completarlos todos. Los encargos se cuentan donde ya juegas (forja, torre,
     /// arena, domas, expediciones…); completarlos da reputación con la guild y XP de comandante.
     /// </summary>
@@ -14,7 +14,7 @@ namespace MecaBestias
         public const int Count = 5;                                    // academias llenas, listas para elegir
 
         // ---------------------------------------------------------------
-        // Bonus pasivos (§17.2): con cada rango, títulos, pinturas, una calcomanía y más compañeras con IA.
+        // Bonus pasivos: con cada rango, títulos, pinturas, una calcomanía y más compañeras con IA.
         // ---------------------------------------------------------------
 
         public const int TaskRep = 50, AllDoneRep = 50;    // reputación por encargo y porque completes los tres
@@ -66,7 +66,7 @@ Overdrive, Vein, Expedition, Treasure }
                 new TaskDef { task=Task.Rival, goal=2, text=L.T("Vence a 2 pilotos rivales o titanes") } },
         };
 
-        // reputación mínima de cada rango (del 1 al 5) — §17.2: 0-100, 100-250, 250-500, 500-900
+        // reputación mínima de cada rango (del 1 al 5): 0-100, 100-250, 250-500, 500-900
         public static readonly int[] RankRep = { 0, 100, 250, 500, 900 };
 
         public static readonly string[] TitleRank1 = { "", L.T("Aprendiz de la Forja"), L.T("Aprendiz de taller"), L.T("Aprendiz domador"),
@@ -97,7 +97,7 @@ L.T("Maestro explorador"), L.T("Maestro táctico") };
             while (p.guildProg.Count < 3) p.guildProg.Add(0);
         }
 
-        /// <summary>§17.2: paso de las guilds antiguas a las academias. La reputación de las tres guilds de antes
+        /// <summary>Paso de las guilds antiguas a las academias. La reputación de las tres guilds de antes
         /// pasa a su academia, los compañeros que ya tenían se conservan como tope y, si ya tenían guild o
         /// reputación, se marca el cambio de especialidad gratis.</summary>
         public static void Migrate(PlayerProfile p)
@@ -163,7 +163,7 @@ L.T("Maestro explorador"), L.T("Maestro táctico") };
         /// contando a los jugadores.</summary>
         public static int OnlineAISlots(PlayerProfile p, int realPlayers)
             => Mathf.Max(0, Mathf.Min(CompanionSlots(p), 5 - Mathf.Max(1, realPlayers)));
-        // §17.2: cuantas más compañeras en el campo, menos pega cada una (-10 % por cada una extra, hasta -30 %).
+        // Cuantas más compañeras en el campo, menos pega cada una (-10 % por cada una extra, hasta -30 %).
         // Con una sola queda igual.
         public static float CompanionDamageMult(int companionsInField) => 1f - 0.1f * Mathf.Clamp(companionsInField - 1, 0, 3);
         /// <summary>Al quitar un compañero, el tope heredado no pasa de los que quedan.</summary>
@@ -227,7 +227,7 @@ L.T("Maestro explorador"), L.T("Maestro táctico") };
         public static void CheckWeek(PlayerProfile p)
         {
             Ensure(p);
-            int w = League.CurrentWeek(), g = Current(p);        // §17.2: la academia es la de tu especialidad
+            int w = League.CurrentWeek(), g = Current(p);        // la academia es la de tu especialidad
             // Nothing changes only when both the week and the academy still match. Changing
             // academy mid-week resets progress and claims but keeps the week.
             if (p.guildWeek == w && p.guild == g) return;

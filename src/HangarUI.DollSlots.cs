@@ -5,7 +5,7 @@ namespace MecaBestias
 {
     public partial class HangarUI : MonoBehaviour
     {
-        // ============ M2: VESTIDOR CON MUÑECA ============
+        // ============ VESTIDOR CON MUÑECA ============
         /// <summary>Ranura-prenda: 88×88 con icono (o texto "vacía") y barra de vida si tiene desgaste.</summary>
         void DollSlotBox(GameManager gm, BeastData d, int s)
         {

@@ -7,7 +7,7 @@ namespace MecaBestias
     public partial class HangarUI : MonoBehaviour
     {
         /// <summary>
-        /// Carrusel de bestias para equipar (Parte 32): primero la activa y las compañeras, luego el resto del garaje;
+        /// Carrusel de bestias para equipar: primero la activa y las compañeras, luego el resto del garaje;
         /// aquí se elige cualquiera sin salir del taller, con la vida, sincronía, pureza y nivel de cada una.
         /// </summary>
         void BeastPicker(GameManager gm)
@@ -89,7 +89,7 @@ namespace MecaBestias
         }
 
         /// <summary>
-        /// Lo que cambian los stats si se pone esta pieza (Parte 31h): calcula los stats con esa pieza
+        /// Lo que cambian los stats si se pone esta pieza: calcula los stats con esa pieza
         /// puesta y compara contra el estado actual —no la suma de sus atributos sueltos—, así el
         /// aviso coincide siempre con los números de esta misma pantalla. Se guarda en caché
         /// por bestia+equipo y se vacía cuando algo de eso cambia.
@@ -147,7 +147,7 @@ namespace MecaBestias
             GUILayout.BeginHorizontal();
             GUILayout.Label(L.T("Equipando a <b>") + d.DisplayName + "</b>  " + UIKit.Col(L.T("Nv ") + d.level, UIKit.Muted), UIKit.Big);
             GUILayout.FlexibleSpace();
-            // Parte 46: reparación del set completo de equipo — todo de un vistazo, una sola vez, sin entrar pieza por pieza.
+            // Reparación del set completo de equipo — todo de un vistazo, una sola vez, sin entrar pieza por pieza.
             BeastData dBest = d;
             Durability.CostAll(gm, true, d, out int crC, out int chC, out int brC);
             if (brC > 0)
@@ -206,7 +206,7 @@ namespace MecaBestias
                 // Ordenar por nivel y, a igual nivel, por precio.
                 var opts = new List<PartDef>(Catalog.Parts);
                 opts.Sort((a, b2) => a.level != b2.level ? a.level.CompareTo(b2.level) : a.price.CompareTo(b2.price));
-                // Piezas de la Forja (Parte 31g): se ponen desde aquí igual que las de serie — la misma ranura, la misma idea, una sola armería.
+                // Piezas de la Forja: se ponen desde aquí igual que las de serie — la misma ranura, la misma idea, una sola armería.
                 var forged = SortedForged(gm, slot);
                 if (forged.Count == 0) GUILayout.Label(UIKit.Col(L.T("Las piezas nuevas se consiguen en la pestaña Forja."), MiniMap.GoalColor), UIKit.Small);
                 foreach (ForgedWeapon fw in forged) DrawForgedRow(gm, d, fw);
@@ -286,7 +286,7 @@ namespace MecaBestias
             GUILayout.Label(UIKit.Col(L.T("Las armaduras nuevas se forjan en la pestaña Forja. Aquí equipas las que tienes. La Estándar es gratis."), MiniMap.GoalColor), UIKit.Small);
             WeightBar(BeastStats.Compute(d));
 
-            // Armaduras de la Forja (Parte 31g): se ponen igual que las de serie.
+            // Armaduras de la Forja: se ponen igual que las de serie.
             foreach (ForgedWeapon fw in SortedForged(gm, PartSlot.Plate)) DrawForgedRow(gm, d, fw);
 
             foreach (ArmorDef def in Catalog.Armors)

@@ -151,7 +151,7 @@ namespace MecaBestias
             GUILayout.EndVertical();
             GUILayout.FlexibleSpace();
 
-            // La cartera arriba a la derecha, como pide la consigna visual.
+            // La cartera arriba a la derecha.
             GUILayout.BeginVertical();
             GUILayout.BeginHorizontal();
             GUILayout.FlexibleSpace();

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace MecaBestias
 {
     /// <summary>
-    /// Liga Titán semanal (§17.6): compites con los pilotos rivales, de los que ves su nombre y su apodo. Compites
+    /// Liga Titán semanal: compites con los pilotos rivales, de los que ves su nombre y su apodo. Compites
     /// de forma asíncrona: tus puntos suben con lo que haces y los rivales tienen sus propios puntos según su
     /// "objetivo semanal" que se calcula localmente por semilla. Cada lunes se reparten créditos y una pieza
     /// forjada según tu puesto y se reinician los puntos.
@@ -118,12 +118,12 @@ namespace MecaBestias
         public static void AddPoints(GameManager gm, int points, string reason)
         {
             if (points <= 0 || gm == null || gm.Profile == null) return;
-            if (!Content.On(Content.Feature.Liga)) return;   // el mundo multijugador llega poco a poco (§17.6)
+            if (!Content.On(Content.Feature.Liga)) return;   // el mundo multijugador llega poco a poco
             // The rollover runs first so these points land in the current week, not in the one
             // being settled.
             CheckRollover(gm);
             gm.Profile.leaguePoints += points;
-            // §17.6: los puntos de la liga semanal también cuentan para la temporada; cambiar de división se anuncia
+            // Los puntos de la liga semanal también cuentan para la temporada; cambiar de división se anuncia
             string extra = "";
             if (Content.On(Content.Feature.Temporadas)) {
                 // The month is checked before adding, so points at a month change count toward the
@@ -143,7 +143,7 @@ namespace MecaBestias
             gm.Toast("+" + points + L.T(" puntos de liga (") + reason + ")" + extra, 3f);
         }
 
-        // --- Temporadas (§17.6) ----------------------------------------------------
+        // --- Temporadas ----------------------------------------------------------
         // Son los mismos puntos de la liga semanal, pero acumulados en el mes.
         // Al cambiar de mes se liquida la anterior —créditos y fragmentos según la división alcanzada—, con un
         // aviso igual que la semana pasada, y se reempieza.
@@ -199,7 +199,7 @@ namespace MecaBestias
                 int t = SeasonTier(p.seasonPoints);
                 p.credits += TierCredits[t];
                 p.fragments += TierFragments[t];
-                // §17.6: las divisiones altas dan Núcleos Antiguos
+                // Las divisiones altas dan Núcleos Antiguos
                 if (t >= 4) p.ancientCores += t - 3;   // 1 por Diamante, 2 por Leyenda
                 // seasonBest is stored 1-based, so 0 means none; DrawSeason subtracts 1.
                 p.seasonBest = Mathf.Max(p.seasonBest, t + 1);
@@ -217,7 +217,7 @@ namespace MecaBestias
 
         public static readonly string[] TierNames = { L.T("Bronce"), L.T("Plata"), L.T("Oro"), L.T("Platino"), L.T("Diamante"), L.T("Leyenda") };
         /// <summary>Dibuja el panel de temporada: en qué mes vas, qué división, cuánto falta para la siguiente
-        /// y los premios de cada división. §17.6.</summary>
+        /// y los premios de cada división.</summary>
         public static void DrawSeason(GameManager gm)
         {
             PlayerProfile p = gm.Profile;

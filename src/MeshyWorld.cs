@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 namespace MecaBestias
 {
-    // Ropaje 3D para las caras del MUNDO (meca1.0.2): hogares, fábricas, tótems,
+    // Ropaje 3D para las caras del MUNDO: hogares, fábricas, tótems,
     // entrada de cueva, cúpula y el portal de salida.
     public static class MeshyWorld
     {
@@ -306,7 +306,7 @@ namespace MecaBestias
         }
 
         // -----------------------------------------------------------------
-        // PAREDES Y PUERTAS QUE SE VEN (meca1.0.2): la pared real sale de tejido,
+        // PAREDES Y PUERTAS QUE SE VEN: la pared real sale de tejido,
         // vale lo mismo en todo el mundo y lleva ese color - las pieles bonitas
         // se pintan encima. El panel por-uso de antes cargaba 33.000 copias al
         // abrir una ciudad: todos los de la misma frente comparten instancia.
@@ -362,7 +362,7 @@ namespace MecaBestias
             return n;
         }
 
-        // Reja-barrera del fuerte (meca1.0.2): la reja sale del modelo y una
+        // Reja-barrera del fuerte: la reja sale del modelo y una
         // lámina de energía queda detrás de ella, según el frente del fuerte.
         public static void Gate(GameObject gate, Material energy, float yawFront)
         {
@@ -464,7 +464,7 @@ namespace MecaBestias
         }
 
         // -----------------------------------------------------------------
-        // PORTAL 3D (meca1.2): anillo del modelo con su glow y dos discos de
+        // PORTAL 3D: anillo del modelo con su glow y dos discos de
         // energía dentro, todo bajo un pivote propio. `sinBase` le quita la base.
         // -----------------------------------------------------------------
         public static Transform PortalRing(Transform parent, Vector3 baseLocal, float alto,

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace MecaBestias
 {
-    // v1.71 (F2): Carrera de Rangos.
+    // Carrera de Rangos.
     public static class Ranks
     {
         /// <summary>
@@ -153,7 +153,7 @@ namespace MecaBestias
             if (gm == null || gm.Profile == null || amount <= 0) return;
             PlayerProfile p = gm.Profile; Ensure(p);
             int i = (int)a;
-            // v1.81: los logros no cuentan contra el cupo ni se recortan.
+            // Los logros no cuentan contra el cupo ni se recortan.
             if (a != Activity.Achievement)
             {
                 // Checked before the increment, so the first three awards of an activity each day

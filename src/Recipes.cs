@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace MecaBestias
 {
-    // v1.70 (E3): Receta de combate — 4 recetas con efecto en batalla.
+    // Receta de combate — 4 recetas con efecto en batalla.
     public static class Recipes
     {
         /// <summary>

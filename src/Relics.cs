@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace MecaBestias
 {
-    // v1.71 (F1): Reliquias de Jefe.
+    // Reliquias de Jefe.
     public static class Relics
     {
         public const int Slots = 3;

@@ -321,7 +321,7 @@ namespace MecaBestias
         }
 
         // --- Diálogo -------------------------------------------------------
-        // Acciones diferidas (#26): UIKit.Button aún no dibujó este frame, reusar Begin()
+        // Acciones diferidas: UIKit.Button aún no dibujó este frame, reusar Begin()
         // la anularía; se ejecutan en LateUpdate ya con el contador reiniciado.
         System.Action pending;
 
@@ -388,7 +388,7 @@ namespace MecaBestias
             if (gm.Profile == null || gm.InTitle) return;
 
             Vector3 pp = gm.PlayerPosition;
-            // A bordo, charlamos desde la cabina de la bestia (#6).
+            // A bordo, charlamos desde la cabina de la bestia.
             float talk = gm.Piloting && gm.Deployed != null ? gm.Deployed.Radius + TalkRadius + 2f : TalkRadius;
             NearIndex = -1;
             for (int i = 0; i < spots.Count; i++)
