@@ -280,8 +280,7 @@ namespace MecaBestias
             float t = r * r;
             // Rounding to two decimals keeps the result on 0.01 steps, so it compares cleanly
             // against the band limits in PotentialName, PotentialColor and the "perfecta" check.
-            float v = Mathf.Round((-0.15f + 0.30f * t) * 100f) / 100f;
-            return v;
+            return Mathf.Round((-0.15f + 0.30f * t) * 100f) / 100f;
         }
         public static string PotentialName(float p)
         {

@@ -282,8 +282,7 @@ namespace MecaBestias
             float a = Random.value * Mathf.PI * 2f;
             Vector3 p = Center + new Vector3(Mathf.Sin(a) * 55f, 1.5f, Mathf.Cos(a) * 55f);
             int mode = mod == 0 ? 2 : mod == 1 ? 1 : mod == 2 ? 3 : -1;
-            BeastController e = gm.Spawner.SpawnExtra(p, lvl, WildSpawner.SpeciesForLevel(lvl), elite, mode, true);
-            return e;
+            return gm.Spawner.SpawnExtra(p, lvl, WildSpawner.SpeciesForLevel(lvl), elite, mode, true);
         }
 
         private void WaveCleared(GameManager gm)

@@ -69,15 +69,14 @@ namespace MecaBestias
             // holds for TexturedLit and Textured.
             var m = new Material(addTemplate);
             m.name = "MB_Luz";
-            var sh = m;
-            if (sh.HasProperty("_BaseColor")) sh.SetColor("_BaseColor", c);
-            if (sh.HasProperty("_Color")) sh.SetColor("_Color", c);
+            if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", c);
+            if (m.HasProperty("_Color")) m.SetColor("_Color", c);
             if (tex != null)
             {
-                if (sh.HasProperty("_BaseMap")) sh.SetTexture("_BaseMap", tex);
-                if (sh.HasProperty("_MainTex")) sh.SetTexture("_MainTex", tex);
+                if (m.HasProperty("_BaseMap")) m.SetTexture("_BaseMap", tex);
+                if (m.HasProperty("_MainTex")) m.SetTexture("_MainTex", tex);
             }
-            return sh;
+            return m;
         }
 
         public static Material TexturedLit(Texture tex, Color tint, float metallic = 0.25f, float smoothness = 0.35f)

@@ -740,8 +740,7 @@ namespace MecaBestias
                 {
                     myDecoy = Decoy.Make(this, transform.position, transform.rotation, def.duration, false, 0f, 1f);
                     // A decoy is left in place and the caster jumps 16 m away from the aim.
-                    Vector3 back = -AimDir() * 16f;
-                    Vector3 dest = transform.position + back;
+                    Vector3 dest = transform.position - AimDir() * 16f;
                     dest.y = transform.position.y + 1f;
                     TeleportTo(dest, transform.rotation);
                     return true;
@@ -1088,7 +1087,7 @@ namespace MecaBestias
                     break;
                 case 4:     // Cazadora + Cielo → Picado letal
                 {
-                    Vector3 aim = (A == a ? a : a).AimDir();
+                    Vector3 aim = a.AimDir();
                     Vector3 dash = a.transform.position;
                     float trail = 30f;
                     for (int i = 1; i <= 8; i++) Effects.Spark(dash + Vector3.up * 2f + aim * trail * i / 8f, new Color(1f, 0.85f, 0.4f), 2.5f, 0.3f);

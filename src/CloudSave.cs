@@ -1040,8 +1040,7 @@ namespace MecaBestias
             }
             yield return EnsureConfig();
             if (supaUrl == null) yield break;
-            string body = "{\"refresh_token\":" + Quote(refreshToken) + "}";
-            yield return Auth("refresh_token", body, null);
+            yield return Auth("refresh_token", "{\"refresh_token\":" + Quote(refreshToken) + "}", null);
         }
 
         private IEnumerator Auth(string grant, string json, Action<string> onError)

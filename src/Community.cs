@@ -142,8 +142,7 @@ namespace MecaBestias
                 bool clicked = Clicked(p, i);
                 string lab = "<b>" + UIKit.Col(Names[i], Colors[i]) + "</b>" +
                              (clicked ? UIKit.Col("  ✓", new Color(0.5f, 1f, 0.5f)) : UIKit.Col(L.T("  +1 kit"), UIKit.Accent));
-                int idx = i;
-                if (GUILayout.Button(lab, UIKit.Button, GUILayout.Height(44), GUILayout.MinWidth(200f))) Press(gm, idx);
+                if (GUILayout.Button(lab, UIKit.Button, GUILayout.Height(44), GUILayout.MinWidth(200f))) Press(gm, i);
             }
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();

@@ -956,11 +956,10 @@ namespace MecaBestias
         {
             if (tk != null)
             {
-                var j = tk;
                 // A finished item with no declared mode was built without a rarity roll and is
                 // reported as "fija". A null item means the roll was abandoned.
                 string m = w != null ? (tkMode ?? "fija") : "omitida";
-                CloudSave.ReportLoot(j, m, tkMin, tkPity, tkBono, tkLim, tkExtra, w);
+                CloudSave.ReportLoot(tk, m, tkMin, tkPity, tkBono, tkLim, tkExtra, w);
             }
             // Every ticket field is reset here, including tkLim back to PityLimit, so the next
             // item starts with no bonus, no extra flag and the default limit.

@@ -308,19 +308,17 @@ public partial class HangarUI : MonoBehaviour {
         GUILayout.BeginHorizontal();
         GUILayout.Label(L.T("Toca una <b>ranura</b> de la bestia y luego una <b>pieza</b> de la izquierda."), UIKit.Label);
         GUILayout.FlexibleSpace();
-        // Captured for the deferred button actions.
-        var bestBeast = d;
         Durability.CostAll(gm, true, d, out int rsC, out int rsS, out int rsN);
         // rsN counts the pieces to restore. The button is hidden when there are none.
         if (rsN > 0)
         {
             GUI.enabled = p.credits >= rsC && p.scrap >= rsS;
             if (GUILayout.Button(L.T("Restaurar piezas (") + rsC + " cr" + (rsS > 0 ? " + " + rsS + L.T(" chat") : "") + ")", UIKit.Button, GUILayout.Width(280), GUILayout.Height(40)))
-                Do(() => Durability.RestoreAll(gm, true, bestBeast));
+                Do(() => Durability.RestoreAll(gm, true, d));
             GUI.enabled = true;
         }
         if (GUILayout.Button(L.T("<b>Equipar lo mejor</b>"), UIKit.Button, GUILayout.Width(220), GUILayout.Height(40)))
-            Do(() => gm.EquipBest(bestBeast));
+            Do(() => gm.EquipBest(d));
         GUILayout.EndHorizontal();
         GUILayout.Space(8);
 

@@ -43,8 +43,7 @@ namespace MecaBestias
             GUILayout.Label($"<b>{cur.DisplayName}</b>  " + UIKit.Col(L.T("Nv ") + $"{cur.level} · " + (sdp != null ? sdp.animal : "") + " · ", new Color(.6f, .66f, .74f)) + mark, UIKit.Big);
             // sync runs on a 0–100 scale and the bar takes a fraction, e.g. 75 becomes 0.75; at
             // 100 or above the colour changes.
-            float syv = cur.sync / 100f;
-            UIKit.Bar(GUILayoutUtility.GetRect(300, 18, GUILayout.Height(18), GUILayout.MaxWidth(520)), syv,
+            UIKit.Bar(GUILayoutUtility.GetRect(300, 18, GUILayout.Height(18), GUILayout.MaxWidth(520)), cur.sync / 100f,
                 cur.sync >= 100f ? new Color(1f, .75f, .2f) : new Color(.85f, .6f, .2f),
                 L.T("Sincronía ") + $"{Mathf.FloorToInt(cur.sync)}%");
             GUILayout.Label(UIKit.Col(L.T("Vida ") + $"{Mathf.RoundToInt(cur.hpFraction * 100)}" + L.T("%   ·   Pureza ") + $"{cur.purity}/11" + (multi ? $"   ·   {ci + 1}" + L.T(" de ") + ordered.Count : ""), new Color(.6f, .66f, .74f)), UIKit.Small);
@@ -148,17 +147,16 @@ namespace MecaBestias
             GUILayout.Label(L.T("Equipando a <b>") + d.DisplayName + "</b>  " + UIKit.Col(L.T("Nv ") + d.level, UIKit.Muted), UIKit.Big);
             GUILayout.FlexibleSpace();
             // Reparación del set completo de equipo — todo de un vistazo, una sola vez, sin entrar pieza por pieza.
-            BeastData dBest = d;
             Durability.CostAll(gm, true, d, out int crC, out int chC, out int brC);
             if (brC > 0)
             {
                 // GUI.enabled stays in force for every following control until reset, hence the
                 // reset right after the button.
                 GUI.enabled = gm.Profile.credits >= crC && gm.Profile.scrap >= chC;
-                if (GUILayout.Button(L.T("Restaurar piezas (") + $"{crC} cr" + (chC > 0 ? $" + {chC}" + L.T(" chat") : "") + ")", UIKit.Button, GUILayout.Width(280), GUILayout.Height(40))) Do(() => Durability.RestoreAll(gm, true, dBest));
+                if (GUILayout.Button(L.T("Restaurar piezas (") + $"{crC} cr" + (chC > 0 ? $" + {chC}" + L.T(" chat") : "") + ")", UIKit.Button, GUILayout.Width(280), GUILayout.Height(40))) Do(() => Durability.RestoreAll(gm, true, d));
                 GUI.enabled = true;
             }
-            if (GUILayout.Button(L.T("<b>Equipar lo mejor</b>"), UIKit.Button, GUILayout.Width(220), GUILayout.Height(40))) { Do(() => gm.EquipBest(dBest)); }
+            if (GUILayout.Button(L.T("<b>Equipar lo mejor</b>"), UIKit.Button, GUILayout.Width(220), GUILayout.Height(40))) { Do(() => gm.EquipBest(d)); }
             GUILayout.EndHorizontal();
 
             // Filtro por ranura: hay MUCHAS piezas y la lista

@@ -124,7 +124,6 @@ namespace MecaBestias
             CheckRollover(gm);
             gm.Profile.leaguePoints += points;
             // Los puntos de la liga semanal también cuentan para la temporada; cambiar de división se anuncia
-            string extra = "";
             if (Content.On(Content.Feature.Temporadas)) {
                 // The month is checked before adding, so points at a month change count toward the
                 // new season.
@@ -140,7 +139,7 @@ namespace MecaBestias
                 }
                 SeasonPass.Sync(gm, false);
             }
-            gm.Toast("+" + points + L.T(" puntos de liga (") + reason + ")" + extra, 3f);
+            gm.Toast("+" + points + L.T(" puntos de liga (") + reason + ")", 3f);
         }
 
         // --- Temporadas ----------------------------------------------------------

@@ -85,8 +85,6 @@ namespace MecaBestias
         /// <summary>Altura del suelo en el espacio del modelo.</summary>
         public const float FloorModelY = -0.05f;
 
-        const float FloorModel = FloorModelY;
-
         static SkinData Skin(Mesh mesh)
         {
             if (skin.TryGetValue(mesh, out var sd)) return sd;
@@ -2297,8 +2295,8 @@ namespace MecaBestias
                     // inside the clip. Example: n = 10 and i = 9 give 0.999.
                     SampleClip(anim, clip, ciclo ? (float)i / n : (float)i / (n - 1) * 0.999f);
                     // The stored value is how far to raise the model so its lowest point touches
-                    // FloorModel. A positive value means lift.
-                    h[i] = FloorModel - Lowest(rig.model, bones, sd, todo ? todos : pies, mats);
+                    // FloorModelY. A positive value means lift.
+                    h[i] = FloorModelY - Lowest(rig.model, bones, sd, todo ? todos : pies, mats);
                 }
                 return h;
             }

@@ -87,9 +87,8 @@ namespace MecaBestias
                 UIKit.Fill(new Rect(row.x, row.y, 6, row.height), Tint[i]);
                 GUI.Label(new Rect(row.x + 28f, row.y + 14f, w - 300f, 40f), "<b>" + UIKit.Col(Names[i], Tint[i]) + "</b>", UIKit.Big);
                 GUI.Label(new Rect(row.x + 28f, row.y + 56f, w - 300f, 30f), Desc[i], UIKit.Small);
-                int idx = i;
                 if (GUI.Button(new Rect(row.xMax - 230f, row.y + 24f, 200f, 52f), L.T("<b>Jugar</b>"), UIKit.Button))
-                    Go(Urls[idx] + Tag);
+                    Go(Urls[i] + Tag);
                 y += rh + 12f;
             }
 

@@ -500,8 +500,7 @@ namespace MecaBestias
                     float sample = table[(int)(ph * TL) & (TL - 1)] * env * vol / voices;
                     // Indices wrap modulo the buffer length, so a tail that rings past the end
                     // lands at the start and the loop joins without a gap.
-                    int k = (i0 + i) % n;
-                    buf[k] += sample;
+                    buf[(i0 + i) % n] += sample;
                 }
             }
 

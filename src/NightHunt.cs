@@ -95,7 +95,7 @@ namespace MecaBestias
             if (nd == null || alpha != null) return;
             // Level is the threat level (or 8 with no active beast) plus 3, clamped to
             // nd.minLevel..30. For example, threat 12 gives 15.
-            int lv = Mathf.Clamp((int)(gm.Profile.ActiveBeast != null ? GameManager.Instance.ThreatLevel : 8) + 3,
+            int lv = Mathf.Clamp((gm.Profile.ActiveBeast != null ? GameManager.Instance.ThreatLevel : 8) + 3,
                                  nd.minLevel, 30);
             for (int tries = 0; tries < 10; tries++)
             {

@@ -494,8 +494,7 @@ namespace MecaBestias
             foreach (string s in tutsShown) spoke += (spoke.Length > 0 ? ", " : "") + s;
             Log("tarjetas de tutorial que salieron: " + spoke);
             Check(!tutPaused, "ninguna tarjeta de tutorial pausó el juego");
-            bool one = maxToasts <= 2;
-            Check(one, "nunca hubo más de 2 avisos a la vez (máximo visto: " + maxToasts + ")");
+            Check(maxToasts <= 2, "nunca hubo más de 2 avisos a la vez (máximo visto: " + maxToasts + ")");
 
             // la especie nueva y la entrada del bestiario no salen enlazadas en un mismo aviso
             int dup = 0, lone = 0;

@@ -99,7 +99,7 @@ namespace MecaBestias
             // the raw trunkH, so the capsule follows the requested height.
             int th = Mathf.Clamp(Mathf.RoundToInt(trunkH), 3, 6);
             GameObject g = Make(parent, "Pino", pos, Quaternion.Euler(0, index * 37f % 360f, 0), Vector3.one);
-            KitMesh.Attach(g.transform, "pino_" + th, m => (MP?)m == MP.Sec ? trunk : leaf,
+            KitMesh.Attach(g.transform, "pino_" + th, m => m == MP.Sec ? trunk : leaf,
                 k => DrawPine(k, th));
             MeshyWorld.Dress(g.transform, snow != null ? "pino_nieve" : "pino", MeshyWorld.Fit.Height);
             Trunk(g, trunkH);
@@ -139,7 +139,7 @@ namespace MecaBestias
             int th = Mathf.Clamp(Mathf.RoundToInt(trunkH), 3, 6);
             int cs = Mathf.Clamp(Mathf.RoundToInt(crown), 3, 5);
             GameObject g = Make(parent, "Arbol", pos, Quaternion.Euler(0, index * 53f % 360f, 0), Vector3.one);
-            KitMesh.Attach(g.transform, "arbol_" + th + "_" + cs, m => (MP?)m == MP.Sec ? trunk : leaf,
+            KitMesh.Attach(g.transform, "arbol_" + th + "_" + cs, m => m == MP.Sec ? trunk : leaf,
                 k => DrawRoundTree(k, th, cs));
             MeshyWorld.Dress(g.transform, "arbol", MeshyWorld.Fit.Height);
             Trunk(g, trunkH);
@@ -229,7 +229,7 @@ namespace MecaBestias
         {
             GameObject go = Make(parent, "Casa", pos, rot, Vector3.one);
             // Glow and any slot not listed fall to the window material.
-            KitMesh.Attach(go.transform, "casa", m => (MP?)m switch
+            KitMesh.Attach(go.transform, "casa", m => m switch
             {
                 MP.Metal => metal, MP.Dark => dark, MP.Sec => roof, MP.Prim => wall, MP.Accent => stripe,
                 _ => window
@@ -575,7 +575,7 @@ namespace MecaBestias
         {
             GameObject go = Make(root, "Pilar", center, Quaternion.identity, Vector3.one);
             KitMesh.Attach(go.transform, "pilar_mazmorra",
-                m => (MP?)m == MP.Glow ? glow : stone, k =>
+                m => m == MP.Glow ? glow : stone, k =>
             {
                 k.Plate(MP.Prim, V(0, -2.8f, 0), Vector3.up, Vector3.forward, 1.6f, 1.6f, 0.4f, 0, 0.15f);
                 k.Plate(MP.Prim, V(0, -2.4f, 0), Vector3.up, Vector3.forward, 1.4f, 1.4f, 0.4f, 0, 0.15f);
@@ -605,7 +605,7 @@ namespace MecaBestias
             // it.
             GameObject go = Make(parent, "Modelo", parent.position, parent.rotation, Vector3.one);
             KitMesh.Attach(go.transform, "cofre",
-                m => (MP?)m is MP.Accent or MP.Glow ? gold : wood,
+                m => m is MP.Accent or MP.Glow ? gold : wood,
                 k =>
                 {
                     k.Plate(MP.Prim, V(0, 0.8f, 0), Vector3.forward, Vector3.up, 1.2f, 0.8f, 1.6f, 0, 0.08f);    // caja
@@ -663,7 +663,7 @@ namespace MecaBestias
         public static void Buoy(Transform parent, Material red, Material white)
         {
             GameObject go = Make(parent, "Boya", parent.position, parent.rotation, Vector3.one);
-            KitMesh.Attach(go.transform, "boya", m => (MP?)m == MP.Sec ? white : red, k =>
+            KitMesh.Attach(go.transform, "boya", m => m == MP.Sec ? white : red, k =>
             {
                 // Flotador de anillos abombados; los montantes, uno en cada cuadrante, se
                 // juntan arriba.
@@ -704,7 +704,7 @@ namespace MecaBestias
             // The object is placed 1.2 below the anchor. The collider centred at 1.2 and 2.4 high
             // therefore spans from 1.2 below the anchor to 1.2 above it.
             GameObject go = Make(root, "Empalizada", root.TransformPoint(local - Vector3.up * 1.2f), rot, Vector3.one);
-            KitMesh.Attach(go.transform, "empalizada", m => (MP?)m == MP.Metal ? metal : wood, k =>
+            KitMesh.Attach(go.transform, "empalizada", m => m == MP.Metal ? metal : wood, k =>
             {
                 // Las estacas, con su punta.
                 for (int i = 0; i < 9; i++)
@@ -734,7 +734,7 @@ namespace MecaBestias
             Material cloth, Material wood, Material faction, int index)
         {
             GameObject go = Make(root, "Tienda", root.TransformPoint(local), rot, Vector3.one);
-            KitMesh.Attach(go.transform, "tienda", m => (MP?)m switch
+            KitMesh.Attach(go.transform, "tienda", m => m switch
             {
                 MP.Dark => DarkCloth, MP.Accent => faction, MP.Sec => wood, _ => cloth
             }, k =>
@@ -767,7 +767,7 @@ namespace MecaBestias
         public static void Campfire(Transform root, Vector3 local, Material stone, Material wood, Material flame)
         {
             GameObject go = Make(root, "Fogata", root.TransformPoint(local), Quaternion.identity, Vector3.one);
-            KitMesh.Attach(go.transform, "fogata", m => (MP?)m switch
+            KitMesh.Attach(go.transform, "fogata", m => m switch
             {
                 MP.Glow => flame, MP.Sec => wood, _ => stone
             }, k =>
@@ -842,7 +842,7 @@ namespace MecaBestias
             // A new dark material is created for each person.
             Material dark = Mats.Solid(new Color(0.15f, 0.15f, 0.17f), 0.3f, 0.4f);
             Material faction = accent;
-            Func<MP, Material> molde = m => (MP?)m switch
+            Func<MP, Material> molde = m => m switch
             {
                 MP.Bone => skin, MP.Metal => hair, MP.Dark => dark, MP.Accent => faction,
                 MP.Sec => panel, MP.Prim => cloth, _ => faction

@@ -167,8 +167,7 @@ namespace MecaBestias
             var glow = Mats.Glow(new Color(0.3f, 1f, 0.5f), 2.5f);
             for (int i = 0; i < Checkpoints; i++)
             {
-                var ring = MakeRing(pts[i], glow, i == 0 ? 1.15f : 1f);
-                rings.Add(ring);
+                rings.Add(MakeRing(pts[i], glow, i == 0 ? 1.15f : 1f));
             }
             gm.Toast(Names[Track] + L.T(": pasa por los ") + Checkpoints + L.T(" aros en orden y vuelve al primero. Oro ") + TimeText(MedalTime(Track, 3)) + L.T(" · plata ") + TimeText(MedalTime(Track, 2)) + L.T(" · bronce ") + TimeText(MedalTime(Track, 1)), 6f);
         }

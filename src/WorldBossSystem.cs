@@ -163,8 +163,7 @@ namespace MecaBestias
             e.noTame = true;
             Boss = e;
             CurrentIndex = i;
-            long key = hk;
-            e.Died += (bc, src) => OnBossDied(gm, bc, src, i, key);
+            e.Died += (bc, src) => OnBossDied(gm, bc, src, i, hk);
             if (gm.Novice) return;
             gm.Toast(L.T("¡JEFE DE MUNDO! ") + d.name + ", " + d.title + L.T(", apareció en ") + WorldGenerator.BiomeNames[(int)d.biome] + L.T(". Marca morada en el mapa. Quedan ") + ActiveMinutes + " min.", 9f);
             Sfx.Play2D(Sfx.Special, 0.9f);
