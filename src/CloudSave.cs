@@ -824,7 +824,7 @@ namespace MecaBestias
             PlayerProfile remote = Parse<PlayerProfile>(cloud.save);
             // Profile versions above 2 come from a newer build. cloudNewer then blocks uploads and
             // downloads until a later Sync clears and rechecks it.
-            if (remote != null && remote.version > 2)
+            if (remote != null && remote.version > GameVersion.SaveFormat)
             {
                 cloudNewer = true;
                 SetStatus(State.Error, L.T("La partida de tu cuenta es de una versión más nueva del juego. Actualiza el juego: desde esta versión no se sube ni se baja nada."));
@@ -961,7 +961,7 @@ namespace MecaBestias
                 SetStatus(State.Error, L.T("La partida de la nube está dañada; se queda la de esta compu."));
                 return;
             }
-            if (p.version > 2)
+            if (p.version > GameVersion.SaveFormat)
             {
                 cloudNewer = true;
                 SetStatus(State.Error, L.T("La partida de tu cuenta es de una versión más nueva del juego. Actualiza el juego."));

@@ -29,8 +29,8 @@ namespace MecaBestias
         public bool IsOpen { get; private set; }
         public int NearPortal { get; private set; } = -1;
 
-        private readonly Transform[] portals = new Transform[5];
-        private readonly float[] readyAt = new float[5];
+        private readonly Transform[] portals = new Transform[Count];
+        private readonly float[] readyAt = new float[Count];
         private int cdEpoch = -1;
         private int openFor = -1;
         private bool portalsBuilt;
@@ -876,7 +876,7 @@ namespace MecaBestias
 
         private void CavernGUI(GameManager gm)
         {
-            if (!Active || Index != 3 || gm.Deployed == null || inAmbush) return;
+            if (!Active || Index != CavernIndex || gm.Deployed == null || inAmbush) return;
             if (Camera.main == null) return;
             UIKit.Begin();
             if (tagStyle == null)
@@ -1716,7 +1716,7 @@ namespace MecaBestias
         {
             if (Active || gm.Deployed == null || !gm.Piloting) return "sin bestia pilotada";
             TryEnter(0, 0);
-            if (!Active || Index != 0) return "no entró";
+            if (!Active || Index != CryptIndex) return "no entró";
             int lvl = Mathf.Max(CurLevel, 1);
             string log = "sellos=" + seals.Count + " grabados=" + engravings.Count + " tumbas=" + tombs.Count + " manadas=" + cryptPacks.Count;
             Seal wrong = seals.Find(s => s.symbol != sealOrder[0]);
@@ -1843,7 +1843,7 @@ namespace MecaBestias
 
         private bool CryptMode
         {
-            get { return Index == 0 && (Exam == null || Exam.kind == Ranks.ExamKind.Seals); }
+            get { return Index == CryptIndex && (Exam == null || Exam.kind == Ranks.ExamKind.Seals); }
         }
 
         private int CurLevel
@@ -2293,7 +2293,7 @@ namespace MecaBestias
                 if (p.dungeonTier != null) System.Array.Copy(p.dungeonTier, tiers, Mathf.Min(p.dungeonTier.Length, Count));
                 p.dungeonTier = tiers;
             }
-            return Mathf.Clamp(p.dungeonTier[i], 0, 3);
+            return Mathf.Clamp(p.dungeonTier[i], 0, Tiers);
         }
 
         private void Update()
@@ -2425,7 +2425,7 @@ namespace MecaBestias
             origin = new Vector3(2600f + i * 600f, FloorY, 2600f);
             root = new GameObject("Mazmorra_" + i).transform;
             root.position = origin;
-            if (i == 3)
+            if (i == CavernIndex)
             {
                 BuildCavern(gm);
                 return;
@@ -2440,7 +2440,7 @@ namespace MecaBestias
                 BuildCouncil(gm);
                 return;
             }
-            if (i == 0 && (Exam == null || Exam.kind == Ranks.ExamKind.Seals))
+            if (i == CryptIndex && (Exam == null || Exam.kind == Ranks.ExamKind.Seals))
             {
                 BuildCrypt(gm);
                 return;
@@ -2544,7 +2544,7 @@ namespace MecaBestias
         {
             GameManager gm = GameManager.Instance;
             if (VideoTour.NoHud) return;
-            if (gm != null && Active && Index == 3) CavernGUI(gm);
+            if (gm != null && Active && Index == CavernIndex) CavernGUI(gm);
             if (gm != null && Active && CryptMode) CryptGUI(gm);
             if (gm != null && Active && ExamKindIs(Ranks.ExamKind.Defense)) OutpostGUI(gm);
             if (gm == null || !IsOpen || gm.Profile == null || openFor < 0) return;
@@ -2560,13 +2560,13 @@ namespace MecaBestias
             GUI.Box(panel, GUIContent.none, UIKit.Panel);
             GUILayout.BeginArea(new Rect(panel.x + 30f, panel.y + 22f, panel.width - 60f, panel.height - 44f));
             GUILayout.Label("<b>" + UIKit.Col(L.T("MAZMORRA"), new Color(0.75f, 0.4f, 1f)) + "</b>  " + Names[i], UIKit.Big);
-            GUILayout.Label((i == 3 ? L.T("Una caverna abierta: explora 4 zonas, junta 3 núcleos en el orden que quieras y abre el Nido del jefe. Cada entrada esconde las cosas en otro lugar.")
-                    : i == 0 ? L.T("Una cripta de tres pisos: despierta los 4 sellos en el orden correcto para abrir la Cámara del Guardián. El orden cambia cada vez que entras.")
+            GUILayout.Label((i == CavernIndex ? L.T("Una caverna abierta: explora 4 zonas, junta 3 núcleos en el orden que quieras y abre el Nido del jefe. Cada entrada esconde las cosas en otro lugar.")
+                    : i == CryptIndex ? L.T("Una cripta de tres pisos: despierta los 4 sellos en el orden correcto para abrir la Cámara del Guardián. El orden cambia cada vez que entras.")
                     : L.T("Cinco salas y un jefe al fondo."))
                 + L.T(" Supera una dificultad para desbloquear la siguiente: más nivel, más enemigos y mejor botín.")
                 + (beast != null ? L.T("  Tu bestia: <b>") + beast.DisplayName + L.T("") + beast.level : ""), UIKit.Small);
             GUILayout.Space(10f);
-            for (int t = 0; t < 3; t++)
+            for (int t = 0; t < Tiers; t++)
             {
                 int lvl = LevelOf(i, t);
                 bool open = t <= unlocked;
@@ -2633,7 +2633,7 @@ namespace MecaBestias
             enemies.Clear();
             chest = null;
             gm.PrepareForArena();
-            if (i == 3)
+            if (i == CavernIndex)
             {
                 gm.Deployed.TeleportTo(origin + Entrance + new Vector3(0f, 1.5f, 4f), Quaternion.Euler(0f, 45f, 0f));
                 gm.PlaceCompanionNearPlayer();
@@ -2641,7 +2641,7 @@ namespace MecaBestias
                 Sfx.Play2D(Sfx.Special, 1f);
                 return;
             }
-            if (i == 0)
+            if (i == CryptIndex)
             {
                 gm.Deployed.TeleportTo(origin + CryptEntrance + new Vector3(0f, 1.5f, -6f), Quaternion.Euler(0f, 180f, 0f));
                 gm.PlaceCompanionNearPlayer();
@@ -2703,7 +2703,7 @@ namespace MecaBestias
 
         private void Tick(GameManager gm)
         {
-            if (Index == 3)
+            if (Index == CavernIndex)
             {
                 TickCavern(gm);
                 return;
@@ -2792,7 +2792,7 @@ namespace MecaBestias
         public string Prompt(GameManager gm)
         {
             if (!Active || gm.Deployed == null) return null;
-            if (Index == 3) return CavernPrompt(gm);
+            if (Index == CavernIndex) return CavernPrompt(gm);
             if (CryptMode) return CryptPrompt(gm);
             if (ExamKindIs(Ranks.ExamKind.Defense) || ExamKindIs(Ranks.ExamKind.Council)) return null;
             if (exitPortal != null)
@@ -2819,7 +2819,7 @@ namespace MecaBestias
                 SpeciesDef s = Catalog.RandomBiomeSpecies(Index + 1, CurLevel);
                 return s == null ? null : s.id;
             }
-            if (Index == 3)
+            if (Index == CavernIndex)
             {
                 SpeciesDef s = Catalog.MeadowSpecies();
                 if (s == null || !Content.On(Content.Feature.Historias)) return null;
@@ -2837,7 +2837,7 @@ namespace MecaBestias
             Vector3 c = RoomCenter(room);
             if (room == 4)
             {
-                string species = LocalSpecies() ?? (Index == 3 ? "garra" : "coloso");
+                string species = LocalSpecies() ?? (Index == CavernIndex ? "garra" : "coloso");
                 int bossLvl = BossLevel(lvl);
                 enemies.Add(gm.Spawner.SpawnExtra(c + new Vector3(0f, 2f, 16f), bossLvl, species, true, Random.Range(1, 4), true));
                 if (Exam != null && Exam.doubleBoss)
@@ -2916,9 +2916,9 @@ namespace MecaBestias
             if (deployed != null)
             {
                 deployed.bondDungeons++;
-                if (Index == 0) deployed.bondCrypts++;
+                if (Index == CryptIndex) deployed.bondCrypts++;
             }
-            if (Index == 0)
+            if (Index == CryptIndex)
             {
                 prof.resonantCores++;
                 gm.Toast(L.T("¡Núcleo Resonante! Sirve para el Despertar Ω (tienes ") + prof.resonantCores + ").", 5f);
@@ -2930,7 +2930,7 @@ namespace MecaBestias
             League.AddPoints(gm, Mathf.RoundToInt(120 * (Mathf.Min(Index, 2) + 1) * mult), "mazmorra");
             if (chest != null) Destroy(chest.gameObject);
             if (Random.value < 0.4f + Tier * 0.15f) Relics.Grant(gm);
-            string unlock = newTier && Tier + 1 < 3 ? L.T(" ¡Desbloqueaste la dificultad ") + TierNames[Tier + 1] + "!" : "";
+            string unlock = newTier && Tier + 1 < Tiers ? L.T(" ¡Desbloqueaste la dificultad ") + TierNames[Tier + 1] + "!" : "";
             gm.Say(L.T("Cofre: ") + (drop != null ? drop.name + " (" + Forge.RarityName(drop.Rarity) + "), " : "") + credits
                 + L.T(" créditos, chatarra, fragmentos y material.") + unlock + L.T(" Ahora al portal de salida (sala 1)."), 9f, true);
             Sfx.Play2D(Sfx.LevelUp, 1f);
@@ -2956,8 +2956,8 @@ namespace MecaBestias
         {
             if (!Active) return null;
             if (Exam != null) return ExamBanner();
-            if (Index == 3) return CavernBanner();
-            if (Index == 0) return CryptBanner();
+            if (Index == CavernIndex) return CavernBanner();
+            if (Index == CryptIndex) return CryptBanner();
             string state = room >= 5
                 ? (looted ? L.T("completada · vuelve al portal") : L.T("¡abre el cofre!"))
                 : L.T("sala ") + room + "/" + 4 + (roomStarted ? L.T(" · enemigos: ") + enemies.Count : "");

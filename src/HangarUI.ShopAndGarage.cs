@@ -122,7 +122,7 @@ namespace MecaBestias {
                     GUILayout.Label(trata,Small);
                 }
                 // The purity maximum is fixed at 11 here.
-                GUILayout.Label(L.T("Nivel ")+b.level+"/"+Progression.MaxLevel(b)+L.T(" · Pureza ")+b.purity+"/"+11+L.T(" · Sincronía ")+b.sync.ToString("F0")+L.T("% · Vida ")+Mathf.RoundToInt(b.hpFraction*100)+"%",Label);
+                GUILayout.Label(L.T("Nivel ")+b.level+"/"+Progression.MaxLevel(b)+L.T(" · Pureza ")+b.purity+"/"+Progression.MaxPurity+L.T(" · Sincronía ")+b.sync.ToString("F0")+L.T("% · Vida ")+Mathf.RoundToInt(b.hpFraction*100)+"%",Label);
                 var wdef=Catalog.GetPart(b.weaponId); var adef=Catalog.GetArmor(b.armorId);
                 // Spanish names get the "Armadura " prefix unless they already start with it. In
                 // English the name is shown as is. The weapon falls back to "-" when it is null.
@@ -213,7 +213,7 @@ namespace MecaBestias {
             var p=gm.Profile;
             // A null relic list counts as zero equipped. The limit is shown as a fixed 3.
             int equipped=p.relicsEquipped!=null?p.relicsEquipped.Count:0;
-            GUILayout.Label(L.T("<b>RELIQUIAS</b>  ")+Col(L.T("equipadas ")+equipped+"/"+3,Cyan),Title);
+            GUILayout.Label(L.T("<b>RELIQUIAS</b>  ")+Col(L.T("equipadas ")+equipped+"/"+Relics.Slots,Cyan),Title);
             GUILayout.Label(Col(L.T("Objetos pasivos del piloto. Salen de mazmorras (40%), titanes (30%), el Guardián Celeste (50%), Varkos y la Torre. Repetidas = 5 fragmentos."),Muted),Small);
             for(int i=0;i<Relics.Ids.Length;i++){
                 string rid=Relics.Ids[i];

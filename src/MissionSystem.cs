@@ -212,7 +212,7 @@ namespace MecaBestias
                 case MissionType.DungeonTier:
                     val = 0;
                     // The highest tier unlocked in any of the five dungeons.
-                    for (int i = 0; i < 5; i++) val = Mathf.Max(val, DungeonSystem.Unlocked(P, i));
+                    for (int i = 0; i < DungeonSystem.Count; i++) val = Mathf.Max(val, DungeonSystem.Unlocked(P, i));
                     break;
             }
             if (val < 0) return;
@@ -339,7 +339,7 @@ namespace MecaBestias
             }
             else if (P.storyStep < Story.Steps.Count)    // quedan actos por jugar, actualizaciones futuras
             {
-                int acto = P.storyStep >= 29 ? 4 : (P.storyStep >= 21 ? 3 : 2);
+                int acto = P.storyStep >= Story.Act3End ? 4 : (P.storyStep >= Story.Act2End ? 3 : 2);
                 if (Content.IsDemo)
                     msg += "\n\n" + UIKit.Col(L.T("¡Terminaste la demo! La historia sigue en la versión completa de MecaBestias: Actos 2, 3 y 4, ") +
                         L.T("titanes, rivales, mazmorras, bestias legendarias, la Torre, el Leviatán y los Heraldos. ") +
@@ -1032,7 +1032,7 @@ namespace MecaBestias
             int lv = MyLevel();
             int best = -1;
             int bestScore = 999;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < DungeonSystem.Count; i++)
             {
                 if (!gm.Dungeon.PortalPos(i, out Vector3 portal)) continue;
                 int rec = DungeonSystem.RecLevel[i];

@@ -112,7 +112,7 @@ namespace MecaBestias
         {
             // A null profile pays full price. Spec 3 pays 70%, so a normal attempt costs 17500
             // credits and 28 fragments.
-            float f = p != null && p.spec == 3 ? 0.7f : 1f;
+            float f = p != null && p.spec == (int)Commander.Spec.Domador ? 0.7f : 1f;
             credits = Mathf.RoundToInt((reroute ? 3000 : AwakenCredits) * f);
             fragments = Mathf.RoundToInt((reroute ? 12 : AwakenFragments) * f);
         }

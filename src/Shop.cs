@@ -171,14 +171,14 @@ namespace MecaBestias
         public static bool SuitUnlocked(PlayerProfile p, int suit)
         {
             // Suit 7 gives i = 0 and checks "traje_1". Suits 7..9 are the only ones sold.
-            int i = suit - 7;
+            int i = suit - FirstSuit;
             return i >= 0 && i < 3 && Owns(p, "traje_" + (i + 1));
         }
 
         public static bool HelmetUnlocked(PlayerProfile p, int h)
         {
             // Helmet 6 checks "casco_1". Only helmets 6..8 can be unlocked here.
-            int i = h - 6;
+            int i = h - FirstHelmet;
             return i >= 0 && i < 3 && Owns(p, "casco_" + (i + 1));
         }
 

@@ -645,7 +645,7 @@ namespace MecaBestias
                     // The check runs before the increment, so with the first wave spawned at the
                     // start the second arrives at 30 s and the third at 60 s, and there are never
                     // more than three waves.
-                    if (trialWave < 3 && trialT >= trialWave * 30f) SpawnEcoWave(gm);
+                    if (trialWave < 3 && trialT >= trialWave * TitanWaveEvery) SpawnEcoWave(gm);
                     // This route is won by surviving. Remaining Ecos don't matter once the time is
                     // up.
                     if (trialT >= TitanTime) { trialWon = true; Exit(gm, true); return; }

@@ -362,8 +362,8 @@ namespace MecaBestias
                 // An exam takes priority over the dungeon index. Indexes 0 and 3 have their own
                 // pages, and the rest share one.
                 if (gm.Dungeon.Exam != null) return "examen";
-                if (gm.Dungeon.Index == 0) return "criptas";
-                if (gm.Dungeon.Index == 3) return "madriguera";
+                if (gm.Dungeon.Index == DungeonSystem.CryptIndex) return "criptas";
+                if (gm.Dungeon.Index == DungeonSystem.CavernIndex) return "madriguera";
                 return "mazmorra";
             }
 
