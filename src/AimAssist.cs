@@ -38,7 +38,7 @@ namespace MecaBestias
         /// <summary>
         /// Out-of-range saved settings fall back to the nearest valid mode.
         /// </summary>
-        public static int Mode => Mathf.Clamp(Settings.AimMode, 0, 2);
+        public static int Mode => Mathf.Clamp(Settings.AimMode, Manual, LockOn);
 
         public static bool IsPvP(GameManager gm)
         {

@@ -980,7 +980,7 @@ namespace MecaBestias
             if (deployed == null) { why = L.T("No tienes bestia desplegada."); return null; }
             // Time left is rounded up, so 0.2 s left still shows as 1 s.
             if (Time.time < ComboReadyAt) { why = L.T("Combinado recargando: ") + Mathf.CeilToInt(ComboReadyAt - Time.time) + " s"; return null; }
-            if (deployed.data.sync < 100f) { why = L.T("Tu bestia necesita sincronía 100%."); return null; }
+            if (deployed.data.sync < Progression.OverdriveSync) { why = L.T("Tu bestia necesita sincronía 100%."); return null; }
             BeastController best = null; bool any = false;
             foreach (var comp in gm.Companions)
             {
@@ -988,7 +988,7 @@ namespace MecaBestias
                 any = true;
                 // Among companions in range, the one with the highest sync wins, provided it is at
                 // 100. any separates "nobody near" from "nobody synced".
-                if (comp.data.sync >= 100f && (best == null || comp.data.sync > best.data.sync)) best = comp;
+                if (comp.data.sync >= Progression.OverdriveSync && (best == null || comp.data.sync > best.data.sync)) best = comp;
             }
             if (best == null) why = any ? L.T("Tu compañera necesita sincronía 100%.") : L.T("Necesitas una compañera a menos de 30 m.");
             return best;
@@ -1235,7 +1235,7 @@ namespace MecaBestias
         /// <summary>
         /// Overdrive needs a player beast at 100 sync.
         /// </summary>
-        public bool OverdriveUnlocked => team == Team.Player && data.sync >= 100f;
+        public bool OverdriveUnlocked => team == Team.Player && data.sync >= Progression.OverdriveSync;
 
         public static BeastController Spawn(BeastData data, Team team, Vector3 pos, Quaternion rot, bool elite = false)
         {
@@ -2332,7 +2332,7 @@ namespace MecaBestias
             // Lead matches the wind-up: none without an animator, 0.05 in frenzy, 0.22 charged,
             // 0.16 light. Light hits closer than 0.3 s to the last one, or 0.12 in frenzy, are
             // dropped; charged hits never are.
-            float lead = !anim ? 0f : frenzyT > 0f ? 0.05f : charged ? 0.22f : 0.16f;
+            float lead = !anim ? 0f : frenzyT > 0f ? 0.05f : charged ? BeastMeleeAnim.HitDelayCharged : BeastMeleeAnim.HitDelay;
             float gap = frenzyT > 0f ? 0.12f : 0.3f;
             if (!charged && Time.time + lead - meleeLast < gap) return;
             if (!anim) { MeleeHit(charged); return; }
@@ -2865,7 +2865,7 @@ namespace MecaBestias
         {
             float k = Mathf.Max(0.6f, Size);
             // Fuga: goteo de aceite y charcos
-            if (stT[0] > 0f)
+            if (stT[(int)MechStatus.Fuga] > 0f)
             {
                 if ((fxOil -= dt) <= 0f)
                 {
@@ -2886,13 +2886,13 @@ namespace MecaBestias
                 }
             }
             // Corrosión
-            if (stT[1] > 0f && (fxAcid -= dt) <= 0f)
+            if (stT[(int)MechStatus.Corrosion] > 0f && (fxAcid -= dt) <= 0f)
             {
                 fxAcid = 0.08f;
                 Puff(BodyPoint(0.35f, 0.95f), AcidColor, Random.Range(0.8f, 1.3f) * k, Vector3.up * 2.6f + Random.insideUnitSphere * 0.6f, 0.9f, true);
             }
             // Sobrecalentado
-            if (stT[2] > 0f)
+            if (stT[(int)MechStatus.Sobrecalentado] > 0f)
             {
                 if ((fxEmber -= dt) <= 0f)
                 {
@@ -2906,7 +2906,7 @@ namespace MecaBestias
                 }
             }
             // Congelado
-            if (stT[3] > 0f && (fxIce -= dt) <= 0f)
+            if (stT[(int)MechStatus.Congelado] > 0f && (fxIce -= dt) <= 0f)
             {
                 fxIce = 0.07f;
                 Shard(BodyPoint(0.2f, 1f), IceColor, new Vector3(0.4f, 1.3f, 0.4f) * k, Random.rotation, 0.4f, 0.5f);
@@ -2938,7 +2938,7 @@ namespace MecaBestias
                 frozenShell = null;
             }
             // Cortocircuito
-            if (stT[4] > 0f && (fxZap -= dt) <= 0f)
+            if (stT[(int)MechStatus.Cortocircuito] > 0f && (fxZap -= dt) <= 0f)
             {
                 fxZap = 0.06f;
                 Shard(BodyPoint(0.3f, 1.05f), ZapColor, new Vector3(0.12f, 0.12f, 1.4f) * k, Random.rotation, 0.1f, 0f);

@@ -122,7 +122,7 @@ namespace MecaBestias
                     // Turns the body so the Head → headfront direction points along the visual's
                     // +Z. For example, a forward of (1,0,0) gives atan2 = 90°, which becomes a
                     // -90° turn.
-                    root.localRotation = Quaternion.Euler(0f, (0f - Mathf.Atan2(forward.x, forward.z)) * 57.29578f, 0f);
+                    root.localRotation = Quaternion.Euler(0f, (0f - Mathf.Atan2(forward.x, forward.z)) * Mathf.Rad2Deg, 0f);
                 }
                 if (Application.isEditor && !Application.isPlaying)
                 {

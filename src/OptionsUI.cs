@@ -142,9 +142,9 @@ namespace MecaBestias
                 AimAssist.Release();
             }
             y += 40f;
-            string blurb = AimAssist.Mode == 0
+            string blurb = AimAssist.Mode == AimAssist.Manual
                 ? L.T("El disparo va justo al centro de la pantalla.")
-                : AimAssist.Mode == 1
+                : AimAssist.Mode == AimAssist.Assisted
                     ? L.T("Cerca de un enemigo, la mira se pone roja y el tiro va a él.")
                     : L.T("Tab o clic de rueda fija; otra vez = siguiente; mantener = soltar.");
             GUI.Label(new Rect(x, y, w, 26f), UIKit.Col(blurb + L.T(" (PvP: siempre manual)"), Color.gray), UIKit.Small);

@@ -51,7 +51,7 @@ namespace MecaBestias
             // huntDay is set only when the player kills the marked beast. If something else kills
             // it, another can appear the same day. The timer counts down only while every
             // condition here holds.
-            if (Ranks.Rank(p) < 8 || p.huntDay == Commander.TodayKey() || gm.InArena || gm.Spawner == null) return;
+            if (Ranks.Rank(p) < Ranks.SpecialHunt || p.huntDay == Commander.TodayKey() || gm.InArena || gm.Spawner == null) return;
             huntTimer -= Time.deltaTime;
             if (huntTimer > 0f) return;
             huntTimer = 120f;
@@ -257,7 +257,7 @@ namespace MecaBestias
                     + kindText + L.T(" · Nv ") + exam.Level + "   "
                     + UIKit.Col(L.T("Reglas: ") + Ranks.RulesText(exam), new Color(0.85f, 0.85f, 0.6f)), UIKit.Small);
                 int best = Ranks.Best(p, next);
-                GUILayout.Label(UIKit.Col(L.T("Intentos hoy: ") + Ranks.TriesLeft(p, next) + "/" + 3
+                GUILayout.Label(UIKit.Col(L.T("Intentos hoy: ") + Ranks.TriesLeft(p, next) + "/" + Ranks.TriesPerDay
                     + (best > 0 ? L.T("   · Mejor tiempo: ") + Ranks.Clock(best) : ""), Color.gray), UIKit.Small);
 
                 GUILayout.BeginHorizontal();
@@ -289,7 +289,7 @@ namespace MecaBestias
             scroll = GUILayout.BeginScrollView(scroll, GUILayout.Height(300f));
             // Always 14 rows. Ranks without an exam omit the exam part, and rank 0 shows no
             // reward.
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < Ranks.Count; i++)
             {
                 // Ranks above MaxRank are listed but marked as belonging to the full version.
                 bool got = i <= idx, beyond = i > Ranks.MaxRank;

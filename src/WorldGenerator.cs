@@ -62,13 +62,13 @@ namespace MecaBestias
         /// </summary>
         static void SectorWeights(float x, float z, float[] w)
         {
-            float a = Mathf.Atan2(x, z) * 57.29578f;
+            float a = Mathf.Atan2(x, z) * Mathf.Rad2Deg;
             a += (Mathf.PerlinNoise(x * 0.004f + ox + 50, z * 0.004f + oz + 50) - 0.5f) * 40f;
             float sum = 0f;
             for (int i = 0; i < 3; i++)
             {
                 float d = Mathf.Abs(Mathf.DeltaAngle(a, ruinAngDeg[i]));
-                float c = Mathf.Clamp01(Mathf.Cos(d * 0.017453292f));
+                float c = Mathf.Clamp01(Mathf.Cos(d * Mathf.Deg2Rad));
                 w[i] = c * c * c * c; sum += w[i];
             }
             // If every ruin is 90° or more away, all weight goes to sector 0 so there is no
