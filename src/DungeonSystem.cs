@@ -2910,7 +2910,7 @@ namespace MecaBestias
                 }
             }
             prof.fragments += Econ.Fr(Mathf.RoundToInt((4 + Mathf.Min(Index, 2) * 2) * mult));
-            gm.AddBiomeMat(Index < 3 ? Index : Random.Range(0, 3), 6 + Tier * 3, L.T("cofre"));
+            gm.AddBiomeMat(Index < 3 ? Index : Random.Range(0, BiomeMats.Count), 6 + Tier * 3, L.T("cofre"));
             prof.dungeonClears++;
             BeastData deployed = gm.Deployed != null ? gm.Deployed.data : null;
             if (deployed != null)

@@ -268,7 +268,7 @@ namespace MecaBestias
             int cr = Econ.Cr(150 + 15 * PlayerLevel(gm)); p.credits += cr;
             p.fragments++;
             // The int Range upper bound is exclusive, so m is 0, 1 or 2.
-            int m = UnityEngine.Random.Range(0, 3); gm.AddBiomeMat(m, 2, L.T("fragmento estelar"));
+            int m = UnityEngine.Random.Range(0, BiomeMats.Count); gm.AddBiomeMat(m, 2, L.T("fragmento estelar"));
             string msg = L.T("Fragmento estelar: +") + cr + L.T(" créditos, +1 fragmento y ") + BiomeMats.Short[m];
             if (UnityEngine.Random.value < 0.05f) { p.ancientCores++; msg += L.T(" ¡y un NÚCLEO ANTIGUO dentro!"); }
             gm.Toast(msg, 4f);

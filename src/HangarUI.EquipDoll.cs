@@ -74,7 +74,7 @@ public partial class HangarUI : MonoBehaviour {
                 if (row > 0 && (row == 1 ? w.infusion : w.infusion2) == 0) break; // aún no hay hueco
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(UIKit.Col(row == 0 ? (cur > 0 ? L.T("Cambiar infusión:") : L.T("Infundir:")) : (cur > 0 ? (row == 1 ? L.T("Cambiar 2ª:") : L.T("Cambiar 3ª:")) : (row == 1 ? L.T("2ª infusión:") : L.T("3ª infusión:"))), UIKit.Muted), UIKit.Small, GUILayout.Width(130));
-                for (int b = 0; b < 3; b++)
+                for (int b = 0; b < BiomeMats.Count; b++)
                 {
                     // Biome b is stored as b + 1. A biome already held in any of the three slots
                     // is not offered again.
@@ -125,7 +125,7 @@ public partial class HangarUI : MonoBehaviour {
                 GUILayout.Label(UIKit.Col(w.recipe > 0 ? L.T("Cambiar receta:") : L.T("Receta:"), UIKit.Muted), UIKit.Small, GUILayout.Width(130));
                 // Recipes are numbered 1 to 4 and 0 means none. Unlike infusions, Names and Desc
                 // are indexed by the number itself. The current recipe is not offered.
-                for (int r = 1; r <= 4; r++)
+                for (int r = 1; r <= Recipes.Count; r++)
                     if (w.recipe != r)
                     {
                         GUI.enabled = Recipes.CanAfford(gm.Profile, r);

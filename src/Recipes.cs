@@ -28,7 +28,7 @@ namespace MecaBestias
         public static string CostText(int recipe)
         {
             string s = "";
-            for (int m = 0; m < 3; m++)
+            for (int m = 0; m < BiomeMats.Count; m++)
                 if (Mats[recipe][m] > 0) s += Mats[recipe][m] + " " + BiomeMats.Short[m] + " ";
             // Materials costing 0 are omitted. Recipe 3 shows two materials then "+ 1000 cr".
             return s + "+ " + Credits + " cr";
@@ -36,7 +36,7 @@ namespace MecaBestias
         public static bool CanAfford(PlayerProfile p, int recipe)
         {
             if (p.credits < Credits) return false;
-            for (int m = 0; m < 3; m++) if (BiomeMats.Get(p, m) < Mats[recipe][m]) return false;
+            for (int m = 0; m < BiomeMats.Count; m++) if (BiomeMats.Get(p, m) < Mats[recipe][m]) return false;
             return true;
         }
         /// <summary>
@@ -45,7 +45,7 @@ namespace MecaBestias
         public static void Pay(PlayerProfile p, int recipe)
         {
             p.credits -= Credits;
-            for (int m = 0; m < 3; m++) p.mats[m] -= Mats[recipe][m];
+            for (int m = 0; m < BiomeMats.Count; m++) p.mats[m] -= Mats[recipe][m];
         }
         /// <summary>
         /// Non-beast sources and beasts without a weapon report 0, no recipe.

@@ -49,8 +49,8 @@ namespace MecaBestias
         {
             int t = paint - FirstPaint;
             if (t >= 0 && t < Themes.Length) return Has(p, "pase_pint_" + t);
-            int c = paint - 47;
-            return c >= 0 && c < 4 && Has(p, "cap_pint_" + c);
+            int c = paint - Capsules.FirstPaint;
+            return c >= 0 && c < Capsules.PaintCount && Has(p, "cap_pint_" + c);
         }
         public static bool DecalUnlocked(PlayerProfile p, int decal)
         {
@@ -65,8 +65,8 @@ namespace MecaBestias
         /// <summary>Un casco de los de cápsula (el 9..11 son cosméticos, no forja).</summary>
         public static bool HelmetUnlocked(PlayerProfile p, int h)
         {
-            int c = h - 9;
-            return c >= 0 && c < 3 && Has(p, "cap_casco_" + c);
+            int c = h - Capsules.FirstHelmet;
+            return c >= 0 && c < Capsules.HelmetCount && Has(p, "cap_casco_" + c);
         }
 
         public static List<Reward> Free(int level)
@@ -316,7 +316,7 @@ namespace MecaBestias
                 }
                 else
                 {
-                    int b = UnityEngine.Random.Range(0, 3);
+                    int b = UnityEngine.Random.Range(0, BiomeMats.Count);
                     int amt = UnityEngine.Random.Range(5, 11);
                     gm.AddBiomeMat(b, amt, L.T("cápsula"));
                     txt = amt + " " + BiomeMats.Names[b];

@@ -93,7 +93,7 @@ public class SkyNests : MonoBehaviour
         // With a multiplier of 1.5 this gives 2 of each material, 2 fragments and 300 credits.
         int mats = Mathf.RoundToInt(1 * m), frag = Mathf.RoundToInt(1 * m), cr = Mathf.RoundToInt(200 * m);
         BiomeMats.Ensure(p);
-        for (int bi = 0; bi < 3; bi++) p.mats[bi] += mats;
+        for (int bi = 0; bi < BiomeMats.Count; bi++) p.mats[bi] += mats;
         p.fragments += frag;
         p.credits += cr;
         string item = "";

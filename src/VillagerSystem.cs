@@ -503,11 +503,10 @@ namespace MecaBestias
             if (q != null)
             {
                 GUILayout.Space(8f);
-                // These multipliers and minimums (0.4 with min 0, 0.75 with min 1) are the ones
-                // PayRange assumes. Keep them in step with Econ.Fr and Econ.Sc, or the shown range
-                // will not contain the actual payout.
-                GUILayout.Label(UIKit.Col(L.T("Recompensa: ") + Econ.Cr(q.credits) + " cr" + (q.fragments > 0 ? " · " + PayRange(q.fragments, 0.4f, 0) + L.T(" fragmentos") : "")
-                    + (q.scrap > 0 ? " · " + PayRange(q.scrap, 0.75f, 1) + L.T(" chatarra") : "")
+                // Econ's multipliers with the minimums that Econ.Fr and Econ.Sc apply (0 and 1), so
+                // the shown range contains the actual payout.
+                GUILayout.Label(UIKit.Col(L.T("Recompensa: ") + Econ.Cr(q.credits) + " cr" + (q.fragments > 0 ? " · " + PayRange(q.fragments, Econ.Fragments, 0) + L.T(" fragmentos") : "")
+                    + (q.scrap > 0 ? " · " + PayRange(q.scrap, Econ.Scrap, 1) + L.T(" chatarra") : "")
                     + (s.step == v.quests.Length - 1 ? L.T(" · ¡y un regalo especial!") : ""), UIKit.Accent), UIKit.Small);
             }
             GUILayout.FlexibleSpace();

@@ -374,7 +374,7 @@ namespace MecaBestias
             GUI.enabled = true;
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
-            for (int m = 0; m < 3; m++)   // cambio intercambiable: 3 de otro bioma → 1 de éste
+            for (int m = 0; m < BiomeMats.Count; m++)   // cambio intercambiable: 3 de otro bioma → 1 de éste
             {
                 // A camp does not offer swaps into its own material.
                 if (m == i) continue;
