@@ -61,20 +61,20 @@ namespace MecaBestias
             // Only the count is checked. A stored list of exactly three entries is returned as it
             // is, even with repeats or values outside 0..4. Any other count, including an empty
             // list, is discarded and rebuilt.
-            if (d.abilitySlots.Count != 3)
+            if (d.abilitySlots.Count != Slots)
             {
                 d.abilitySlots.Clear();
                 d.abilitySlots.Add(0);                                  // la de estrella, fija
                 // First pass takes unlocked indices in ascending order and stops at three.
                 // Example: level 12 with sync 60 unlocks 1, 2 and 3, but only 1 and 2 fit, giving
                 // [0, 1, 2].
-                for (int i = 1; i < PerSpecies && d.abilitySlots.Count < 3; i++)
+                for (int i = 1; i < PerSpecies && d.abilitySlots.Count < Slots; i++)
                     if (Unlocked(d, i)) d.abilitySlots.Add(i);
                 // Second pass fills any seats still empty with the lowest indices not yet present,
                 // locked or not, so a rebuilt list always holds three distinct entries. Example:
                 // level 3 with sync 0 unlocks nothing past index 0, the first pass adds nothing,
                 // and this pass gives [0, 1, 2].
-                for (int i = 1; i < PerSpecies && d.abilitySlots.Count < 3; i++)
+                for (int i = 1; i < PerSpecies && d.abilitySlots.Count < Slots; i++)
                     if (!d.abilitySlots.Contains(i)) d.abilitySlots.Add(i);
             }
             // The stored list itself is returned, so edits by callers such as Assign write

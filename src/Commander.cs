@@ -570,9 +570,8 @@ namespace MecaBestias
             // There is no wait before the first paid change (the tick stamp was never set) or
             // while a free change is pending.
             if (p == null || p.specChangedTicks <= 0 || p.specFreeChange) return 0;
-            // A DateTime tick is 100 ns, so 864,000,000,000 ticks make one day. Example: a change
-            // 2.5 days ago leaves 7 − 2.5 = 4.5, rounded up to 5 days.
-            double days = (GameClock.UtcNow.Ticks - p.specChangedTicks) / 864_000_000_000.0;
+            // Example: a change 2.5 days ago leaves 7 − 2.5 = 4.5, rounded up to 5 days.
+            double days = (GameClock.UtcNow.Ticks - p.specChangedTicks) / (double)System.TimeSpan.TicksPerDay;
             return Mathf.Max(0, Mathf.CeilToInt((float)(ChangeDays - days)));
         }
 
@@ -651,7 +650,7 @@ namespace MecaBestias
             if (r >= 3) return 30;
             if (r == 2) return 32;
             if (r == 1) return 35;
-            return 40;
+            return Forge.PityLimit;
         }
 
         public static float ForgedStatMult(PlayerProfile p) => 1f + Value(p, "he_temple") + Value(p, "hv_temple") + Value(p, "he_supremo");
@@ -715,7 +714,7 @@ namespace MecaBestias
         /// indices, so the week key moves every seventh day. Daily and weekly limits compare a
         /// stored key with these, and they reset when the key moves.
         /// </summary>
-        public static int TodayKey() => (int)(GameClock.Now.Ticks / 864_000_000_000L);
+        public static int TodayKey() => (int)(GameClock.Now.Ticks / System.TimeSpan.TicksPerDay);
         public static int WeekKey() => TodayKey() / 7;
 
         /// <summary>

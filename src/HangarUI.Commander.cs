@@ -18,7 +18,7 @@ namespace MecaBestias
             GUILayout.BeginVertical();
             GUILayout.Label(L.T("<b>Comandante nivel ") + lvl + "</b>" + (sp != Commander.Spec.Ninguna ? "  ·  " + UIKit.Col(Commander.SpecNames[(int)sp], Commander.SpecColors[(int)sp]) : ""), UIKit.Big);
             // Level 100 is the cap, and there is no next level to show progress toward.
-            if (lvl < 100)
+            if (lvl < Commander.MaxLevel)
             {
                 float need = Commander.XpToNext(lvl);
                 GUILayout.Label(UIKit.Col("XP " + Mathf.FloorToInt(p.cmdXp) + " / " + need + L.T("  ·  ganas XP con el 25% de lo que gana tu manada, al forjar, domar y cumplir misiones."), UIKit.Muted), UIKit.Small);
@@ -55,13 +55,13 @@ namespace MecaBestias
             if (sp == Commander.Spec.Ninguna || showSpecChange)
             {
                 if (sp == Commander.Spec.Ninguna)
-                    GUILayout.Label(lvl < 5
-                        ? UIKit.Col(L.T("Al llegar a nivel ") + 5 + L.T(" de comandante eliges tu especialización. Cada una tiene su propio árbol de habilidades."), MiniMap.GoalColor)
+                    GUILayout.Label(lvl < Commander.ChooseLevel
+                        ? UIKit.Col(L.T("Al llegar a nivel ") + Commander.ChooseLevel + L.T(" de comandante eliges tu especialización. Cada una tiene su propio árbol de habilidades."), MiniMap.GoalColor)
                         : UIKit.Col(L.T("<b>¡Elige tu especialización!</b> Solo una a la vez; la primera elección es gratis."), MiniMap.GoalColor), UIKit.Label);
                 else
                 {
                     int days = Commander.DaysToChange(p);
-                    GUILayout.Label(UIKit.Col(L.T("Cambiar cuesta ") + Commander.ChangeCost(p) + L.T(" créditos y solo se puede cada ") + 7 + L.T(" días") + (days > 0 ? L.T(" (te faltan ") + days + ")" : "") + L.T(". Tus puntos se devuelven completos."), UIKit.Muted), UIKit.Small);
+                    GUILayout.Label(UIKit.Col(L.T("Cambiar cuesta ") + Commander.ChangeCost(p) + L.T(" créditos y solo se puede cada ") + Commander.ChangeDays + L.T(" días") + (days > 0 ? L.T(" (te faltan ") + days + ")" : "") + L.T(". Tus puntos se devuelven completos."), UIKit.Muted), UIKit.Small);
                 }
                 // Spec values 1–5 are the real specializations, and 0 is None, so the loop starts
                 // at 1.
@@ -76,7 +76,7 @@ namespace MecaBestias
                     GUILayout.FlexibleSpace();
                     // A spec can be picked only if it is available, the commander is level 5 or
                     // higher, and it is not the current one.
-                    GUI.enabled = Commander.Available(s) && lvl >= 5 && s != sp;
+                    GUI.enabled = Commander.Available(s) && lvl >= Commander.ChooseLevel && s != sp;
                     if (GUILayout.Button(s == sp ? L.T("Tu especialización") : L.T("Elegir"), UIKit.Button, GUILayout.Width(200), GUILayout.Height(44)))
                         Do(() => { string err = Commander.ChangeSpec(gm, s); gm.Toast(err ?? L.T("Ahora eres ") + Commander.SpecNames[(int)s] + ".", 4f); showSpecChange = false; gm.OnCommanderChanged(); });
                     GUI.enabled = true;
@@ -89,7 +89,7 @@ namespace MecaBestias
             }
 
             // --- Árbol de la especialización ---
-            GUILayout.Label(UIKit.Col(Commander.SpecDesc[(int)sp] + L.T("  Cada rama: un tronco y, con ") + 5 + L.T(" puntos en él, dos subramas; eliges una (la otra se abre en el nivel ") + 75 + L.T("). Cada subrama termina en una MAESTRÍA. Nivel ") + 50 + L.T(": nodos Veteranos en cada tronco. Nivel ") + 90 + L.T(": Maestría suprema."), UIKit.Muted), UIKit.Small);
+            GUILayout.Label(UIKit.Col(Commander.SpecDesc[(int)sp] + L.T("  Cada rama: un tronco y, con ") + Commander.SubUnlock + L.T(" puntos en él, dos subramas; eliges una (la otra se abre en el nivel ") + Commander.SecondSubLevel + L.T("). Cada subrama termina en una MAESTRÍA. Nivel ") + Commander.VeteranLevel + L.T(": nodos Veteranos en cada tronco. Nivel ") + Commander.SupremeLevel + L.T(": Maestría suprema."), UIKit.Muted), UIKit.Small);
             var supreme = Commander.SupremeOf(sp);
             if (supreme != null) DrawCmdNode(gm, supreme, new Color(1f, 0.8f, 0.30f));
             GUILayout.Space(4);
@@ -234,7 +234,7 @@ namespace MecaBestias
                 // The swatch index is 35 plus the id's position in this list, so pint_lava
                 // (position 4) uses Paints.Colors[39]. A paint id outside the list gives IndexOf
                 // -1, which lands on index 34.
-                if (it.id.StartsWith("pint_")) sw = Paints.Colors[35 + Array.IndexOf(new[] { "pint_cromo", "pint_carbono", "pint_neon", "pint_holograma", "pint_lava", "pint_aurora" }, it.id)];
+                if (it.id.StartsWith("pint_")) sw = Paints.Colors[Shop.FirstPaint + Array.IndexOf(new[] { "pint_cromo", "pint_carbono", "pint_neon", "pint_holograma", "pint_lava", "pint_aurora" }, it.id)];
                 // The id must be in Shop.AuraIds, because its position there also indexes
                 // AuraColors.
                 if (it.id.StartsWith("aura_")) sw = Shop.AuraColors[Array.IndexOf(Shop.AuraIds, it.id)];
@@ -275,7 +275,7 @@ namespace MecaBestias
             string[] keys = { "Q", "3", "4" };
             GUILayout.BeginVertical(UIKit.Panel);
             GUILayout.Label("<b>" + UIKit.Col(L.T("HABILIDADES"), UIKit.Accent) + "</b>   " + UIKit.Col(L.T("Lleva 3 de las 5. Toca la ranura (Q, 3 o 4) donde quieres cada una."), UIKit.Muted), UIKit.Label);
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < Abilities.PerSpecies; i++)
             {
                 var a = Abilities.Get(sp, i);
                 bool unlocked = Abilities.Unlocked(d, i);
@@ -285,7 +285,7 @@ namespace MecaBestias
                 // the content is wide.
                 GUILayout.Label((equipped >= 0 ? UIKit.Col("[" + keys[equipped] + "] ", MiniMap.GoalColor) : "      ") + "<b>" + UIKit.Col(a.name, unlocked ? Color.white : UIKit.Muted) + "</b>  " + UIKit.Col(a.desc + "  (" + Mathf.RoundToInt(a.energy) + L.T(" energía · ") + Mathf.RoundToInt(a.cooldown) + " s)", UIKit.Muted) + (unlocked ? "" : UIKit.Col(L.T("   Se desbloquea: ") + Abilities.UnlockText(i), new Color(1f, 0.6f, 0.4f))), UIKit.Small, GUILayout.Width(Mathf.Max(600, contentW - 280)));
                 GUILayout.FlexibleSpace();
-                for (int s = 0; s < 3; s++)
+                for (int s = 0; s < Abilities.Slots; s++)
                 {
                     // A for-loop variable is one shared variable. The lambda passed to Do
                     // therefore captures these per-iteration copies, so that it still names this

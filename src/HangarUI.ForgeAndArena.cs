@@ -151,7 +151,7 @@ namespace MecaBestias
                     var c = GUI.color; GUI.color = Color.Lerp(Color.white, Forge.RarityColor(Rarity.Mitica), .5f);
                     if (GUILayout.Button(L.T("<b>ENCARGO: Mítica</b> (×20") + (rOk ? L.T(", 1 por semana") : L.T(", ya usado esta semana"))
                         + ")\n" + (c1 * 20) + L.T(" chat + ") + (c2 * 20) + " cr", UIKit.Button, GUILayout.Width(380), GUILayout.Height(58)))
-                        Do(() => gm.ForgeWeapon(fs, ft, lv, 5, fa));
+                        Do(() => gm.ForgeWeapon(fs, ft, lv, (int)Rarity.Mitica, fa));
                     GUI.color = c; GUI.enabled = true;
                 }
                 GUILayout.EndHorizontal();
