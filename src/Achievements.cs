@@ -21,7 +21,7 @@ namespace MecaBestias
             // Takes the highest value Unlocked returns across dungeons 0-4, so a Pesadilla clear
             // in any one dungeon meets both "dificil" and "pesadilla". The bound 5 matches the
             // loop in "mazmorras5".
-            for (int i = 0; i < 5; i++) m = Mathf.Max(m, DungeonSystem.Unlocked(p, i));
+            for (int i = 0; i < DungeonSystem.Count; i++) m = Mathf.Max(m, DungeonSystem.Unlocked(p, i));
             return m;
         }
 
@@ -68,7 +68,7 @@ namespace MecaBestias
             All.Add(new AchievementDef { id = "evolucion", name = L.T("Despertar"), desc = L.T("Haz evolucionar una bestia."), scrap = 60, paint = 7, check = p => { foreach (var b in p.beasts) if (b.evolved) return true; return false; } });
             // Every Town.Up value from 0 to 5 must be at level 3 or higher. One lower level fails
             // the check.
-            All.Add(new AchievementDef { id = "alcalde", name = L.T("Alcalde"), desc = L.T("Sube todas las mejoras del pueblo al máximo."), cores = 1, title = L.T("Alcalde"), check = p => { for (int i = 0; i < 6; i++) if (Town.Level(p, (Town.Up)i) < 3) return false; return true; } });
+            All.Add(new AchievementDef { id = "alcalde", name = L.T("Alcalde"), desc = L.T("Sube todas las mejoras del pueblo al máximo."), cores = 1, title = L.T("Alcalde"), check = p => { for (int i = 0; i < Town.Count; i++) if (Town.Level(p, (Town.Up)i) < Town.MaxLevel) return false; return true; } });
             All.Add(new AchievementDef { id = "duelo3", name = L.T("Duelista"), desc = L.T("Vence a 3 pilotos rivales."), credits = 1500, title = L.T("Duelista"), check = p => p.rivalWins >= 3 });
             All.Add(new AchievementDef { id = "duelo15", name = L.T("Leyenda de los duelos"), desc = L.T("Vence a 15 pilotos rivales."), cores = 1, title = L.T("Leyenda"), check = p => p.rivalWins >= 15 });
             All.Add(new AchievementDef { id = "cria", name = L.T("Criador"), desc = L.T("Haz nacer una cría en la incubadora."), fragments = 4, title = L.T("Criador"), check = p => p.hatched >= 1 });
@@ -113,7 +113,7 @@ namespace MecaBestias
             All.Add(new AchievementDef { id = "zona500", name = L.T("Señor de las zonas"), desc = L.T("Derriba 500 bestias dentro de zonas de caza."), fragments = 15, title = L.T("Señor de las zonas"), check = p => p.huntKills >= 500 });
             All.Add(new AchievementDef { id = "alfa5", name = L.T("Cazaalfas"), desc = L.T("Derrota 5 Alfas de zona de caza."), fragments = 8, title = L.T("Cazaalfas"), check = p => p.huntAlphas >= 5 });
             All.Add(new AchievementDef { id = "alfa30", name = L.T("Rey de los alfas"), desc = L.T("Derrota 30 Alfas de zona de caza."), cores = 1, title = L.T("Rey de los alfas"), check = p => p.huntAlphas >= 30 });
-            All.Add(new AchievementDef { id = "mazmorras5", name = L.T("Espeleólogo"), desc = L.T("Completa las 5 mazmorras (cualquier dificultad)."), fragments = 10, title = L.T("Espeleólogo"), check = p => { for (int i = 0; i < 5; i++) if (DungeonSystem.Unlocked(p, i) < 1) return false; return true; } });
+            All.Add(new AchievementDef { id = "mazmorras5", name = L.T("Espeleólogo"), desc = L.T("Completa las 5 mazmorras (cualquier dificultad)."), fragments = 10, title = L.T("Espeleólogo"), check = p => { for (int i = 0; i < DungeonSystem.Count; i++) if (DungeonSystem.Unlocked(p, i) < 1) return false; return true; } });
             All.Add(new AchievementDef { id = "dificil", name = L.T("Temerario"), desc = L.T("Supera una mazmorra en dificultad Difícil."), fragments = 8, title = L.T("Temerario"), check = p => MaxDungeonTier(p) >= 2 });
             All.Add(new AchievementDef { id = "pesadilla", name = L.T("Sin miedo a la oscuridad"), desc = L.T("Supera una mazmorra en dificultad Pesadilla."), cores = 1, title = L.T("Pesadilla"), paint = 20, check = p => MaxDungeonTier(p) >= 3 });
             All.Add(new AchievementDef { id = "vario", name = L.T("¡Variocolor!"), desc = L.T("Doma una bestia variocolor (1 de cada 150 salvajes)."), fragments = 10, title = L.T("Afortunado"), paint = 14, check = p => p.shinyTamed >= 1 });

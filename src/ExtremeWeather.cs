@@ -451,7 +451,7 @@ namespace MecaBestias
                     if ((aim - gm.PlayerPosition).sqrMagnitude > 60f * 60f) aim = gm.PlayerPosition + (aim - gm.PlayerPosition).normalized * 60f;
                     aim.y = gm.GroundHeight(aim);
                     var go = new GameObject("TrampaDoma"); go.transform.position = aim;
-                    var tz = go.AddComponent<TrapZone>(); tz.life = 20f + Commander.TrapExtra(p);
+                    var tz = go.AddComponent<TrapZone>(); tz.life = TrapZone.Life + Commander.TrapExtra(p);
                     traps.Add(tz);
                     gm.Toast(L.T("Trampa de doma colocada (") + Mathf.RoundToInt(tz.life) + " s).", 3f);
                     break;
@@ -501,7 +501,7 @@ namespace MecaBestias
         /// GadgetSystem assigns life right after AddComponent. Start runs later, so that value is
         /// the one used for end; changing life after Start has no effect.
         /// </summary>
-        public float life = 20f;
+        public float life = Life;
         public const float Radius = 9f;
         public const float Life = 20f;
         float end;

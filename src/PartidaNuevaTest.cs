@@ -1051,7 +1051,7 @@ namespace MecaBestias
         {
             // Trigger colliders are included because crowns on layer 30 are triggers. 0.15 m is
             // the probe radius around the camera.
-            foreach (Collider h in Physics.OverlapSphere(gm.Cam.transform.position, 0.15f, 1 << 30, QueryTriggerInteraction.Collide))
+            foreach (Collider h in Physics.OverlapSphere(gm.Cam.transform.position, 0.15f, CameraOnly.Mask, QueryTriggerInteraction.Collide))
             {
                 Transform tree = h.transform.parent;
                 if (tree == null) continue;
@@ -1070,7 +1070,7 @@ namespace MecaBestias
             List<CapsuleCollider> crowns = new List<CapsuleCollider>();
             // Crowns are the trigger capsules on layer 30.
             foreach (CapsuleCollider cc in Object.FindObjectsByType<CapsuleCollider>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
-                if (cc.isTrigger && cc.gameObject.layer == 30) crowns.Add(cc);
+                if (cc.isTrigger && cc.gameObject.layer == CameraOnly.Layer) crowns.Add(cc);
             Check(crowns.Count > 0, "los árboles tienen copa que frena a la cámara (" + crowns.Count + " copas)");
             if (crowns.Count == 0 || gm.Deployed == null) yield break;
             myData = gm.Deployed.data;

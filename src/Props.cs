@@ -898,7 +898,7 @@ namespace MecaBestias
                 return;
             // The trigger object sits at the tree's origin, so the box values are used directly as
             // the tree's own coordinates.
-            GameObject c = new GameObject("CopaCamara") { layer = 30 };
+            GameObject c = new GameObject("CopaCamara") { layer = CameraOnly.Layer };
             c.transform.SetParent(go.transform, false);
             CapsuleCollider t = c.AddComponent<CapsuleCollider>();
             t.isTrigger = true;

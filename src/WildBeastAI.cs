@@ -76,7 +76,7 @@ namespace MecaBestias
                 if (!w.zoneMob || w.beast == null || !w.beast.IsAlive) continue;
                 total++;
                 Vector3 v = w.transform.position - w.zoneCenter; v.y = 0f;
-                if (v.magnitude > 70f + margin) n++;
+                if (v.magnitude > HuntZones.Radius + margin) n++;
             }
             return n;
         }
