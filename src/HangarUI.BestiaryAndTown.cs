@@ -15,7 +15,7 @@ namespace MecaBestias
             GUILayout.Label(L.T("<b>BESTIARIO</b>  ") + UIKit.Col(done + "/" + max + L.T(" hitos"), UIKit.Cyan)
                 + (p.bestiaryComplete ? UIKit.Col(L.T("   « Erudito de las bestias »"), MiniMap.GoalColor) : ""), UIKit.Title);
             UIKit.Bar(GUILayoutUtility.GetRect(100f, 16f, GUILayout.ExpandWidth(true)), done / (float)max, UIKit.Cyan);
-            GUILayout.Label(L.T("Cada especie tiene 4 hitos: verla, derrotar ") + 10 + L.T(", domar una y derrotar sus 3 rasgos (Ágil, Blindada, Pesada). ")
+            GUILayout.Label(L.T("Cada especie tiene 4 hitos: verla, derrotar ") + Bestiary.KillGoal + L.T(", domar una y derrotar sus 3 rasgos (Ágil, Blindada, Pesada). ")
                 + L.T("Cada hito da una recompensa y, para siempre, +") + Mathf.RoundToInt(Bestiary.DamagePerLevel * 100f) + L.T("% de daño contra esa especie y +")
                 + Mathf.RoundToInt(Bestiary.TamePerLevel * 100f) + L.T("% de probabilidad de domarla. Completarlo todo da un Núcleo Antiguo."), UIKit.Small);
 
@@ -55,7 +55,7 @@ namespace MecaBestias
                     : (s.nightOnly ? L.T("Solo de noche, en cualquier bioma, Nv ") + s.minLevel + "+"
                     : (s.wildOnly && s.biome >= 0 && s.biome < WorldGenerator.BiomeNames.Length ? WorldGenerator.BiomeNames[s.biome] + L.T(", Nv ") + s.minLevel + "+" : L.T("Pradera y alrededores (también en la Tienda)"))));
                 // There are always four boxes, and the first lv of them are filled.
-                string stars = ""; for (int t = 0; t < 4; t++) stars += t < lv ? "■" : "□";
+                string stars = ""; for (int t = 0; t < Bestiary.Milestones; t++) stars += t < lv ? "■" : "□";
                 GUILayout.Label("<b>" + (seen ? s.name : "???") + "</b>  " + UIKit.Col(seen ? s.animal : L.T("sin avistar"), UIKit.Muted) + "   " + UIKit.Col(stars, UIKit.Cyan)
                     + (lv > 0 ? UIKit.Col("   +" + Mathf.RoundToInt(lv * Bestiary.DamagePerLevel * 100f) + L.T("% daño · +") + Mathf.RoundToInt(lv * Bestiary.TamePerLevel * 100f) + L.T("% doma"), new Color(0.5f, 1f, 0.5f)) : ""), UIKit.Big);
                 // The kill and tame counts are read only when seen is true, which also means e is
@@ -81,7 +81,7 @@ namespace MecaBestias
                 }
                 GUILayout.Label(L.T("Rasgos derrotados: ") + tr, UIKit.Small);
                 string hitos = "";
-                for (int t = 0; t < 4; t++)
+                for (int t = 0; t < Bestiary.Milestones; t++)
                 {
                     bool r = Bestiary.Reached(e, t);
                     hitos += UIKit.Col((r ? "● " : "○ ") + Bestiary.MilestoneNames[t] + " (" + Bestiary.RewardText(t, s) + ")", r ? new Color(0.5f, 1f, 0.5f) : UIKit.Muted) + "   ";
@@ -252,7 +252,7 @@ namespace MecaBestias
             GUILayout.Space(10f);
             GUILayout.BeginVertical();
             GUILayout.Label("<b>" + UIKit.Col(Ranks.Name(p), Ranks.ColorOf(p)) + "</b>  " + UIKit.Col(Ranks.GroupNames[Ranks.GroupOf(p)] + L.T(" · Méritos: ") + p.merits, UIKit.Muted), UIKit.Big);
-            if (rank < 14 && rank <= Ranks.MaxRank)
+            if (rank < Ranks.Count && rank <= Ranks.MaxRank)
             {
                 int need = Ranks.MeritsFor[rank];
                 // A requirement of 0 shows a full bar instead of dividing by zero. For example, 30
@@ -262,8 +262,8 @@ namespace MecaBestias
                 // A rank with no exam entry shows the merit bar but no exam line.
                 if (ex != null) GUILayout.Label(L.T("Examen: <b>") + ex.name + "</b> " + UIKit.Col(L.T("(Nv ") + ex.Level + ")", UIKit.Muted) + L.T("   ·   intentos hoy: <b>") + Ranks.TriesLeft(p, rank) + "</b>" + UIKit.Col(L.T("   ·   Se presenta en el Campo de Pruebas, afuera de la puerta este."), UIKit.Muted), UIKit.Small);
             }
-            else if (rank < 14 && Content.IsDemo)
-                GUILayout.Label(UIKit.Col(L.T("En la demo llegas hasta ") + Ranks.Names[2] + L.T(". Los demás rangos vienen en la versión completa."), UIKit.Accent), UIKit.Small);
+            else if (rank < Ranks.Count && Content.IsDemo)
+                GUILayout.Label(UIKit.Col(L.T("En la demo llegas hasta ") + Ranks.Names[Ranks.DemoMaxRank] + L.T(". Los demás rangos vienen en la versión completa."), UIKit.Accent), UIKit.Small);
             else
                 GUILayout.Label(UIKit.Col(L.T("Rango máximo. ¡Felicidades, comandante!"), UIKit.Accent), UIKit.Small);
             GUILayout.EndVertical();

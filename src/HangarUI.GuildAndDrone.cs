@@ -17,7 +17,7 @@ namespace MecaBestias
                 GUILayout.Label(L.T("<b>ACADEMIAS</b>  ")
                     + UIKit.Col(L.T("(una por especialización)"), UIKit.Muted), UIKit.Big);
                 GUILayout.Label(UIKit.Col(p.spec == 0
-                        ? L.T("Llega a nivel ") + 5 + L.T(" de comandante y elige tu especialización (pestaña Comandante): tu Academia es la de tu especialización.")
+                        ? L.T("Llega a nivel ") + Commander.ChooseLevel + L.T(" de comandante y elige tu especialización (pestaña Comandante): tu Academia es la de tu especialización.")
                         : L.T("Tu especialización no tiene Academia."), UIKit.Muted), UIKit.Small);
             }
             else
@@ -39,13 +39,13 @@ namespace MecaBestias
                     bool done = (p.guildClaimed & (1 << i)) != 0;
                     GUILayout.Label(UIKit.Ok(done, tasks[i].text + "  " + p.guildProg[i] + "/" + tasks[i].goal), UIKit.Label);
                 }
-                GUILayout.Label(UIKit.Col(L.T("Cada encargo: +") + Guilds.TaskXp(p) + L.T(" XP de comandante y +") + 50 + L.T(" reputación. Los 3: pieza Épica y +") + 50 + L.T(" reputación."), UIKit.Muted), UIKit.Small);
+                GUILayout.Label(UIKit.Col(L.T("Cada encargo: +") + Guilds.TaskXp(p) + L.T(" XP de comandante y +") + Guilds.TaskRep + L.T(" reputación. Los 3: pieza Épica y +") + Guilds.AllDoneRep + L.T(" reputación."), UIKit.Muted), UIKit.Small);
             }
             GUILayout.Label(UIKit.Col(Guilds.NextSlotText(p) + L.T(". Cuantas más llevas, menos pega cada una (con 4: 70%)."), UIKit.Cyan), UIKit.Small);
 
             // Reputación con el resto de Academias (la de la especialización del jugador va arriba).
             var otras = new System.Text.StringBuilder();
-            for (int g = 1; g <= 5; g++)
+            for (int g = 1; g <= Guilds.Count; g++)
             {
                 if (g == cur) continue;
                 if (Guilds.Rep(p, g) <= 0) continue;
@@ -63,14 +63,14 @@ namespace MecaBestias
             int lv = DroneSystem.Level(p);
             GUILayout.BeginVertical(UIKit.Panel);
             string seg = "";
-            for (int i = 0; i < 3; i++) seg += i < lv ? "■" : "□";
+            for (int i = 0; i < DroneSystem.MaxLevel; i++) seg += i < lv ? "■" : "□";
             GUILayout.Label(L.T("<b>DRON DE APOYO</b>  ") + UIKit.Col(seg, UIKit.Accent)
                 + UIKit.Col(lv > 0 ? L.T("  modo: ") + DroneSystem.ModeNames[(int)DroneSystem.CurrentMode(p)] + L.T(" (B para cambiar)") : L.T("  (no lo tienes)"), UIKit.Muted), UIKit.Big);
             for (int i = 0; i < 3; i++)
                 GUILayout.Label(UIKit.Col("· " + DroneSystem.ModeNames[i] + ": ", new Color(0.3f, 1f, 0.8f))
                     + UIKit.Col(DroneSystem.ModeDesc[i], UIKit.Muted), UIKit.Small);
 
-            if (lv < 3)
+            if (lv < DroneSystem.MaxLevel)
             {
                 int c = DroneSystem.UpCredits[lv];
                 int f = DroneSystem.UpFragments[lv];
@@ -129,20 +129,20 @@ namespace MecaBestias
             GUILayout.Label(L.T("Bonos permanentes. Cada mejora tiene 3 niveles y cuesta créditos, ")
                 + UIKit.Col(L.T("chatarra"), new Color(0.85f, 0.7f, 0.5f)) + L.T(" y fragmentos: no alcanza para todo, elige qué te conviene primero.   ")
                 + UIKit.Col(L.T("Chatarra ") + p.scrap, new Color(0.85f, 0.7f, 0.5f)), UIKit.Small);
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Town.Count; i++)
             {
                 var up = (Town.Up)i;
                 int lv = Town.Level(p, up);
                 GUILayout.BeginHorizontal(UIKit.Panel);
                 GUILayout.BeginVertical();
                 string seg = "";
-                for (int s = 0; s < 3; s++) seg += s < lv ? "■" : "□";
+                for (int s = 0; s < Town.MaxLevel; s++) seg += s < lv ? "■" : "□";
                 GUILayout.Label("<b>" + Town.Names[i] + "</b>  " + UIKit.Col(seg, UIKit.Accent)
-                    + UIKit.Col(L.T("  nivel ") + lv + "/" + 3, UIKit.Muted), UIKit.Big);
+                    + UIKit.Col(L.T("  nivel ") + lv + "/" + Town.MaxLevel, UIKit.Muted), UIKit.Big);
                 GUILayout.Label(Town.Effects[i], UIKit.Small);
                 GUILayout.EndVertical();
                 GUILayout.FlexibleSpace();
-                if (lv >= 3)
+                if (lv >= Town.MaxLevel)
                 {
                     GUI.enabled = false;
                     GUILayout.Button(L.T("Al máximo"), UIKit.Button, GUILayout.Width(330f), GUILayout.Height(44f));
@@ -262,7 +262,7 @@ namespace MecaBestias
                     + " (" + (d.potential >= 0 ? "+" : "") + Mathf.RoundToInt(d.potential * 100) + "%)", BeastData.PotentialColor(d.potential))
                 + UIKit.Col(L.T("   fusiones: ") + d.fusions, UIKit.Muted), UIKit.Big);
             // Barra del potencial (-15% … +15%): verla acumular da la motivación de mejorarla.
-            UIKit.Bar(GUILayoutUtility.GetRect(100f, 18f, GUILayout.ExpandWidth(true)), (d.potential + 0.15f) / 0.3f, BeastData.PotentialColor(d.potential));
+            UIKit.Bar(GUILayoutUtility.GetRect(100f, 18f, GUILayout.ExpandWidth(true)), (d.potential + Progression.PotentialMax) / (2f * Progression.PotentialMax), BeastData.PotentialColor(d.potential));
             GUILayout.Label(L.T("Sacrifica otra bestia de la <b>misma especie</b>: esta gana potencial (+2% si la otra es Baja … +8% si es Perfecta, máximo +15%), ")
                 + L.T("el 40% de su experiencia y un poco de sincronía. La otra desaparece para siempre."), UIKit.Small);
             int listed = 0;
@@ -274,7 +274,7 @@ namespace MecaBestias
                 bool onField = gm.Deployed != null && gm.Deployed.data == other;
                 bool isActive = p.activeBeastUid == other.uid;
                 bool isAway = Expeditions.IsAway(p, other);
-                float gain = Mathf.Min(Progression.FusionGain(other), Mathf.Max(0f, 0.15f - d.potential));
+                float gain = Mathf.Min(Progression.FusionGain(other), Mathf.Max(0f, Progression.PotentialMax - d.potential));
                 GUILayout.BeginHorizontal();
                 GUILayout.Label("· " + other.DisplayName + "  Nv " + other.level + "  " + UIKit.Col(BeastData.PotentialName(other.potential) + " ("
                         + (other.potential >= 0 ? "+" : "") + Mathf.RoundToInt(other.potential * 100) + "%)", BeastData.PotentialColor(other.potential))

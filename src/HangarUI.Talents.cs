@@ -20,7 +20,7 @@ namespace MecaBestias
             GUILayout.Space(12);
             GUILayout.BeginVertical();
             GUILayout.Label("<b>" + d.DisplayName + "</b>  " + UIKit.Col(L.T("Nv ") + d.level, UIKit.Muted), UIKit.Big);
-            GUILayout.Label(L.T("Puntos disponibles: ") + UIKit.Col("<b>" + avail + "</b>", avail > 0 ? MiniMap.GoalColor : UIKit.Muted) + UIKit.Col(L.T("   (1 por nivel") + (d.evolved ? " + " + 3 + L.T(" por evolución") : "") + ")", UIKit.Muted), UIKit.Label);
+            GUILayout.Label(L.T("Puntos disponibles: ") + UIKit.Col("<b>" + avail + "</b>", avail > 0 ? MiniMap.GoalColor : UIKit.Muted) + UIKit.Col(L.T("   (1 por nivel") + (d.evolved ? " + " + Talents.EvolvedBonusPoints + L.T(" por evolución") : "") + ")", UIKit.Muted), UIKit.Label);
             GUILayout.EndVertical();
             GUILayout.FlexibleSpace();
             int rcost = Talents.ResetCost(d);
@@ -45,7 +45,7 @@ namespace MecaBestias
                 GUILayout.Label("<b>" + UIKit.Col(Talents.BranchName(br).ToUpper(), bc) + "</b>  " + UIKit.Col(Talents.SpentInBranch(d, br) + " pts", UIKit.Muted), UIKit.Big);
                 // Tiers 1 to 10 are drawn in order, so a talent with a tier outside that range
                 // never appears.
-                for (int tier = 1; tier <= 10; tier++)
+                for (int tier = 1; tier <= Talents.MaxTier; tier++)
                 {
                     // The advanced-tier notice appears once per branch, just before tier 6.
                     if (tier == 6) GUILayout.Label(UIKit.Col(L.T("— Escalones avanzados: en los que dicen ELIGE, solo uno de los dos —"), UIKit.Muted), UIKit.Small);
@@ -123,10 +123,10 @@ namespace MecaBestias
             UIKit.Bar(xr, d.level >= maxLv ? 1f : d.xp / need, new Color(0.6f, 0.4f, 1f), d.level >= maxLv ? L.T("Al límite de su pureza") : Mathf.RoundToInt(d.xp) + " / " + Mathf.RoundToInt(need) + " XP");
             GUILayout.Label(L.T("El núcleo gana experiencia derrotando bestias salvajes. Cada nivel mejora vida, potencia de fuego, defensa y capacidad de carga."), UIKit.Small);
             GUILayout.Space(4);
-            GUILayout.Label(L.T("<b>Pureza ") + d.purity + " / " + 11 + L.T("</b> — limita el nivel máximo (") + maxLv + ").", UIKit.Label);
+            GUILayout.Label(L.T("<b>Pureza ") + d.purity + " / " + Progression.MaxPurity + L.T("</b> — limita el nivel máximo (") + maxLv + ").", UIKit.Label);
             // Purity tops out at 11. At that cap the purification button is hidden, not shown
             // disabled.
-            if (d.purity < 11)
+            if (d.purity < Progression.MaxPurity)
             {
                 int cf = Progression.PurityCostFragments(d.purity), cc = Progression.PurityCostCredits(d.purity);
                 int cm = Progression.PurityCostMat(d.purity), mi = Progression.PurityMatIndex(d.purity);
@@ -146,8 +146,8 @@ namespace MecaBestias
             UIKit.Bar(GUILayoutUtility.GetRect(100, 22, GUILayout.ExpandWidth(true)), d.sync / 100f, new Color(1f, 0.8f, 0.2f), null);
             GUILayout.Label(L.T("Sube pilotando (+3% por minuto en movimiento) y con cada derribo (+2%). Baja 10% si tu bestia es derribada. ") +
                 L.T("Da hasta +10% de velocidad y +15% de fuego."), UIKit.Small);
-            GUILayout.Label(UIKit.Ok(d.sync >= 50, L.T("50%: desbloquea la habilidad ") + Abilities.Get(sp, 3).name + L.T(" (Talentos → Habilidades)")), UIKit.Label);
-            GUILayout.Label(UIKit.Ok(d.sync >= 100, L.T("100%: Sobrecarga [R] — daño x2, velocidad x1.4, energía infinita 10 s")), UIKit.Label);
+            GUILayout.Label(UIKit.Ok(d.sync >= Progression.SpecialSync, L.T("50%: desbloquea la habilidad ") + Abilities.Get(sp, 3).name + L.T(" (Talentos → Habilidades)")), UIKit.Label);
+            GUILayout.Label(UIKit.Ok(d.sync >= Progression.OverdriveSync, L.T("100%: Sobrecarga [R] — daño x2, velocidad x1.4, energía infinita 10 s")), UIKit.Label);
             GUILayout.EndVertical();
 
             // Fusión
@@ -173,13 +173,13 @@ namespace MecaBestias
             else
             {
                 GUILayout.Label(L.T("Despiértala venciendo a su Eco en la ") + L.T("Torre del Eco") + L.T(": +35% vida, fuego y energía, +25% tamaño y su forma Ω."), UIKit.Small);
-                GUILayout.Label(UIKit.Ok(d.level >= 40, L.T("Nivel ") + 40 + L.T(" (núcleo purificado)")), UIKit.Label);
-                GUILayout.Label(UIKit.Ok(Ranks.Rank(p) >= 4, L.T("Rango ") + Ranks.Names[4] + L.T(" o más")), UIKit.Label);
+                GUILayout.Label(UIKit.Ok(d.level >= Progression.AwakenLevel, L.T("Nivel ") + Progression.AwakenLevel + L.T(" (núcleo purificado)")), UIKit.Label);
+                GUILayout.Label(UIKit.Ok(Ranks.Rank(p) >= Progression.AwakenRank, L.T("Rango ") + Ranks.Names[Progression.AwakenRank] + L.T(" o más")), UIKit.Label);
                 // Counts are capped at the requirement, so the display stops at 10/10 and 1/1 even
                 // after more runs.
-                GUILayout.Label(UIKit.Ok(d.bondDungeons >= 10 && d.bondCrypts >= 1, L.T("Vínculo: ") + Mathf.Min(d.bondDungeons, 10) + "/" + 10 + L.T(" mazmorras con ella desplegada (") + Mathf.Min(d.bondCrypts, 1) + L.T("/1 Cripta)")), UIKit.Label);
-                GUILayout.Label(UIKit.Ok(d.sync >= 100, L.T("Sincronía 100%")), UIKit.Label);
-                GUILayout.Label(UIKit.Ok(p.resonantCores >= 1 && p.ancientCores >= 3, L.T("1 Núcleo Resonante (Guardián de la Cripta) + ") + 3 + L.T(" Núcleos Antiguos · se cobran solo si gana")), UIKit.Label);
+                GUILayout.Label(UIKit.Ok(d.bondDungeons >= Progression.AwakenBond && d.bondCrypts >= Progression.AwakenBondCrypts, L.T("Vínculo: ") + Mathf.Min(d.bondDungeons, Progression.AwakenBond) + "/" + Progression.AwakenBond + L.T(" mazmorras con ella desplegada (") + Mathf.Min(d.bondCrypts, Progression.AwakenBondCrypts) + L.T("/1 Cripta)")), UIKit.Label);
+                GUILayout.Label(UIKit.Ok(d.sync >= Progression.OverdriveSync, L.T("Sincronía 100%")), UIKit.Label);
+                GUILayout.Label(UIKit.Ok(p.resonantCores >= 1 && p.ancientCores >= Progression.AwakenAncientCores, L.T("1 Núcleo Resonante (Guardián de la Cripta) + ") + Progression.AwakenAncientCores + L.T(" Núcleos Antiguos · se cobran solo si gana")), UIKit.Label);
                 int cc, cf; Progression.AwakenAttemptCost(p, false, out cc, out cf);
                 GUILayout.Label(UIKit.Ok(p.credits >= cc && p.fragments >= cf, cc + L.T(" créditos + ") + cf + L.T(" fragmentos por intento (aunque pierda)") + (p.spec == 3 ? L.T(" · Domador −30 %") : "")), UIKit.Label);
                 GUILayout.Label(UIKit.Col(L.T("Va sola: sin compañeras, sin cambiar de bestia, sin torretas, aparatos ni kits; sí con sus armas, armaduras y piezas. ") +
@@ -188,7 +188,7 @@ namespace MecaBestias
                 if (p.awakenUid == d.uid)
                     GUILayout.Label(UIKit.Col(L.T("Prueba lista: ") + EvoRoutes.Names[Mathf.Clamp(p.awakenRoute, 0, 2)] + L.T(". Despliégala y entra a la ") + L.T("Torre del Eco") + ".", UIKit.Accent), UIKit.Small);
                 string er; GUI.enabled = Progression.CanEvolve(d, p, out er);
-                { var d2 = d; string[] ste = { L.T("pelea normal contra su Eco"), L.T("gánale antes de ") + 75 + " s", L.T("aguanta ") + 90 + L.T(" s de oleadas") };
+                { var d2 = d; string[] ste = { L.T("pelea normal contra su Eco"), L.T("gánale antes de ") + TowerSystem.FuriaTime + " s", L.T("aguanta ") + TowerSystem.TitanTime + L.T(" s de oleadas") };
                   // Route 0 is always offered, and routes 1–2 only when EvoRoutes.Enabled. ste
                   // holds one trial text per route, so its length must cover index 2. Each lambda
                   // captures r, a fresh copy made each iteration. Capturing o would leave every

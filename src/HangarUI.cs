@@ -293,7 +293,7 @@ namespace MecaBestias
                 case Nav.Comandante:
                     // With spec 0, the badge shows "!" from commander level 5 onward instead of a
                     // free-point count.
-                    if (p.spec == 0) return Commander.Level(p) >= 5 ? "!" : null;
+                    if (p.spec == 0) return Commander.Level(p) >= Commander.ChooseLevel ? "!" : null;
                     int free = Commander.FreePoints(p);
                     return free > 0 ? free.ToString() : null;
                 case Nav.Pueblo:
@@ -303,7 +303,7 @@ namespace MecaBestias
                     int next = Ranks.Rank(p) + 1;
                     // Both bounds are checked before MeritsFor[next] is read, so the top rank
                     // never indexes past the table.
-                    return next < 14 && next <= Ranks.MaxRank && p.merits >= Ranks.MeritsFor[next] ? "!" : null;
+                    return next < Ranks.Count && next <= Ranks.MaxRank && p.merits >= Ranks.MeritsFor[next] ? "!" : null;
             }
             return null;
         }

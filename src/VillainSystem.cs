@@ -289,7 +289,7 @@ namespace MecaBestias
                     float dl = new Vector2(wp.x - world.townCenter.x, wp.z - world.townCenter.z).magnitude;
                     // For example, dl 300 gives 1 + floor(240/40) = 7, raised to the species
                     // minimum, then ±1, within 1 to 30.
-                    int lvlW = Mathf.Clamp(Mathf.Max(swim.minLevel, 1 + Mathf.FloorToInt((dl - NoviceSpawnExtra) / 40f)) + Random.Range(-1, 2), 1, 30);
+                    int lvlW = Mathf.Clamp(Mathf.Max(swim.minLevel, 1 + Mathf.FloorToInt((dl - NoviceSpawnExtra) / 40f)) + Random.Range(-1, 2), 1, Progression.WildMaxLevel);
                     var bw = BeastController.Spawn(MakeWildData(lvlW, swim.id), Team.Wild, wp, Quaternion.Euler(0f, Random.value * 360f, 0f));
                     var aw = bw.gameObject.AddComponent<WildBeastAI>(); aw.Init(wp, false);
                     bw.Died += (b, src) => gm.OnWildKilled(b, src);
@@ -304,7 +304,7 @@ namespace MecaBestias
                 Biome biome = WorldGenerator.BiomeAt(p, out float h);
                 // For example, at 460 from town with no biome offset at night, the level is 1 + 10
                 // + (−1..1) + 2.
-                int lvl = Mathf.Clamp(1 + Mathf.FloorToInt((dist - NoviceSpawnExtra) / 40f) + Mathf.RoundToInt(h * WorldGenerator.BiomeLevelOffset[(int)biome]) + Random.Range(-1, 2) + (SkySystem.IsNight ? 2 : 0), 1, 30);
+                int lvl = Mathf.Clamp(1 + Mathf.FloorToInt((dist - NoviceSpawnExtra) / 40f) + Mathf.RoundToInt(h * WorldGenerator.BiomeLevelOffset[(int)biome]) + Random.Range(-1, 2) + (SkySystem.IsNight ? 2 : 0), 1, Progression.WildMaxLevel);
                 if (novice) lvl = 1;
                 // especie: la nocturna de noche; la voladora en las cimas; lo raro de cada bioma a veces; si no, la del nivel
                 string forcedSp = null;
@@ -346,7 +346,7 @@ namespace MecaBestias
                         // Pack members skip water and towns but not hunt zones.
                         if (gh2 < world.waterLevel + 0.5f || gm.IsInTown(p2, 70f)) continue;
                         p2.y = gh2 + 0.5f;
-                        packQueue.Enqueue(new KeyValuePair<BeastData, Vector3>(MakeWildData(Mathf.Clamp(lvl + Random.Range(-1, 1), 1, 30), b.data.speciesId), p2));
+                        packQueue.Enqueue(new KeyValuePair<BeastData, Vector3>(MakeWildData(Mathf.Clamp(lvl + Random.Range(-1, 1), 1, Progression.WildMaxLevel), b.data.speciesId), p2));
                     }
                 }
                 return;
@@ -392,7 +392,7 @@ namespace MecaBestias
         {
             GameManager gm = GameManager.Instance;
             // en mazmorra (arena) o en la Región el nivel puede llegar hasta 100
-            int maxLvl = (gm != null && (arena && gm.InDungeon || gm.InRegion)) ? 100 : 30;
+            int maxLvl = (gm != null && (arena && gm.InDungeon || gm.InRegion)) ? Progression.WorldMaxLevel : Progression.WildMaxLevel;
             BeastData d = MakeWildData(Mathf.Clamp(lvl, 1, maxLvl), speciesId);
             if (trait >= 0) d.trait = trait;
             return SpawnData(p, d, elite, arena);
@@ -448,7 +448,7 @@ namespace MecaBestias
                 List<string> pool = CommonSpecies(lvl);
                 speciesId = pool[Random.Range(0, pool.Count)];
             }
-            BeastData d = new BeastData { uid = "salvaje", speciesId = speciesId, level = lvl, purity = 11 };
+            BeastData d = new BeastData { uid = "salvaje", speciesId = speciesId, level = lvl, purity = Progression.MaxPurity };
             GameManager gm = GameManager.Instance;
             float sm = gm != null ? Commander.ShinyMult(gm.Profile) : 1f;   // los mandos suben la probabilidad de variocolor
             // The base chance is 1 in 150, scaled by the multiplier. A multiplier of 2 gives 1 in
