@@ -84,10 +84,10 @@ namespace MecaBestias
 
         int CampLevel(GameManager gm, int camp)
         {
-            int act = gm.Profile.ActiveBeast != null ? gm.ThreatLevel : 8;
+            int threat = gm.Profile.ActiveBeast != null ? gm.ThreatLevel : 8;
             // For example, camp 2 with ThreatLevel 20 gives max(19, 14) = 19. The result is capped
             // at 30.
-            return Mathf.Clamp(Mathf.Max(act - 1, 6 + camp * 4), 1, 30);
+            return Mathf.Clamp(Mathf.Max(threat - 1, 6 + camp * 4), 1, 30);
         }
 
         void Tick(GameManager gm)

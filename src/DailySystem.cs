@@ -116,9 +116,8 @@ namespace MecaBestias
                 List<int> used = new List<int>();
                 for (int i = 0; i < 3; i++)          // el 1º del día, derribar bestias; el 2º y 3º, al azar
                 {
-                    // goal is reused as an attempt counter, with 40 draws, before it holds the
-                    // real goal.
-                    int goal = 40; int kind;
+                    // At most 40 draws.
+                    int tries = 40; int kind;
                     do
                     {
                         // Slot 0 is always Kills, and slots 1 and 2 draw kinds 1 to 7. Rejected
@@ -126,10 +125,10 @@ namespace MecaBestias
                         // unlocked content.
                         kind = i == 0 ? 0 : rnd.Next(1, Desc.Length);
                         if (!used.Contains(kind) && KindOn((Kind)kind) && kind != (int)Kind.Rivals) break;  // los rivales no entran en las diarias
-                        goal--;
-                    } while (goal > 0);
+                        tries--;
+                    } while (tries > 0);
                     // This fallback can repeat Kills in more than one slot.
-                    if (goal <= 0) kind = 0;         // sin nada desbloqueado: siempre puede ser cazar bestias
+                    if (tries <= 0) kind = 0;         // sin nada desbloqueado: siempre puede ser cazar bestias
                     used.Add(kind);
                     s.dKind[i] = kind; s.dGoal[i] = rnd.Next(DailyGoalMin[kind], DailyGoalMax[kind] + 1);
                     // Because of this snapshot, progress made before the shuffle doesn't count.

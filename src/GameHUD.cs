@@ -433,13 +433,13 @@ namespace MecaBestias
                 string extra;
                 if (dual)
                 {
-                    Color cy = MiniMap.GoalColor, gray = Color.gray;
+                    Color activeCol = MiniMap.GoalColor, gray = Color.gray;
                     // The active slot always shows s.weapon and the other shows weapon2. s.weapon
                     // is read as the weapon in hand.
                     string l1 = "[1] " + (active == 0 ? s.weapon.name : (w2 != null ? w2.name : "-"));
                     string l2 = "[2] " + (active == 1 ? s.weapon.name : (w2 != null ? w2.name : "-"));
-                    extra = UIKit.Col(l1, active == 0 ? cy : gray) + "  " +
-                        UIKit.Col(l2, active == 1 ? cy : gray) + L.T("   Vel ") + s.speed.ToString("F1");
+                    extra = UIKit.Col(l1, active == 0 ? activeCol : gray) + "  " +
+                        UIKit.Col(l2, active == 1 ? activeCol : gray) + L.T("   Vel ") + s.speed.ToString("F1");
                 }
                 else extra = s.weapon.name + L.T("   Vel ") + s.speed.ToString("F1") + " m/s";
                 if (pts > 0) extra += "   " + UIKit.Col(pts + L.T(" pto") + (pts == 1 ? "" : "s") + L.T(" talento"), MiniMap.GoalColor);
