@@ -44,7 +44,8 @@ namespace MecaBestias
         public static bool StartupPending => Enabled && !startupDone && (!started || LoggedIn || OnSite);
         public static bool TextEntryOpen => I != null && I.showLogin;
         /// <summary>
-        /// Other UI checks this to ignore input while any dialog here is shown.
+        /// Other UI checks this to ignore input while any dialog here is shown. The choice dialog
+        /// appears only in the title; during play askCloud simply waits.
         /// </summary>
         public static bool ModalOpen => I != null && (I.showLogin || I.askCloud != null && GameManager.Instance != null && GameManager.Instance.InTitle || I.askFirstUpload || I.linkCode != null || I.rpList != null);
         public static string Platform => "windows";
@@ -1441,8 +1442,7 @@ namespace MecaBestias
             if (wasLogin && !showLogin) GUIUtility.keyboardControl = 0;
             wasLogin = showLogin;
             bool box = gm.InTitle && !OptionsUI.IsOpen;
-            // The choice dialog appears only in the title. During play askCloud simply waits.
-            bool modal = linkCode != null || showLogin || askFirstUpload || askCloud != null && gm.InTitle || rpList != null;
+            bool modal = ModalOpen;
             if (!box && !modal) return;
             UIKit.Begin();
             GUI.depth = -50;
